@@ -1,0 +1,19 @@
+using System.Xml.Serialization;
+using Pulse.Extensions.Services;
+using RestAttribute = Pulse.Extensions.Services.RestAttribute;
+using Newtonsoft.Json;
+using System;
+
+namespace Pulse.Services
+{
+    /// <summary>
+    /// Returns the conversation that the message was added to.
+    /// </summary>
+    [XmlRoot("result")]
+    public class CreateMessageResponse
+    {
+        [XmlElement("id")]
+        [JsonProperty("id")]
+        public Guid ConversationId;
+    }
+}

@@ -1,0 +1,13 @@
+using System.Xml.Serialization;
+using Pulse.Extensions.Security;
+
+namespace Pulse.Services
+{
+
+    /// <summary>
+    /// This has no XmlRoot, so XML output uses the class name as the root element.
+    /// </summary>
+    public class DeleteCdnResponse
+    {
+    }
+}

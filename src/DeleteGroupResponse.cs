@@ -1,0 +1,15 @@
+using System.Xml.Serialization;
+using Pulse.Services.Model;
+using Nordetra.ServiceModel;
+using Pulse.Services.Rest;
+using Newtonsoft.Json;
+namespace Pulse.Services
+{
+    /// <summary>
+    /// Empty result body.
+    /// </summary>
+    [XmlRoot("result")]    
+    public class DeleteGroupResponse
+    {
+    }
+}

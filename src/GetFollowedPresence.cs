@@ -1,0 +1,18 @@
+using System.Xml.Serialization;
+using Pulse.Extensions.Security;
+using Newtonsoft.Json;
+
+namespace Pulse.Services
+{
+    /// <summary>
+    /// The presence of followed users, written as &lt;user&gt; items in XML.
+    /// </summary>
+    [XmlRoot(@"result")]
+    public class GetFollowedPresence
+    {        
+        [XmlArrayItem(@"user")]
+        [JsonProperty(@"users")]
+        [XmlArray(@"users")]
+        public Author[] Users { get; set; }
+    }
+}

@@ -1,0 +1,17 @@
+using System.Xml.Serialization;
+using Pulse.Extensions.Security;
+using Newtonsoft.Json;
+
+namespace Pulse.Services
+{
+    /// <summary>
+    /// Online status of one user.
+    /// </summary>
+    [XmlRoot(@"result")]
+    public class GetPresenceResponse
+    {        
+        [XmlElement(@"isOnline")]
+        [JsonProperty(@"isOnline")]
+        public bool IsOnline;
+    }
+}

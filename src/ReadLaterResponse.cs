@@ -1,0 +1,12 @@
+using System.Xml.Serialization;
+
+namespace Pulse.Services
+{
+    /// <summary>
+    /// An empty result body.
+    /// </summary>
+    [XmlRoot(@"result")]
+    public class ReadLaterResponse
+    {       
+    }
+}

@@ -1,0 +1,110 @@
+using System;
+using System.Collections.Specialized;
+using System.Data.SqlClient;
+using System.Security;
+using System.Web;
+using System.Web.Security;
+using System.ServiceModel;
+using System.ServiceModel.Channels;
+using System.Web.Compilation;
+using System.Web.Configuration;
+using System.Web.UI;
+using Neudesic.Messaging;
+using Neudesic;
+using System.Net.Mail;
+using System.Xml.Serialization;
+using Neudesic.Identity.Synchronization;
+
+namespace Pulse.Services.Rest {
+  public class IisRawListenerWrapper : IHttpHandler {
+    IRawHttpListener _listener;
+    static MessageEncoderFactory encoderFactory;
+
+    public IisRawListenerWrapper(IRawHttpListener listener) {
+      _listener = listener;
+    }
+
+    //
+    // ctor
+    //
+    static IisRawListenerWrapper() {
+      WebMessageEncodingBindingElement bindingEl = new WebMessageEncodingBindingElement();
+      bindingEl.ContentTypeMapper = new Neudesic.ServiceModel.RawContentTypeMapper();
+      bindingEl.ReaderQuotas.MaxArrayLength = int.MaxValue - 1;
+      bindingEl.ReaderQuotas.MaxBytesPerRead = int.MaxValue - 1;
+      bindingEl.ReaderQuotas.MaxDepth = int.MaxValue - 1;
+      bindingEl.ReaderQuotas.MaxStringContentLength = int.MaxValue - 1;
+      encoderFactory = bindingEl.CreateMessageEncoderFactory();
+    }
+    //
+    // returns true if the instance can be recycled
+    //
+    public bool IsReusable {
+      get { return true; }
+    }
+
+    //
+    // runs the service
+    //
+    public void ProcessRequest(HttpContext context) {
+      using (Message message = encoderFactory.Encoder.ReadMessage(context.Request.InputStream, int.MaxValue)) {
+        HttpRequestMessageProperty requestProps = new HttpRequestMessageProperty();
+        {
+          requestProps.Method = context.Request.HttpMethod;
+          requestProps.QueryString = context.Request.Url.Query;
+					foreach(string s in context.Request.Headers.Keys) {
+						requestProps.Headers.Add(s, context.Request.Headers[s]);
+					}
+
+          message.Properties.Add(HttpRequestMessageProperty.Name, requestProps);
+
+          // set the To header from the current request url
+          message.Headers.To = HttpContext.Current.Request.Url;
+        }
+
+        //
+        // build the response
+        //
+        HttpResponseMessageProperty responseProps = new HttpResponseMessageProperty();
+        {
+          string uri = context.Request.Url.Scheme + "://" + context.Request.Url.Host + VirtualPathUtility.ToAbsolute("~/");
+          //
+          // execute the request
+          //
+          RestOperationContext.Current = new RestOperationContext(new Uri(uri), new NameValueCollection(), requestProps, responseProps);
+          using (Message responseMsg = _listener.Request(message)) {
+
+            //
+            // is output specified
+						//
+						if(responseMsg.Properties.ContainsKey("chunk-output") && (bool)responseMsg.Properties["chunk-output"]) {
+              context.Response.BufferOutput = !(bool)responseMsg.Properties["chunk-output"];
+            }
+            //
+            // is http level set
+            //
+            if (responseMsg.Properties.ContainsKey(HttpResponseMessageProperty.Name)) {
+              responseProps = (HttpResponseMessageProperty)responseMsg.Properties[HttpResponseMessageProperty.Name];
+            }
+
+            context.Response.ContentType = responseProps.GetContentType();
+            foreach(string s in responseProps.Headers.Keys) {
+              context.Response.Headers.Add(s, responseProps.Headers[s]);
+            }
+            context.Response.StatusCode = (int)responseProps.StatusCode;
+            context.Response.StatusDescription = responseProps.StatusDescription;
+
+            encoderFactory.Encoder.WriteMessage(responseMsg, context.Response.OutputStream);
+            context.Response.OutputStream.Flush();
+
+            // if the status code is 401, tell the SuppressFormsAuthenticationRedirectModule not to redirect to the login page.
+            if (context.Response.StatusCode == 401){
+              Pulse.Web.Modules.SuppressFormsAuthenticationRedirectModule.SuppressAuthenticationRedirect(context);
+            }
+            context.Response.End();
+          };
+        };
+      };
+    }
+  }
+}

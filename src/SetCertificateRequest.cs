@@ -1,0 +1,27 @@
+using Pulse.Extensions.Services;
+using RestAttribute = Pulse.Extensions.Services.RestAttribute;
+using Pulse.Extensions.Security;
+using Newtonsoft.Json;
+using System.Xml.Serialization;
+
+namespace Pulse.Services
+{
+    /// <summary>
+    /// Defaults to false when it is absent.
+    /// </summary>
+    [XmlRoot("certificate")]
+    public class SetCertificateRequest
+    {
+        [XmlElement("selfSigned")]
+        [JsonProperty("selfSigned")]
+        public bool SelfSigned;
+    }
+
+    /// <summary>
+    /// This body has no fields.
+    /// </summary>
+    [XmlRoot("certificate")]
+    public class SetRootCertificateRequest
+    {
+    }
+}

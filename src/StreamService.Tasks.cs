@@ -1,0 +1,370 @@
+using System;
+using System.Linq;
+using System.Net;
+using System.Threading.Tasks;
+using System.ServiceModel.Web;
+using System.ServiceModel;
+using System.IO;
+
+using TaskResult = Pulse.Apps.Tasks.TaskResult;
+
+namespace Pulse.Services
+{
+    partial class StreamService
+    {
+        private Pulse.Apps.Tasks.Task getTaskByUrl(string url)
+        {
+            UriTemplate match = new UriTemplate("/tasks/{task-id}");
+
+            UriTemplateMatch templateMatch = match.Match(RestOperationContext.Current.BaseUrl, new Uri(url));
+            if (templateMatch != null)
+            {
+                Guid taskId;
+
+                if (Guid.TryParse(templateMatch.BoundVariables["task-id"], out taskId))
+                {
+                    var task = this.Backend.Tasks.GetTask(taskId);
+
+                    return task;
+                }
+            }
+
+            return null;
+        }
+
+        #region Tasks
+
+        [RestOperation(Method = "POST", Uri = "/tasks")]
+        public TaskDescription CreateTask(TaskDescription taskDescription)
+        {
+            taskDescription.Id = Guid.NewGuid();
+            taskDescription.Url = createUrl("/tasks/" + taskDescription.Id);
+
+            var task = new Pulse.Apps.Tasks.Task();
+            task.Id = taskDescription.Id;
+            task.Name = taskDescription.Name;
+            task.Description = "";
+            task.CompletionOrder = taskDescription.Ordered ? Pulse.Apps.Tasks.CompletionOrder.ordered : Pulse.Apps.Tasks.CompletionOrder.unordered;
+            task.Indent = taskDescription.Indent;
+            
+            if (taskDescription.After != null)
+            {
+                var afterTask = getTaskByUrl(taskDescription.After);
+
+                if (afterTask == null)
+                    throw CreateException("Invalid after URL", HttpStatusCode.BadRequest, null);
+
+                Backend.Tasks.Create(task, afterTask);
+            }
+            else
+            {
+                Backend.Tasks.Create(task, null);
+            }
+
+            return taskDescription;
+        }
+
+
+
+        [RestOperation(Method="DELETE", Uri="/tasks/{task-id}")]
+        public DeleteActivityResponse DeleteTask()
+        {
+            var activity = Backend.Tasks.GetTask(new Guid(RestOperationContext.Current.Parameters["task-id"]));
+            if (activity == null)
+                Abort.NotFound();
+
+            Backend.Tasks.Delete(activity);
+
+            return new DeleteActivityResponse();
+        }
+
+        // Task Assignments
+
+        [RestOperation(Method = "POST", Uri = "/tasks/{task-id}/assignments")]
+        public TaskAssignmentDescription CreateTaskAssignment(TaskAssignmentDescription assignmentDescription)
+        {
+            assignmentDescription.Id = Guid.NewGuid();
+
+            var task = this.Backend.Tasks.GetTask(new Guid(RestOperationContext.Current.Parameters["task-id"]));
+            if (task == null)
+                Abort.NotFound();
+
+            Guid to = Guid.Empty;
+            if (assignmentDescription.To == null)
+                Abort.BadRequest();
+
+            if (assignmentDescription.To.Url != null)
+            {
+                var entity = getEntityByUrl(assignmentDescription.To.Url, AccessLevel.Browse);
+                if (entity == null)
+                {
+                    Abort.BadRequest();
+                }
+                else
+                {
+                    var account = this.Backend.Accounts.GetAccountByFeed(entity.FeedId);
+                    if (account == null)
+                    {
+                        Abort.BadRequest();
+                    }
+                    to = account.Id;
+                }
+            }
+            else
+            {
+                to = new Guid(assignmentDescription.To.Id);
+            }
+
+            var to_ac = this.Backend.Accounts.GetAccount(to);
+
+            var assignment = new Pulse.Apps.Tasks.TaskAssignment(
+                        id: assignmentDescription.Id,
+                        assignedToAccount: to,
+                        assignedByAccount: PulseContext.Current.SecurityContext.Account.Id,
+                        status: Pulse.Apps.Tasks.AssignmentStatus.Assigned,
+                        assignedUtc: DateTime.UtcNow,
+                        dueUtc: assignmentDescription.Due,
+                        completedUtc: null);
+
+            assignment.Task = task;
+
+            this.Backend.Tasks.CreateAssignment(assignment);
+
+            assignmentDescription.Url = createUrl("/tasks/" + task.Id + "/assignments/" + assignmentDescription.Id);
+            assignmentDescription.To = getAuthor(to_ac);
+
+            RestContext.Response.SetLocation(assignmentDescription.Url);
+
+            return assignmentDescription;
+        }
+
+
+        [RestOperation(Method = "GET", Uri = "/tasks/{task-id}/assignments")]
+        public TaskAssignmentQueryResults ListTaskAssignment()
+        {
+            var task = Backend.Tasks.GetTask(new Guid(RestOperationContext.Current.Parameters["task-id"]));
+            if (task == null)
+                Abort.NotFound();
+
+            return new TaskAssignmentQueryResults
+            {
+                Assignments = getAssignmentDescriptions(task)
+            };
+        }
+
+        TaskAssignmentDescription[] getAssignmentDescriptions(Pulse.Apps.Tasks.Task task)
+        {
+            var a =
+                from x in task.Assignments
+                select new TaskAssignmentDescription
+                {
+                    Id = x.Id,
+                    Url = createUrl("/tasks/" + task.Id + "/assignments/" + x.Id),
+                    To = getAuthor(this.Backend.Accounts.GetAccount(x.AssignedToAccount)),
+                    Due = x.DueUtc,
+                    Result = task.CompletionType == Apps.Tasks.CompletionType.lastresult ? toDescription(this.Backend.Tasks.GetLastResult(task, x.AssignedToAccount)) : toDescription(this.Backend.Tasks.GetBestResult(task, x.AssignedToAccount))
+                };
+
+            return (from y in a where y.To != null select y).ToArray();
+        }
+
+        [RestOperation(Method = "POST", Uri = "/tasks/{task-id}/assignments/{assignment-id}")]
+        public TaskAssignmentDescription UpdateTaskAssignment(TaskAssignmentDescription assignmentDescription)
+        {
+            assignmentDescription.Id = Guid.NewGuid();
+
+            var task = this.Backend.Tasks.GetTask(new Guid(RestOperationContext.Current.Parameters["task-id"]));
+            if (task == null)
+                Abort.NotFound();
+
+            Guid to = Guid.Empty;
+            if (assignmentDescription.To == null)
+                Abort.BadRequest();
+
+            if (assignmentDescription.To.Url != null)
+            {
+                var entity = getEntityByUrl(assignmentDescription.To.Url, AccessLevel.Browse);
+                if (entity == null)
+                {
+                    Abort.BadRequest();
+                }
+                else
+                {
+                    var account = this.Backend.Accounts.GetAccountByFeed(entity.FeedId);
+                    if (account == null)
+                    {
+                        Abort.BadRequest();
+                    }
+                    to = account.Id;
+                }
+            }
+            else
+            {
+                to = new Guid(assignmentDescription.To.Id);
+            }
+
+            var assignment = this.Backend.Tasks.GetAssignment(task, new Guid(RestOperationContext.Current.Parameters["assignment-id"]));
+            if (assignment == null)
+                Abort.NotFound();
+
+
+            this.Backend.Tasks.UpdateAssignment(new Pulse.Apps.Tasks.TaskAssignment(
+                id: assignment.Id,
+                assignedToAccount: to,
+                assignedByAccount: assignment.AssignedByAccount,
+                status: assignment.Status,
+                assignedUtc: assignment.AssignedUtc,
+                dueUtc: assignmentDescription.Due,
+                completedUtc: assignment.CompletedUtc)
+            { Task = task });
+
+            return assignmentDescription;
+        }
+
+
+        [RestOperation(Method="DELETE", Uri="/tasks/{task-id}/assignments/{assignment-id}")]
+        public DeleteActivityResponse DeleteTaskAssignment()
+        {
+            var task = Backend.Tasks.GetTask(new Guid(RestOperationContext.Current.Parameters["task-id"]));
+            if (task == null)
+                Abort.NotFound();
+
+            var assignment = Backend.Tasks.GetAssignment(task, new Guid(RestOperationContext.Current.Parameters["assignment-id"]));
+            if (assignment == null)
+                Abort.NotFound();
+
+            Backend.Tasks.DeleteAssignment(assignment);
+
+            return new DeleteActivityResponse();
+        }
+
+        // Task Results
+        [RestOperation(Method = "POST", Uri = "/tasks/{task-id}/results")]
+        public TaskResultDescription CreateTaskResult(TaskResultDescription resultDescription)
+        {
+            var task = this.Backend.Tasks.GetTask(new Guid(RestOperationContext.Current.Parameters["task-id"]));
+            if (task == null)
+                Abort.NotFound();
+
+            if (resultDescription.Result == null) Abort.BadRequest();
+
+            var result = new Pulse.Apps.Tasks.TaskResult(
+                id: Guid.NewGuid(),
+                byAccount: PulseContext.Current.SecurityContext.Account.Id,
+                percentComplete: resultDescription.PercentComplete,
+                result: (Pulse.Apps.Tasks.TaskResultCode) Enum.Parse(typeof(Pulse.Apps.Tasks.TaskResultCode), resultDescription.Result, true),
+                createdUtc: DateTime.UtcNow,
+                taskId: task.Id);
+
+            if (task.CompletionType == Apps.Tasks.CompletionType.lastresult)
+            {
+                // last result.
+                this.Backend.Tasks.CreateResult(task, result);
+
+                resultDescription.Time = result.CreatedUtc;
+                resultDescription.Id = result.Id;
+                resultDescription.Url = createUrl("/tasks/" + task.Id + "/results/" + result.Id);
+
+                Response.SetLocation(resultDescription.Url);
+            }
+            else
+            {
+                // best.
+                Abort.BadRequest();
+            }
+
+            return resultDescription;
+        }
+
+        private TaskResultDescription toDescription(TaskResult result)
+        {
+            if (result == null)
+                return null;
+
+            var res = new TaskResultDescription()
+            {
+                Id = result.Id,
+                Url = createUrl("/tasks/" + result.TaskId + "/results/" + result.Id),
+                Time = result.CreatedUtc,
+                PercentComplete = result.PercentComplete,
+                Result = result.Result.ToString().ToLowerInvariant(),
+                By = getAuthor(this.Backend.Accounts.GetAccount(result.AccountId))
+            };
+
+            return res;
+        }
+
+        [RestOperation(Method="GET", Uri="/tasks?after={after}&pageSize={pageSize}")]
+        public TaskQueryResults QueryTasks(TaskDescription taskDescripton)
+        {
+            var task = Backend.Tasks;
+
+            var filter = Guid.Empty;
+
+            var tasks = task.ListTasksByProject(
+                projectId: filter,
+                after: RestOperationContext.Current.Parameters["after"] != null ? new Guid(RestOperationContext.Current.Parameters["after"].ToString()) : (Guid?)null);
+
+            return new TaskQueryResults()
+            {
+                Tasks = (from x in tasks select toDescription(x)).ToArray(),
+                Next = tasks.Count() == 0 ? null : createUrl("/tasks?after=" + tasks.Last().Id)
+            };
+        }
+
+
+        TaskDescription toDescription(Pulse.Apps.Tasks.Task task)
+        {
+            return new TaskDescription
+            {
+                Id = task.Id,
+                Name = task.Name,
+                Ordered = task.CompletionOrder == Apps.Tasks.CompletionOrder.ordered,
+                Url = createUrl("/tasks/" + task.Id),
+                Indent = task.Indent,
+                Assignments = getAssignmentDescriptions(task)
+            };
+        }
+
+        [RestOperation(Method = "POST", Uri = "/tasks/{task-id}")]
+        public TaskDescription UpdateTask(TaskDescription taskDescription)
+        {
+            var task = Backend.Tasks.GetTask(new Guid(RestOperationContext.Current.Parameters["task-id"]));
+            if (task == null) Abort.NotFound();
+
+            task.Name = taskDescription.Name;
+            task.CompletionOrder = taskDescription.Ordered ? Pulse.Apps.Tasks.CompletionOrder.ordered : Pulse.Apps.Tasks.CompletionOrder.unordered;
+            task.Indent = taskDescription.Indent;
+
+            // update all the assignments due dates if a due date is given for the task
+            if (taskDescription.DueUtc.HasValue)
+            {
+                foreach (var assignment in task.Assignments)
+                {
+                    assignment.DueUtc = taskDescription.DueUtc;
+                    Backend.Tasks.UpdateAssignment(assignment);
+                }
+            }
+
+            Backend.Tasks.UpdateTask(task);    
+
+            if (taskDescription.After != null)
+            {
+                Apps.Tasks.Task afterTask = null;
+                if(taskDescription.After != "")
+                {
+                    afterTask = getTaskByUrl(taskDescription.After);
+
+                    if (afterTask == null)
+                        throw CreateException("Invalid after URL", HttpStatusCode.BadRequest, null);
+                }
+                
+                Backend.Tasks.MoveTaskAfter(task, afterTask);
+            }
+
+            return taskDescription;
+        }
+
+        #endregion
+    }
+}

@@ -1,0 +1,23 @@
+using RestAttribute = Pulse.Extensions.Services.RestAttribute;
+using Pulse.Extensions.Security;
+using Newtonsoft.Json;
+using Pulse.Extensions.Services;
+using System.Xml.Serialization;
+
+namespace Pulse.Services
+{
+    /// <summary>
+    /// The element names are all lower case. Missing ids stay null.
+    /// </summary>
+    [XmlRoot("cdn")]
+    public class UpdateCdnFileTypeRequest
+    {
+
+        [JsonProperty("videocdnid")]
+        [XmlElement("videocdnid")]
+        public string VideoCdnId;
+        [JsonProperty("documentcdnid")]
+        [XmlElement("documentcdnid")]
+        public string DocumentCdnId;
+    }
+}

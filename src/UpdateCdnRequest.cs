@@ -1,0 +1,21 @@
+using RestAttribute = Pulse.Extensions.Services.RestAttribute;
+using Pulse.Extensions.Security;
+using Newtonsoft.Json;
+using Pulse.Extensions.Services;
+using System.Xml.Serialization;
+
+namespace Pulse.Services
+{
+
+    /// <summary>
+    /// Wraps the CDN settings object in &lt;cdn&gt;.
+    /// </summary>
+    [XmlRoot("cdn")]
+    public class UpdateCdnRequest
+    {
+
+        [JsonProperty("cdnConfig")]
+        [XmlElement("cdnConfig")]
+        public CdnConfigSettings CdnConfig;
+    }
+}

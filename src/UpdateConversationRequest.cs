@@ -1,0 +1,20 @@
+using System.Xml.Serialization;
+using RestAttribute = Pulse.Extensions.Services.RestAttribute;
+using Newtonsoft.Json;
+
+namespace Pulse.Services
+{
+    /// <summary>
+    /// Conversation update body. Both fields default to 0 when they are absent.
+    /// </summary>
+    [XmlRoot("conversation")]
+    public class UpdateConversationRequest
+    {
+        [JsonProperty("sequence")]
+        [XmlElement("sequence")]
+        public long Sequence { get; set; }
+        [XmlElement("hide")]
+        [JsonProperty("hide")]
+        public long Hide { get; set; }
+    }
+}

@@ -1,0 +1,33 @@
+#region Using Clause
+
+
+
+
+using System.ServiceModel;
+using System.ServiceModel.Web;
+using System.ServiceModel.Description;
+
+using System.ServiceModel.Channels;
+
+using System.Xml.Serialization;
+
+using Pulse.Web;
+
+using Nordetra.ServiceModel.Description;
+
+#endregion
+
+namespace Pulse.Services
+{
+    /// <summary>
+    /// Serialized with a "result" root element. It carries no fields, so it always serializes as an
+    /// empty element.
+    /// </summary>
+    [XmlRoot("result")]
+    public class VideoTranscodeResponse
+    {
+        public VideoTranscodeResponse()
+        {
+        }
+    }
+}
