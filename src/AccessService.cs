@@ -17,7 +17,6 @@ using Pulse.Apps;
 using Pulse.Data;
 using Pulse.Media;
 using Pulse.Services.Rest;
-using Pulse.Services.Security;
 
 namespace Pulse.Services {
   public class AccessService : RestService {

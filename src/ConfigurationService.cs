@@ -714,17 +714,9 @@ namespace Pulse.Services
             {
                 if (request.Create)
                 {
-                    // This path creates the database and stores the connection string, but does
-                    // not initialize the schema, settings, certificate or keys the way the
-                    // impersonated path does.
                     if (request.WindowsCredentials == null)
                     {
-                        // Create our SQL server database.
-                        Database.Create(cs);
-
-
-                        // Update the configuration once we have validated against the SQL database
-                        PulseConfiguration.Current.SetConnectionString(cs);
+                        initializeDatabase(request, cs, null, null);
                     }
                     else
                     {
@@ -765,83 +757,7 @@ namespace Pulse.Services
                                     if (identity != null)
                                         context = identity.Impersonate();
 
-                                    if (request.DatabaseType == "sql")
-                                    {
-                                        Database.Create(cs); 
-                                        // If using SQL then set our permissions accept using the same credentials as the service.
-                                        if (!request.UseCurrentIdentity)
-                                        {
-                                            // Inside this else branch WindowsCredentials is never
-                                            // null, so the SQL-login permission path below cannot
-                                            // be reached from here.
-                                            if (request.WindowsCredentials != null)
-                                                Database.EnsurePermission(cs, domainName, userName);
-                                            else
-                                                Database.EnsurePermissionForSqlLogin(cs,
-                                                                                     request.DatabaseCredentials.
-                                                                                         UserName);
-                                        }
-
-                                        // The connection string is rebuilt for each call instead
-                                        // of reusing cs. For "sql", getConnectionString also
-                                        // repeats the canEditConfiguration check, which can return
-                                        // null if the caller is not permitted.
-                                        DatabaseFactory.Create(getConnectionString(request)); 
-                                        DatabaseFactory.CreateScheduling(getConnectionString(request));
-                                    }
-                                    else if (request.DatabaseType == "mongo")
-                                    {
-                                        MongoDatabase.CreateDatabase(getConnectionString(request));
-                                        DatabaseFactory.Create(getConnectionString(request));
-                                        DatabaseFactory.CreateScheduling(getConnectionString(request));
-                                    }
-                                    else
-                                    {
-                                        // When called outside a REST operation there is no context
-                                        // for CreateException, so a plain ValidationPulseException
-                                        // is thrown instead. The same pattern is used for every
-                                        // error in this method.
-                                        if (RestOperationContext.Current != null)
-                                            throw CreateException("Unknown DatabaseType.");
-                                        throw new ValidationPulseException("Unknown DatabaseType.");
-                                    }
-
-                                    // Update the configuration once we have validated against the SQL database
-                                    PulseConfiguration.Current.SetConnectionString(cs);
-                                    // Clearing the queue connection string after a new database is
-                                    // set makes canEditConfiguration keep returning true, so the
-                                    // queue can be configured next without an administrator login.
-                                    // It also means the queue must be set up again after every
-                                    // database change.
-                                    PulseConfiguration.Current.SetQueueConnectionString(null);
-
-                                    // Update our url in the settings, since we are likely changing it.
-                                    Backend.Refresh();
-                                    Settings settings = Backend.Current.Settings.GetSettings();
-                                    settings.SiteUrl = GetSiteUrl(HttpContext.Current.Request.Url,
-                                                                  HttpContext.Current.Request.ApplicationPath);
-                                    Backend.Current.Settings.Update(settings, Backend.Current.Feeds);
-
-
-                                    // Generate a certificate for the site.
-                                    Backend.Current.Accounts.GenerateAndSetRootCertificate();
-
-                                    // Initialize the database
-                                    new DatabaseInitializer().Initialize(Backend.Current.Database);
-
-                                    // Switch our context to the admin context
-                                    // We know this will work because we just created the database.
-                                    Account account = Backend.Current.Accounts.GetAccount(DatabaseConstants.AccountIds.PulseAdmin);
-                                    // The admin context must be set before CreateSystem and
-                                    // ConfigureAuthenticationKeys. canEditConfiguration and the
-                                    // account calls read PulseContext.Current, and the request
-                                    // itself is unauthenticated, so there is no administrator
-                                    // context until this line.
-                                    PulseContext.SetCurrentContext(new PulseContext(new SecurityContext(account, true, true, null, null), new FeedContext(null)));
-                                    Backend.Current.Accounts.CreateSystem("Pulse Worker", "", true, null, DatabaseConstants.AccountIds.PulseWorker, DatabaseConstants.SystemIds.PulseWorker);
-
-                                    // create the authentication keys
-                                    ConfigureAuthenticationKeys(new ConfigureAuthenticationKeysRequest() {Generate = true});
+                                    initializeDatabase(request, cs, domainName, userName);
                                 }
                                 finally
                                 {
@@ -894,9 +810,93 @@ namespace Pulse.Services
             return new ConfigureDatabaseResponse();
         }        
 
+        /// <summary>
+        /// Creates the database, stores the connection strings and initializes the new database:
+        /// site url, root certificate, PulseAdmin, the Pulse Worker system and the authentication keys.
+        /// </summary>
+        private void initializeDatabase(ConfigureDatabaseRequest request, string cs, string domainName, string userName)
+        {
+            if (request.DatabaseType == "sql")
+            {
+                Database.Create(cs); 
+                // If using SQL then set our permissions accept using the same credentials as the service.
+                if (!request.UseCurrentIdentity)
+                {
+                    // Without Windows credentials, a SQL login given in the
+                    // request gets the permissions.
+                    if (request.WindowsCredentials != null)
+                        Database.EnsurePermission(cs, domainName, userName);
+                    else if (request.DatabaseCredentials != null)
+                        Database.EnsurePermissionForSqlLogin(cs,
+                                                             request.DatabaseCredentials.
+                                                                 UserName);
+                }
+
+                // The connection string is rebuilt for each call instead
+                // of reusing cs. For "sql", getConnectionString also
+                // repeats the canEditConfiguration check, which can return
+                // null if the caller is not permitted.
+                DatabaseFactory.Create(getConnectionString(request)); 
+                DatabaseFactory.CreateScheduling(getConnectionString(request));
+            }
+            else if (request.DatabaseType == "mongo")
+            {
+                MongoDatabase.CreateDatabase(getConnectionString(request));
+                DatabaseFactory.Create(getConnectionString(request));
+                DatabaseFactory.CreateScheduling(getConnectionString(request));
+            }
+            else
+            {
+                // When called outside a REST operation there is no context
+                // for CreateException, so a plain ValidationPulseException
+                // is thrown instead. The same pattern is used for every
+                // error in this method.
+                if (RestOperationContext.Current != null)
+                    throw CreateException("Unknown DatabaseType.");
+                throw new ValidationPulseException("Unknown DatabaseType.");
+            }
+
+            // Update the configuration once we have validated against the SQL database
+            PulseConfiguration.Current.SetConnectionString(cs);
+            // Clearing the queue connection string after a new database is
+            // set makes canEditConfiguration keep returning true, so the
+            // queue can be configured next without an administrator login.
+            // It also means the queue must be set up again after every
+            // database change.
+            PulseConfiguration.Current.SetQueueConnectionString(null);
+
+            // Update our url in the settings, since we are likely changing it.
+            Backend.Refresh();
+            Settings settings = Backend.Current.Settings.GetSettings();
+            settings.SiteUrl = GetSiteUrl(HttpContext.Current.Request.Url,
+                                          HttpContext.Current.Request.ApplicationPath);
+            Backend.Current.Settings.Update(settings, Backend.Current.Feeds);
+
+
+            // Generate a certificate for the site.
+            Backend.Current.Accounts.GenerateAndSetRootCertificate();
+
+            // Initialize the database
+            new DatabaseInitializer().Initialize(Backend.Current.Database);
+
+            // Switch our context to the admin context
+            // We know this will work because we just created the database.
+            Account account = Backend.Current.Accounts.GetAccount(DatabaseConstants.AccountIds.PulseAdmin);
+            // The admin context must be set before CreateSystem and
+            // ConfigureAuthenticationKeys. canEditConfiguration and the
+            // account calls read PulseContext.Current, and the request
+            // itself is unauthenticated, so there is no administrator
+            // context until this line.
+            PulseContext.SetCurrentContext(new PulseContext(new SecurityContext(account, true, true, null, null), new FeedContext(null)));
+            Backend.Current.Accounts.CreateSystem("Pulse Worker", "", true, null, DatabaseConstants.AccountIds.PulseWorker, DatabaseConstants.SystemIds.PulseWorker);
+
+            // create the authentication keys
+            ConfigureAuthenticationKeys(new ConfigureAuthenticationKeysRequest() {Generate = true});
+        }
+
         public static string GetSiteUrl(Uri url, string appPath)
         {
-            return string.Format("{0}://{1}{2}", url.Scheme, url.Host, trimServices(appPath.TrimEnd('/')));
+            return string.Format("{0}://{1}{2}", url.Scheme, url.Authority, trimServices(appPath.TrimEnd('/')));
         }
 
         private static string trimServices(string url)
@@ -904,7 +904,7 @@ namespace Pulse.Services
             var match = servicesRegex.Match(url);
             if (match.Success)
             {
-                Group tail = match.Groups["tail"];
+                var tail = match.Groups["tail"];
                 // A tail at index 0 means the path was only "/services/public" or
                 // "/services/private", so the site is at the root.
                 if (tail.Index == 0)

@@ -56,7 +56,7 @@ namespace Pulse.Services
         /// </summary>
         [JsonProperty("members")]
         [XmlArray("member"), XmlArrayItem("member")]
-        public Stream[] Members;
+        public StreamItem[] Members;
 
 		/// <summary>
 		/// A missing value deserializes to false.

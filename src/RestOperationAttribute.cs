@@ -9,6 +9,15 @@ namespace Pulse.Services
 		/// Priority orders matching when several templates could fit one request; higher values are
 		/// tried first by the listener factory.
 		/// </summary>
+		public RestOperationAttribute()
+		{
+		}
+
+		public RestOperationAttribute(string method, string uriTemplate, AppPermission demand)
+			: this(method, uriTemplate, 0, demand)
+		{
+		}
+
 		public RestOperationAttribute(string method, string uriTemplate, int priority = 0, AppPermission demand = AppPermission.None)
 		{
 			UriTemplate = uriTemplate;
@@ -21,5 +30,7 @@ namespace Pulse.Services
 		public string UriTemplate { get; set; }
 		public int Priority { get; set; }
 		public AppPermission Demand { get; set; }
+		public string HttpMethod { get { return Method; } set { Method = value; } }
+		public string Uri { get { return UriTemplate; } set { UriTemplate = value; } }
 	}
 }

@@ -12,6 +12,8 @@ namespace Pulse.Services
 	/// </summary>
 	public class RestOperationContext : IExtension<OperationContext>
 	{
+		public const string Get = "GET", Post = "POST", Put = "PUT", Delete = "DELETE";
+
 		[ThreadStatic]
 		static RestOperationContext _context;
 

@@ -21,6 +21,10 @@ namespace Pulse.Services {
       return ResponseRestException.Create(new ErrorDetails(message), HttpStatusCode.InternalServerError, actualException);
     }
 
+    public RestException CreateException(string message, HttpStatusCode statusCode) {
+      return ResponseRestException.Create(new ErrorDetails(message), statusCode, null);
+    }
+
     public RestException CreateException(string message, HttpStatusCode statusCode, Exception innerException) {
       return ResponseRestException.Create(new ErrorDetails(message), statusCode, innerException);
     }

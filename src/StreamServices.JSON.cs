@@ -13,7 +13,7 @@ namespace Pulse.Services
     /// single call.
     /// </summary>
     [XmlRoot("stream")]
-    public class Stream
+    public class StreamItem
     {
         [XmlElement("url")]
         [JsonProperty("url")]
@@ -51,11 +51,11 @@ namespace Pulse.Services
         [JsonProperty("enableNotification")]
         public bool EnableNotification;
 
-        public Stream()
+        public StreamItem()
         {
         }
 
-        public Stream(string url, string image, string name, string description, string type, bool enableNoticiation, FeedInfo[] feeds)
+        public StreamItem(string url, string image, string name, string description, string type, bool enableNoticiation, FeedInfo[] feeds)
         {
             Url = url;
             Image = image;
@@ -77,7 +77,7 @@ namespace Pulse.Services
         [XmlArray("streams")]
         [XmlArrayItem("stream")]
         [JsonProperty("streams")]
-        public Stream[] Streams;
+        public StreamItem[] Streams;
     }
 
     /// <summary>

@@ -18,24 +18,10 @@ using Neudesic.Identity.Synchronization;
 namespace Pulse.Services.Rest {
   public class IisRawListenerWrapper : IHttpHandler {
     IRawHttpListener _listener;
-    static MessageEncoderFactory encoderFactory;
-
     public IisRawListenerWrapper(IRawHttpListener listener) {
       _listener = listener;
     }
 
-    //
-    // ctor
-    //
-    static IisRawListenerWrapper() {
-      WebMessageEncodingBindingElement bindingEl = new WebMessageEncodingBindingElement();
-      bindingEl.ContentTypeMapper = new Neudesic.ServiceModel.RawContentTypeMapper();
-      bindingEl.ReaderQuotas.MaxArrayLength = int.MaxValue - 1;
-      bindingEl.ReaderQuotas.MaxBytesPerRead = int.MaxValue - 1;
-      bindingEl.ReaderQuotas.MaxDepth = int.MaxValue - 1;
-      bindingEl.ReaderQuotas.MaxStringContentLength = int.MaxValue - 1;
-      encoderFactory = bindingEl.CreateMessageEncoderFactory();
-    }
     //
     // returns true if the instance can be recycled
     //
@@ -47,7 +33,8 @@ namespace Pulse.Services.Rest {
     // runs the service
     //
     public void ProcessRequest(HttpContext context) {
-      using (Message message = encoderFactory.Encoder.ReadMessage(context.Request.InputStream, int.MaxValue)) {
+      using (Message message = Message.CreateMessage(MessageVersion.None, "", new StreamBodyWriter(context.Request.InputStream))) {
+        message.Properties.Add("WebBodyFormatMessageProperty", new WebBodyFormatMessageProperty(WebContentFormat.Raw));
         HttpRequestMessageProperty requestProps = new HttpRequestMessageProperty();
         {
           requestProps.Method = context.Request.HttpMethod;
@@ -65,7 +52,7 @@ namespace Pulse.Services.Rest {
         //
         // build the response
         //
-        HttpResponseMessageProperty responseProps = new HttpResponseMessageProperty();
+        HttpResponseMessageProperty responseProps = new HttpResponseMessageProperty { StatusCode = System.Net.HttpStatusCode.OK };
         {
           string uri = context.Request.Url.Scheme + "://" + context.Request.Url.Host + VirtualPathUtility.ToAbsolute("~/");
           //
@@ -92,9 +79,21 @@ namespace Pulse.Services.Rest {
               context.Response.Headers.Add(s, responseProps.Headers[s]);
             }
             context.Response.StatusCode = (int)responseProps.StatusCode;
-            context.Response.StatusDescription = responseProps.StatusDescription;
+            if (responseProps.StatusDescription != null) {
+              context.Response.StatusDescription = responseProps.StatusDescription;
+            }
 
-            encoderFactory.Encoder.WriteMessage(responseMsg, context.Response.OutputStream);
+            if (!responseMsg.IsEmpty) {
+              using (var reader = responseMsg.GetReaderAtBodyContents()) {
+                if (reader.Read()) {
+                  byte[] buffer = new byte[8192];
+                  int read;
+                  while ((read = reader.ReadContentAsBase64(buffer, 0, buffer.Length)) > 0) {
+                    context.Response.OutputStream.Write(buffer, 0, read);
+                  }
+                }
+              }
+            }
             context.Response.OutputStream.Flush();
 
             // if the status code is 401, tell the SuppressFormsAuthenticationRedirectModule not to redirect to the login page.

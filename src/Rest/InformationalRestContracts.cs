@@ -12,7 +12,6 @@ using Nordetra;
 using Pulse.Data;
 using Pulse.IO;
 using Pulse.Services.Rest;
-using Diag = Pulse.Diagnostics;
 
 namespace Pulse.Services.Rest {
     [Serializable]
@@ -42,7 +41,7 @@ namespace Pulse.Services.Rest {
             : base(info, context) { }
 
         protected Message CreateTextMessage(string text) {
-            var msg = Message.CreateMessage(MessageVersion.None, String.Empty, new RestException.TextBodyWriter(text));
+            var msg = System.ServiceModel.Channels.Message.CreateMessage(MessageVersion.None, String.Empty, new RestException.TextBodyWriter(text));
             msg.Properties.Add("WebBodyFormatMessageProperty", new WebBodyFormatMessageProperty(WebContentFormat.Raw));
             return msg;
         }
@@ -156,7 +155,7 @@ namespace Pulse.Services.Rest {
         }
 
         public override Message GetMessage() {
-            var msg = Message.CreateMessage(MessageVersion.None, null);
+            var msg = System.ServiceModel.Channels.Message.CreateMessage(MessageVersion.None, null);
             msg.Properties.Add(HttpResponseMessageProperty.Name, new HttpResponseMessageProperty { StatusCode = System.Net.HttpStatusCode.Found, StatusDescription = "Moved" });
             ((HttpResponseMessageProperty)msg.Properties[HttpResponseMessageProperty.Name]).Headers.Add("Location", To);
             return msg;

@@ -8,7 +8,6 @@ using System.ServiceModel.Channels;
 using System.ServiceModel.Web;
 using System.Web;
 using Pulse.Data;
-using Diag = Pulse.Diagnostics;
 
 namespace Pulse.Services.Rest {
     [AspNetCompatibilityRequirements(RequirementsMode = AspNetCompatibilityRequirementsMode.Allowed)]

@@ -13,7 +13,6 @@ using System.Xml.Serialization;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using Pulse.Data;
-using Diag = Pulse.Diagnostics;
 
 namespace Pulse.Services.Rest {
     public class TypedOperationInvoker : OperationInvoker {
@@ -77,7 +76,7 @@ namespace Pulse.Services.Rest {
 
         public override Message Invoke(Message requestMessage) {
             // Ensure permission
-            if ( _authenticationRequirement == AuthenticationRequirement.EnsureAuthenticated ) {
+            if ( _authenticationRequirement == AuthenticationRequirement.Required ) {
                 if ( (PulseContext.Current == null || PulseContext.Current.SecurityContext == null || 
                       PulseContext.Current.SecurityContext.Account == null ||
                       PulseContext.Current.SecurityContext.IsAnonymous ) ) {
@@ -168,6 +167,11 @@ namespace Pulse.Services.Rest {
                     Diag.Utility.Trace(System.Diagnostics.TraceEventType.Error, 0, t.InnerException, null, t.InnerException.ToString());
                     throw;
                 }
+            }
+
+            // The reply is JSON or XML, whatever the media type of the request body.
+            if (!contentType.EndsWith("json") && !contentType.EndsWith("xml")) {
+                contentType = "application/xml";
             }
 
             // Handle response.

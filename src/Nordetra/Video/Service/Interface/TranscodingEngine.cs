@@ -1,0 +1,9 @@
+namespace Nordetra.Video.Service.Interface
+{
+    /// <summary>
+    /// The engine that encodes uploaded videos; its names are the values clients send.
+    /// </summary>
+    public enum TranscodingEngine
+    {
+    }
+}

@@ -1,0 +1,76 @@
+using System;
+
+namespace Pulse
+{
+    /// <summary>
+    /// A stream that can sign in or act: a user or a system. Each owns one feed.
+    /// </summary>
+    public abstract class Account
+    {
+        public Guid Id { get; set; }
+        public Guid FeedId { get; set; }
+        public bool Disabled { get; set; }
+    }
+
+    public class UserAccount : Account
+    {
+        public string FirstName { get; set; }
+        public string LastName { get; set; }
+        public string Title { get; set; }
+        public string Location { get; set; }
+        public string Department { get; set; }
+        public string EmailAddress { get; set; }
+        public string Phone { get; set; }
+        public string Cell { get; set; }
+    }
+
+    public class SystemAccount : Account
+    {
+        public string Name { get; set; }
+        public string Description { get; set; }
+        public bool IsBrowsable { get; set; }
+        public Guid? DomainSecurityProviderId { get; set; }
+    }
+
+    public class Group
+    {
+        public Guid Id { get; set; }
+        public string Name { get; set; }
+        public string Description { get; set; }
+        public bool SystemGroup { get; set; }
+        public bool CanViewPublicContent { get; set; }
+    }
+
+    public class Invite
+    {
+        public Guid Id { get; set; }
+        public DateTime? AcceptedUtc { get; set; }
+        public Account Account { get; set; }
+    }
+
+    public class GroupSetting
+    {
+        public GroupSetting(Guid id, Guid groupId, string hostSiteUrl)
+        {
+            Id = id;
+            GroupId = groupId;
+            HostSiteUrl = hostSiteUrl;
+        }
+
+        public Guid Id { get; private set; }
+        public Guid GroupId { get; private set; }
+        public string HostSiteUrl { get; private set; }
+    }
+
+    /// <summary>
+    /// An application registered to call the API on a user's behalf.
+    /// </summary>
+    public class ClientInfo
+    {
+    }
+
+    public class AccessToken
+    {
+        public string Value { get; set; }
+    }
+}

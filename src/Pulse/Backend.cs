@@ -1,0 +1,49 @@
+using Pulse.Data;
+
+namespace Pulse
+{
+    /// <summary>
+    /// The business layer over the configured database; rebuilt by Refresh when the connection
+    /// strings change.
+    /// </summary>
+    public class Backend
+    {
+        static Backend _current;
+
+        Backend(Database database)
+        {
+            Database = database;
+            Accounts = new AccountManager(database);
+            Feeds = new FeedManager(database);
+            Settings = new SettingsManager(database);
+            Access = new AccessManager(database);
+            Logs = new LogManager(database);
+        }
+
+        public static Backend Current
+        {
+            get
+            {
+                if (_current == null)
+                    Refresh();
+                return _current;
+            }
+        }
+
+        /// <summary>
+        /// Opens the configured database, or none while no connection string is set.
+        /// </summary>
+        public static void Refresh()
+        {
+            var connectionString = PulseConfiguration.Current.ConnectionString;
+            _current = new Backend(connectionString == null ? null : DatabaseFactory.Create(connectionString));
+        }
+
+        public Database Database { get; private set; }
+        public AccountManager Accounts { get; private set; }
+        public FeedManager Feeds { get; private set; }
+        public SettingsManager Settings { get; private set; }
+        public AccessManager Access { get; private set; }
+        public LogManager Logs { get; private set; }
+    }
+}

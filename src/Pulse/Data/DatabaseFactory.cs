@@ -1,0 +1,32 @@
+namespace Pulse.Data
+{
+    public static class DatabaseFactory
+    {
+        /// <summary>
+        /// Opens the database, making it with its constant rows if it does not exist.
+        /// </summary>
+        public static Database Create(string connectionString)
+        {
+            return Database.Open(connectionString, true);
+        }
+
+        /// <summary>
+        /// Makes the store of scheduled tasks; it lives with the database's rows.
+        /// </summary>
+        public static void CreateScheduling(string connectionString)
+        {
+            Database.Open(connectionString);
+        }
+    }
+
+    public static class MongoDatabase
+    {
+        /// <summary>
+        /// A MongoDB database comes into being when it is first opened.
+        /// </summary>
+        public static void CreateDatabase(string url)
+        {
+            Database.Open(url, true);
+        }
+    }
+}

@@ -1,0 +1,19 @@
+using System;
+using System.Web;
+using System.Web.Routing;
+using Pulse.Services.Rest;
+
+namespace Pulse.Services
+{
+    /// <summary>
+    /// The ASP.NET application (web/Global.asax): maps each service under its path.
+    /// </summary>
+    public class Global : HttpApplication
+    {
+        protected void Application_Start(object sender, EventArgs e)
+        {
+            RouteTable.Routes.MapHttpHandler("access/{*path}", RestServiceFactory.CreateIIsRawListener("access", new AccessService()));
+            RouteTable.Routes.MapHttpHandler("configuration/{*path}", RestServiceFactory.CreateIIsRawListener("configuration", new ConfigurationService()));
+        }
+    }
+}

@@ -1,0 +1,181 @@
+using System;
+using System.Xml.Serialization;
+using Nordetra.Video.Service.Interface;
+using Pulse.Data;
+
+namespace Pulse
+{
+    /// <summary>
+    /// The site's settings, one row per database.
+    /// </summary>
+    public class Settings
+    {
+        public string SsoUrl { get; set; }
+        public string SiteUrl { get; set; }
+        public bool EnableClientAccess { get; set; }
+        public string SmtpHost { get; set; }
+        public int SmtpPort { get; set; }
+        public bool SmtpEnableSsl { get; set; }
+        public string SmtpUsername { get; set; }
+        public string SmtpPassword { get; set; }
+        public bool SmtpUseCloudSettings { get; set; }
+        public string LyncApplicationName { get; set; }
+        public string WordFilter { get; set; }
+        public bool EnableVideoEncoding { get; set; }
+        public bool EnableGpuEncoding { get; set; }
+        public TranscodingEngine TranscodingEngine { get; set; }
+        public string EncodingOptions { get; set; }
+        public string DefaultLanguage { get; set; }
+        public IncomingMailType IncomingMailType { get; set; }
+        public string IncomingMailHost { get; set; }
+        public string IncomingMailUsername { get; set; }
+        public string IncomingMailPassword { get; set; }
+        public TimeSpan IncomingMailTaskFrequency { get; set; }
+        public bool Pop3EnableSsl { get; set; }
+        public string EwsDomain { get; set; }
+        public NotificationEmailConfig NotificationEmailConfig { get; set; }
+        public TimeSpan MessageArchiveTaskFrequency { get; set; }
+        public TimeSpan MessageArchiveTaskMaxAge { get; set; }
+        public bool ForceSsl { get; set; }
+        public string[] WindowsAutoLoginIPRanges { get; set; }
+        public string UserProfileUrl { get; set; }
+        public string HostSiteUrl { get; set; }
+        public int LogRetentionDays { get; set; }
+        public string AuthenticationKey { get; set; }
+        public string AuthenticationPrivateKey { get; set; }
+        public AuthenticationProviderDescription[] AuthenticationProviders { get; set; }
+        public DomainSecurityProviderDescription[] DomainSecurityProviders { get; set; }
+
+        /// <summary>
+        /// Checks a user name and password against the internal logins of the database.
+        /// </summary>
+        public LoginValidator GetUserNamePasswordValidator(Database database)
+        {
+            return new LoginValidator(database);
+        }
+    }
+
+    public enum IncomingMailType
+    {
+        None,
+        Pop3,
+        Ews,
+        Sfs
+    }
+
+    [XmlInclude(typeof(FederatedAuthenticationProviderDescription))]
+    [XmlInclude(typeof(DomainWindowsAuthenticationProviderDescription))]
+    public abstract class AuthenticationProviderDescription
+    {
+        public Guid Id { get; set; }
+        public string Name { get; set; }
+        public abstract bool SupportsAccountSync { get; }
+
+        /// <summary>
+        /// Connects to the directory behind the provider; throws when it is misconfigured.
+        /// </summary>
+        public virtual IAccountProvider CreateAccountProvider()
+        {
+            throw new NotImplementedException();
+        }
+    }
+
+    /// <summary>
+    /// An ADFS 2.0 provider: sign-in only, no account sync.
+    /// </summary>
+    public class FederatedAuthenticationProviderDescription : AuthenticationProviderDescription
+    {
+        public override bool SupportsAccountSync
+        {
+            get { return false; }
+        }
+    }
+
+    public class DomainWindowsAuthenticationProviderDescription : AuthenticationProviderDescription
+    {
+        public string Domain { get; set; }
+        public string UserName { get; set; }
+        public string Password { get; set; }
+
+        public override bool SupportsAccountSync
+        {
+            get { return true; }
+        }
+    }
+
+    /// <summary>
+    /// The directory of an authentication provider.
+    /// </summary>
+    public interface IAccountProvider
+    {
+        Guid Id { get; }
+        AccountProviderGroup GetGroupById(string id);
+    }
+
+    public class AccountProviderGroup
+    {
+        public string Id { get; set; }
+        public string Name { get; set; }
+    }
+
+    public abstract class DomainSecurityProviderDescription
+    {
+        public abstract IDomainSecurityProvider CreateDomainSecurityProvider();
+    }
+
+    public interface IDomainSecurityProvider
+    {
+        /// <summary>
+        /// Throws when the provider cannot be used.
+        /// </summary>
+        void Validate();
+    }
+
+    /// <summary>
+    /// The sender of notification e-mails.
+    /// </summary>
+    public abstract class NotificationEmailConfig
+    {
+        public string DisplayName { get; set; }
+    }
+
+    public class StaticNotificationEmailConfig : NotificationEmailConfig
+    {
+        public string Email { get; set; }
+    }
+
+    public class DynamicDomainNotificationEmailConfig : NotificationEmailConfig
+    {
+        public string Domain { get; set; }
+    }
+
+    public class DynamicPlussingNotificationEmailConfig : NotificationEmailConfig
+    {
+        public string Domain { get; set; }
+        public string User { get; set; }
+    }
+
+    /// <summary>
+    /// Storage that serves files of one kind (videos, documents).
+    /// </summary>
+    public abstract class CdnConfig
+    {
+        public string Id { get; set; }
+        public string Name { get; set; }
+        public bool Disabled { get; set; }
+        public bool ForVideo { get; set; }
+        public bool ForDocument { get; set; }
+    }
+
+    public class AmazonCdn : CdnConfig
+    {
+        public string AwsAccessKey { get; set; }
+        public string AwsSecretKey { get; set; }
+        public string CloudFrontDomainName { get; set; }
+        public string S3BucketName { get; set; }
+        public string CloudFrontKeyPairId { get; set; }
+        public string CloudFrontPrivateKey { get; set; }
+        public string CloudFrontLinkExpirationAmount { get; set; }
+        public string CloudFrontLinkExpirationUnit { get; set; }
+    }
+}

@@ -1,0 +1,1 @@
+<%@ Application Inherits="Pulse.Services.Global" Language="C#" %>
