@@ -14,6 +14,9 @@ namespace Pulse
     /// </summary>
     public class AccountManager
     {
+        // Protects the stored PKCS#12 copy of the root certificate's key.
+        const string storePassword = "password";
+
         readonly Database _database;
 
         internal AccountManager(Database database)
@@ -159,7 +162,7 @@ namespace Pulse
                     Hash = "SHA256"
                 };
                 builder.Extensions.Add(new Mono.Security.X509.Extensions.BasicConstraintsExtension { CertificateAuthority = true });
-                var pfx = new Mono.Security.X509.PKCS12();
+                var pfx = new Mono.Security.X509.PKCS12 { Password = storePassword };
                 pfx.AddCertificate(new Mono.Security.X509.X509Certificate(builder.Sign(key)));
                 pfx.AddPkcs8ShroudedKeyBag(key);
                 lock (_database.SyncRoot)
@@ -169,9 +172,15 @@ namespace Pulse
             }
         }
 
+        /// <summary>
+        /// The root certificate with its private key, or null before one is made.
+        /// </summary>
         public X509Certificate2 GetRootCertificate()
         {
-            throw new NotImplementedException();
+            lock (_database.SyncRoot)
+            {
+                return _database.RootCertificate == null ? null : new X509Certificate2(_database.RootCertificate, storePassword, X509KeyStorageFlags.Exportable);
+            }
         }
 
         public List<Invite> ListInvites(bool? accepted)

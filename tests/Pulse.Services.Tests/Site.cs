@@ -1,0 +1,159 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using System.Web;
+using System.Web.Hosting;
+using Pulse.Data;
+
+namespace Pulse.Services.Tests
+{
+    /// <summary>
+    /// The site of web/ hosted in its own application domain, as fastcgi-mono-server4 hosts it, so a
+    /// request runs through Global.asax, the modules, forms authentication and the listeners.
+    /// Each Site starts with fresh in-memory data.
+    /// </summary>
+    public class Site
+    {
+        public const string AdminUser = "admin", AdminPassword = "test-password";
+
+        readonly Host _host;
+
+        public Site()
+        {
+            Environment.SetEnvironmentVariable("PULSE_ADMIN_USER", AdminUser);
+            Environment.SetEnvironmentVariable("PULSE_ADMIN_PASSWORD", AdminPassword);
+            string bin = Path.GetDirectoryName(new Uri(typeof(Site).Assembly.CodeBase).LocalPath), web = bin;
+            while (!File.Exists(Path.Combine(web, "web", "Global.asax")))
+                web = Path.GetDirectoryName(web);
+            string site = Path.Combine(Path.GetTempPath(), "pulse-site-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(site, "bin"));
+            foreach (var file in new[] { "Global.asax", "web.config" })
+                File.Copy(Path.Combine(web, "web", file), Path.Combine(site, file));
+            foreach (var file in Directory.GetFiles(bin, "*.dll"))
+                File.Copy(file, Path.Combine(site, "bin", Path.GetFileName(file)));
+            _host = (Host)ApplicationHost.CreateApplicationHost(typeof(Host), "/services/public", site);
+        }
+
+        public Reply Send(string method, string path, string contentType = null, string body = null, string accept = null, string cookie = null)
+        {
+            return _host.Send(method, path, contentType, body, accept, cookie);
+        }
+
+        public Reply PostJson(string path, string json, string cookie = null)
+        {
+            return Send("POST", path, "application/json", json, "application/json", cookie);
+        }
+
+        /// <summary>
+        /// What the first-run setup leaves in the configured database.
+        /// </summary>
+        public string DescribeSetup()
+        {
+            return _host.DescribeSetup();
+        }
+    }
+
+    [Serializable]
+    public class Reply
+    {
+        public int Status;
+        public string Body;
+        public List<string> Headers = new List<string>();
+
+        public string Header(string name)
+        {
+            return Headers.Where(x => x.StartsWith(name + ": ", StringComparison.OrdinalIgnoreCase)).Select(x => x.Substring(name.Length + 2)).FirstOrDefault();
+        }
+
+        /// <summary>
+        /// The forms cookie the reply sets, as a Cookie request header.
+        /// </summary>
+        public string Cookie
+        {
+            get
+            {
+                var cookie = Headers.Where(x => x.StartsWith("Set-Cookie: .ASPXAUTH=")).Select(x => x.Substring(12).Split(';')[0]).FirstOrDefault();
+                return cookie == ".ASPXAUTH=" ? null : cookie;
+            }
+        }
+    }
+
+    public class Host : MarshalByRefObject
+    {
+        public override object InitializeLifetimeService()
+        {
+            return null;
+        }
+
+        public Reply Send(string method, string path, string contentType, string body, string accept, string cookie)
+        {
+            var parts = path.Split(new[] { '?' }, 2);
+            var request = new Request(parts[0], parts.Length > 1 ? parts[1] : "", method, contentType, body == null ? null : Encoding.UTF8.GetBytes(body), accept, cookie);
+            HttpRuntime.ProcessRequest(request);
+            request.Done.WaitOne();
+            request.Reply.Body = Encoding.UTF8.GetString(request.Output.ToArray());
+            return request.Reply;
+        }
+
+        public string DescribeSetup()
+        {
+            var backend = Backend.Current;
+            var settings = backend.Settings.GetSettings();
+            var worker = (SystemAccount)backend.Accounts.GetAccount(DatabaseConstants.AccountIds.PulseWorker);
+            bool admin = backend.Accounts.IsInGroup(backend.Accounts.GetAccount(DatabaseConstants.AccountIds.PulseAdmin), backend.Accounts.GetGroup(DatabaseConstants.GroupIds.Administrators));
+            var certificate = backend.Accounts.GetRootCertificate();
+            return string.Format("site {0}; certificate {1} {2}; admin {3}; worker {4} {5}; keys {6}", settings.SiteUrl, certificate.Subject,
+                certificate.HasPrivateKey, admin, worker.Name, worker.FeedId == DatabaseConstants.SystemIds.PulseWorker,
+                settings.AuthenticationKey.Contains("<Modulus>") && settings.AuthenticationPrivateKey.Contains("<D>"));
+        }
+    }
+
+    class Request : SimpleWorkerRequest
+    {
+        readonly string _method, _contentType, _accept, _cookie;
+        readonly byte[] _body;
+        public readonly MemoryStream Output = new MemoryStream();
+        public readonly Reply Reply = new Reply();
+        public readonly ManualResetEvent Done = new ManualResetEvent(false);
+
+        public Request(string page, string query, string method, string contentType, byte[] body, string accept, string cookie)
+            : base(page, query, TextWriter.Null)
+        {
+            _method = method;
+            _contentType = contentType;
+            _body = body;
+            _accept = accept;
+            _cookie = cookie;
+        }
+
+        public override string GetHttpVerbName() { return _method; }
+        public override string GetServerName() { return "127.0.0.1"; }
+        public override int GetLocalPort() { return 8080; }
+
+        public override string GetKnownRequestHeader(int index)
+        {
+            switch (index)
+            {
+                case HeaderHost: return "127.0.0.1:8080";
+                case HeaderContentType: return _contentType;
+                case HeaderContentLength: return _body == null ? null : _body.Length.ToString();
+                case HeaderAccept: return _accept;
+                case HeaderCookie: return _cookie;
+            }
+            return null;
+        }
+
+        public override byte[] GetPreloadedEntityBody() { return _body; }
+        public override int GetPreloadedEntityBodyLength() { return _body == null ? 0 : _body.Length; }
+        public override int GetTotalEntityBodyLength() { return GetPreloadedEntityBodyLength(); }
+        public override bool IsEntireEntityBodyIsPreloaded() { return true; }
+        public override void SendStatus(int statusCode, string statusDescription) { Reply.Status = statusCode; }
+        public override void SendKnownResponseHeader(int index, string value) { Reply.Headers.Add(GetKnownResponseHeaderName(index) + ": " + value); }
+        public override void SendUnknownResponseHeader(string name, string value) { Reply.Headers.Add(name + ": " + value); }
+        public override void SendResponseFromMemory(byte[] data, int length) { Output.Write(data, 0, length); }
+        public override void EndOfRequest() { Done.Set(); }
+    }
+}
