@@ -68,7 +68,8 @@ namespace Pulse.Data
         }
 
         /// <summary>
-        /// Grants the service's Windows account access to the database.
+        /// Grants the service's Windows account access to the database; in memory there is no
+        /// login to grant, so this only requires the database to exist.
         /// </summary>
         public static void EnsurePermission(string connectionString, string domainName, string userName)
         {
@@ -76,7 +77,8 @@ namespace Pulse.Data
         }
 
         /// <summary>
-        /// Grants a SQL login access to the database.
+        /// Grants a SQL login access to the database; as EnsurePermission, in memory this only
+        /// requires the database to exist.
         /// </summary>
         public static void EnsurePermissionForSqlLogin(string connectionString, string sqlUserName)
         {

@@ -11,7 +11,7 @@ namespace Pulse.Data
         }
 
         /// <summary>
-        /// Makes the store of scheduled tasks; it lives with the database's rows.
+        /// Makes the store of scheduled tasks; in memory it is part of the database, which must exist.
         /// </summary>
         public static void CreateScheduling(string connectionString)
         {
