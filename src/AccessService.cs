@@ -50,7 +50,7 @@ namespace Pulse.Services {
             Accepted = x.AcceptedUtc == null ? null : (object) x.AcceptedUtc.Value,
             User = x.Account == null
                     ? null
-                    : new UserInfo(x.Account.Id.ToString(), ((UserAccount) x.Account).FirstName, ((UserAccount) x.Account).LastName, ((UserAccount) x.Account).Title, ((UserAccount) x.Account).Location, ((UserAccount) x.Account).Department, new Uri(RestContext.BaseUrl + "../../streams/" + x.Id + "/avatar").ToString(), ((UserAccount) x.Account).EmailAddress, ((UserAccount) x.Account).Phone, ((UserAccount) x.Account).Cell, new Uri(RestContext.BaseUrl + "../../streams/" + x.Id).ToString(), !((Account) (UserAccount) x.Account).Disabled)
+                    : new UserInfo(((Account) x.Account).FeedId.ToString(), ((UserAccount) x.Account).FirstName, ((UserAccount) x.Account).LastName, ((UserAccount) x.Account).Title, ((UserAccount) x.Account).Location, ((UserAccount) x.Account).Department, new Uri(RestContext.BaseUrl + "../../streams/" + ((Account) x.Account).FeedId + "/avatar").ToString(), ((UserAccount) x.Account).EmailAddress, ((UserAccount) x.Account).Phone, ((UserAccount) x.Account).Cell, new Uri(RestContext.BaseUrl + "../../streams/" + ((Account) x.Account).FeedId).ToString(), !((Account) (UserAccount) x.Account).Disabled)
           }).ToArray()
         };
       }
@@ -79,7 +79,8 @@ namespace Pulse.Services {
         if (string.IsNullOrEmpty(request.Name)) {
           throw CreateException("Name cannot be empty");
         }
-        Backend.Accounts.CreateGroup(request.Name, request.Description, false, request.CanViewPublicContent);
+        Group group = Backend.Accounts.CreateGroup(request.Name, request.Description, false, request.CanViewPublicContent);
+        Response.Headers["Location"] = RestContext.BaseUrl + "/groups/" + group.Id;
         return new CreateGroupResponse();
       }
       Abort.Forbidden();
@@ -188,11 +189,11 @@ namespace Pulse.Services {
               x.Title,
               x.Location,
               x.Department,
-              RestContext.BaseUrl + "/streams/" + ((Account) x).Id + "/avatar",
+              new Uri(RestContext.BaseUrl + "../../streams/" + ((Account) x).FeedId + "/avatar").ToString(),
               x.EmailAddress,
               x.Phone,
               x.Cell,
-              RestContext.BaseUrl + "/streams/" + ((Account) x).Id,
+              new Uri(RestContext.BaseUrl + "../../streams/" + ((Account) x).FeedId).ToString(),
               !((Account) x).Disabled)).OrderBy(x => x.FirstName).ToArray();
         }
         return response;
@@ -324,7 +325,7 @@ namespace Pulse.Services {
         if (request.For == null) {
           return new AccessTokenResponse
           {
-            Value = FormsAuthentication.GetAuthCookie(request.UserName, false).Value
+            Value = FormsAuthentication.GetAuthCookie(Backend.Accounts.GetLinkedAccount(DatabaseConstants.ExternalSystems.AccountProviderId, userId, DatabaseConstants.AuthenticationProviders.Any).Id.ToString(), false).Value
           };
         } else {
           var account = Backend.Accounts.GetLinkedAccount(DatabaseConstants.ExternalSystems.AccountProviderId, userId, DatabaseConstants.AuthenticationProviders.Any);

@@ -36,7 +36,7 @@ namespace Pulse.Services
 			var providers = settings.AuthenticationProviders;
 			Guid authProviderId = Guid.Empty;
 			if (Guid.TryParse(RestContext.Parameters["authentication-provider-id"], out authProviderId))
-				providers = settings.AuthenticationProviders.Where(x => x.Id == authProviderId);
+				providers = settings.AuthenticationProviders.Where(x => x.Id == authProviderId).ToArray();
 
 			var groups = new List<ExternGroup>();
 
@@ -58,13 +58,13 @@ namespace Pulse.Services
 						{
 							Id = group.Id,
 							Name = group.Name,
+							AuthenticationProviderId = provider.Id.ToString(),
 						});
 				}
 			}
 
 			// Groups are sorted before the 100-item cut, so the first 100 by name are kept.
-			// String.CompareTo throws if any group name is null.
-			groups.Sort((x, y) => x.Name.CompareTo(y.Name));
+			groups.Sort((x, y) => string.Compare(x.Name, y.Name, StringComparison.CurrentCulture));
 			groups = groups.Take(100).ToList();
 
 			return new GetExternGroupsResponse

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
+using System.Net.Mail;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using Nordetra.Identity.Synchronization;
@@ -183,99 +184,309 @@ namespace Pulse
             }
         }
 
+        /// <summary>
+        /// The invites, all or only the accepted (true) or open (false) ones, each with its account.
+        /// </summary>
         public List<Invite> ListInvites(bool? accepted)
         {
-            throw new NotImplementedException();
+            lock (_database.SyncRoot)
+            {
+                return _database.Invites.Values.Where(x => accepted == null || (x.AcceptedUtc != null) == accepted).Select(x =>
+                {
+                    var invite = Database.Copy(x);
+                    invite.Account = GetAccount(x.AccountId);
+                    return invite;
+                }).ToList();
+            }
         }
 
+        /// <summary>
+        /// Invites each address: a new account waits, disabled, for the invite to be accepted; the
+        /// invite's code is mailed with the personal message.
+        /// </summary>
         public void InviteUsers(string[] emailAddresses, string personalMessage)
         {
-            throw new NotImplementedException();
+            var invites = new List<Invite>();
+            lock (_database.SyncRoot)
+            {
+                foreach (string address in emailAddresses)
+                {
+                    var account = _database.Accounts.Values.OfType<UserAccount>().FirstOrDefault(x => string.Equals(x.EmailAddress, address, StringComparison.OrdinalIgnoreCase))
+                                  ?? insertUser(new UserAccount { EmailAddress = mailAddress(address), Disabled = true }, null);
+                    invites.Add(createInvite(account));
+                }
+            }
+            foreach (var invite in invites)
+                sendInvite(invite, personalMessage);
         }
 
+        Invite createInvite(UserAccount account)
+        {
+            var invite = new Invite { Id = Guid.NewGuid(), Code = Guid.NewGuid().ToString("N"), AccountId = account.Id, Account = account };
+            _database.Invites[invite.Id] = invite;
+            return invite;
+        }
+
+        void sendInvite(Invite invite, string message)
+        {
+            var settings = _database.Settings;
+            Mailer.Send(settings, ((UserAccount)invite.Account).EmailAddress, "Your invitation to Pulse",
+                (string.IsNullOrWhiteSpace(message) ? "" : message + "\r\n\r\n") +
+                "You are invited to join Pulse at " + settings.SiteUrl + ".\r\nRegister with the invite code " + invite.Code + ".");
+        }
+
+        static string mailAddress(string address)
+        {
+            try
+            {
+                return new MailAddress(address).Address;
+            }
+            catch (Exception ex)
+            {
+                throw new ValidationPulseException("'" + address + "' is not a valid e-mail address.", ex);
+            }
+        }
+
+        /// <summary>
+        /// Uses up the open invite of the code and enables its account; null when there is none.
+        /// </summary>
         public Account AcceptInvite(string inviteCode)
         {
-            throw new NotImplementedException();
+            lock (_database.SyncRoot)
+            {
+                var invite = _database.Invites.Values.FirstOrDefault(x => x.Code == inviteCode && x.AcceptedUtc == null);
+                if (invite == null)
+                    return null;
+                invite.AcceptedUtc = DateTime.UtcNow;
+                _database.Accounts[invite.AccountId].Disabled = false;
+                return GetAccount(invite.AccountId);
+            }
         }
 
+        /// <summary>
+        /// Adds a user for each row (columns EmailAddress, FirstName, LastName, Location, Cell,
+        /// Phone, Title, Department, and Groups: group names split by commas or semicolons, else
+        /// Employees). Checks every row before it adds any; with sendInvites each user is invited.
+        /// </summary>
         public void ImportUsers(DataTable users, bool sendInvites, string customMessage = null)
         {
-            throw new NotImplementedException();
+            var rows = new List<Tuple<UserAccount, Group[]>>();
+            var invites = new List<Invite>();
+            lock (_database.SyncRoot)
+            {
+                foreach (DataRow row in users.Rows)
+                {
+                    string line = "Row " + (rows.Count + 1) + ": ";
+                    string address = valueOf(row, "EmailAddress");
+                    if (address == null)
+                        throw new ValidationPulseException(line + "an e-mail address is required.");
+                    address = mailAddress(address);
+                    if (_database.Accounts.Values.OfType<UserAccount>().Any(x => string.Equals(x.EmailAddress, address, StringComparison.OrdinalIgnoreCase)) ||
+                        rows.Any(x => string.Equals(x.Item1.EmailAddress, address, StringComparison.OrdinalIgnoreCase)))
+                        throw new ValidationPulseException(line + "a user with the e-mail address '" + address + "' already exists.");
+                    var groups = (valueOf(row, "Groups") ?? "").Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries).Select(name =>
+                    {
+                        var group = _database.Groups.Values.FirstOrDefault(x => string.Equals(x.Name, name.Trim(), StringComparison.OrdinalIgnoreCase));
+                        if (group == null)
+                            throw new ValidationPulseException(line + "there is no group '" + name.Trim() + "'.");
+                        return group;
+                    }).ToArray();
+                    rows.Add(Tuple.Create(new UserAccount
+                    {
+                        EmailAddress = address,
+                        FirstName = valueOf(row, "FirstName"),
+                        LastName = valueOf(row, "LastName"),
+                        Location = valueOf(row, "Location"),
+                        Cell = valueOf(row, "Cell"),
+                        Phone = valueOf(row, "Phone"),
+                        Title = valueOf(row, "Title"),
+                        Department = valueOf(row, "Department"),
+                        Disabled = sendInvites
+                    }, groups));
+                }
+                foreach (var row in rows)
+                {
+                    var account = insertUser(row.Item1, row.Item2);
+                    if (sendInvites)
+                        invites.Add(createInvite(account));
+                }
+            }
+            foreach (var invite in invites)
+                sendInvite(invite, customMessage);
+        }
+
+        static string valueOf(DataRow row, string column)
+        {
+            string value = row.Table.Columns.Contains(column) ? (row[column] as string ?? "").Trim() : "";
+            return value == "" ? null : value;
+        }
+
+        /// <summary>
+        /// Stores a new user in All Users and the given groups, or in Employees when none are given.
+        /// </summary>
+        UserAccount insertUser(UserAccount account, Group[] groups)
+        {
+            account.Id = Guid.NewGuid();
+            Insert(account, DatabaseConstants.EntityTypes.User);
+            _database.Members[DatabaseConstants.GroupIds.AllUsers].Add(account.Id);
+            if (groups == null || groups.Length == 0)
+                groups = new[] { _database.Groups[DatabaseConstants.GroupIds.Employees] };
+            foreach (var group in groups)
+                _database.Members[group.Id].Add(account.Id);
+            return Database.Copy(account);
         }
 
         public void Update(Account account)
         {
-            throw new NotImplementedException();
+            lock (_database.SyncRoot)
+            {
+                if (!_database.Accounts.ContainsKey(account.Id))
+                    throw new ValidationPulseException("The account does not exist.");
+                _database.Accounts[account.Id] = Database.Copy(account);
+            }
         }
 
         public Account GetAccountByFeed(Guid feedId)
         {
-            throw new NotImplementedException();
+            lock (_database.SyncRoot)
+            {
+                return Database.Copy(_database.Accounts.Values.FirstOrDefault(x => x.FeedId == feedId));
+            }
         }
 
         public Group CreateGroup(string name, string description, bool systemGroup, bool canViewPublicContent)
         {
-            throw new NotImplementedException();
+            var group = new Group { Id = Guid.NewGuid(), Name = name, Description = description, SystemGroup = systemGroup, CanViewPublicContent = canViewPublicContent };
+            lock (_database.SyncRoot)
+            {
+                _database.Groups[group.Id] = group;
+                _database.Members[group.Id] = new HashSet<Guid>();
+            }
+            return Database.Copy(group);
         }
 
         public void Update(Group group)
         {
-            throw new NotImplementedException();
+            lock (_database.SyncRoot)
+            {
+                if (!_database.Groups.ContainsKey(group.Id))
+                    throw new ValidationPulseException("The group does not exist.");
+                _database.Groups[group.Id] = Database.Copy(group);
+            }
         }
 
+        /// <summary>
+        /// Deletes the group with its memberships, setting and links; the built-in groups stay.
+        /// </summary>
         public void Delete(Group group)
         {
-            throw new NotImplementedException();
+            lock (_database.SyncRoot)
+            {
+                if (_database.Groups[group.Id].SystemGroup)
+                    throw new ValidationPulseException("A system group cannot be deleted.");
+                _database.Groups.Remove(group.Id);
+                _database.Members.Remove(group.Id);
+                _database.GroupSettings.Remove(group.Id);
+                _database.GroupLinks.Remove(group.Id);
+            }
         }
 
         public List<Account> ListMembers(Group group)
         {
-            throw new NotImplementedException();
+            lock (_database.SyncRoot)
+            {
+                return _database.Members[group.Id].Select(x => GetAccount(x)).ToList();
+            }
         }
 
+        /// <summary>
+        /// Makes the accounts the group's members; null entries are skipped.
+        /// </summary>
         public void SetMembers(Group group, Account[] accounts)
         {
-            throw new NotImplementedException();
+            lock (_database.SyncRoot)
+            {
+                _database.Members[group.Id] = new HashSet<Guid>(accounts.Where(x => x != null).Select(x => x.Id));
+            }
         }
 
         public GroupSetting GetGroupSettingByGroupId(Guid groupId)
         {
-            throw new NotImplementedException();
+            lock (_database.SyncRoot)
+            {
+                GroupSetting setting;
+                _database.GroupSettings.TryGetValue(groupId, out setting);
+                return setting;
+            }
         }
 
         public void SaveGroupSetting(Guid groupId, string hostSiteUrl)
         {
-            throw new NotImplementedException();
+            lock (_database.SyncRoot)
+            {
+                var setting = GetGroupSettingByGroupId(groupId);
+                _database.GroupSettings[groupId] = new GroupSetting(setting == null ? Guid.NewGuid() : setting.Id, groupId, hostSiteUrl);
+            }
         }
 
         public List<ExternalSystemLink> ListExternalSystemLinksForAccount(Guid accountId)
         {
-            throw new NotImplementedException();
+            return listLinks(_database.Links, accountId);
         }
 
+        /// <summary>
+        /// Replaces the account's links.
+        /// </summary>
         public void SetExternalSystemLinksForAccount(Guid accountId, List<ExternalSystemLink> links)
         {
-            throw new NotImplementedException();
+            lock (_database.SyncRoot)
+            {
+                _database.Links[accountId] = links.ToList();
+            }
         }
 
         public List<ExternalSystemLink> ListExternalSystemLinksForGroup(Guid groupId)
         {
-            throw new NotImplementedException();
+            return listLinks(_database.GroupLinks, groupId);
         }
 
         public void SetExternalSystemLinksForGroup(Guid groupId, List<ExternalSystemLink> links)
         {
-            throw new NotImplementedException();
+            lock (_database.SyncRoot)
+            {
+                _database.GroupLinks[groupId] = links.ToList();
+            }
         }
 
+        List<ExternalSystemLink> listLinks(Dictionary<Guid, List<ExternalSystemLink>> table, Guid id)
+        {
+            lock (_database.SyncRoot)
+            {
+                List<ExternalSystemLink> links;
+                return table.TryGetValue(id, out links) ? links.ToList() : new List<ExternalSystemLink>();
+            }
+        }
+
+        /// <summary>
+        /// How often the accounts of the directories are synchronized, once the task is enabled.
+        /// </summary>
         public TimeSpan SyncTaskPeriod
         {
-            set { throw new NotImplementedException(); }
+            set
+            {
+                lock (_database.SyncRoot)
+                {
+                    _database.SyncTaskPeriod = value;
+                }
+            }
         }
 
         public void EnableSyncTask(bool enable)
         {
-            throw new NotImplementedException();
+            lock (_database.SyncRoot)
+            {
+                _database.SyncTaskEnabled = enable;
+            }
         }
     }
 }

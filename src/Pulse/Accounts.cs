@@ -41,11 +41,16 @@ namespace Pulse
         public bool CanViewPublicContent { get; set; }
     }
 
+    /// <summary>
+    /// An invitation to register, redeemed with its code.
+    /// </summary>
     public class Invite
     {
         public Guid Id { get; set; }
+        public string Code { get; set; }
         public DateTime? AcceptedUtc { get; set; }
         public Account Account { get; set; }
+        internal Guid AccountId;
     }
 
     public class GroupSetting
@@ -67,10 +72,22 @@ namespace Pulse
     /// </summary>
     public class ClientInfo
     {
+        public Guid Id { get; set; }
+        public string Name { get; set; }
+        public string Url { get; set; }
     }
 
     public class AccessToken
     {
         public string Value { get; set; }
+
+        /// <summary>
+        /// Seconds until the token expires; null when it does not.
+        /// </summary>
+        public int? Expiration { get; set; }
+
+        internal Guid AccountId;
+        internal Guid ClientId;
+        internal DateTime? ExpiresUtc;
     }
 }

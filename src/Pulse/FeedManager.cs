@@ -30,52 +30,84 @@ namespace Pulse
 
         public IEnumerable<EntityType> ListEntityTypes()
         {
-            throw new NotImplementedException();
+            lock (_database.SyncRoot)
+            {
+                return _database.EntityTypes.Values.Select(x => Database.Copy(x)).ToList();
+            }
         }
 
         public EntityType GetEntityType(Guid entityTypeId)
         {
-            throw new NotImplementedException();
+            lock (_database.SyncRoot)
+            {
+                EntityType entityType;
+                _database.EntityTypes.TryGetValue(entityTypeId, out entityType);
+                return Database.Copy(entityType);
+            }
         }
 
         public Guid CreateEntityType(string name, string pluralName, string code)
         {
-            throw new NotImplementedException();
+            var entityType = new EntityType { Id = Guid.NewGuid(), Name = name, PluralName = pluralName, Code = code };
+            UpdateEntityType(entityType);
+            return entityType.Id;
         }
 
         public void UpdateEntityType(EntityType entityType)
         {
-            throw new NotImplementedException();
+            lock (_database.SyncRoot)
+            {
+                _database.EntityTypes[entityType.Id] = Database.Copy(entityType);
+            }
         }
 
         public void DeleteEntityType(EntityType entityType)
         {
-            throw new NotImplementedException();
+            lock (_database.SyncRoot)
+            {
+                _database.EntityTypes.Remove(entityType.Id);
+            }
         }
 
         public IEnumerable<FileSource> ListFileSources()
         {
-            throw new NotImplementedException();
+            lock (_database.SyncRoot)
+            {
+                return _database.FileSources.Values.Select(x => Database.Copy(x)).ToList();
+            }
         }
 
         public FileSource GetFileSource(Guid fileSourceId)
         {
-            throw new NotImplementedException();
+            lock (_database.SyncRoot)
+            {
+                FileSource fileSource;
+                _database.FileSources.TryGetValue(fileSourceId, out fileSource);
+                return Database.Copy(fileSource);
+            }
         }
 
         public Guid CreateFileSource(string name, string url, string entityTypes)
         {
-            throw new NotImplementedException();
+            var fileSource = new FileSource { Id = Guid.NewGuid(), Name = name, Url = url, EntityTypes = entityTypes };
+            UpdateFileSource(fileSource);
+            return fileSource.Id;
         }
 
         public void UpdateFileSource(FileSource fileSource)
         {
-            throw new NotImplementedException();
+            lock (_database.SyncRoot)
+            {
+                _database.FileSources[fileSource.Id] = Database.Copy(fileSource);
+            }
         }
 
         public void DeleteFileSource(FileSource fileSource)
         {
-            throw new NotImplementedException();
+            lock (_database.SyncRoot)
+            {
+                _database.FileSources.Remove(fileSource.Id);
+            }
         }
     }
 }

@@ -43,7 +43,15 @@ namespace Pulse
         public string EntityTypes { get; set; }
     }
 
+    /// <summary>
+    /// An event of the site's trace (Diag), kept in the database so an administrator can look it up.
+    /// </summary>
     public class LogEntry
     {
+        public Guid Id { get; set; }
+        public DateTime TimeUtc { get; set; }
+        public int EventId { get; set; }
+        public string Type { get; set; }
+        public string Message { get; set; }
     }
 }

@@ -1,7 +1,10 @@
+using System.Web.Configuration;
+
 namespace Pulse
 {
     /// <summary>
-    /// The site's connection strings, kept in memory: a restart starts unconfigured.
+    /// The site's connection strings, kept in memory: a restart starts unconfigured. Its other
+    /// values come from the appSettings of web.config.
     /// </summary>
     public class PulseConfiguration
     {
@@ -14,6 +17,14 @@ namespace Pulse
 
         public string ConnectionString { get; private set; }
         public string QueueConnectionString { get; private set; }
+
+        /// <summary>
+        /// The file of the registered client applications, relative to the site's folder.
+        /// </summary>
+        public string ClientsFile
+        {
+            get { return WebConfigurationManager.AppSettings["ClientsFile"]; }
+        }
 
         public void SetConnectionString(string connectionString)
         {

@@ -1,4 +1,8 @@
 using System;
+using System.Collections.Generic;
+using System.DirectoryServices.AccountManagement;
+using System.Linq;
+using System.Net.Mail;
 using System.Xml.Serialization;
 using Nordetra.Video.Service.Interface;
 using Pulse.Data;
@@ -72,11 +76,12 @@ namespace Pulse
         public abstract bool SupportsAccountSync { get; }
 
         /// <summary>
-        /// Connects to the directory behind the provider; throws when it is misconfigured.
+        /// Connects to the directory behind the provider; throws when it is misconfigured. Only
+        /// providers that support account sync have one.
         /// </summary>
         public virtual IAccountProvider CreateAccountProvider()
         {
-            throw new NotImplementedException();
+            throw new NotSupportedException("The provider has no directory.");
         }
     }
 
@@ -101,6 +106,11 @@ namespace Pulse
         {
             get { return true; }
         }
+
+        public override IAccountProvider CreateAccountProvider()
+        {
+            return new DomainWindowsAccountProvider(Id, new PrincipalContext(ContextType.Domain, Domain, UserName, Password));
+        }
     }
 
     /// <summary>
@@ -109,7 +119,48 @@ namespace Pulse
     public interface IAccountProvider
     {
         Guid Id { get; }
+        IEnumerable<AccountProviderGroup> GetAllGroups();
+        AccountProviderGroup GetGroupByName(string name);
         AccountProviderGroup GetGroupById(string id);
+    }
+
+    /// <summary>
+    /// The groups of a Windows domain, read from its directory with the provider's account.
+    /// </summary>
+    class DomainWindowsAccountProvider : IAccountProvider
+    {
+        readonly PrincipalContext _context;
+
+        public DomainWindowsAccountProvider(Guid id, PrincipalContext context)
+        {
+            Id = id;
+            _context = context;
+        }
+
+        public Guid Id { get; private set; }
+
+        public IEnumerable<AccountProviderGroup> GetAllGroups()
+        {
+            using (var searcher = new PrincipalSearcher(new GroupPrincipal(_context)))
+            {
+                return searcher.FindAll().Select(toGroup).ToList();
+            }
+        }
+
+        public AccountProviderGroup GetGroupByName(string name)
+        {
+            return toGroup(GroupPrincipal.FindByIdentity(_context, IdentityType.Name, name));
+        }
+
+        public AccountProviderGroup GetGroupById(string id)
+        {
+            return toGroup(GroupPrincipal.FindByIdentity(_context, IdentityType.Guid, id));
+        }
+
+        static AccountProviderGroup toGroup(Principal principal)
+        {
+            return principal == null ? null : new AccountProviderGroup { Id = principal.Guid.ToString(), Name = principal.Name };
+        }
     }
 
     public class AccountProviderGroup
@@ -118,8 +169,11 @@ namespace Pulse
         public string Name { get; set; }
     }
 
+    [XmlInclude(typeof(DomainWindowsSecurityProviderDescription))]
     public abstract class DomainSecurityProviderDescription
     {
+        public Guid Id { get; set; }
+        public string Name { get; set; }
         public abstract IDomainSecurityProvider CreateDomainSecurityProvider();
     }
 
@@ -132,27 +186,73 @@ namespace Pulse
     }
 
     /// <summary>
+    /// Security from a Windows domain.
+    /// </summary>
+    public class DomainWindowsSecurityProviderDescription : DomainSecurityProviderDescription, IDomainSecurityProvider
+    {
+        public string Domain { get; set; }
+
+        public override IDomainSecurityProvider CreateDomainSecurityProvider()
+        {
+            return this;
+        }
+
+        /// <summary>
+        /// Throws when the domain cannot be contacted.
+        /// </summary>
+        public void Validate()
+        {
+            new PrincipalContext(ContextType.Domain, Domain).Dispose();
+        }
+    }
+
+    /// <summary>
     /// The sender of notification e-mails.
     /// </summary>
     public abstract class NotificationEmailConfig
     {
+        /// <summary>
+        /// The mailbox of a domain that sends the notifications.
+        /// </summary>
+        public const string NotificationPrefix = "notifications";
+
         public string DisplayName { get; set; }
+
+        /// <summary>
+        /// The From address of the site's e-mail.
+        /// </summary>
+        public abstract MailAddress GetSender();
     }
 
     public class StaticNotificationEmailConfig : NotificationEmailConfig
     {
         public string Email { get; set; }
+
+        public override MailAddress GetSender()
+        {
+            return new MailAddress(Email, DisplayName);
+        }
     }
 
     public class DynamicDomainNotificationEmailConfig : NotificationEmailConfig
     {
         public string Domain { get; set; }
+
+        public override MailAddress GetSender()
+        {
+            return new MailAddress(NotificationPrefix + "@" + Domain, DisplayName);
+        }
     }
 
     public class DynamicPlussingNotificationEmailConfig : NotificationEmailConfig
     {
         public string Domain { get; set; }
         public string User { get; set; }
+
+        public override MailAddress GetSender()
+        {
+            return new MailAddress(User + "@" + Domain, DisplayName);
+        }
     }
 
     /// <summary>

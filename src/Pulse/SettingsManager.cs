@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Pulse.Data;
 
 namespace Pulse
@@ -34,22 +35,44 @@ namespace Pulse
 
         public IEnumerable<CdnConfig> GetCdnConfigs()
         {
-            throw new NotImplementedException();
+            lock (_database.SyncRoot)
+            {
+                return _database.Cdns.Values.Select(x => Database.Copy(x)).ToList();
+            }
         }
 
         public void CreateCdn(CdnConfig cdnConfig)
         {
-            throw new NotImplementedException();
+            lock (_database.SyncRoot)
+            {
+                store(cdnConfig);
+            }
         }
 
         public void UpdateCdn(CdnConfig cdnConfig)
         {
-            throw new NotImplementedException();
+            lock (_database.SyncRoot)
+            {
+                if (!_database.Cdns.ContainsKey(cdnConfig.Id))
+                    throw new CdnConfigException("The CDN '" + cdnConfig.Id + "' does not exist.");
+                store(cdnConfig);
+            }
+        }
+
+        // CDN ids are kept as lower-case Guid strings.
+        void store(CdnConfig cdnConfig)
+        {
+            var copy = Database.Copy(cdnConfig);
+            copy.Id = copy.Id.ToLowerInvariant();
+            _database.Cdns[copy.Id] = copy;
         }
 
         public void DeleteCdn(Guid cdnId)
         {
-            throw new NotImplementedException();
+            lock (_database.SyncRoot)
+            {
+                _database.Cdns.Remove(cdnId.ToString());
+            }
         }
     }
 }

@@ -118,9 +118,10 @@ namespace Pulse.Services.Rest {
             try {
                 ensureSafeRequest(message, request);
 
-                foreach (var op in _maps) {
-                    var to = message.Headers.To;
-                    var uri = new Uri(to.Scheme + "://" + to.Host + System.Web.VirtualPathUtility.ToAbsolute("~/") + _path);
+                var to = message.Headers.To;
+                var uri = new Uri(to.Scheme + "://" + to.Host + System.Web.VirtualPathUtility.ToAbsolute("~/") + _path);
+                // Of the templates of one priority that fit, the one that binds the most values wins.
+                foreach (var op in _maps.OrderByDescending(x => x.Priority).ThenByDescending(x => boundValues(x.UriTemplate.Match(uri, to)))) {
                     if (String.Compare(method, op.Method, StringComparison.InvariantCultureIgnoreCase) == 0) {
                         var match = op.UriTemplate.Match(uri, message.Headers.To);
                         if (match != null) {
@@ -168,6 +169,10 @@ namespace Pulse.Services.Rest {
                 RestOperationContext.Current.Response.StatusDescription = "Internal Server Error";
                 return msg;
             }
+        }
+
+        static int boundValues(UriTemplateMatch match) {
+            return match == null ? 0 : match.BoundVariables.AllKeys.Count(x => match.BoundVariables[x] != null);
         }
 
         private void ensureSafeRequest(Message message, HttpRequestMessageProperty httpRequestProperty) {

@@ -99,6 +99,15 @@ namespace Pulse.Services.Tests
         }
 
         [Fact]
+        public void AQueueNeedsADatabaseFirst()
+        {
+            var reply = new Site().PostJson("configuration/queue", "{\"type\":\"rabbitmq\",\"server\":\"localhost\"}");
+
+            Assert.Equal(500, reply.Status);
+            Assert.Equal("{\"error\":{\"message\":\"Cannot configure a queue when no database has been configured.  Configure a database first.\"}}", reply.Body);
+        }
+
+        [Fact]
         public void AnUnknownDatabaseTypeIsAnErrorInTheRequestedFormat()
         {
             var site = new Site();

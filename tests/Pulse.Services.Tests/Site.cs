@@ -21,6 +21,11 @@ namespace Pulse.Services.Tests
 
         readonly Host _host;
 
+        /// <summary>
+        /// The folder of the repository.
+        /// </summary>
+        public readonly string Root;
+
         public Site()
         {
             Environment.SetEnvironmentVariable("PULSE_ADMIN_USER", AdminUser);
@@ -30,8 +35,10 @@ namespace Pulse.Services.Tests
                 web = Path.GetDirectoryName(web);
             string site = Path.Combine(Path.GetTempPath(), "pulse-site-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(site, "bin"));
-            foreach (var file in new[] { "Global.asax", "web.config" })
+            Directory.CreateDirectory(Path.Combine(site, "App_Data"));
+            foreach (var file in new[] { "Global.asax", "web.config", "App_Data/clients.json", "App_Data/directory.json" })
                 File.Copy(Path.Combine(web, "web", file), Path.Combine(site, file));
+            Root = web;
             foreach (var file in Directory.GetFiles(bin, "*.dll"))
                 File.Copy(file, Path.Combine(site, "bin", Path.GetFileName(file)));
             _host = (Host)ApplicationHost.CreateApplicationHost(typeof(Host), "/services/public", site);
@@ -54,6 +61,27 @@ namespace Pulse.Services.Tests
         {
             return _host.DescribeSetup();
         }
+
+        /// <summary>
+        /// What the site has written to its output (the trace) so far.
+        /// </summary>
+        public string Output
+        {
+            get { return _host.Output.ToString(); }
+        }
+
+        public string QueueConnectionString
+        {
+            get { return _host.QueueConnectionString; }
+        }
+
+        /// <summary>
+        /// A value of the stored settings, as text.
+        /// </summary>
+        public string Setting(string name)
+        {
+            return _host.Setting(name);
+        }
     }
 
     [Serializable]
@@ -61,6 +89,7 @@ namespace Pulse.Services.Tests
     {
         public int Status;
         public string Body;
+        public byte[] Data;
         public List<string> Headers = new List<string>();
 
         public string Header(string name)
@@ -83,6 +112,23 @@ namespace Pulse.Services.Tests
 
     public class Host : MarshalByRefObject
     {
+        public readonly StringWriter Output = new StringWriter();
+
+        public Host()
+        {
+            Console.SetOut(TextWriter.Synchronized(Output));
+        }
+
+        public string QueueConnectionString
+        {
+            get { return PulseConfiguration.Current.QueueConnectionString; }
+        }
+
+        public string Setting(string name)
+        {
+            return Convert.ToString(typeof(Settings).GetProperty(name).GetValue(Backend.Current.Settings.GetSettings()));
+        }
+
         public override object InitializeLifetimeService()
         {
             return null;
@@ -94,7 +140,8 @@ namespace Pulse.Services.Tests
             var request = new Request(parts[0], parts.Length > 1 ? parts[1] : "", method, contentType, body == null ? null : Encoding.UTF8.GetBytes(body), accept, cookie);
             HttpRuntime.ProcessRequest(request);
             request.Done.WaitOne();
-            request.Reply.Body = Encoding.UTF8.GetString(request.Output.ToArray());
+            request.Reply.Data = request.Output.ToArray();
+            request.Reply.Body = Encoding.UTF8.GetString(request.Reply.Data);
             return request.Reply;
         }
 
@@ -155,5 +202,58 @@ namespace Pulse.Services.Tests
         public override void SendUnknownResponseHeader(string name, string value) { Reply.Headers.Add(name + ": " + value); }
         public override void SendResponseFromMemory(byte[] data, int length) { Output.Write(data, 0, length); }
         public override void EndOfRequest() { Done.Set(); }
+    }
+}
+
+namespace Pulse.Services.Tests
+{
+    /// <summary>
+    /// The SMTP sink of stubs/ on a free port of 127.0.0.1, and the messages it has received.
+    /// </summary>
+    public class MailSink : IDisposable
+    {
+        readonly System.Diagnostics.Process _process;
+        readonly string _folder = Path.Combine(Path.GetTempPath(), "pulse-mail-" + Guid.NewGuid().ToString("N"));
+        public readonly int Port;
+
+        public MailSink(string root)
+        {
+            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            listener.Start();
+            Port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            _process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("python3",
+                "\"" + Path.Combine(root, "stubs", "smtp-sink.py") + "\" " + Port + " \"" + _folder + "\"") { UseShellExecute = false });
+            for (int i = 0; i < 100; i++)
+            {
+                try
+                {
+                    new System.Net.Sockets.TcpClient("127.0.0.1", Port).Close();
+                    return;
+                }
+                catch (System.Net.Sockets.SocketException)
+                {
+                    Thread.Sleep(100);
+                }
+            }
+        }
+
+        /// <summary>
+        /// The messages in the order they came.
+        /// </summary>
+        public string[] Messages
+        {
+            get
+            {
+                return Directory.Exists(_folder)
+                    ? Directory.GetFiles(_folder).OrderBy(x => int.Parse(Path.GetFileName(x).Split('-')[0])).Select(File.ReadAllText).ToArray()
+                    : new string[0];
+            }
+        }
+
+        public void Dispose()
+        {
+            _process.Kill();
+        }
     }
 }

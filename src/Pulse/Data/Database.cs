@@ -25,8 +25,18 @@ namespace Pulse.Data
         internal readonly Dictionary<Guid, Feed> Feeds = new Dictionary<Guid, Feed>();
         internal readonly Dictionary<Guid, FeedFilter> FeedFilters = new Dictionary<Guid, FeedFilter>();
         internal readonly Dictionary<Guid, EntityType> EntityTypes = new Dictionary<Guid, EntityType>();
+        internal readonly Dictionary<Guid, FileSource> FileSources = new Dictionary<Guid, FileSource>();
+        internal readonly Dictionary<string, CdnConfig> Cdns = new Dictionary<string, CdnConfig>(StringComparer.OrdinalIgnoreCase);
+        internal readonly Dictionary<Guid, Invite> Invites = new Dictionary<Guid, Invite>();
+        internal readonly Dictionary<Guid, GroupSetting> GroupSettings = new Dictionary<Guid, GroupSetting>();
+        internal readonly Dictionary<Guid, List<ExternalSystemLink>> GroupLinks = new Dictionary<Guid, List<ExternalSystemLink>>();
+        internal readonly Dictionary<string, AccessToken> AccessTokens = new Dictionary<string, AccessToken>();
+        internal readonly Dictionary<Tuple<Guid, Guid>, AppPermission> AppPermissions = new Dictionary<Tuple<Guid, Guid>, AppPermission>();
+        internal readonly Dictionary<Guid, LogEntry> LogEntries = new Dictionary<Guid, LogEntry>();
         internal Settings Settings = new Settings { AuthenticationProviders = new AuthenticationProviderDescription[0] };
         internal byte[] RootCertificate;
+        internal TimeSpan SyncTaskPeriod;
+        internal bool SyncTaskEnabled;
 
         Database()
         {

@@ -1,6 +1,7 @@
 using System;
 using System.Web;
 using System.Web.Routing;
+using Pulse.Services.OAuth;
 using Pulse.Services.Rest;
 
 namespace Pulse.Services
@@ -14,6 +15,8 @@ namespace Pulse.Services
         {
             RouteTable.Routes.MapHttpHandler("access/{*path}", RestServiceFactory.CreateIIsRawListener("access", new AccessService()));
             RouteTable.Routes.MapHttpHandler("configuration/{*path}", RestServiceFactory.CreateIIsRawListener("configuration", new ConfigurationService()));
+            RouteTable.Routes.MapHttpHandler("enterprise/{*path}", RestServiceFactory.CreateIIsRawListener("enterprise", new EnterpriseService()));
+            RouteTable.Routes.MapHttpHandler("oauth/authorize", new AuthorizeHandler());
         }
     }
 }
