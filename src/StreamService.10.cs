@@ -329,7 +329,7 @@ namespace Pulse.Services
 			ListSummary result = null;
 			Nordetra.Data.Retry.SnapshotTransaction( () =>
 			{
-				result = Backend.Feeds.CreateList( request.Name, request.Description, new List<Guid>(), new List<string>(), new List<Activity>() );
+				result = Backend.Feeds.CreateList( request.Name, request.Description, new List<Guid>(), new List<string>(), new List<Pulse.Activity>() );
 
 				Access access = null;
 				if( request.Security == null || ( request.Security.AccountAccess.Count() == 0 && request.Security.GroupAccess.Count() == 0 ) )

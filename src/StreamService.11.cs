@@ -19,7 +19,7 @@ namespace Pulse.Services
 	{
 		#region REST methods
 
-		private void subscribeList(SubscribeListRequest request, IFeedFilter feed = null, string phrase = null, Activity activity = null)
+		private void subscribeList(SubscribeListRequest request, IFeedFilter feed = null, string phrase = null, Pulse.Activity activity = null)
 		{
 			// Before we go editing our stream list subscriptions, validate that any of the private lists the user has requested access to don't become visible
 			// in the users lists due to this edit.  We really don't want people finding private list names from seeing themselves as a subscriber.
@@ -175,7 +175,7 @@ namespace Pulse.Services
 				{
 					var feedIds = feed == null ? new List<Guid>() : new List<Guid> { feed.FeedFilterId };
 					var phrases = phrase == null ? new List<string>() : new List<string> { phrase };
-					var activities = activity == null ? new List<Activity>() : new List<Activity> { activity };
+					var activities = activity == null ? new List<Pulse.Activity>() : new List<Pulse.Activity> { activity };
 					foreach (string tagName in addedTags)
 					{
 						var c = Pulse.Backend.Current.Feeds.CreateList(tagName, null, feedIds, phrases, activities);

@@ -413,13 +413,13 @@ namespace Pulse.Services {
             text = text.Replace("\r", " ");
             text = text.Replace("\n", " ");
 
-            var htmlDocument = new Pulse.Web.Utilities.HtmlAgilityPack.HtmlDocument();
+            var htmlDocument = new HtmlAgilityPack.HtmlDocument();
             htmlDocument.LoadHtml("<html>" + text + "</html>");
 
             StringBuilder textBuilder = new StringBuilder();
-            Action<Pulse.Web.Utilities.HtmlAgilityPack.HtmlNode> process = null;
+            Action<HtmlAgilityPack.HtmlNode> process = null;
             process = (node) => {
-                foreach (Pulse.Web.Utilities.HtmlAgilityPack.HtmlNode childNode in node.ChildNodes) {
+                foreach (HtmlAgilityPack.HtmlNode childNode in node.ChildNodes) {
                     if (childNode.Attributes["__pulse"] != null && childNode.Attributes["__pulse"].Value == "true") {
                         if (string.Compare(childNode.Name, "a", true) == 0) {
                             textBuilder.Append(String.Format("[{0}] ", childNode.Attributes["href"].Value));
@@ -429,8 +429,8 @@ namespace Pulse.Services {
                         if (string.Compare(childNode.Name, "div", true) == 0 || string.Compare(childNode.Name, "p", true) == 0 || string.Compare(childNode.Name, "br", true) == 0) {
                             textBuilder.Append("\n");
                         }
-                        if (childNode.NodeType == Pulse.Web.Utilities.HtmlAgilityPack.HtmlNodeType.Text) {
-                            textBuilder.Append(Pulse.Web.Utilities.HtmlAgilityPack.HtmlEntity.DeEntitize(childNode.InnerText));
+                        if (childNode.NodeType == HtmlAgilityPack.HtmlNodeType.Text) {
+                            textBuilder.Append(HtmlAgilityPack.HtmlEntity.DeEntitize(childNode.InnerText));
                         }
                         process(childNode);
                     }

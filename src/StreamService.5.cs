@@ -375,7 +375,7 @@ namespace Pulse.Services
                 if (feedView != null)
                 {
                     
-                    List<Stream> members = getSubscriptions(feedView.Feeds);
+                    List<StreamItem> members = getSubscriptions(feedView.Feeds);
                     return new GetFeedViewResponse
                     {
 						Feed = new StreamFeed(feedView.Name, createUrl(String.Format("/{0}/activities?view={1}", streamId, feedViewId)), false),
@@ -637,7 +637,7 @@ namespace Pulse.Services
             {
                 if (request.ProcessingStatus.Equals((int)FileProcessingStatusType.OriginalVersion))
                 {
-                    Nordetra.Scheduling.Data.Task task = new Nordetra.Scheduling.Data.Task(Guid.NewGuid(), "Encode Video", TaskType.PostEncode, DateTime.UtcNow, TimeSpan.Zero, true);
+                    Nordetra.Scheduling.Data.Task task = new Nordetra.Scheduling.Data.Task(Guid.NewGuid(), "Encode Video", (short)TaskType.PostEncode, DateTime.UtcNow, TimeSpan.Zero, true);
 					task.ExtensionIds.Add("ActivityId", new Guid(request.ActivityId));
 					task.ExtensionIds.Add("UserId", PulseContext.Current.SecurityContext.Account.Id);
                     Backend.Scheduler.Schedule(task);
@@ -645,7 +645,7 @@ namespace Pulse.Services
                 }
                 else
                 {
-                    Nordetra.Scheduling.Data.Task task = new Nordetra.Scheduling.Data.Task(Guid.NewGuid(), "Upload Data to CDN", TaskType.PostUploadCdn, DateTime.UtcNow, TimeSpan.Zero, true);
+                    Nordetra.Scheduling.Data.Task task = new Nordetra.Scheduling.Data.Task(Guid.NewGuid(), "Upload Data to CDN", (short)TaskType.PostUploadCdn, DateTime.UtcNow, TimeSpan.Zero, true);
 					task.ExtensionIds.Add("ActivityId", new Guid(request.ActivityId));
                     Backend.Scheduler.Schedule(task);
 					Backend.Feeds.UpdateFileProcessingStatus(id, null, FileProcessingStatusType.Finalized);

@@ -88,7 +88,7 @@ namespace Pulse.Services
                             if (cdnConfig != null)
                             {
                                 // Upload to CDN in batch                                
-                                var task = new Task(Guid.NewGuid(), "Upload Data to CDN", (short) TaskType.UploadDataToCdn, DateTime.UtcNow, TimeSpan.Zero, true);
+                                var task = new Nordetra.Scheduling.Data.Task(Guid.NewGuid(), "Upload Data to CDN", (short) TaskType.UploadDataToCdn, DateTime.UtcNow, TimeSpan.Zero, true);
                                 task.ExtensionIds.Add("ActivityId", activityIds.First());
                                 Backend.Current.Scheduler.Schedule(task);
 

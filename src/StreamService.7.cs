@@ -273,7 +273,7 @@ namespace Pulse.Services
 							Guid activityId;
 							if (Guid.TryParse(streamMatch.BoundVariables["activity-id"], out activityId))
 							{
-								Activity activity;
+								Pulse.Activity activity;
 								try
 								{
 									//	Make sure we have access to this activity
@@ -648,10 +648,10 @@ namespace Pulse.Services
         /// URL into one entry with several FeedInfo items. A stream shared by several subscriptions
         /// is added to the result once per subscription.
         /// </summary>
-        List<Stream> getSubscriptions( IEnumerable<IFeedFilter> subscriptions, string filterUrl = null, string filterType = null, Guid? accountId = null)
+        List<StreamItem> getSubscriptions( IEnumerable<IFeedFilter> subscriptions, string filterUrl = null, string filterType = null, Guid? accountId = null)
 		{
-			var streams = new List<Stream>();
-			var streamsByUrl = new Dictionary<string, Stream>();
+			var streams = new List<StreamItem>();
+			var streamsByUrl = new Dictionary<string, StreamItem>();
 
 		    foreach (var subscription in subscriptions)
 		    {
@@ -729,14 +729,14 @@ namespace Pulse.Services
 		        }
 
 		        //	Populate the stream if it doesn't already exist
-		        Stream stream;
+		        StreamItem stream;
 		        if (streamsByUrl.ContainsKey(resolvedUrl))
 		        {
 		            stream = streamsByUrl[resolvedUrl];
 		        }
 		        else
 		        {
-                    stream = new Stream(resolvedUrl, resolvedAvatarUrl, resolvedName, resolvedDescription,
+                    stream = new StreamItem(resolvedUrl, resolvedAvatarUrl, resolvedName, resolvedDescription,
                                         type.Code, notifications, new FeedInfo[0]);
                     streamsByUrl.Add(resolvedUrl, stream);
 		        }
@@ -782,7 +782,7 @@ namespace Pulse.Services
 					var result = new GetStreamListResponse();
 					// The array is sized to the follower list, and each follower fills the slot at
 					// the same index, so the order of followers is kept.
-					result.Streams = new Stream[subscribers.Count];
+					result.Streams = new StreamItem[subscribers.Count];
 					for (var i=0; i<subscribers.Count; i++)
 					{
 						var sub = subscribers[i];
@@ -790,7 +790,7 @@ namespace Pulse.Services
 						// caller cannot reach fails the whole call.
 						var userFeed = Backend.Feeds.GetFeedByStream(sub, AccessLevel.FullControl);
 			            var subFeedUrl = createUrl("/" + userFeed.FeedId);
-						result.Streams[i] = new Stream(subFeedUrl, 
+						result.Streams[i] = new StreamItem(subFeedUrl, 
 						                               subFeedUrl + "/avatar", 
 						                               sub.DisplayName, 
 						                               sub.Title, 

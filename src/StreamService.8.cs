@@ -23,7 +23,7 @@ namespace Pulse.Services
         [RestOperation("GET", "/{stream-id}/subscriptions?url={filter-url}&type={filter-type}")]
         public GetStreamListResponse GetSubscriptions()
         {
-            var streams = new Dictionary<string, Stream>();
+            var streams = new Dictionary<string, StreamItem>();
             Guid entityId;
             var idIsValid = this.resolveEntityId(RestContext.Parameters["stream-id"], out entityId);
             if (idIsValid == false)
@@ -103,7 +103,7 @@ namespace Pulse.Services
                         var feedUrl = createUrl("/" + feed.FeedId.ToString() + "/activities");
                         if (url == null || string.Compare(url, feedUrl, StringComparison.InvariantCultureIgnoreCase) == 0)
                         {
-                            Stream s;
+                            StreamItem s;
                             if (streams.ContainsKey(listUrl))
                             {
                                 s = streams[listUrl];
@@ -111,7 +111,7 @@ namespace Pulse.Services
                             else
                             {
                                 this.Backend.Feeds.IsNotificationEnabled(list);
-                                s = new Stream(listUrl, imageUrl, list.Name, list.Description, "tag", this.Backend.Feeds.IsNotificationEnabled(list), new FeedInfo[0]);
+                                s = new StreamItem(listUrl, imageUrl, list.Name, list.Description, "tag", this.Backend.Feeds.IsNotificationEnabled(list), new FeedInfo[0]);
                                 streams.Add(listUrl, s);
                             }
 
@@ -134,14 +134,14 @@ namespace Pulse.Services
                     if (url == null || string.Compare(streamUrlEncoded, streamUrl, StringComparison.InvariantCultureIgnoreCase) == 0)
                     {
                         streamUrl = HttpUtility.UrlDecode(streamUrl);
-                        Stream s;
+                        StreamItem s;
                         if (streams.ContainsKey(streamUrl))
                         {
                             s = streams[streamUrl];
                         }
                         else
                         {
-                            s = new Stream(streamUrl, null, search.Phrase, string.Empty, "phrase", false, new FeedInfo[0]);
+                            s = new StreamItem(streamUrl, null, search.Phrase, string.Empty, "phrase", false, new FeedInfo[0]);
                             streams.Add(streamUrl, s);
                         }
 

@@ -103,6 +103,13 @@ namespace Pulse.Services
             return set;
         }
 
+        private Notification getNotification(Pulse.Notification notification)
+        {
+            return new Notification(createUrl("/" + PulseContext.Current.FeedContext.MyFeed.FeedId + "/notifications/" + notification.Id), notification.Text, notification.IsRead,
+                                    notification.Activity == null ? null : new NotificationReference(getActivity(notification.Activity).Url), notification.CreatedUtc,
+                                    notification.Actor == null ? null : createUrl("/" + notification.Actor.FeedId + "/avatar"));
+        }
+
         private ActivitySet getActivities(IEnumerable<Pulse.Activity> activities)
         {            
             var set = new ActivitySet();

@@ -110,9 +110,10 @@ namespace Pulse
         }
 
         /// <summary>
-        /// Creates a system account with its feed.
+        /// Creates a system account with its feed, secured by the domain security provider if one
+        /// is given; the creator owns it, and follows it when subscribeCreator.
         /// </summary>
-        public SystemAccount CreateSystem(string name, string description, bool isBrowsable, Guid? domainSecurityProviderId, Guid? accountId, Guid? feedId, bool checkAccess = false)
+        public SystemAccount CreateSystem(string name, string description, bool isBrowsable, Guid? domainSecurityProviderId, Guid? accountId, Guid? feedId, bool subscribeCreator = false)
         {
             var system = new SystemAccount
             {
@@ -123,14 +124,23 @@ namespace Pulse
                 IsBrowsable = isBrowsable,
                 DomainSecurityProviderId = domainSecurityProviderId
             };
-            Insert(system, DatabaseConstants.EntityTypes.System);
+            var creator = PulseContext.Current == null ? null : PulseContext.Current.SecurityContext.Account;
+            lock (_database.SyncRoot)
+            {
+                Insert(system, DatabaseConstants.EntityTypes.System, creator == null ? (Guid?)null : creator.Id);
+                var security = new DomainSecurity { Id = Guid.NewGuid(), FeedId = system.FeedId, DomainSecurityProviderId = domainSecurityProviderId };
+                _database.DomainSecurities[security.Id] = security;
+                if (subscribeCreator && creator != null)
+                    new FeedManager(_database).SubscribeToAccount(system, _database.FeedFilters.Values.First(x => x.FeedId == system.FeedId).FeedFilterId);
+            }
             return Database.Copy(system);
         }
 
         /// <summary>
-        /// Stores a new account with its feed and the feed's primary filter.
+        /// Stores a new account with its feed and the feed's primary filter, which the account
+        /// follows.
         /// </summary>
-        internal void Insert(Account account, Guid entityTypeId)
+        internal void Insert(Account account, Guid entityTypeId, Guid? ownerId = null)
         {
             lock (_database.SyncRoot)
             {
@@ -139,9 +149,8 @@ namespace Pulse
                 if (account.FeedId == Guid.Empty)
                     account.FeedId = Guid.NewGuid();
                 _database.Accounts[account.Id] = Database.Copy(account);
-                _database.Feeds[account.FeedId] = new Feed { FeedId = account.FeedId, EntityTypeId = entityTypeId };
-                var filter = new FeedFilter { FeedFilterId = Guid.NewGuid(), FeedId = account.FeedId };
-                _database.FeedFilters[filter.FeedFilterId] = filter;
+                var feed = new FeedManager(_database).insertFeed(account.FeedId, entityTypeId, ownerId);
+                _database.Subscriptions.Add(new Subscription { AccountId = account.Id, FeedFilterId = _database.FeedFilters.Values.First(x => x.FeedId == feed.FeedId).FeedFilterId, Notifications = true });
             }
         }
 
@@ -150,26 +159,35 @@ namespace Pulse
         /// </summary>
         public void GenerateAndSetRootCertificate()
         {
+            var pfx = selfSigned("CN=Pulse Root", true);
+            lock (_database.SyncRoot)
+            {
+                _database.RootCertificate = pfx;
+            }
+        }
+
+        /// <summary>
+        /// A self-signed certificate with a 2048-bit RSA key, as PKCS#12 with the key.
+        /// </summary>
+        static byte[] selfSigned(string subject, bool certificateAuthority)
+        {
             using (var key = new RSACryptoServiceProvider(2048))
             {
                 var builder = new Mono.Security.X509.X509CertificateBuilder(3)
                 {
                     SerialNumber = Guid.NewGuid().ToByteArray(),
-                    IssuerName = "CN=Pulse Root",
-                    SubjectName = "CN=Pulse Root",
+                    IssuerName = subject,
+                    SubjectName = subject,
                     NotBefore = DateTime.UtcNow.Date,
                     NotAfter = DateTime.UtcNow.Date.AddYears(20),
                     SubjectPublicKey = key,
                     Hash = "SHA256"
                 };
-                builder.Extensions.Add(new Mono.Security.X509.Extensions.BasicConstraintsExtension { CertificateAuthority = true });
+                builder.Extensions.Add(new Mono.Security.X509.Extensions.BasicConstraintsExtension { CertificateAuthority = certificateAuthority });
                 var pfx = new Mono.Security.X509.PKCS12 { Password = storePassword };
                 pfx.AddCertificate(new Mono.Security.X509.X509Certificate(builder.Sign(key)));
                 pfx.AddPkcs8ShroudedKeyBag(key);
-                lock (_database.SyncRoot)
-                {
-                    _database.RootCertificate = pfx.GetBytes();
-                }
+                return pfx.GetBytes();
             }
         }
 
@@ -220,22 +238,23 @@ namespace Pulse
                 sendInvite(invite, personalMessage);
         }
 
-        Invite createInvite(UserAccount account)
+        internal Invite createInvite(UserAccount account)
         {
             var invite = new Invite { Id = Guid.NewGuid(), Code = Guid.NewGuid().ToString("N"), AccountId = account.Id, Account = account };
             _database.Invites[invite.Id] = invite;
             return invite;
         }
 
-        void sendInvite(Invite invite, string message)
+        /// <param name="lead">What the invitation is to, when it is more than the site.</param>
+        internal void sendInvite(Invite invite, string message, string lead = null)
         {
             var settings = _database.Settings;
             Mailer.Send(settings, ((UserAccount)invite.Account).EmailAddress, "Your invitation to Pulse",
-                (string.IsNullOrWhiteSpace(message) ? "" : message + "\r\n\r\n") +
+                (string.IsNullOrWhiteSpace(message) ? "" : message + "\r\n\r\n") + (lead == null ? "" : lead + "\r\n") +
                 "You are invited to join Pulse at " + settings.SiteUrl + ".\r\nRegister with the invite code " + invite.Code + ".");
         }
 
-        static string mailAddress(string address)
+        internal static string mailAddress(string address)
         {
             try
             {
@@ -324,7 +343,7 @@ namespace Pulse
         /// <summary>
         /// Stores a new user in All Users and the given groups, or in Employees when none are given.
         /// </summary>
-        UserAccount insertUser(UserAccount account, Group[] groups)
+        internal UserAccount insertUser(UserAccount account, Group[] groups)
         {
             account.Id = Guid.NewGuid();
             Insert(account, DatabaseConstants.EntityTypes.User);
@@ -465,6 +484,227 @@ namespace Pulse
                 List<ExternalSystemLink> links;
                 return table.TryGetValue(id, out links) ? links.ToList() : new List<ExternalSystemLink>();
             }
+        }
+
+        /// <summary>
+        /// The system's certificate with its private key, or null before one is made.
+        /// </summary>
+        public X509Certificate2 GetSystemCertificate(SystemAccount system)
+        {
+            lock (_database.SyncRoot)
+            {
+                byte[] pfx;
+                return _database.SystemCertificates.TryGetValue(system.Id, out pfx) ? new X509Certificate2(pfx, storePassword, X509KeyStorageFlags.Exportable) : null;
+            }
+        }
+
+        /// <summary>
+        /// Gives the system a new self-signed certificate in its name.
+        /// </summary>
+        public void SetX509CertificateToSelfSignedCertificate(SystemAccount system)
+        {
+            var pfx = selfSigned("CN=" + system.Name.Replace(",", "\\,"), false);
+            lock (_database.SyncRoot)
+            {
+                _database.SystemCertificates[system.Id] = pfx;
+            }
+        }
+
+        /// <summary>
+        /// Mails the account its open invitation again, making one if it has none.
+        /// </summary>
+        public void ResendInvite(UserAccount account, string customMessage)
+        {
+            Invite invite;
+            lock (_database.SyncRoot)
+            {
+                invite = _database.Invites.Values.FirstOrDefault(x => x.AccountId == account.Id && x.AcceptedUtc == null) ?? createInvite(account);
+                invite = Database.Copy(invite);
+                invite.Account = GetAccount(account.Id);
+            }
+            sendInvite(invite, customMessage);
+        }
+
+        public bool IsInvitePending(UserAccount account)
+        {
+            lock (_database.SyncRoot)
+            {
+                return _database.Invites.Values.Any(x => x.AccountId == account.Id && x.AcceptedUtc == null);
+            }
+        }
+
+        /// <summary>
+        /// Throws Forbidden unless the caller may change the account (itself, or an administrator).
+        /// </summary>
+        void demandChange(Account account)
+        {
+            if (!new FeedManager(_database).CanAccess(AccessLevel.Change, account))
+                throw new ForbiddenPulseException();
+        }
+
+        public void EnableAccount(Account account)
+        {
+            setDisabled(account, false);
+        }
+
+        public void DisableAccount(Account account)
+        {
+            setDisabled(account, true);
+        }
+
+        void setDisabled(Account account, bool disabled)
+        {
+            lock (_database.SyncRoot)
+            {
+                demandChange(account);
+                _database.Accounts[account.Id].Disabled = disabled;
+            }
+        }
+
+        /// <summary>
+        /// Deletes the account with its feed, memberships, links, logins, invites and settings.
+        /// </summary>
+        public void Delete(Account account, FeedManager feeds)
+        {
+            lock (_database.SyncRoot)
+            {
+                demandChange(account);
+                var userIds = listLinks(_database.Links, account.Id).Where(x => x.ExternalSystem == DatabaseConstants.ExternalSystems.AccountProviderId).Select(x => x.Key).ToList();
+                foreach (var login in _database.Logins.Values.Where(x => userIds.Contains(x.UserId)).ToList())
+                    _database.Logins.Remove(login.UserName);
+                foreach (var members in _database.Members.Values)
+                    members.Remove(account.Id);
+                foreach (var invite in _database.Invites.Values.Where(x => x.AccountId == account.Id).ToList())
+                    _database.Invites.Remove(invite.Id);
+                _database.Subscriptions.RemoveAll(x => x.AccountId == account.Id);
+                _database.PhraseSubscriptions.Remove(account.Id);
+                _database.NotificationSettings.Remove(account.Id);
+                _database.SystemCertificates.Remove(account.Id);
+                _database.Links.Remove(account.Id);
+                _database.Accounts.Remove(account.Id);
+                feeds.removeFeed(account.FeedId);
+            }
+        }
+
+        /// <summary>
+        /// True for an account that a directory keeps (linked by a source other than an invite).
+        /// </summary>
+        public bool AccountIsSyncronized(Account account)
+        {
+            return ListExternalSystemLinksForAccount(account.Id).Any(x => x.ExternalSystem == DatabaseConstants.ExternalSystems.AccountProviderSource && x.Key != "Invite");
+        }
+
+        public bool CanViewPublicContent(Account account)
+        {
+            return CanViewPublicContent(account.Id);
+        }
+
+        /// <summary>
+        /// Whether the caller may see public content.
+        /// </summary>
+        public bool CanViewPublicContent()
+        {
+            return PulseContext.Current.SecurityContext.CanViewPublicContent;
+        }
+
+        /// <summary>
+        /// The group linked to the key in the outside system.
+        /// </summary>
+        public Group GetLinkedGroup(string externalSystem, string key, Guid authenticationProviderId)
+        {
+            lock (_database.SyncRoot)
+            {
+                var links = _database.GroupLinks.FirstOrDefault(x => x.Value.Any(y => y.ExternalSystem == externalSystem && string.Equals(y.Key, key, StringComparison.OrdinalIgnoreCase) &&
+                    (authenticationProviderId == DatabaseConstants.AuthenticationProviders.Any || y.AuthenticationProviderId == authenticationProviderId)));
+                return links.Value == null ? null : GetGroup(links.Key);
+            }
+        }
+
+        /// <summary>
+        /// The caller's notification setting, or null before one is saved.
+        /// </summary>
+        public NotificationSetting GetMyNotificationSetting()
+        {
+            lock (_database.SyncRoot)
+            {
+                NotificationSetting setting;
+                _database.NotificationSettings.TryGetValue(PulseContext.Current.SecurityContext.Account.Id, out setting);
+                return setting;
+            }
+        }
+
+        public void SaveNotificationSetting(Account account, bool disabled, bool answerDisabled, bool commentDisabled, bool likeDisabled, bool subscribeDisabled, bool postDisabled,
+            bool mentionDisabled, bool askDisabled, bool inviteDisabled, bool dailyDigestDisabled, bool taskDisabled, bool directMessageDisabled)
+        {
+            lock (_database.SyncRoot)
+            {
+                NotificationSetting old;
+                _database.NotificationSettings.TryGetValue(account.Id, out old);
+                _database.NotificationSettings[account.Id] = new NotificationSetting(old == null ? Guid.NewGuid() : old.Id, account.FeedId, disabled, answerDisabled, commentDisabled,
+                    likeDisabled, subscribeDisabled, postDisabled, mentionDisabled, askDisabled, inviteDisabled, dailyDigestDisabled, taskDisabled, directMessageDisabled);
+            }
+        }
+
+        /// <summary>
+        /// Sets the user's default language.
+        /// </summary>
+        public void SaveLanguageSetting(Account account, string language)
+        {
+            lock (_database.SyncRoot)
+            {
+                var user = (UserAccount)_database.Accounts[account.Id];
+                user.Settings = new Pulse.Services.UserSettings(user.Settings != null && user.Settings.AllowImpersonation, language);
+            }
+        }
+
+        public IEnumerable<UserAccount> FindUsers(string phrase, out int total, Guid? groupId, bool? includeCustomers, bool? includeDisabled, int? pageSize, int? page)
+        {
+            throw new NotImplementedException();
+        }
+
+        public string GetUserNameByAccount(UserAccount account)
+        {
+            throw new NotImplementedException();
+        }
+
+        public IEnumerable<Group> FindGroups(string phrase, bool? includeCustomers, bool? includeAllUsers, bool? includeAnonymous)
+        {
+            throw new NotImplementedException();
+        }
+
+        public bool IsGroupSynchronized(Group group)
+        {
+            throw new NotImplementedException();
+        }
+
+        public IEnumerable<SystemAccount> FindSystems(string phrase, out int total)
+        {
+            throw new NotImplementedException();
+        }
+
+        public bool IsOnline(Account account)
+        {
+            throw new NotImplementedException();
+        }
+
+        public void UpdateLastOnline()
+        {
+            throw new NotImplementedException();
+        }
+
+        public IEnumerable<Account> GetOnlineFollowedAccounts(Account account)
+        {
+            throw new NotImplementedException();
+        }
+
+        public string GetUserCustomApps(UserAccount account)
+        {
+            throw new NotImplementedException();
+        }
+
+        public void UpdateUserCustomApps(UserAccount account, string customApps)
+        {
+            throw new NotImplementedException();
         }
 
         /// <summary>

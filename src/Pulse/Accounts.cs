@@ -5,15 +5,23 @@ namespace Pulse
     /// <summary>
     /// A stream that can sign in or act: a user or a system. Each owns one feed.
     /// </summary>
-    public abstract class Account
+    public abstract class Account : IHasFeed, IPulsePrincipal
     {
         public Guid Id { get; set; }
         public Guid FeedId { get; set; }
         public bool Disabled { get; set; }
+        public abstract string DisplayName { get; }
     }
 
     public class UserAccount : Account
     {
+        public override string DisplayName
+        {
+            get { return string.IsNullOrWhiteSpace(FirstName + LastName) ? EmailAddress : (FirstName + " " + LastName).Trim(); }
+        }
+
+        public Pulse.Services.UserSettings Settings { get; set; }
+
         public string FirstName { get; set; }
         public string LastName { get; set; }
         public string Title { get; set; }
@@ -26,13 +34,19 @@ namespace Pulse
 
     public class SystemAccount : Account
     {
+        public override string DisplayName
+        {
+            get { return Name; }
+        }
+
         public string Name { get; set; }
         public string Description { get; set; }
         public bool IsBrowsable { get; set; }
+        public bool RequireSigning { get; set; }
         public Guid? DomainSecurityProviderId { get; set; }
     }
 
-    public class Group
+    public class Group : IPulsePrincipal
     {
         public Guid Id { get; set; }
         public string Name { get; set; }

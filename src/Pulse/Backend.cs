@@ -18,6 +18,11 @@ namespace Pulse
             Settings = new SettingsManager(database);
             Access = new AccessManager(database);
             Logs = new LogManager(database);
+            Activities = new ActivityManager(database);
+            Tasks = new TaskManager(database);
+            Scheduler = new Scheduler(database);
+            Files = new FileManager(database);
+            Reports = new ReportManager(database);
         }
 
         public static Backend Current
@@ -45,5 +50,10 @@ namespace Pulse
         public SettingsManager Settings { get; private set; }
         public AccessManager Access { get; private set; }
         public LogManager Logs { get; private set; }
+        public ActivityManager Activities { get; private set; }
+        public TaskManager Tasks { get; private set; }
+        public Scheduler Scheduler { get; private set; }
+        public FileManager Files { get; private set; }
+        public ReportManager Reports { get; private set; }
     }
 }

@@ -19,6 +19,22 @@ namespace Pulse
         public string QueueConnectionString { get; private set; }
 
         /// <summary>
+        /// A writable folder for the copies of images, videos and files that the site serves.
+        /// </summary>
+        public string ImageCacheFolder
+        {
+            get { return WebConfigurationManager.AppSettings["ImageCacheFolder"]; }
+        }
+
+        /// <summary>
+        /// How long, in seconds, clients may keep images.
+        /// </summary>
+        public int ImageMaxAge
+        {
+            get { return int.Parse(WebConfigurationManager.AppSettings["ImageMaxAge"] ?? "0"); }
+        }
+
+        /// <summary>
         /// The file of the registered client applications, relative to the site's folder.
         /// </summary>
         public string ClientsFile

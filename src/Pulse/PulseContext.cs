@@ -60,6 +60,14 @@ namespace Pulse
         {
             get { return Account == null; }
         }
+
+        /// <summary>
+        /// True for the caller's own stream.
+        /// </summary>
+        public bool Is(IHasFeed feed)
+        {
+            return Account != null && feed != null && feed.FeedId == Account.FeedId;
+        }
     }
 
     public class FeedContext

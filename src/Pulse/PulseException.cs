@@ -42,4 +42,26 @@ namespace Pulse
     {
         public NotificationEmailConfigException(string message) : base(message) { }
     }
+
+    public class NotFoundPulseException : PulseException
+    {
+        public NotFoundPulseException() : base("Not found") { }
+        public NotFoundPulseException(string message) : base(message) { }
+    }
+
+    /// <summary>
+    /// The action was done already (a second like or subscription).
+    /// </summary>
+    public class DuplicateActionPulseException : PulseException
+    {
+        public DuplicateActionPulseException() : base("The action was already taken.") { }
+    }
+
+    /// <summary>
+    /// There is nothing to undo.
+    /// </summary>
+    public class NoActionPulseException : PulseException
+    {
+        public NoActionPulseException() : base("There is nothing to undo.") { }
+    }
 }

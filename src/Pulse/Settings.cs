@@ -49,6 +49,7 @@ namespace Pulse
         public string AuthenticationPrivateKey { get; set; }
         public AuthenticationProviderDescription[] AuthenticationProviders { get; set; }
         public DomainSecurityProviderDescription[] DomainSecurityProviders { get; set; }
+        public Version PulseDatabaseVersion { get; set; }
 
         /// <summary>
         /// Checks a user name and password against the internal logins of the database.
@@ -216,6 +217,11 @@ namespace Pulse
         /// </summary>
         public const string NotificationPrefix = "notifications";
 
+        /// <summary>
+        /// The mailbox of a domain that takes the mail users send to their own stream.
+        /// </summary>
+        public const string MyPrefix = "my";
+
         public string DisplayName { get; set; }
 
         /// <summary>
@@ -265,6 +271,14 @@ namespace Pulse
         public bool Disabled { get; set; }
         public bool ForVideo { get; set; }
         public bool ForDocument { get; set; }
+
+        /// <summary>
+        /// A link that serves the private content for a while.
+        /// </summary>
+        public virtual string GetSignedUrlForPrivateContent(string contentKey)
+        {
+            throw new NotImplementedException();
+        }
     }
 
     public class AmazonCdn : CdnConfig

@@ -18,6 +18,14 @@ namespace Nordetra.Data
         }
     }
 
+    /// <summary>
+    /// A row that a cache was asked for is not there.
+    /// </summary>
+    public class ItemNotFoundException : Exception
+    {
+        public ItemNotFoundException(string message) : base(message) { }
+    }
+
     public class DatabaseException : Exception
     {
         public DatabaseException(string message) : base(message) { }

@@ -25,6 +25,14 @@ namespace Pulse.Data
         internal readonly Dictionary<Guid, Feed> Feeds = new Dictionary<Guid, Feed>();
         internal readonly Dictionary<Guid, FeedFilter> FeedFilters = new Dictionary<Guid, FeedFilter>();
         internal readonly Dictionary<Guid, EntityType> EntityTypes = new Dictionary<Guid, EntityType>();
+        internal readonly Dictionary<Guid, Page> Pages = new Dictionary<Guid, Page>();
+        internal readonly Dictionary<Guid, ListDetail> Lists = new Dictionary<Guid, ListDetail>();
+        internal readonly Dictionary<Guid, List<PrincipalAccess>> Access = new Dictionary<Guid, List<PrincipalAccess>>();
+        internal readonly List<Subscription> Subscriptions = new List<Subscription>();
+        internal readonly Dictionary<Guid, List<SearchSubscription>> PhraseSubscriptions = new Dictionary<Guid, List<SearchSubscription>>();
+        internal readonly Dictionary<Guid, DomainSecurity> DomainSecurities = new Dictionary<Guid, DomainSecurity>();
+        internal readonly Dictionary<Guid, NotificationSetting> NotificationSettings = new Dictionary<Guid, NotificationSetting>();
+        internal readonly Dictionary<Guid, byte[]> SystemCertificates = new Dictionary<Guid, byte[]>();
         internal readonly Dictionary<Guid, FileSource> FileSources = new Dictionary<Guid, FileSource>();
         internal readonly Dictionary<string, CdnConfig> Cdns = new Dictionary<string, CdnConfig>(StringComparer.OrdinalIgnoreCase);
         internal readonly Dictionary<Guid, Invite> Invites = new Dictionary<Guid, Invite>();
@@ -33,7 +41,7 @@ namespace Pulse.Data
         internal readonly Dictionary<string, AccessToken> AccessTokens = new Dictionary<string, AccessToken>();
         internal readonly Dictionary<Tuple<Guid, Guid>, AppPermission> AppPermissions = new Dictionary<Tuple<Guid, Guid>, AppPermission>();
         internal readonly Dictionary<Guid, LogEntry> LogEntries = new Dictionary<Guid, LogEntry>();
-        internal Settings Settings = new Settings { AuthenticationProviders = new AuthenticationProviderDescription[0] };
+        internal Settings Settings = new Settings { AuthenticationProviders = new AuthenticationProviderDescription[0], PulseDatabaseVersion = new Version(1, 0) };
         internal byte[] RootCertificate;
         internal TimeSpan SyncTaskPeriod;
         internal bool SyncTaskEnabled;
@@ -139,6 +147,17 @@ namespace Pulse.Data
         {
             return row == null ? null : (T)memberwiseClone.Invoke(row, null);
         }
+    }
+
+    /// <summary>
+    /// An account following a feed filter, with its notification and favourite flags.
+    /// </summary>
+    class Subscription
+    {
+        public Guid AccountId;
+        public Guid FeedFilterId;
+        public bool Notifications;
+        public bool Favorite;
     }
 
     /// <summary>

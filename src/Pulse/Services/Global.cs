@@ -15,6 +15,7 @@ namespace Pulse.Services
         {
             RouteTable.Routes.MapHttpHandler("access/{*path}", RestServiceFactory.CreateIIsRawListener("access", new AccessService()));
             RouteTable.Routes.MapHttpHandler("configuration/{*path}", RestServiceFactory.CreateIIsRawListener("configuration", new ConfigurationService()));
+            RouteTable.Routes.MapHttpHandler("streams/{*path}", RestServiceFactory.CreateIIsRawListener("streams", new StreamService()));
             RouteTable.Routes.MapHttpHandler("enterprise/{*path}", RestServiceFactory.CreateIIsRawListener("enterprise", new EnterpriseService()));
             RouteTable.Routes.MapHttpHandler("oauth/authorize", new AuthorizeHandler());
         }

@@ -1,0 +1,23 @@
+using System;
+using Pulse.Data;
+
+namespace Pulse
+{
+    /// <summary>
+    /// The jobs for the worker.
+    /// </summary>
+    public class Scheduler
+    {
+        readonly Database _database;
+
+        internal Scheduler(Database database)
+        {
+            _database = database;
+        }
+
+        public void Schedule(Nordetra.Scheduling.Data.Task task)
+        {
+            throw new NotImplementedException();
+        }
+    }
+}
