@@ -274,6 +274,15 @@ namespace Pulse.Services {
     [JsonProperty( "name" )]
     [XmlElement( "name" )]
     public string Name;
+
+    public override bool Equals( object obj ) {
+      var other = obj as FeedInfo;
+      return other != null && other.Name == Name && other.Url == Url;
+    }
+
+    public override int GetHashCode() {
+      return ( Name ?? "" ).GetHashCode() ^ ( Url ?? "" ).GetHashCode();
+    }
   }
 
   public class Replacement {

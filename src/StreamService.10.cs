@@ -233,7 +233,7 @@ namespace Pulse.Services
 						throw CreateException( "Invalid external access level" );
 
 					Access access = null;
-					if( request.Security == null || ( request.Security.AccountAccess.Count() == 0 && request.Security.GroupAccess.Count() == 0 ) )
+					if( request.Security == null || ( ( request.Security.AccountAccess ?? new PrincipalAccessInfo[0] ).Count() == 0 && ( request.Security.GroupAccess ?? new PrincipalAccessInfo[0] ).Count() == 0 ) )
 					{
 						// If there are no access settings, then the default is everyone will be able to read and comment, only me will be able to manage
 
@@ -268,7 +268,7 @@ namespace Pulse.Services
 			Guid page;
 			if( resolveEntityId( RestContext.Parameters[ "page-id" ], out page ) )
 			{
-				Page p = Backend.Feeds.GetPage( page );
+				Page p = Backend.Feeds.GetStreamByFeed( page ) as Page ?? Backend.Feeds.GetPage( page );
 				if( p != null )
 					return updatePage( p, request );
 			}
@@ -332,7 +332,7 @@ namespace Pulse.Services
 				result = Backend.Feeds.CreateList( request.Name, request.Description, new List<Guid>(), new List<string>(), new List<Pulse.Activity>() );
 
 				Access access = null;
-				if( request.Security == null || ( request.Security.AccountAccess.Count() == 0 && request.Security.GroupAccess.Count() == 0 ) )
+				if( request.Security == null || ( ( request.Security.AccountAccess ?? new PrincipalAccessInfo[0] ).Count() == 0 && ( request.Security.GroupAccess ?? new PrincipalAccessInfo[0] ).Count() == 0 ) )
 				{
 					Dictionary<object, PrincipalAccess> accessDictionary = new Dictionary<object, PrincipalAccess>();
 					var users = Backend.Accounts.GetGroup( DatabaseConstants.GroupIds.AllUsers );
@@ -363,7 +363,7 @@ namespace Pulse.Services
 			Guid tag;
 			if( resolveEntityId( RestContext.Parameters[ "tag-id" ], out tag ) )
 			{
-				ListDetail t = Backend.Feeds.GetList( tag );
+				ListDetail t = Backend.Feeds.GetStreamByFeed( tag ) as ListDetail ?? Backend.Feeds.GetList( tag );
 				if( t != null )
 					return updateTag( t, request );
 			}
@@ -423,7 +423,7 @@ namespace Pulse.Services
 			Guid system;
 			if( resolveEntityId( RestContext.Parameters[ "system-id" ], out system ) )
 			{
-				SystemAccount s = Backend.Accounts.GetAccount( system ) as SystemAccount;
+				SystemAccount s = ( Backend.Feeds.GetStreamByFeed( system ) ?? Backend.Accounts.GetAccount( system ) ) as SystemAccount;
 				if( s != null )
 					return updateSystem( s, request );
 			}

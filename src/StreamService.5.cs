@@ -539,7 +539,7 @@ namespace Pulse.Services
             Guid feedId;
             if (resolveEntityId(RestContext.Parameters["stream-id"], out feedId))
             {
-                List<UserAccount> accounts = null;
+                List<UserAccount> accounts = new List<UserAccount>();
                 IFeed f = getEntity(feedId, AccessLevel.Post);
                 IHasFeed obj = Backend.Feeds.GetStreamByFeed(f);
                 PageSummary targetPageSummary = obj as PageSummary;
@@ -550,6 +550,7 @@ namespace Pulse.Services
                 if (request.Users != null)
                 {
                     accounts = request.Users.Select(x => (UserAccount)Backend.Feeds.GetStreamByFeed(getEntity(template.Match(RestOperationContext.Current.BaseUrl, new Uri(x)).BoundVariables["stream-id"], AccessLevel.Post))).ToList();
+                }
                     if (request.Groups != null)
                     {
                         IEnumerable<Group> groups = request.Groups.Select(x => Backend.Accounts.GetGroup(new Guid(template.Match(RestOperationContext.Current.BaseUrl, new Uri(x)).BoundVariables["stream-id"])));
@@ -566,7 +567,6 @@ namespace Pulse.Services
                             }
                         }
                     }
-                }
                 if (targetPageSummary != null)
                 {
                      if (accounts != null)

@@ -745,7 +745,7 @@ namespace Pulse.Services
 		        if (type.Code == "system")
 		        {
 		            var children = new List<FeedInfo>();
-                    foreach (var child in Backend.Feeds.ListFeedChildren(Backend.Feeds.GetFeed(subscription.FeedId), accountId.Value))
+                    foreach (var child in Backend.Feeds.ListFeedChildren(Backend.Feeds.GetFeed(subscription.FeedId), accountId ?? PulseContext.Current.SecurityContext.Account.Id))
 		            {
 		                children.Add(new FeedInfo(child.Name, createUrl("/" + child.FeedId)));
 		            }

@@ -82,6 +82,14 @@ namespace Pulse.Services.Tests
         {
             return _host.Setting(name);
         }
+
+        /// <summary>
+        /// The default language of the user whose login name is given.
+        /// </summary>
+        public string Language(string userName)
+        {
+            return _host.Language(userName);
+        }
     }
 
     [Serializable]
@@ -127,6 +135,12 @@ namespace Pulse.Services.Tests
         public string Setting(string name)
         {
             return Convert.ToString(typeof(Settings).GetProperty(name).GetValue(Backend.Current.Settings.GetSettings()));
+        }
+
+        public string Language(string userName)
+        {
+            var account = (UserAccount)Backend.Current.Accounts.GetLinkedAccount(DatabaseConstants.ExternalSystems.AccountProviderName, userName, DatabaseConstants.AuthenticationProviders.Any);
+            return account.Settings.DefaultLanguage;
         }
 
         public override object InitializeLifetimeService()
