@@ -310,7 +310,9 @@ namespace Pulse.Services
         [RestOperation(Method = "GET", Uri = "/{stream-id}/customapps")]
         public GetCustomAppsResponse GetCustomApps()
         {
-            Account account = Backend.Accounts.GetAccountByFeed(new Guid(RestContext.Parameters["stream-id"]));
+            Guid streamId;
+            resolveEntityId(RestContext.Parameters["stream-id"], out streamId);
+            Account account = Backend.Accounts.GetAccountByFeed(streamId);
             if (!PulseContext.Current.SecurityContext.Account.FeedId.Equals(account.FeedId))
             {
                 Abort.Forbidden();
@@ -324,7 +326,9 @@ namespace Pulse.Services
         [RestOperation(Method = "POST", Uri = "/{stream-id}/customapps")]
         public UpdateCustomAppsResponse UpdateCustomApps(UpdateCustomAppsRequest request)
         {
-            Account account = Backend.Accounts.GetAccountByFeed(new Guid(RestContext.Parameters["stream-id"]));
+            Guid streamId;
+            resolveEntityId(RestContext.Parameters["stream-id"], out streamId);
+            Account account = Backend.Accounts.GetAccountByFeed(streamId);
             if (!PulseContext.Current.SecurityContext.Account.FeedId.Equals(account.FeedId))
             {
                 Abort.Forbidden();
@@ -339,7 +343,9 @@ namespace Pulse.Services
         [RestOperation(Method = "GET", Uri = "/{stream-id}/presence")]
         public GetPresenceResponse GetPresence()
         {
-            Account account = Backend.Accounts.GetAccountByFeed(new Guid(RestContext.Parameters["stream-id"]));
+            Guid streamId;
+            resolveEntityId(RestContext.Parameters["stream-id"], out streamId);
+            Account account = Backend.Accounts.GetAccountByFeed(streamId);
 
             GetPresenceResponse response = new GetPresenceResponse();
             response.IsOnline = Backend.Accounts.IsOnline(account);

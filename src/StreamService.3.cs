@@ -70,7 +70,8 @@ namespace Pulse.Services {
                                                                         "&domain={domain}" +
                                                                         "&organizationname={organizationname}" +
                                                                         "&viewname={viewname}" +
-                                                                        "&serverurl={serverurl}")]
+                                                                        "&serverurl={serverurl}" +
+                                                                        "&version={version}")]
         public GetCrmFieldsResponse GetCrmFields() {
             string[] fields = null;
             try {

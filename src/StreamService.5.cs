@@ -314,6 +314,7 @@ namespace Pulse.Services
                     throw new ValidationPulseException("View must contain at least one feed.");
                 }
 
+                updateView.Feeds.Clear();
                 foreach (string url in request.Feeds)
                 {
                     IFeedFilter filter = getFeedByUrl(url);
@@ -357,7 +358,7 @@ namespace Pulse.Services
             Guid feedViewId;
             Guid streamId;
 
-            if (!Guid.TryParse(RestContext.Parameters["stream-id"], out streamId))
+            if (!resolveEntityId(RestContext.Parameters["stream-id"], out streamId))
             {
                 Abort.NotFound();
                 return null;

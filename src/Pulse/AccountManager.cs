@@ -682,29 +682,65 @@ namespace Pulse
             throw new NotImplementedException();
         }
 
+        /// <summary>
+        /// How long after its last sign of life an account counts as online.
+        /// </summary>
+        static readonly TimeSpan onlineWindow = TimeSpan.FromMinutes(5);
+
+        /// <summary>
+        /// Whether the account said it was online within the last five minutes.
+        /// </summary>
         public bool IsOnline(Account account)
         {
-            throw new NotImplementedException();
+            lock (_database.SyncRoot)
+            {
+                DateTime lastOnline;
+                return account != null && _database.LastOnline.TryGetValue(account.Id, out lastOnline) && DateTime.UtcNow - lastOnline < onlineWindow;
+            }
         }
 
+        /// <summary>
+        /// The caller is online now.
+        /// </summary>
         public void UpdateLastOnline()
         {
-            throw new NotImplementedException();
+            lock (_database.SyncRoot)
+            {
+                _database.LastOnline[PulseContext.Current.SecurityContext.Account.Id] = DateTime.UtcNow;
+            }
         }
 
+        /// <summary>
+        /// The online accounts whose streams the account follows.
+        /// </summary>
         public IEnumerable<Account> GetOnlineFollowedAccounts(Account account)
         {
-            throw new NotImplementedException();
+            lock (_database.SyncRoot)
+            {
+                var followed = _database.Subscriptions.Where(x => x.AccountId == account.Id).Select(x => _database.FeedFilters[x.FeedFilterId].FeedId).ToList();
+                return _database.Accounts.Values.Where(x => x.Id != account.Id && followed.Contains(x.FeedId) && IsOnline(x)).Select(x => Database.Copy(x)).ToList();
+            }
         }
 
+        /// <summary>
+        /// The user's custom apps, as the client stored them.
+        /// </summary>
         public string GetUserCustomApps(UserAccount account)
         {
-            throw new NotImplementedException();
+            lock (_database.SyncRoot)
+            {
+                string customApps;
+                _database.CustomApps.TryGetValue(account.Id, out customApps);
+                return customApps;
+            }
         }
 
         public void UpdateUserCustomApps(UserAccount account, string customApps)
         {
-            throw new NotImplementedException();
+            lock (_database.SyncRoot)
+            {
+                _database.CustomApps[account.Id] = customApps;
+            }
         }
 
         /// <summary>

@@ -529,12 +529,20 @@ namespace Pulse
             }
         }
 
+        /// <summary>
+        /// Saves the page's name, description, e-mail address, browsability and external access.
+        /// </summary>
         public void UpdatePage(Page page, bool updateFeed, bool invalidateCache)
         {
             lock (_database.SyncRoot)
             {
                 demand(page.FeedId, AccessLevel.Update);
-                _database.Pages[page.Id] = Database.Copy(page);
+                var stored = _database.Pages[page.Id];
+                stored.Name = page.Name;
+                stored.Description = page.Description;
+                stored.EmailAddress = page.EmailAddress;
+                stored.IsBrowsable = page.IsBrowsable;
+                stored.ExternalAccessLevel = page.ExternalAccessLevel;
             }
         }
 
@@ -753,14 +761,22 @@ namespace Pulse
             }
         }
 
+        /// <summary>
+        /// Puts the filter in the caller's Favorites view, made on first use, or takes it out.
+        /// </summary>
         public void SetIsFavorite(IFeedFilter feedFilter, bool isFavorite)
         {
             lock (_database.SyncRoot)
             {
-                var subscription = subscriptionOf(feedFilter);
-                if (subscription == null)
-                    throw new NoActionPulseException();
-                subscription.Favorite = isFavorite;
+                var favorites = _database.FeedViews.Values.FirstOrDefault(x => x.AccountId == caller.Id && x.Type == FeedViewType.Favorites);
+                if (favorites == null)
+                {
+                    favorites = new FeedView(Guid.NewGuid(), "Favorites", FeedViewType.Favorites) { AccountId = caller.Id };
+                    _database.FeedViews[favorites.Id] = favorites;
+                }
+                favorites.Feeds.RemoveAll(x => x.FeedFilterId == feedFilter.FeedFilterId);
+                if (isFavorite)
+                    favorites.Feeds.Add(_database.FeedFilters[feedFilter.FeedFilterId]);
             }
         }
 

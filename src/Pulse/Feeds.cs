@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
+using System.Linq;
 
 namespace Pulse
 {
@@ -266,36 +267,90 @@ namespace Pulse
     {
         protected FeedSource(FeedManager feeds)
         {
+            Parameters = new NameValueCollection();
         }
 
         public Guid Id { get; set; }
 
         /// <summary>
-        /// Keeps and checks the settings the source needs; throws when one is missing.
+        /// The settings the source was loaded with.
         /// </summary>
+        public NameValueCollection Parameters { get; private set; }
+
+        /// <summary>
+        /// The settings the source cannot do without.
+        /// </summary>
+        protected abstract string[] RequiredSettings { get; }
+
+        /// <summary>
+        /// Where the source reads from: the value of its first required setting.
+        /// </summary>
+        public string Address
+        {
+            get { return Parameters[RequiredSettings[0]]; }
+        }
+
+        /// <summary>
+        /// Keeps the settings; throws when one the source needs is missing.
+        /// </summary>
+        /// <param name="validate">Always false in the callers.</param>
         public virtual void Load(NameValueCollection settings, Settings siteSettings, bool validate)
         {
-            throw new NotImplementedException();
+            foreach (string name in RequiredSettings.Where(x => string.IsNullOrWhiteSpace(settings[x])))
+                throw new ValidationPulseException("The " + GetType().Name + " needs the setting '" + name + "'.");
+            Parameters = new NameValueCollection(settings);
         }
     }
 
+    /// <summary>
+    /// An RSS or Atom feed.
+    /// </summary>
     public class SyndicationFeedSource : FeedSource
     {
         public SyndicationFeedSource(FeedManager feeds) : base(feeds) { }
+
+        protected override string[] RequiredSettings
+        {
+            get { return new[] { "url" }; }
+        }
     }
 
+    /// <summary>
+    /// A saved view of a CRM organisation.
+    /// </summary>
     public class CrmFeedSource : FeedSource
     {
         public CrmFeedSource(FeedManager feeds) : base(feeds) { }
+
+        protected override string[] RequiredSettings
+        {
+            get { return new[] { "serverUrl", "organizationName", "viewName" }; }
+        }
     }
 
+    /// <summary>
+    /// A POP3 mailbox.
+    /// </summary>
     public class Pop3FeedSource : FeedSource
     {
         public Pop3FeedSource(FeedManager feeds) : base(feeds) { }
+
+        protected override string[] RequiredSettings
+        {
+            get { return new[] { "host", "username", "password" }; }
+        }
     }
 
+    /// <summary>
+    /// A mailbox of Exchange Web Services.
+    /// </summary>
     public class EwsFeedSource : FeedSource
     {
         public EwsFeedSource(FeedManager feeds) : base(feeds) { }
+
+        protected override string[] RequiredSettings
+        {
+            get { return new[] { "url", "username", "password" }; }
+        }
     }
 }

@@ -222,22 +222,21 @@ namespace Pulse.Services.Tests
 namespace Pulse.Services.Tests
 {
     /// <summary>
-    /// The SMTP sink of stubs/ on a free port of 127.0.0.1, and the messages it has received.
+    /// A stand-in server of stubs/, started with python3 on a free port of 127.0.0.1.
     /// </summary>
-    public class MailSink : IDisposable
+    public class StubServer : IDisposable
     {
         readonly System.Diagnostics.Process _process;
-        readonly string _folder = Path.Combine(Path.GetTempPath(), "pulse-mail-" + Guid.NewGuid().ToString("N"));
         public readonly int Port;
 
-        public MailSink(string root)
+        public StubServer(string root, string script, params string[] arguments)
         {
             var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
             listener.Start();
             Port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
             _process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("python3",
-                "\"" + Path.Combine(root, "stubs", "smtp-sink.py") + "\" " + Port + " \"" + _folder + "\"") { UseShellExecute = false });
+                "\"" + Path.Combine(root, "stubs", script) + "\" " + Port + string.Concat(arguments.Select(x => " \"" + x + "\""))) { UseShellExecute = false });
             for (int i = 0; i < 100; i++)
             {
                 try
@@ -252,6 +251,28 @@ namespace Pulse.Services.Tests
             }
         }
 
+        public void Dispose()
+        {
+            _process.Kill();
+        }
+    }
+
+    /// <summary>
+    /// The SMTP sink of stubs/, and the messages it has received.
+    /// </summary>
+    public class MailSink : StubServer
+    {
+        readonly string _folder;
+
+        public MailSink(string root) : this(root, Path.Combine(Path.GetTempPath(), "pulse-mail-" + Guid.NewGuid().ToString("N")))
+        {
+        }
+
+        MailSink(string root, string folder) : base(root, "smtp-sink.py", folder)
+        {
+            _folder = folder;
+        }
+
         /// <summary>
         /// The messages in the order they came.
         /// </summary>
@@ -263,11 +284,6 @@ namespace Pulse.Services.Tests
                     ? Directory.GetFiles(_folder).OrderBy(x => int.Parse(Path.GetFileName(x).Split('-')[0])).Select(File.ReadAllText).ToArray()
                     : new string[0];
             }
-        }
-
-        public void Dispose()
-        {
-            _process.Kill();
         }
     }
 }

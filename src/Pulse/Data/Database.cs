@@ -33,6 +33,10 @@ namespace Pulse.Data
         internal readonly Dictionary<Guid, DomainSecurity> DomainSecurities = new Dictionary<Guid, DomainSecurity>();
         internal readonly Dictionary<Guid, NotificationSetting> NotificationSettings = new Dictionary<Guid, NotificationSetting>();
         internal readonly Dictionary<Guid, byte[]> SystemCertificates = new Dictionary<Guid, byte[]>();
+        internal readonly Dictionary<Guid, FeedView> FeedViews = new Dictionary<Guid, FeedView>();
+        internal readonly HashSet<Tuple<Guid, Guid>> SuggestedFeedsRead = new HashSet<Tuple<Guid, Guid>>();
+        internal readonly Dictionary<Guid, string> CustomApps = new Dictionary<Guid, string>();
+        internal readonly Dictionary<Guid, DateTime> LastOnline = new Dictionary<Guid, DateTime>();
         internal readonly Dictionary<Guid, FileSource> FileSources = new Dictionary<Guid, FileSource>();
         internal readonly Dictionary<string, CdnConfig> Cdns = new Dictionary<string, CdnConfig>(StringComparer.OrdinalIgnoreCase);
         internal readonly Dictionary<Guid, Invite> Invites = new Dictionary<Guid, Invite>();
@@ -150,14 +154,13 @@ namespace Pulse.Data
     }
 
     /// <summary>
-    /// An account following a feed filter, with its notification and favourite flags.
+    /// An account following a feed filter, with its notification flag.
     /// </summary>
     class Subscription
     {
         public Guid AccountId;
         public Guid FeedFilterId;
         public bool Notifications;
-        public bool Favorite;
     }
 
     /// <summary>
