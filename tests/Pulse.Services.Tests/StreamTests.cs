@@ -20,14 +20,17 @@ namespace Pulse.Services.Tests
         }
     }
 
-    public class StreamTests : IClassFixture<StreamsSite>
+    /// <summary>
+    /// Tests on a streams site as its administrator and two users.
+    /// </summary>
+    public abstract class StreamsSiteTests : IClassFixture<StreamsSite>
     {
-        const string Base = "http://127.0.0.1:8080/services/public/";
-        readonly StreamsSite _streams;
-        readonly Site _site;
-        readonly string _admin, _user, _other;
+        protected const string Base = "http://127.0.0.1:8080/services/public/";
+        protected readonly StreamsSite _streams;
+        protected readonly Site _site;
+        protected readonly string _admin, _user, _other;
 
-        public StreamTests(StreamsSite streams)
+        protected StreamsSiteTests(StreamsSite streams)
         {
             _streams = streams;
             _site = streams.Site;
@@ -36,14 +39,21 @@ namespace Pulse.Services.Tests
             _other = streams.OtherCookie;
         }
 
-        Reply post(string path, string json, string cookie)
+        protected Reply post(string path, string json, string cookie)
         {
             return _site.PostJson(path, json, cookie);
         }
 
-        JObject get(string path, string cookie)
+        protected JObject get(string path, string cookie)
         {
             return JObject.Parse(_site.Send("GET", path, accept: "application/json", cookie: cookie).Body);
+        }
+    }
+
+    public class StreamTests : StreamsSiteTests
+    {
+        public StreamTests(StreamsSite streams) : base(streams)
+        {
         }
 
         int status(string method, string path, string cookie)

@@ -9,30 +9,10 @@ namespace Pulse.Services.Tests
     /// <summary>
     /// Feed views, suggested feeds, system feeds, CRM fields, custom apps and presence.
     /// </summary>
-    public class ViewTests : IClassFixture<StreamsSite>
+    public class ViewTests : StreamsSiteTests
     {
-        const string Base = "http://127.0.0.1:8080/services/public/";
-        readonly StreamsSite _streams;
-        readonly Site _site;
-        readonly string _admin, _user, _other;
-
-        public ViewTests(StreamsSite streams)
+        public ViewTests(StreamsSite streams) : base(streams)
         {
-            _streams = streams;
-            _site = streams.Site;
-            _admin = streams.Cookie;
-            _user = streams.UserCookie;
-            _other = streams.OtherCookie;
-        }
-
-        Reply post(string path, string json, string cookie)
-        {
-            return _site.PostJson(path, json, cookie);
-        }
-
-        JObject get(string path, string cookie)
-        {
-            return JObject.Parse(_site.Send("GET", path, accept: "application/json", cookie: cookie).Body);
         }
 
         static string path(Reply reply)
