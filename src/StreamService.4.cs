@@ -118,7 +118,7 @@ namespace Pulse.Services
                         if (request.requireMentionAccess && rejectedMentions.Any())
                             return new StatusUpdateResponse
                             {
-                                RejectedMentions = rejectedMentions.Select(u => new UserInfo(u.Id.ToString(), u.FirstName, u.LastName, u.Title, u.Location, u.Department, createUrl("/" + u.FeedId + "/avatar"), u.EmailAddress, u.Phone, u.Cell, createUrl("/" + u.FeedId), !u.Disabled)).ToArray(),
+                                RejectedMentions = rejectedMentions.Select(u => new UserInfo(u.FeedId.ToString(), u.FirstName, u.LastName, u.Title, u.Location, u.Department, createUrl("/" + u.FeedId + "/avatar"), u.EmailAddress, u.Phone, u.Cell, createUrl("/" + u.FeedId), !u.Disabled)).ToArray(),
                                 CustomersOnUserFeed = true
                             };
                     }
@@ -153,6 +153,9 @@ namespace Pulse.Services
                 // and finally a plain link share.
                 if (request.Link != null)
                 {
+                    //if the link doesn't already start with a protocol, append "http://" so that it can be parsed
+                    if (request.Link.IndexOf("://") == -1)
+                        request.Link = "http://" + request.Link;
                     if (request.Type == "share")
                     {
                         activityId = Backend.Activities.ShareActivity((TopLevelActivity)getActivityByUrl(request.Link), request.Text, feedFilter.FeedFilterId);

@@ -341,7 +341,7 @@ namespace Pulse.Services
                     resp.Paging = new TimelinePaging();
                     resp.Stream = new StreamSummary(streamUrl);
                     resp.Paging.Older = streamUrl + "/activities?before=" + (max+1) + "&view=" + RestContext.Parameters["view"] + "&filter=" + activityfiltertype + "&taskfilter=" + taskfilterstring;
-                    resp.Paging.Newer = streamUrl + "/activities?after=" + (max-1) + "&view=" + RestContext.Parameters["view"] + "&filter=" + activityfiltertype + "&taskfilter=" + taskfilterstring;
+                    resp.Paging.Newer = max == 0 ? null : streamUrl + "/activities?before=" + (max-1) + "&view=" + RestContext.Parameters["view"] + "&filter=" + activityfiltertype + "&taskfilter=" + taskfilterstring;
                     return resp;
                 }
             }
@@ -399,12 +399,12 @@ namespace Pulse.Services
                     resp.Stream = new StreamSummary(streamUrl);
                     if(react.PreviousResultKey != null)
                     {
-                        resp.Paging.Older = react.IsFullPage ? (streamUrl + "/notifications?before=" + react.PreviousResultKey) : null;
+                        resp.Paging.Older = react.IsFullPage ? (streamUrl + "/notifications?before=" + react.PreviousResultKey + (RestContext.Parameters["filter"] != null ? "&type=" + RestContext.Parameters["filter"] : "")) : null;
                     }
 
                     if(react.NextResultKey != null)
                     {
-                        resp.Paging.Newer = streamUrl + "/notifications?after=" + react.NextResultKey;
+                        resp.Paging.Newer = streamUrl + "/notifications?after=" + react.NextResultKey + (RestContext.Parameters["filter"] != null ? "&type=" + RestContext.Parameters["filter"] : "");
                     }
                     return resp;
                 }
@@ -469,7 +469,7 @@ namespace Pulse.Services
                 resp.Activities = activityItems;
                 resp.Paging = new TimelinePaging();
                 resp.Paging.Older = activities.IsFullPage ? createUrl("/questions/activities?before=" + (max+1) + "&view=" + type) : null;
-                resp.Paging.Newer = createUrl("/questions/activities?after=" + (max-1) + "&view=" + type);
+                resp.Paging.Newer = max == 0 ? null : createUrl("/questions/activities?before=" + (max-1) + "&view=" + type);
                 return resp;
             }
 

@@ -214,7 +214,7 @@ namespace Pulse.Services
                 }
                 foreach (var comment in top_level.Comments)
                 {
-                    var comment_url = createUrl(String.Format("{0}/comments/{1}", url, comment.Id));
+                    var comment_url = String.Format("{0}/comments/{1}", url, comment.Id);
                     var text = comment.Text;
                     var mentions = new List<Mention>();
                     var replacements = new List<Replacement>();

@@ -43,10 +43,10 @@ namespace Pulse
         }
 
         /// <summary>
-        /// The default rights: those of an author.
+        /// The default rights: to read.
         /// </summary>
         public PrincipalAccess(IPulsePrincipal principal)
-            : this(principal, AccessLevel.Author)
+            : this(principal, AccessLevel.Read)
         {
         }
 

@@ -14,6 +14,16 @@ namespace Pulse
         public Account PostedBy { get; set; }
         public DateTime PostedUtc { get; set; }
         public string ActivityType { get; set; }
+
+        /// <summary>
+        /// The order of posting; a later activity has a greater one.
+        /// </summary>
+        internal long Sequence;
+
+        /// <summary>
+        /// The activity (or answer) a reply or reshare belongs to.
+        /// </summary>
+        internal Guid? ParentId;
     }
 
     /// <summary>
@@ -189,6 +199,11 @@ namespace Pulse
         public DateTime CreatedUtc { get; set; }
         public Account Actor { get; set; }
         public Activity Activity { get; set; }
+        internal Guid AccountId;
+        internal NotificationFilter Kind;
+        internal long Sequence;
+        internal Guid ActorId;
+        internal Guid? ActivityId;
     }
 
     public class NotificationSet
@@ -237,9 +252,19 @@ namespace Pulse
         All
     }
 
+    /// <summary>
+    /// The kinds of notifications.
+    /// </summary>
     public enum NotificationFilter
     {
-        All
+        All,
+        Mention,
+        Post,
+        Comment,
+        Like,
+        Answer,
+        Invite,
+        Task
     }
 
     public enum QuestionsActivityView

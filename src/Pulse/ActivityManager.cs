@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Pulse.Data;
 
 namespace Pulse
@@ -9,12 +10,17 @@ namespace Pulse
     /// </summary>
     public class ActivityManager
     {
+        /// <summary>
+        /// How many activities or notifications a page holds.
+        /// </summary>
+        internal const int PageSize = 20;
+
         readonly Database _database;
 
         internal ActivityManager(Database database)
         {
             _database = database;
-            Cache = new ActivityCache(database);
+            Cache = new ActivityCache(database, this);
         }
 
         /// <summary>
@@ -22,39 +28,180 @@ namespace Pulse
         /// </summary>
         public ActivityCache Cache { get; private set; }
 
+        static Account caller
+        {
+            get { return PulseContext.Current.SecurityContext.Account; }
+        }
+
+        FeedManager feeds
+        {
+            get { return new FeedManager(_database); }
+        }
+
+        #region Reading
+
+        internal bool canRead(Activity stored, Account account = null)
+        {
+            return feeds.CanAccess(AccessLevel.Read, stored.To, account ?? caller, false);
+        }
+
+        /// <summary>
+        /// A copy of the stored activity with its author, its replies and what refers to it.
+        /// </summary>
+        internal Activity copyOf(Activity stored, bool withReplies = true)
+        {
+            var copy = Database.Copy(stored);
+            copy.PostedBy = new AccountManager(_database).GetAccount(stored.PostedBy.Id) ?? stored.PostedBy;
+            var children = withReplies ? _database.Activities.Values.Where(x => x.ParentId == stored.Id).OrderBy(x => x.Sequence).ToList() : new List<Activity>();
+            var topLevel = copy as TopLevelActivity;
+            if (topLevel != null)
+            {
+                topLevel.Likes = children.OfType<LikeActivity>().Select(x => (LikeActivity)copyOf(x, false)).ToList();
+                topLevel.Comments = children.OfType<CommentActivity>().Select(x => (CommentActivity)copyOf(x, false)).ToList();
+                topLevel.Shares = children.OfType<ShareActivity>().Select(x => (ShareActivity)copyOf(x, false)).ToList();
+                topLevel.TotalLikes = topLevel.Likes.Count();
+                topLevel.TotalComments = topLevel.Comments.Count();
+                topLevel.Lists = _database.Lists.Values.Where(x => x.Activities.Contains(stored.Id)).Select(x => (ListSummary)Database.Copy(x)).ToList();
+            }
+            var question = copy as QuestionActivity;
+            if (question != null)
+            {
+                question.Answers = children.OfType<AnswerActivity>().Select(x => (AnswerActivity)copyOf(x)).ToList();
+                question.TotalAnswers = question.Answers.Count();
+            }
+            var answer = copy as AnswerActivity;
+            if (answer != null)
+            {
+                answer.Likes = children.OfType<LikeActivity>().Select(x => (LikeActivity)copyOf(x, false)).ToList();
+                answer.Comments = children.OfType<CommentActivity>().Select(x => (CommentActivity)copyOf(x, false)).ToList();
+                answer.TotalLikes = answer.Likes.Count();
+                answer.TotalComments = answer.Comments.Count();
+                var votes = _database.Votes.Where(x => x.Key.Item1 == stored.Id).ToList();
+                answer.TotalVotes = votes.Sum(x => x.Value);
+                answer.CurrentAccountVote = votes.Where(x => x.Key.Item2 == caller.Id).Select(x => x.Value).FirstOrDefault();
+            }
+            var share = copy as ShareActivity;
+            if (share != null && share.ParentId != null)
+                share.Parent = (TopLevelActivity)copyOf(_database.Activities[share.ParentId.Value], false);
+            if (stored.ParentId != null && !(copy is ShareActivity) && _database.Activities.ContainsKey(stored.ParentId.Value))
+            {
+                var parent = copyOf(_database.Activities[stored.ParentId.Value], false);
+                if (copy is CommentActivity)
+                    ((CommentActivity)copy).Parent = parent;
+                else if (copy is LikeActivity)
+                    ((LikeActivity)copy).Parent = parent;
+                else if (copy is AnswerActivity)
+                    ((AnswerActivity)copy).Parent = parent;
+            }
+            return copy;
+        }
+
+        /// <summary>
+        /// The activity, or null; throws Forbidden (AccessDenied when anonymous) when the caller may
+        /// not read its feed, unless checkAccess is false.
+        /// </summary>
         public Activity GetSingleActivity(Guid id, bool withReplies = true, bool? checkAccess = null)
         {
-            throw new NotImplementedException();
+            lock (_database.SyncRoot)
+            {
+                Activity stored;
+                if (!_database.Activities.TryGetValue(id, out stored))
+                    return null;
+                if (checkAccess != false && !canRead(stored))
+                {
+                    if (caller == null)
+                        throw new AccessDeniedPulseException();
+                    throw new ForbiddenPulseException();
+                }
+                return copyOf(stored, withReplies);
+            }
         }
 
         public Activity GetActivityFull(Guid id)
         {
-            throw new NotImplementedException();
+            return GetSingleActivity(id);
         }
 
+        #endregion
+
+        #region Posting
+
+        /// <summary>
+        /// Stores the activity as the caller's, posted now to the filter, and notifies the users it
+        /// mentions and those who follow the filter.
+        /// </summary>
+        Guid post(TopLevelActivity activity, Guid feedFilterId, string activityType)
+        {
+            lock (_database.SyncRoot)
+            {
+                var filter = _database.FeedFilters[feedFilterId];
+                activity.Id = Guid.NewGuid();
+                activity.To = new ActivityFeedFilter { FeedFilterId = filter.FeedFilterId, FeedId = filter.FeedId, Name = filter.Name, Description = filter.Description, FeedName = feeds.GetFeed(filter.FeedId, null).Name };
+                activity.PostedBy = Database.Copy(caller);
+                activity.PostedUtc = DateTime.UtcNow;
+                activity.ActivityType = activityType;
+                activity.Sequence = ++_database.Sequence;
+                _database.Activities[activity.Id] = activity;
+
+                var mentioned = new TextMentionsParser().GetMentions(activity.Text, x => TextMentionsParser.GetUserAccount(x, new AccountManager(_database))).Distinct(new AccountComparer()).ToList();
+                foreach (var user in mentioned.Where(x => x.Id != caller.Id && canRead(activity, x)))
+                    notify(user.Id, NotificationFilter.Mention, caller.DisplayName + " mentioned you in " + activity.To.FeedName, activity);
+                foreach (var follower in _database.Subscriptions.Where(x => x.FeedFilterId == feedFilterId && x.Notifications).Select(x => x.AccountId).ToList())
+                {
+                    if (follower != caller.Id && !mentioned.Any(x => x.Id == follower) && canRead(activity, _database.Accounts[follower]))
+                        notify(follower, NotificationFilter.Post, caller.DisplayName + " posted in " + activity.To.FeedName, activity);
+                }
+                return activity.Id;
+            }
+        }
+
+        /// <summary>
+        /// A status update, or the share of an image, file or video of the service's.
+        /// </summary>
         public Guid ShareText(string text, Guid feedFilterId, Guid? streamId = null, Guid? imageId = null, Guid? fileId = null, Guid? videoId = null, string sourceId = null, Guid? activityStreamId = null)
         {
-            throw new NotImplementedException();
+            if (imageId != null)
+                return post(new ShareImageActivity { Text = text, ImageId = imageId.Value }, feedFilterId, "image");
+            if (fileId != null)
+            {
+                PulseFile file;
+                lock (_database.SyncRoot)
+                {
+                    _database.Files.TryGetValue(fileId.Value, out file);
+                }
+                return post(new ShareFileActivity { Text = text, FileId = fileId.Value, FileName = file == null ? null : file.Title }, feedFilterId, "file");
+            }
+            if (videoId != null)
+                return post(new ShareVideoActivity { Text = text, VideoId = videoId.Value }, feedFilterId, "video");
+            return post(new StatusUpdateActivity { Text = text }, feedFilterId, "status");
         }
 
+        /// <summary>
+        /// Shares the original again, with the caller's text.
+        /// </summary>
         public Guid ShareActivity(TopLevelActivity original, string text, Guid feedFilterId)
         {
-            throw new NotImplementedException();
+            if (original == null)
+                throw new NotFoundPulseException("The shared activity does not exist.");
+            return post(new ShareActivity { Text = text, ParentId = original.Id }, feedFilterId, "share");
         }
 
+        /// <summary>
+        /// A link, stored as given.
+        /// </summary>
         public Guid ShareLink(string text, string link, string picture, Guid feedFilterId, string sourceId)
         {
-            throw new NotImplementedException();
+            return post(new ShareLinkActivity { Text = text, LinkUrl = link }, feedFilterId, "link");
         }
 
         public Guid CreateQuestion(string text, string html, Guid feedFilterId)
         {
-            throw new NotImplementedException();
+            return post(new QuestionActivity { Text = text, Html = html }, feedFilterId, "question");
         }
 
         public Guid ShareArticle(string title, string text, string html, Guid feedFilterId, Guid? activityStreamId, string sourceId)
         {
-            throw new NotImplementedException();
+            return post(new ShareArticleActivity { Title = title, Text = text, Html = html }, feedFilterId, "article");
         }
 
         public Guid ShareTask(string title, string text, Importance importance, DateTime? dueUtc, Guid feedFilterId, Guid? activityStreamId, string sourceId)
@@ -62,19 +209,35 @@ namespace Pulse
             throw new NotImplementedException();
         }
 
+        /// <summary>
+        /// That the subject did the verb (to the direct object).
+        /// </summary>
         public Guid ShareAction(IHasFeed subject, Verb verb, IHasFeed directObject, Guid feedFilterId, Guid? activityStreamId, string sourceId)
         {
-            throw new NotImplementedException();
+            return post(new ActionActivity { Subject = subject, Verb = verb, DirectObject = directObject }, feedFilterId, verb.Name);
         }
 
+        /// <summary>
+        /// A text from an outside system, which may name the poster, the referenced account and the
+        /// stream posted to.
+        /// </summary>
         public Guid ShareCustomActivity(string text, Guid feedFilterId, Guid? referencedAccountId, string sourceId)
         {
-            throw new NotImplementedException();
+            return post(new CustomActivity { Text = text, ReferencedAccount = referencedAccountId == null ? null : new AccountManager(_database).GetAccount(referencedAccountId.Value) },
+                        feedFilterId, "custom");
         }
 
+        /// <summary>
+        /// Tags the activity with the list.
+        /// </summary>
         public void AddToList(Activity activity, ListSummary list)
         {
-            throw new NotImplementedException();
+            lock (_database.SyncRoot)
+            {
+                var activities = _database.Lists[list.Id].Activities;
+                if (!activities.Contains(activity.Id))
+                    activities.Add(activity.Id);
+            }
         }
 
         public void SetActivityLists(Activity activity, IEnumerable<string> names)
@@ -82,15 +245,85 @@ namespace Pulse
             throw new NotImplementedException();
         }
 
-        public void UpdateActivity(Activity activity)
+        #endregion
+
+        #region Changing
+
+        /// <summary>
+        /// Throws unless the caller posted the activity or may change its feed.
+        /// </summary>
+        void demandChange(Activity stored)
         {
-            throw new NotImplementedException();
+            if (stored.PostedBy.Id != caller.Id && !feeds.CanAccess(AccessLevel.Change, stored.To))
+                throw new ForbiddenPulseException();
         }
 
+        /// <summary>
+        /// Saves the activity's text and the fields of its kind.
+        /// </summary>
+        public void UpdateActivity(Activity activity)
+        {
+            lock (_database.SyncRoot)
+            {
+                Activity stored;
+                if (!_database.Activities.TryGetValue(activity.Id, out stored))
+                    throw new NotFoundPulseException("The activity does not exist.");
+                demandChange(stored);
+                stored.Text = activity.Text;
+                if (stored is ShareArticleActivity)
+                {
+                    ((ShareArticleActivity)stored).Html = ((ShareArticleActivity)activity).Html;
+                    ((ShareArticleActivity)stored).Title = ((ShareArticleActivity)activity).Title;
+                }
+                else if (stored is QuestionActivity)
+                    ((QuestionActivity)stored).Html = ((QuestionActivity)activity).Html;
+                else if (stored is TaskActivity)
+                {
+                    var task = (TaskActivity)activity;
+                    ((TaskActivity)stored).Title = task.Title;
+                    ((TaskActivity)stored).DueUtc = task.DueUtc;
+                    ((TaskActivity)stored).Importance = task.Importance;
+                    ((TaskActivity)stored).CompletedUtc = task.CompletedUtc;
+                    ((TaskActivity)stored).CompletedBy = task.CompletedBy;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Deletes the activity with its replies and reshares, and what refers to them.
+        /// </summary>
         public void DeleteActivity(Guid id)
         {
-            throw new NotImplementedException();
+            lock (_database.SyncRoot)
+            {
+                Activity stored;
+                if (!_database.Activities.TryGetValue(id, out stored))
+                    throw new NotFoundPulseException("The activity does not exist.");
+                if (caller == null)
+                    throw new AccessDeniedPulseException();
+                demandChange(stored);
+                remove(stored);
+            }
         }
+
+        void remove(Activity activity)
+        {
+            foreach (var child in _database.Activities.Values.Where(x => x.ParentId == activity.Id).ToList())
+                remove(child);
+            _database.Activities.Remove(activity.Id);
+            foreach (var list in _database.Lists.Values)
+                list.Activities.Remove(activity.Id);
+            foreach (var saved in _database.ReadLater.Values)
+                saved.Remove(activity.Id);
+            _database.Notifications.RemoveAll(x => x.ActivityId == activity.Id);
+            _database.ActivitySubscriptions.RemoveWhere(x => x.Item2 == activity.Id);
+            foreach (var vote in _database.Votes.Keys.Where(x => x.Item1 == activity.Id).ToList())
+                _database.Votes.Remove(vote);
+        }
+
+        #endregion
+
+        #region Replies, subscriptions, tasks
 
         public Guid AddComment(Guid activityId, string text, string sourceId)
         {
@@ -167,97 +400,314 @@ namespace Pulse
             throw new NotImplementedException();
         }
 
-        public long CountNewActivitiesFromFeedView(Guid feedViewId, string after)
-        {
-            throw new NotImplementedException();
-        }
-
-        public long CountNewActivitiesFromSubscriptions(Account account, string after)
-        {
-            throw new NotImplementedException();
-        }
-
-        public long CountNewActivitiesForFeedFilter(IFeedFilter feedFilter, string after)
-        {
-            throw new NotImplementedException();
-        }
-
         public IEnumerable<ActivitySummary> FindQuestions(string phrase)
         {
             throw new NotImplementedException();
         }
 
-        public NotificationSet ListRecentUnreadNotifications(NotificationFilter filter, string after, int count)
+        #endregion
+
+        #region Pending counts
+
+        /// <summary>
+        /// How many of the activities are newer than the one whose id is given (none without one).
+        /// </summary>
+        long countNewer(IEnumerable<Activity> activities, string after)
         {
-            throw new NotImplementedException();
+            Guid afterId;
+            Activity newest;
+            if (!Guid.TryParse(after, out afterId) || !_database.Activities.TryGetValue(afterId, out newest))
+                return 0;
+            return activities.Count(x => x.Sequence > newest.Sequence);
         }
 
+        public long CountNewActivitiesFromFeedView(Guid feedViewId, string after)
+        {
+            lock (_database.SyncRoot)
+            {
+                return countNewer(Cache.inView(feeds.GetFeedView(feedViewId)), after);
+            }
+        }
+
+        public long CountNewActivitiesFromSubscriptions(Account account, string after)
+        {
+            lock (_database.SyncRoot)
+            {
+                return countNewer(Cache.fromSubscriptions(account), after);
+            }
+        }
+
+        public long CountNewActivitiesForFeedFilter(IFeedFilter feedFilter, string after)
+        {
+            lock (_database.SyncRoot)
+            {
+                return countNewer(Cache.inFilter(feedFilter), after);
+            }
+        }
+
+        #endregion
+
+        #region Notifications
+
+        /// <summary>
+        /// Notifies the account of the activity, unless it turned that kind off.
+        /// </summary>
+        internal void notify(Guid accountId, NotificationFilter kind, string text, Activity activity)
+        {
+            NotificationSetting setting;
+            if (_database.NotificationSettings.TryGetValue(accountId, out setting) &&
+                (setting.Disabled || (kind == NotificationFilter.Mention && setting.MentionDisabled) || (kind == NotificationFilter.Post && setting.PostDisabled) ||
+                 (kind == NotificationFilter.Comment && setting.CommentDisabled) || (kind == NotificationFilter.Like && setting.LikeDisabled) ||
+                 (kind == NotificationFilter.Answer && setting.AnswerDisabled) || (kind == NotificationFilter.Invite && setting.InviteDisabled) ||
+                 (kind == NotificationFilter.Task && setting.TaskDisabled)))
+                return;
+            _database.Notifications.Add(new Notification
+            {
+                Id = Guid.NewGuid(), AccountId = accountId, Kind = kind, Text = text, CreatedUtc = DateTime.UtcNow, ActorId = caller.Id,
+                ActivityId = activity == null ? (Guid?)null : activity.Id, Sequence = ++_database.Sequence
+            });
+        }
+
+        IEnumerable<Notification> unreadOf(NotificationFilter filter)
+        {
+            return _database.Notifications.Where(x => x.AccountId == caller.Id && !x.IsRead && (filter == NotificationFilter.All || x.Kind == filter));
+        }
+
+        /// <summary>
+        /// A page of notifications, newest first, with the keys of its ends.
+        /// </summary>
+        NotificationSet page(IEnumerable<Notification> notifications)
+        {
+            var rows = notifications.ToList();
+            var accounts = new AccountManager(_database);
+            var page = rows.Select(x =>
+            {
+                var copy = Database.Copy(x);
+                copy.Actor = accounts.GetAccount(x.ActorId);
+                copy.Activity = x.ActivityId == null || !_database.Activities.ContainsKey(x.ActivityId.Value) ? null : copyOf(_database.Activities[x.ActivityId.Value]);
+                return copy;
+            }).ToList();
+            return new NotificationSet
+            {
+                Notifications = page,
+                NextResultKey = rows.Count == 0 ? null : rows.First().Sequence.ToString(),
+                PreviousResultKey = rows.Count == 0 ? null : rows.Last().Sequence.ToString(),
+                IsFullPage = rows.Count == PageSize
+            };
+        }
+
+        /// <summary>
+        /// The caller's newest unread notifications, those after the key when one is given.
+        /// </summary>
+        public NotificationSet ListRecentUnreadNotifications(NotificationFilter filter, string after, int count)
+        {
+            lock (_database.SyncRoot)
+            {
+                long key = after == null ? 0 : long.Parse(after);
+                return page(unreadOf(filter).Where(x => x.Sequence > key).OrderByDescending(x => x.Sequence).Take(count));
+            }
+        }
+
+        /// <summary>
+        /// The caller's unread notifications before the key, newest first.
+        /// </summary>
         public NotificationSet ListPreviousUnreadNotifications(NotificationFilter filter, string before, int count)
         {
-            throw new NotImplementedException();
+            lock (_database.SyncRoot)
+            {
+                long key = long.Parse(before);
+                return page(unreadOf(filter).Where(x => x.Sequence < key).OrderByDescending(x => x.Sequence).Take(count));
+            }
         }
 
         public int GetUnreadNotificationCount()
         {
-            throw new NotImplementedException();
+            lock (_database.SyncRoot)
+            {
+                return unreadOf(NotificationFilter.All).Count();
+            }
         }
 
+        /// <summary>
+        /// Marks all the caller's notifications read or unread.
+        /// </summary>
         public void ClearNotifications(bool notificationsRead)
         {
-            throw new NotImplementedException();
+            lock (_database.SyncRoot)
+            {
+                foreach (var notification in _database.Notifications.Where(x => x.AccountId == caller.Id))
+                    notification.IsRead = notificationsRead;
+            }
         }
 
         public void ClearNotification(Guid id, bool isRead)
         {
-            throw new NotImplementedException();
+            lock (_database.SyncRoot)
+            {
+                var notification = _database.Notifications.FirstOrDefault(x => x.Id == id && x.AccountId == caller.Id);
+                if (notification == null)
+                    throw new NotFoundPulseException("The notification does not exist.");
+                notification.IsRead = isRead;
+            }
+        }
+
+        #endregion
+    }
+
+    class AccountComparer : IEqualityComparer<Account>
+    {
+        public bool Equals(Account x, Account y)
+        {
+            return x.Id == y.Id;
+        }
+
+        public int GetHashCode(Account obj)
+        {
+            return obj.Id.GetHashCode();
         }
     }
 
     /// <summary>
-    /// Pages of activities, newest first.
+    /// Pages of the activities the caller may read, newest first.
     /// </summary>
     public class ActivityCache
     {
         readonly Database _database;
+        readonly ActivityManager _activities;
 
-        internal ActivityCache(Database database)
+        internal ActivityCache(Database database, ActivityManager activities)
         {
             _database = database;
+            _activities = activities;
+        }
+
+        IEnumerable<Activity> topLevel
+        {
+            get { return _database.Activities.Values.Where(x => x is TopLevelActivity && _activities.canRead(x)); }
+        }
+
+        internal IEnumerable<Activity> inFilter(IFeedFilter filter)
+        {
+            var stored = _database.FeedFilters[filter.FeedFilterId];
+            if (stored.Type == FeedType.GeneratedSaveForLater)
+            {
+                var account = _database.Accounts.Values.First(x => x.FeedId == stored.FeedId);
+                List<Guid> saved;
+                return _database.ReadLater.TryGetValue(account.Id, out saved) ? topLevel.Where(x => saved.Contains(x.Id)) : new Activity[0];
+            }
+            return topLevel.Where(x => x.To.FeedFilterId == filter.FeedFilterId || (stored.Type == FeedType.Primary && x.To.FeedId == filter.FeedId));
+        }
+
+        internal IEnumerable<Activity> inView(FeedView view)
+        {
+            var filters = view.Feeds.Where(x => x != null).ToList();
+            return topLevel.Where(x => filters.Any(y => x.To.FeedFilterId == y.FeedFilterId || x.To.FeedId == y.FeedId));
+        }
+
+        /// <summary>
+        /// The activities of the filters the account follows, and those it follows one by one.
+        /// </summary>
+        internal IEnumerable<Activity> fromSubscriptions(Account account)
+        {
+            var filters = _database.Subscriptions.Where(x => x.AccountId == account.Id).Select(x => _database.FeedFilters[x.FeedFilterId]).ToList();
+            return topLevel.Where(x => filters.Any(y => x.To.FeedFilterId == y.FeedFilterId || x.To.FeedId == y.FeedId) ||
+                                       _database.ActivitySubscriptions.Contains(Tuple.Create(account.Id, x.Id)));
+        }
+
+        /// <summary>
+        /// One page, newest first.
+        /// </summary>
+        ActivitySet page(IEnumerable<Activity> activities, int index)
+        {
+            lock (_database.SyncRoot)
+            {
+                var rows = activities.OrderByDescending(x => x.Sequence).Skip(index * ActivityManager.PageSize).Take(ActivityManager.PageSize).Select(x => _activities.copyOf(x)).ToList();
+                return new ActivitySet { Activities = rows, IsFullPage = rows.Count == ActivityManager.PageSize };
+            }
         }
 
         public ActivitySet ListMyActivitiesFromSubscriptions(ActivityFilter filter, QuestionsActivityView view, TaskFilter taskFilter, int max)
         {
-            throw new NotImplementedException();
+            lock (_database.SyncRoot)
+            {
+                return page(fromSubscriptions(PulseContext.Current.SecurityContext.Account), max);
+            }
         }
 
         public ActivitySet ListFeedActivities(IFeedFilter feedFilter, ActivityFilter filter, QuestionsActivityView view, TaskFilter taskFilter, int max)
         {
-            throw new NotImplementedException();
+            lock (_database.SyncRoot)
+            {
+                return page(inFilter(feedFilter), max);
+            }
         }
 
+        /// <summary>
+        /// The activities that mention the account.
+        /// </summary>
         public ActivitySet ListActivitiesFromMentions(Account account, ActivityFilter filter, TaskFilter taskFilter, int max)
         {
-            throw new NotImplementedException();
+            lock (_database.SyncRoot)
+            {
+                var parser = new TextMentionsParser();
+                var accounts = new AccountManager(_database);
+                return page(topLevel.Where(x => parser.GetMentions(x.Text, y => TextMentionsParser.GetUserAccount(y, accounts)).Any(y => y.Id == account.Id)), max);
+            }
         }
 
+        /// <summary>
+        /// The most liked and commented activities of the site.
+        /// </summary>
         public ActivitySet ListActivitiesFromTopNews()
         {
-            throw new NotImplementedException();
+            lock (_database.SyncRoot)
+            {
+                var rows = topLevel.Select(x => (TopLevelActivity)_activities.copyOf(x)).OrderByDescending(x => x.TotalLikes + x.TotalComments).ThenByDescending(x => x.Sequence)
+                                   .Take(ActivityManager.PageSize).ToList();
+                return new ActivitySet { Activities = rows, IsFullPage = rows.Count == ActivityManager.PageSize };
+            }
         }
 
         public ActivitySet ListActivitiesFromFeedView(FeedView feedView, ActivityFilter filter, TaskFilter taskFilter, int max)
         {
-            throw new NotImplementedException();
+            lock (_database.SyncRoot)
+            {
+                return page(inView(feedView), max);
+            }
         }
 
+        /// <summary>
+        /// The activities tagged with the list, posted to its feeds, or naming its phrases.
+        /// </summary>
         public ActivitySet ListListActivities(ListSummary list, ActivityFilter filter, QuestionsActivityView view, TaskFilter taskFilter, int max)
         {
-            throw new NotImplementedException();
+            lock (_database.SyncRoot)
+            {
+                var stored = _database.Lists[list.Id];
+                return page(topLevel.Where(x => stored.Activities.Contains(x.Id) || stored.Feeds.Any(y => y.FeedFilterId == x.To.FeedFilterId) ||
+                                                stored.Searches.Any(y => x.Text != null && x.Text.IndexOf(y, StringComparison.CurrentCultureIgnoreCase) >= 0)), max);
+            }
         }
 
+        /// <summary>
+        /// Questions: all, the caller's, unanswered, untagged, or those of followed feeds.
+        /// </summary>
         public ActivitySet ListQuestionActivities(int max, QuestionsActivityView view)
         {
-            throw new NotImplementedException();
+            lock (_database.SyncRoot)
+            {
+                var account = PulseContext.Current.SecurityContext.Account;
+                var questions = topLevel.OfType<QuestionActivity>();
+                if (view == QuestionsActivityView.My)
+                    questions = questions.Where(x => x.PostedBy.Id == account.Id);
+                else if (view == QuestionsActivityView.Unanswered)
+                    questions = questions.Where(x => !_database.Activities.Values.Any(y => y is AnswerActivity && y.ParentId == x.Id));
+                else if (view == QuestionsActivityView.Uncategorized)
+                    questions = questions.Where(x => !_database.Lists.Values.Any(y => y.Activities.Contains(x.Id)));
+                else if (view == QuestionsActivityView.Followed)
+                    questions = questions.Where(x => fromSubscriptions(account).Contains(x));
+                return page(questions, max);
+            }
         }
 
         public ActivitySet FindActivities(Account account, string phrase, Guid? feedFilterId = null)

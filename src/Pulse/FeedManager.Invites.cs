@@ -86,13 +86,5 @@ namespace Pulse
         {
             throw new NotImplementedException();
         }
-
-        /// <summary>
-        /// The feed's filter of that type (the read-later filter is made on first use).
-        /// </summary>
-        public IFeedFilter GetFeedFilter(IFeed feed, FeedType type)
-        {
-            throw new NotImplementedException();
-        }
     }
 }

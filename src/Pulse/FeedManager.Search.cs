@@ -47,11 +47,6 @@ namespace Pulse
         {
             throw new NotImplementedException();
         }
-
-        public Verb GetVerb(string name)
-        {
-            throw new NotImplementedException();
-        }
     }
 
     public class PageFollowerStats

@@ -360,6 +360,23 @@ namespace Pulse
         }
 
         /// <summary>
+        /// The feed's filter of that type; a generated one (read later) is made on first use.
+        /// </summary>
+        public IFeedFilter GetFeedFilter(IFeed feed, FeedType type)
+        {
+            lock (_database.SyncRoot)
+            {
+                var filter = _database.FeedFilters.Values.FirstOrDefault(x => x.FeedId == feed.FeedId && x.Type == type);
+                if (filter == null)
+                {
+                    filter = new FeedFilter { FeedFilterId = Guid.NewGuid(), FeedId = feed.FeedId, Type = type };
+                    _database.FeedFilters[filter.FeedFilterId] = filter;
+                }
+                return Database.Copy(filter);
+            }
+        }
+
+        /// <summary>
         /// Stores a new feed with its primary filter.
         /// </summary>
         internal Feed insertFeed(Guid feedId, Guid entityTypeId, Guid? ownerId, Guid? parentFeedId = null, string name = null)
@@ -386,6 +403,14 @@ namespace Pulse
                 _database.FeedFilters.Remove(filter);
             _database.Access.Remove(feedId);
             _database.Feeds.Remove(feedId);
+        }
+
+        /// <summary>
+        /// The verb of that name; any name but a blank one is a verb.
+        /// </summary>
+        public Verb GetVerb(string name)
+        {
+            return string.IsNullOrWhiteSpace(name) ? null : new Verb { Name = name };
         }
 
         public EntityType GetEntityType(IFeed feed)

@@ -3,6 +3,9 @@ using Pulse.Data;
 
 namespace Pulse
 {
+    /// <summary>
+    /// The records of files, such as linked files that point at an outside URL.
+    /// </summary>
     public class FileManager
     {
         readonly Database _database;
@@ -14,12 +17,23 @@ namespace Pulse
 
         public void Create(PulseFile file)
         {
-            throw new NotImplementedException();
+            lock (_database.SyncRoot)
+            {
+                _database.Files[file.Id] = Database.Copy(file);
+            }
         }
 
+        /// <summary>
+        /// The file's record, or null.
+        /// </summary>
         public PulseFile Get(Guid fileId, bool withData)
         {
-            throw new NotImplementedException();
+            lock (_database.SyncRoot)
+            {
+                PulseFile file;
+                _database.Files.TryGetValue(fileId, out file);
+                return Database.Copy(file);
+            }
         }
     }
 }

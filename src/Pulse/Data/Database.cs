@@ -37,6 +37,13 @@ namespace Pulse.Data
         internal readonly HashSet<Tuple<Guid, Guid>> SuggestedFeedsRead = new HashSet<Tuple<Guid, Guid>>();
         internal readonly Dictionary<Guid, string> CustomApps = new Dictionary<Guid, string>();
         internal readonly Dictionary<Guid, DateTime> LastOnline = new Dictionary<Guid, DateTime>();
+        internal readonly Dictionary<Guid, Activity> Activities = new Dictionary<Guid, Activity>();
+        internal readonly HashSet<Tuple<Guid, Guid>> ActivitySubscriptions = new HashSet<Tuple<Guid, Guid>>();
+        internal readonly Dictionary<Guid, List<Guid>> ReadLater = new Dictionary<Guid, List<Guid>>();
+        internal readonly Dictionary<Tuple<Guid, Guid>, int> Votes = new Dictionary<Tuple<Guid, Guid>, int>();
+        internal readonly List<Notification> Notifications = new List<Notification>();
+        internal readonly Dictionary<Guid, PulseFile> Files = new Dictionary<Guid, PulseFile>();
+        internal long Sequence;
         internal readonly Dictionary<Guid, FileSource> FileSources = new Dictionary<Guid, FileSource>();
         internal readonly Dictionary<string, CdnConfig> Cdns = new Dictionary<string, CdnConfig>(StringComparer.OrdinalIgnoreCase);
         internal readonly Dictionary<Guid, Invite> Invites = new Dictionary<Guid, Invite>();
