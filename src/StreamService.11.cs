@@ -205,7 +205,7 @@ namespace Pulse.Services
 					if (request.ListName != null)
 					{
 						var child = Backend.Feeds.CreateOrGetList(request.ListName);
-						Pulse.Backend.Current.Feeds.SetListChildren(child, new ListSummary[] { list });
+						Pulse.Backend.Current.Feeds.SetListChildren(list, new ListSummary[] { child });
 							
 					}
 					else if (request.ListNames != null)

@@ -510,8 +510,8 @@ namespace Pulse.Services
                 if (activity != null)
                 {
                     UriTemplate template = new UriTemplate("/{stream-id}");
-                    IEnumerable<UserAccount> accounts = request.Users.Select(x => (UserAccount)Backend.Feeds.GetStreamByFeed(getEntity(template.Match(RestOperationContext.Current.BaseUrl, new Uri(x)).BoundVariables["stream-id"], AccessLevel.Post)));
-                    IEnumerable<Group> groups = request.Groups.Select(x => Backend.Accounts.GetGroup(new Guid(template.Match(RestOperationContext.Current.BaseUrl, new Uri(x)).BoundVariables["stream-id"])));
+                    IEnumerable<UserAccount> accounts = (request.Users ?? new string[0]).Select(x => (UserAccount)Backend.Feeds.GetStreamByFeed(getEntity(template.Match(RestOperationContext.Current.BaseUrl, new Uri(x)).BoundVariables["stream-id"], AccessLevel.Post)));
+                    IEnumerable<Group> groups = (request.Groups ?? new string[0]).Select(x => Backend.Accounts.GetGroup(new Guid(template.Match(RestOperationContext.Current.BaseUrl, new Uri(x)).BoundVariables["stream-id"])));
                     try
                     {
                         Backend.Feeds.Invite(accounts, groups, request.PersonalMessage, activity);

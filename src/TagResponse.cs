@@ -25,6 +25,7 @@ namespace Pulse.Services
         /// Only JSON maps this value; XML uses the field name "IsSubscribed".
         /// </summary>
         [Newtonsoft.Json.JsonPropertyAttribute("isSubscribed")]
+        [XmlElement("isSubscribed")]
         public bool IsSubscribed;
     }
 

@@ -240,9 +240,21 @@ namespace Pulse
             }
         }
 
+        /// <summary>
+        /// Makes the named tags, made if missing, the activity's only tags.
+        /// </summary>
         public void SetActivityLists(Activity activity, IEnumerable<string> names)
         {
-            throw new NotImplementedException();
+            lock (_database.SyncRoot)
+            {
+                var lists = names.Select(x => feeds.CreateOrGetList(x).Id).ToList();
+                foreach (var list in _database.Lists.Values)
+                {
+                    list.Activities.Remove(activity.Id);
+                    if (lists.Contains(list.Id))
+                        list.Activities.Add(activity.Id);
+                }
+            }
         }
 
         #endregion
@@ -325,49 +337,156 @@ namespace Pulse
 
         #region Replies, subscriptions, tasks
 
+        /// <summary>
+        /// The stored activity the caller may read; throws NotFound, Forbidden or AccessDenied.
+        /// </summary>
+        Activity readable(Guid id)
+        {
+            Activity stored;
+            if (!_database.Activities.TryGetValue(id, out stored))
+                throw new NotFoundPulseException("The activity does not exist.");
+            if (caller == null)
+                throw new AccessDeniedPulseException();
+            if (!canRead(stored))
+                throw new ForbiddenPulseException();
+            return stored;
+        }
+
+        /// <summary>
+        /// Stores the caller's reply under the parent and notifies the authors above it, the
+        /// followers of its activity and the users it mentions, of the reply.
+        /// </summary>
+        Guid reply(Activity reply, Activity parent, NotificationFilter kind, string verb, string activityType)
+        {
+            var top = parent.ParentId == null ? parent : _database.Activities[parent.ParentId.Value];
+            reply.Id = Guid.NewGuid();
+            reply.ParentId = parent.Id;
+            reply.To = parent.To;
+            reply.PostedBy = Database.Copy(caller);
+            reply.PostedUtc = DateTime.UtcNow;
+            reply.ActivityType = activityType;
+            reply.Sequence = ++_database.Sequence;
+            _database.Activities[reply.Id] = reply;
+
+            var mentioned = new TextMentionsParser().GetMentions(reply.Text, x => TextMentionsParser.GetUserAccount(x, new AccountManager(_database))).Select(x => x.Id).ToList();
+            foreach (var user in mentioned.Distinct().Where(x => x != caller.Id && canRead(top, _database.Accounts[x])))
+                notify(user, NotificationFilter.Mention, caller.DisplayName + " mentioned you in " + top.To.FeedName, reply);
+            var followers = new[] { top.PostedBy.Id, parent.PostedBy.Id }.Concat(_database.ActivitySubscriptions.Where(x => x.Item2 == top.Id).Select(x => x.Item1));
+            foreach (var follower in followers.Distinct().Where(x => x != caller.Id && !mentioned.Contains(x) && _database.Accounts.ContainsKey(x) && canRead(top, _database.Accounts[x])))
+                notify(follower, kind, caller.DisplayName + " " + verb + " " + (top.Text ?? top.ActivityType), reply);
+            return reply.Id;
+        }
+
+        /// <summary>
+        /// A comment on an activity or an answer.
+        /// </summary>
         public Guid AddComment(Guid activityId, string text, string sourceId)
         {
-            throw new NotImplementedException();
+            lock (_database.SyncRoot)
+            {
+                return reply(new CommentActivity { Text = text }, readable(activityId), NotificationFilter.Comment, "commented on", "comment");
+            }
         }
 
         public Guid CreateAnswer(Guid questionId, string text, string sourceId)
         {
-            throw new NotImplementedException();
+            lock (_database.SyncRoot)
+            {
+                var question = readable(questionId);
+                if (!(question is QuestionActivity))
+                    throw new NotFoundPulseException("The activity is not a question.");
+                return reply(new AnswerActivity { Text = text }, question, NotificationFilter.Answer, "answered", "answer");
+            }
         }
 
+        /// <summary>
+        /// The caller's vote on the answer: one per account; the same vote again throws
+        /// Duplicate, the other one replaces it.
+        /// </summary>
         public void CreateActivityVote(Guid answerId, bool up, string sourceId)
         {
-            throw new NotImplementedException();
+            lock (_database.SyncRoot)
+            {
+                if (!(readable(answerId) is AnswerActivity))
+                    throw new NotFoundPulseException("The activity is not an answer.");
+                var key = Tuple.Create(answerId, caller.Id);
+                int vote;
+                if (_database.Votes.TryGetValue(key, out vote) && vote == (up ? 1 : -1))
+                    throw new DuplicateActionPulseException();
+                _database.Votes[key] = up ? 1 : -1;
+            }
         }
 
         public void DeleteActivityVote(Guid answerId)
         {
-            throw new NotImplementedException();
+            lock (_database.SyncRoot)
+            {
+                readable(answerId);
+                if (!_database.Votes.Remove(Tuple.Create(answerId, caller.Id)))
+                    throw new NoActionPulseException();
+            }
         }
 
         public void CreateLike(Guid activityId, string sourceId)
         {
-            throw new NotImplementedException();
+            lock (_database.SyncRoot)
+            {
+                var liked = readable(activityId);
+                if (_database.Activities.Values.Any(x => x is LikeActivity && x.ParentId == activityId && x.PostedBy.Id == caller.Id))
+                    throw new DuplicateActionPulseException();
+                reply(new LikeActivity(), liked, NotificationFilter.Like, "likes", "like");
+            }
         }
 
         public void DeleteLike(Guid activityId, Guid accountId)
         {
-            throw new NotImplementedException();
+            lock (_database.SyncRoot)
+            {
+                readable(activityId);
+                var like = _database.Activities.Values.FirstOrDefault(x => x is LikeActivity && x.ParentId == activityId && x.PostedBy.Id == accountId);
+                if (like == null)
+                    throw new NoActionPulseException();
+                remove(like);
+            }
         }
 
+        /// <summary>
+        /// The account (the caller when null) gets the notifications of the activity's replies.
+        /// </summary>
         public void SubscribeToActivity(Guid activityId, Guid? accountId = null)
         {
-            throw new NotImplementedException();
+            lock (_database.SyncRoot)
+            {
+                readable(activityId);
+                if (!_database.ActivitySubscriptions.Add(Tuple.Create(accountId ?? caller.Id, activityId)))
+                    throw new DuplicateActionPulseException();
+            }
         }
 
         public void UnsubscribeFromActivity(Guid activityId, Guid? accountId = null)
         {
-            throw new NotImplementedException();
+            lock (_database.SyncRoot)
+            {
+                if (!_database.ActivitySubscriptions.Remove(Tuple.Create(accountId ?? caller.Id, activityId)))
+                    throw new NoActionPulseException();
+            }
         }
 
+        /// <summary>
+        /// Puts the activity in the caller's read-later set, or takes it out.
+        /// </summary>
         public void ReadLater(Guid activityId, bool readLater)
         {
-            throw new NotImplementedException();
+            lock (_database.SyncRoot)
+            {
+                readable(activityId);
+                List<Guid> saved;
+                if (!_database.ReadLater.TryGetValue(caller.Id, out saved))
+                    _database.ReadLater[caller.Id] = saved = new List<Guid>();
+                saved.Remove(activityId);
+                if (readLater)
+                    saved.Add(activityId);
+            }
         }
 
         public void CreateActivityAssignments(TaskActivity task, Account assignedBy, DateTime assignedUtc, List<Account> assignedTo)

@@ -77,14 +77,39 @@ namespace Pulse
                     (string.IsNullOrWhiteSpace(message) ? "" : message + "\r\n\r\n") + caller.DisplayName + " invites you to " + name + " on Pulse at " + _database.Settings.SiteUrl + ".");
         }
 
+        /// <summary>
+        /// Invites the users and the groups' members to the activity: each is notified and mailed.
+        /// </summary>
         public void Invite(IEnumerable<UserAccount> accounts, IEnumerable<Group> groups, string message, Activity activity)
         {
-            throw new NotImplementedException();
+            var invited = accounts.Where(x => x != null).ToList();
+            List<UserAccount> mailed;
+            lock (_database.SyncRoot)
+            {
+                foreach (var group in groups.Where(x => x != null))
+                    invited.AddRange(_database.Members[group.Id].Select(x => _database.Accounts[x]).OfType<UserAccount>());
+                mailed = invited.Where(x => x.Id != caller.Id).Distinct(new AccountComparer()).Cast<UserAccount>().ToList();
+                var activities = new ActivityManager(_database);
+                foreach (var account in mailed)
+                {
+                    var invite = Tuple.Create(activity.Id, account.Id);
+                    if (!_database.ActivityInvites.Contains(invite))
+                        _database.ActivityInvites.Add(invite);
+                    activities.notify(account.Id, NotificationFilter.Invite, caller.DisplayName + " invites you to " + (activity.Text ?? activity.ActivityType), activity);
+                }
+            }
+            mailInvitation(mailed, message, "\"" + (activity.Text ?? activity.ActivityType) + "\" in " + activity.To.FeedName);
         }
 
+        /// <summary>
+        /// The invitations to the activity, each with its account.
+        /// </summary>
         public List<Invite> ListInvites(Activity activity)
         {
-            throw new NotImplementedException();
+            lock (_database.SyncRoot)
+            {
+                return _database.ActivityInvites.Where(x => x.Item1 == activity.Id).Select(x => new Invite { Account = new AccountManager(_database).GetAccount(x.Item2) }).ToList();
+            }
         }
     }
 }

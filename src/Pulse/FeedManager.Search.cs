@@ -42,11 +42,6 @@ namespace Pulse
         {
             throw new NotImplementedException();
         }
-
-        public IEnumerable<ListSummary> ListListFollowersForPhrase(string phrase)
-        {
-            throw new NotImplementedException();
-        }
     }
 
     public class PageFollowerStats

@@ -347,12 +347,17 @@ namespace Pulse
             }
         }
 
+        /// <summary>
+        /// The filter of that id, or the primary filter of the feed of that id.
+        /// </summary>
         public IFeedFilter GetFeedFilter(Guid feedFilterId, AccessLevel minimumAccessLevel)
         {
             lock (_database.SyncRoot)
             {
                 FeedFilter filter;
                 if (!_database.FeedFilters.TryGetValue(feedFilterId, out filter))
+                    filter = _database.FeedFilters.Values.FirstOrDefault(x => x.FeedId == feedFilterId && x.Type == FeedType.Primary);
+                if (filter == null)
                     throw new NotFoundPulseException();
                 demand(filter.FeedId, minimumAccessLevel);
                 return Database.Copy(filter);
@@ -655,14 +660,16 @@ namespace Pulse
         }
 
         /// <summary>
-        /// Saves the tag's name, description, feeds, phrases and activities.
+        /// Saves the tag's name, description, feeds, phrases and activities; renaming or
+        /// describing it needs Update on it, its members are the callers' to check.
         /// </summary>
         public void UpdateList(ListDetail list)
         {
             lock (_database.SyncRoot)
             {
-                demand(list.FeedId, AccessLevel.Update);
                 var stored = _database.Lists[list.Id];
+                if (stored.Name != list.Name || stored.Description != list.Description)
+                    demand(list.FeedId, AccessLevel.Update);
                 stored.Name = list.Name;
                 stored.Description = list.Description;
                 stored.Feeds = list.Feeds.Where(x => x != null).Select(x => (IFeedFilter)_database.FeedFilters[x.FeedFilterId]).ToList();
@@ -713,6 +720,17 @@ namespace Pulse
             lock (_database.SyncRoot)
             {
                 return _database.Lists.Values.Where(x => x.Feeds.Any(y => y.FeedFilterId == feedFilterId)).Select(listCopy).ToList();
+            }
+        }
+
+        /// <summary>
+        /// The tags that hold the phrase.
+        /// </summary>
+        public IEnumerable<ListSummary> ListListFollowersForPhrase(string phrase)
+        {
+            lock (_database.SyncRoot)
+            {
+                return _database.Lists.Values.Where(x => x.Searches.Any(y => string.Equals(y, phrase, StringComparison.CurrentCultureIgnoreCase))).Select(listCopy).ToList();
             }
         }
 

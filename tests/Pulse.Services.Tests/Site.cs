@@ -84,6 +84,14 @@ namespace Pulse.Services.Tests
         }
 
         /// <summary>
+        /// The name of the tag's parent tag, or null.
+        /// </summary>
+        public string TagParent(string name)
+        {
+            return _host.TagParent(name);
+        }
+
+        /// <summary>
         /// The default language of the user whose login name is given.
         /// </summary>
         public string Language(string userName)
@@ -135,6 +143,12 @@ namespace Pulse.Services.Tests
         public string Setting(string name)
         {
             return Convert.ToString(typeof(Settings).GetProperty(name).GetValue(Backend.Current.Settings.GetSettings()));
+        }
+
+        public string TagParent(string name)
+        {
+            var parent = Backend.Current.Feeds.GetListByName(name).ParentId;
+            return parent == null ? null : Backend.Current.Feeds.GetList(parent.Value).Name;
         }
 
         public string Language(string userName)
@@ -237,7 +251,7 @@ namespace Pulse.Services.Tests
             listener.Stop();
             _process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("python3",
                 "\"" + Path.Combine(root, "stubs", script) + "\" " + Port + string.Concat(arguments.Select(x => " \"" + x + "\""))) { UseShellExecute = false });
-            for (int i = 0; i < 100; i++)
+            for (int i = 0; i < 300; i++)
             {
                 try
                 {

@@ -43,6 +43,7 @@ namespace Pulse.Data
         internal readonly Dictionary<Tuple<Guid, Guid>, int> Votes = new Dictionary<Tuple<Guid, Guid>, int>();
         internal readonly List<Notification> Notifications = new List<Notification>();
         internal readonly Dictionary<Guid, PulseFile> Files = new Dictionary<Guid, PulseFile>();
+        internal readonly List<Tuple<Guid, Guid>> ActivityInvites = new List<Tuple<Guid, Guid>>();
         internal long Sequence;
         internal readonly Dictionary<Guid, FileSource> FileSources = new Dictionary<Guid, FileSource>();
         internal readonly Dictionary<string, CdnConfig> Cdns = new Dictionary<string, CdnConfig>(StringComparer.OrdinalIgnoreCase);
