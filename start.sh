@@ -8,9 +8,9 @@ PORT=${PORT:-8080}
 FASTCGI_PORT=${FASTCGI_PORT:-$((PORT + 1000))}
 RUN=${RUN_DIR:-/tmp/pulse-$PORT}
 
-if ! command -v fastcgi-mono-server4 >/dev/null || ! command -v nginx >/dev/null || ! command -v mono >/dev/null || ! command -v rabbitmq-server >/dev/null; then
+if ! command -v fastcgi-mono-server4 >/dev/null || ! command -v nginx >/dev/null || ! command -v mono >/dev/null || ! command -v rabbitmq-server >/dev/null || [ ! -e /usr/lib/libgdiplus.so ]; then
   apt-get update
-  DEBIAN_FRONTEND=noninteractive apt-get install -y mono-complete mono-fastcgi-server4 nginx rabbitmq-server
+  DEBIAN_FRONTEND=noninteractive apt-get install -y mono-complete mono-fastcgi-server4 nginx rabbitmq-server libgdiplus
 fi
 # The message broker that configuration/queue connects to.
 rabbitmqctl status >/dev/null 2>&1 || rabbitmq-server -detached

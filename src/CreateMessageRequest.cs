@@ -50,9 +50,11 @@ namespace Pulse.Services
                 }
             }
         }
+        Guid _conversationId;
+
         [JsonIgnore]
         [XmlElement("conversationId")]
-        public Guid _ConversationId { get; set; }
+        public Guid _ConversationId { get { return _conversationId; } set { _conversationId = value; _ConversationIdIsSpecified = true; } }
         [JsonIgnore]
         [XmlIgnore]
         public bool _ConversationIdIsSpecified { get; set; }

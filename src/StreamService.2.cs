@@ -28,6 +28,14 @@ namespace Pulse.Services
                 return null;
             }
 
+            if (Backend.Accounts.GetGroup(feedId) != null)
+            {
+                string groupContentType;
+                Stream groupImage = getImageStream(Guid.Empty, RestContext.Parameters["size"], () => null, out groupContentType);
+                Response.SetContentType(groupContentType);
+                return groupImage;
+            }
+
             IFeed feed = getEntity(feedId, AccessLevel.Get);
             IHasFeed stream = Backend.Feeds.GetStreamByFeed(feed.FeedId);
             DateTime modified;
@@ -575,6 +583,24 @@ namespace Pulse.Services
                 {
                     throw CreateException(PublicResourceStrings.GetString("NoRecipientErrorMessage"));
                 }
+                foreach (string url in request.To)
+                {
+                    Account recipient = Backend.Feeds.GetStreamByFeed(getEntityByUrl(url, AccessLevel.Get)) as Account;
+                    if (recipient == null)
+                    {
+                        throw CreateException("Unknown user: " + url);
+                    }
+                    if (recipient.Id == PulseContext.Current.SecurityContext.Account.Id)
+                    {
+                        throw CreateException(PublicResourceStrings.GetString("CannotSendMessagesToSelf"));
+                    }
+                    to.Add(recipient);
+                }
+
+                if (to.Count > 10)
+                {
+                    throw CreateException(PublicResourceStrings.GetString("DirectMessageParticipantLimitWarning"));
+                }
                 if (request.Text == null)
                 {
                     conversation = Backend.Feeds.GetConversation(to, true);
@@ -584,24 +610,6 @@ namespace Pulse.Services
                     if (string.IsNullOrWhiteSpace(request.Text))
                     {
                         throw CreateException(PublicResourceStrings.GetString("TheMessageCannotBeBlank"));
-                    }
-                    foreach (string url in request.To)
-                    {
-                        Account recipient = Backend.Feeds.GetStreamByFeed(getEntityByUrl(url, AccessLevel.Get)) as Account;
-                        if (recipient == null)
-                        {
-                            throw CreateException("Unknown user: " + url);
-                        }
-                        if (recipient.Id == PulseContext.Current.SecurityContext.Account.Id)
-                        {
-                            throw CreateException(PublicResourceStrings.GetString("CannotSendMessagesToSelf"));
-                        }
-                        to.Add(recipient);
-                    }
-
-                    if (to.Count > 10)
-                    {
-                        throw CreateException(PublicResourceStrings.GetString("DirectMessageParticipantLimitWarning"));
                     }
                 }
                 if (request.Attachments == null)

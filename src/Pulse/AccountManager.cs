@@ -657,29 +657,74 @@ namespace Pulse
             }
         }
 
+        static bool contains(string text, string phrase)
+        {
+            return string.IsNullOrWhiteSpace(phrase) || (text != null && text.IndexOf(phrase.Trim(), StringComparison.CurrentCultureIgnoreCase) >= 0);
+        }
+
+        /// <summary>
+        /// The users whose name or e-mail address holds the phrase, by name; customers and
+        /// disabled users only when asked for.
+        /// </summary>
         public IEnumerable<UserAccount> FindUsers(string phrase, out int total, Guid? groupId, bool? includeCustomers, bool? includeDisabled, int? pageSize, int? page)
         {
-            throw new NotImplementedException();
+            lock (_database.SyncRoot)
+            {
+                var customers = _database.Members[DatabaseConstants.GroupIds.Customers];
+                var users = _database.Accounts.Values.OfType<UserAccount>()
+                                     .Where(x => contains(x.DisplayName, phrase) || contains(x.EmailAddress, phrase))
+                                     .Where(x => includeCustomers == true || !customers.Contains(x.Id))
+                                     .Where(x => includeDisabled == true || !x.Disabled)
+                                     .OrderBy(x => x.DisplayName).ToList();
+                total = users.Count;
+                if (pageSize != null)
+                    users = users.Skip((page ?? 0) * pageSize.Value).Take(pageSize.Value).ToList();
+                return users.Select(x => Database.Copy(x)).ToList();
+            }
         }
 
+        /// <summary>
+        /// The user's login name, or null.
+        /// </summary>
         public string GetUserNameByAccount(UserAccount account)
         {
-            throw new NotImplementedException();
+            return ListExternalSystemLinksForAccount(account.Id).Where(x => x.ExternalSystem == DatabaseConstants.ExternalSystems.AccountProviderName).Select(x => x.Key).FirstOrDefault();
         }
 
+        /// <summary>
+        /// The groups whose name holds the phrase, by name; Customers and All Users only when asked
+        /// for.
+        /// </summary>
         public IEnumerable<Group> FindGroups(string phrase, bool? includeCustomers, bool? includeAllUsers, bool? includeAnonymous)
         {
-            throw new NotImplementedException();
+            lock (_database.SyncRoot)
+            {
+                return _database.Groups.Values.Where(x => contains(x.Name, phrase))
+                                .Where(x => includeCustomers == true || x.Id != DatabaseConstants.GroupIds.Customers)
+                                .Where(x => includeAllUsers == true || x.Id != DatabaseConstants.GroupIds.AllUsers)
+                                .OrderBy(x => x.Name).Select(x => Database.Copy(x)).ToList();
+            }
         }
 
+        /// <summary>
+        /// True for a group linked to a directory group.
+        /// </summary>
         public bool IsGroupSynchronized(Group group)
         {
-            throw new NotImplementedException();
+            return ListExternalSystemLinksForGroup(group.Id).Count > 0;
         }
 
+        /// <summary>
+        /// The browsable systems whose name holds the phrase.
+        /// </summary>
         public IEnumerable<SystemAccount> FindSystems(string phrase, out int total)
         {
-            throw new NotImplementedException();
+            lock (_database.SyncRoot)
+            {
+                var systems = _database.Accounts.Values.OfType<SystemAccount>().Where(x => x.IsBrowsable && contains(x.Name, phrase)).OrderBy(x => x.Name).Select(x => Database.Copy(x)).ToList();
+                total = systems.Count;
+                return systems;
+            }
         }
 
         /// <summary>

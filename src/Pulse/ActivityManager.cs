@@ -519,9 +519,20 @@ namespace Pulse
             throw new NotImplementedException();
         }
 
+        /// <summary>
+        /// The readable questions whose text holds the phrase, newest first.
+        /// </summary>
         public IEnumerable<ActivitySummary> FindQuestions(string phrase)
         {
-            throw new NotImplementedException();
+            lock (_database.SyncRoot)
+            {
+                return _database.Activities.Values.OfType<QuestionActivity>().Where(x => ActivityCache.matches(x, phrase) && canRead(x)).OrderByDescending(x => x.Sequence)
+                                .Select(x => (QuestionActivity)copyOf(x)).Select(x => new QuestionActivitySummary
+                                {
+                                    Id = x.Id, To = x.To, ActivityType = x.ActivityType, Text = x.Text, PostedBy = x.PostedBy, PostedUtc = x.PostedUtc,
+                                    TotalLikes = x.TotalLikes, TotalComments = x.TotalComments, Lists = x.Lists, TotalAnswers = x.TotalAnswers
+                                }).ToList();
+            }
         }
 
         #endregion
@@ -829,14 +840,41 @@ namespace Pulse
             }
         }
 
-        public ActivitySet FindActivities(Account account, string phrase, Guid? feedFilterId = null)
+        /// <summary>
+        /// Whether the activity's text or title holds the phrase.
+        /// </summary>
+        internal static bool matches(Activity activity, string phrase)
         {
-            throw new NotImplementedException();
+            phrase = (phrase ?? "").Trim();
+            return (activity.Text != null && activity.Text.IndexOf(phrase, StringComparison.CurrentCultureIgnoreCase) >= 0) ||
+                   (activity is ShareArticleActivity && ((ShareArticleActivity)activity).Title != null &&
+                    ((ShareArticleActivity)activity).Title.IndexOf(phrase, StringComparison.CurrentCultureIgnoreCase) >= 0);
         }
 
+        /// <summary>
+        /// The first page of the readable activities that hold the phrase, in the filter when one
+        /// is given.
+        /// </summary>
+        public ActivitySet FindActivities(Account account, string phrase, Guid? feedFilterId = null)
+        {
+            lock (_database.SyncRoot)
+            {
+                var activities = feedFilterId == null ? topLevel : inFilter(_database.FeedFilters[feedFilterId.Value]);
+                return page(activities.Where(x => matches(x, phrase)), 0);
+            }
+        }
+
+        /// <summary>
+        /// The first page of the activities that hold the phrase among the caller's subscriptions
+        /// (on its own stream) or in the filter.
+        /// </summary>
         public ActivitySet FindSubscribedActivities(string phrase, Guid feedFilterId, bool isOwner, string view)
         {
-            throw new NotImplementedException();
+            lock (_database.SyncRoot)
+            {
+                var activities = isOwner ? fromSubscriptions(PulseContext.Current.SecurityContext.Account) : inFilter(_database.FeedFilters[feedFilterId]);
+                return page(activities.Where(x => matches(x, phrase)), 0);
+            }
         }
     }
 }

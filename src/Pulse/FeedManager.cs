@@ -278,7 +278,7 @@ namespace Pulse
 
         public IHasFeed GetStreamByFeed(IFeed feed)
         {
-            return GetStreamByFeed(feed.FeedId);
+            return feed == null ? null : GetStreamByFeed(feed.FeedId);
         }
 
         /// <summary>

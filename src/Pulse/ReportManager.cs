@@ -1,9 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Pulse.Data;
 
 namespace Pulse
 {
+    /// <summary>
+    /// Figures drawn from the activities.
+    /// </summary>
     public class ReportManager
     {
         readonly Database _database;
@@ -14,11 +18,19 @@ namespace Pulse
         }
 
         /// <summary>
-        /// The users who know most of the tag.
+        /// The users who posted most under the tag, most first.
         /// </summary>
         public IEnumerable<Expert> GetExpertsByTag(string tag)
         {
-            throw new NotImplementedException();
+            lock (_database.SyncRoot)
+            {
+                var list = _database.Lists.Values.FirstOrDefault(x => string.Equals(x.Name, tag, StringComparison.OrdinalIgnoreCase));
+                if (list == null)
+                    return new Expert[0];
+                var accounts = new AccountManager(_database);
+                return _database.Activities.Values.Where(x => list.Activities.Contains(x.Id)).GroupBy(x => x.PostedBy.Id).OrderByDescending(x => x.Count())
+                                .Select(x => accounts.GetAccount(x.Key) as UserAccount).Where(x => x != null).Select(x => new Expert { User = x }).ToList();
+            }
         }
     }
 

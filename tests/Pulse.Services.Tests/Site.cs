@@ -98,6 +98,14 @@ namespace Pulse.Services.Tests
         {
             return _host.Language(userName);
         }
+
+        /// <summary>
+        /// Links the group to a directory group, as the directory synchronization does.
+        /// </summary>
+        public void LinkGroup(string groupId)
+        {
+            _host.LinkGroup(groupId);
+        }
     }
 
     [Serializable]
@@ -155,6 +163,12 @@ namespace Pulse.Services.Tests
         {
             var account = (UserAccount)Backend.Current.Accounts.GetLinkedAccount(DatabaseConstants.ExternalSystems.AccountProviderName, userName, DatabaseConstants.AuthenticationProviders.Any);
             return account.Settings.DefaultLanguage;
+        }
+
+        public void LinkGroup(string groupId)
+        {
+            Backend.Current.Accounts.SetExternalSystemLinksForGroup(new Guid(groupId),
+                new List<Nordetra.Identity.Synchronization.ExternalSystemLink> { new Nordetra.Identity.Synchronization.ExternalSystemLink(DatabaseConstants.ExternalSystems.AccountProviderId, groupId, DatabaseConstants.AuthenticationProviders.Internal) });
         }
 
         public override object InitializeLifetimeService()

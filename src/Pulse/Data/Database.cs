@@ -44,6 +44,8 @@ namespace Pulse.Data
         internal readonly List<Notification> Notifications = new List<Notification>();
         internal readonly Dictionary<Guid, PulseFile> Files = new Dictionary<Guid, PulseFile>();
         internal readonly List<Tuple<Guid, Guid>> ActivityInvites = new List<Tuple<Guid, Guid>>();
+        internal readonly Dictionary<Guid, ConversationRow> Conversations = new Dictionary<Guid, ConversationRow>();
+        internal readonly List<DirectMessageItem> DirectMessages = new List<DirectMessageItem>();
         internal long Sequence;
         internal readonly Dictionary<Guid, FileSource> FileSources = new Dictionary<Guid, FileSource>();
         internal readonly Dictionary<string, CdnConfig> Cdns = new Dictionary<string, CdnConfig>(StringComparer.OrdinalIgnoreCase);
