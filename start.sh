@@ -17,7 +17,9 @@ rabbitmqctl status >/dev/null 2>&1 || rabbitmq-server -detached
 
 dotnet build src/Pulse.Services.csproj
 
-mkdir -p "$RUN"
+# The site's cache of images, videos and files, and the stand-in CDN's storage (web.config).
+mkdir -p "$RUN/cache" "$RUN/cdn"
+export PULSE_RUN_DIR="$RUN"
 sed -e "s#@PORT@#$PORT#g" -e "s#@FASTCGI_PORT@#$FASTCGI_PORT#g" -e "s#@WEB@#$ROOT/web#g" -e "s#@RUN@#$RUN#g" nginx.conf > "$RUN/nginx.conf"
 
 fastcgi-mono-server4 /applications=/services/public:"$ROOT/web" /socket=tcp:127.0.0.1:$FASTCGI_PORT > "$RUN/fastcgi.log" 2>&1 &

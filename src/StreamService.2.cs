@@ -260,11 +260,11 @@ namespace Pulse.Services
         {
             contentType = "image/jpeg";
 
-            var lastMod = new FileInfo(cacheFileNameJpeg).CreationTime;
+            var lastMod = new FileInfo(cacheFileNameJpeg).CreationTimeUtc;
 
             if (Request.GetIfModifiedSince().HasValue)
             {
-                if ((Request.GetIfModifiedSince().Value.ToUniversalTime() < lastMod) || (id == Guid.Empty))
+                if ((Request.GetIfModifiedSince().Value.ToUniversalTime() >= lastMod.AddTicks(-(lastMod.Ticks % TimeSpan.TicksPerSecond))) || (id == Guid.Empty))
                 {
                     Abort.NotModified();
                 }
@@ -284,11 +284,11 @@ namespace Pulse.Services
         private Stream writePng(Guid id, bool download, string cacheFileName, out string contentType)
         {
             contentType = "image/png";
-            var lastMod = new FileInfo(cacheFileName).CreationTime;
+            var lastMod = new FileInfo(cacheFileName).CreationTimeUtc;
 
             if (Request.GetIfModifiedSince().HasValue)
             {
-                if ((Request.GetIfModifiedSince().Value.ToUniversalTime() < lastMod) || (id == Guid.Empty))
+                if ((Request.GetIfModifiedSince().Value.ToUniversalTime() >= lastMod.AddTicks(-(lastMod.Ticks % TimeSpan.TicksPerSecond))) || (id == Guid.Empty))
                 {
                     Abort.NotModified();
                 }

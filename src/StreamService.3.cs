@@ -63,6 +63,9 @@ namespace Pulse.Services {
             catch (System.IO.FileFormatException) {
                 throw CreateException("Unable to read image data", System.Net.HttpStatusCode.UnsupportedMediaType);
             }
+            catch (ArgumentException) {
+                throw CreateException("Unable to read image data", System.Net.HttpStatusCode.UnsupportedMediaType);
+            }
         }
 
         [RestOperation(HttpMethod = RestOperationContext.Get, UriTemplate = "/feedsource/crmfields?username={username}" +

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Net;
 using System.Text.RegularExpressions;
 using System.Web;
-using System.Windows.Media.Imaging;
 using Nordetra;
 using Nordetra.Scheduling;
 using Nordetra.Scheduling.Data;
@@ -48,7 +47,7 @@ namespace Pulse.Services
             {
                 if (responseMsg != null)
                 {
-                    video = Backend.Current.Feeds.GetVideo(responseMsg.JobId, 0, 0, "Video_Original");
+                    video = Backend.Current.Feeds.GetVideo(responseMsg.JobId, 0, 0, VideoType.Original.ToString());
                     if (video == null)
                     {
                         throw new Exception(string.Format("Could not find original video with Id='{0}'", responseMsg.JobId));
@@ -236,12 +235,14 @@ namespace Pulse.Services
 
                     var file = System.IO.File.OpenRead(n);
 
-                    end = end ?? file.Length;
-                    Response.Headers.Add("Content-Length", (end - start).ToString());
+                    // Both ends are inclusive; "bytes=-N" asks for the last N bytes.
+                    long last = start == null ? file.Length - 1 : Math.Min(end ?? file.Length - 1, file.Length - 1);
+                    start = start ?? Math.Max(0, file.Length - end.Value);
+                    Response.Headers.Add("Content-Length", (last - start + 1).ToString());
 
-                    Response.Headers.Add("Content-Range", String.Format("bytes {0}-{1}/{2}", start, Math.Min((long)end.Value, (long)v.ContentLength-1), v.ContentLength));
+                    Response.Headers.Add("Content-Range", String.Format("bytes {0}-{1}/{2}", start, last, v.ContentLength));
 
-                    return new RangeStream(file, start.Value, end.Value);
+                    return new RangeStream(file, start.Value, last + 1);
                 }
                 else
                 {
@@ -491,7 +492,7 @@ namespace Pulse.Services
             {
                 try
                 {
-                    BitmapDecoder.Create(imageData, BitmapCreateOptions.IgnoreColorProfile, BitmapCacheOption.Default);
+                    System.Drawing.Image.FromStream(imageData, false, true).Dispose();
                     Guid id = Backend.Feeds.CreateImage(((MemoryStream) imageData).ToArray());
                     Response.Headers.Add("Location", createUrl("/" + streamId + "/images/" + id));
                     Response.StatusCode = HttpStatusCode.Created;
@@ -501,6 +502,10 @@ namespace Pulse.Services
                     throw CreateException("Unable to read image data", HttpStatusCode.UnsupportedMediaType);
                 }
                 catch (FileFormatException)
+                {
+                    throw CreateException("Unable to read image data", HttpStatusCode.UnsupportedMediaType);
+                }
+                catch (ArgumentException)
                 {
                     throw CreateException("Unable to read image data", HttpStatusCode.UnsupportedMediaType);
                 }

@@ -104,7 +104,7 @@ namespace Pulse
         }
 
         /// <param name="state">Always null in the callers.</param>
-        public AccessToken GetAccessToken(string clientId, UserAccount user, bool offlineAccess, object state)
+        public AccessToken GetAccessToken(string clientId, Account user, bool offlineAccess, object state)
         {
             var client = GetClient(clientId);
             if (client == null)

@@ -191,7 +191,7 @@ namespace Pulse
         /// </summary>
         public Guid ShareLink(string text, string link, string picture, Guid feedFilterId, string sourceId)
         {
-            return post(new ShareLinkActivity { Text = text, LinkUrl = link }, feedFilterId, "link");
+            return post(new ShareLinkActivity { Text = text, LinkUrl = link, ThumbnailId = picture == null ? null : feeds.CreateThumbnail(picture) }, feedFilterId, "link");
         }
 
         public Guid CreateQuestion(string text, string html, Guid feedFilterId)

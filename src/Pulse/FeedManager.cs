@@ -30,28 +30,30 @@ namespace Pulse
         /// control; others what the access list grants them or their groups, and, on a public
         /// stream, Read, Post and Subscribe when they may see public content. Whoever may see
         /// public content may also learn that a stream exists (ReadExempted); whoever may read it
-        /// sees all of it (FullView). A child feed is governed by its parent's list.
+        /// sees all of it (FullView). Anonymous callers (no account) may browse and view public
+        /// streams. A child feed is governed by its parent's list.
         /// </summary>
         AccessLevel levelOf(Guid feedId, Account account, List<PrincipalAccess> access = null)
         {
-            if (account == null)
-                return AccessLevel.None;
             lock (_database.SyncRoot)
             {
                 Feed feed;
                 if (!_database.Feeds.TryGetValue(feedId, out feed))
                     throw new NotFoundPulseException();
-                if (_database.Members[DatabaseConstants.GroupIds.Administrators].Contains(account.Id))
+                if (account != null && _database.Members[DatabaseConstants.GroupIds.Administrators].Contains(account.Id))
                     return AccessLevel.FullControl;
                 while (true)
                 {
-                    if (account.FeedId == feed.FeedId || feed.OwnerId == account.Id)
+                    if (account != null && (account.FeedId == feed.FeedId || feed.OwnerId == account.Id))
                         return AccessLevel.FullControl;
                     if (feed.ParentFeedId == null || _database.Access.ContainsKey(feed.FeedId))
                         break;
                     feed = _database.Feeds[feed.ParentFeedId.Value];
                 }
                 var entries = access ?? accessList(feed.FeedId);
+                // Anonymous callers may only look at public streams.
+                if (account == null)
+                    return isPublic(entries) ? AccessLevel.Guest : AccessLevel.None;
                 var level = entries.Where(x => x.Principal.Id == account.Id || isMember(account.Id, x.Principal.Id))
                                    .Aggregate(AccessLevel.None, (all, x) => all | x.Level);
                 bool canViewPublicContent = new AccountManager(_database).CanViewPublicContent(account.Id);

@@ -19,11 +19,12 @@ namespace Pulse
         public string QueueConnectionString { get; private set; }
 
         /// <summary>
-        /// A writable folder for the copies of images, videos and files that the site serves.
+        /// A writable folder for the copies of images, videos and files that the site serves; the
+        /// setting may name environment variables (%PULSE_RUN_DIR%).
         /// </summary>
         public string ImageCacheFolder
         {
-            get { return WebConfigurationManager.AppSettings["ImageCacheFolder"]; }
+            get { return System.Environment.ExpandEnvironmentVariables(WebConfigurationManager.AppSettings["ImageCacheFolder"]); }
         }
 
         /// <summary>

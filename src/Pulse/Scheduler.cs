@@ -4,7 +4,7 @@ using Pulse.Data;
 namespace Pulse
 {
     /// <summary>
-    /// The jobs for the worker.
+    /// The jobs for the worker, handed to it as they are scheduled.
     /// </summary>
     public class Scheduler
     {
@@ -17,7 +17,7 @@ namespace Pulse
 
         public void Schedule(Nordetra.Scheduling.Data.Task task)
         {
-            throw new NotImplementedException();
+            Nordetra.Scheduling.Worker.Take(task);
         }
     }
 }

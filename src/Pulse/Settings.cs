@@ -275,10 +275,7 @@ namespace Pulse
         /// <summary>
         /// A link that serves the private content for a while.
         /// </summary>
-        public virtual string GetSignedUrlForPrivateContent(string contentKey)
-        {
-            throw new NotImplementedException();
-        }
+        public abstract string GetSignedUrlForPrivateContent(string contentKey);
     }
 
     public class AmazonCdn : CdnConfig
@@ -291,5 +288,25 @@ namespace Pulse
         public string CloudFrontPrivateKey { get; set; }
         public string CloudFrontLinkExpirationAmount { get; set; }
         public string CloudFrontLinkExpirationUnit { get; set; }
+
+        /// <summary>
+        /// The CloudFront URL of the content, signed with a canned policy (RSA-SHA1 with the
+        /// key pair's PEM private key) that ends after the configured time.
+        /// </summary>
+        public override string GetSignedUrlForPrivateContent(string contentKey)
+        {
+            var units = new Dictionary<string, TimeSpan> { { "second", TimeSpan.FromSeconds(1) }, { "minute", TimeSpan.FromMinutes(1) }, { "hour", TimeSpan.FromHours(1) }, { "day", TimeSpan.FromDays(1) } };
+            var lifetime = TimeSpan.FromTicks(units[CloudFrontLinkExpirationUnit.ToLowerInvariant().TrimEnd('s')].Ticks * long.Parse(CloudFrontLinkExpirationAmount));
+            long expires = (long)(DateTime.UtcNow + lifetime - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds;
+            string resource = "https://" + CloudFrontDomainName + "/" + contentKey;
+            string policy = "{\"Statement\":[{\"Resource\":\"" + resource + "\",\"Condition\":{\"DateLessThan\":{\"AWS:EpochTime\":" + expires + "}}}]}";
+            var pem = System.Text.RegularExpressions.Regex.Match(CloudFrontPrivateKey, "-----BEGIN (RSA )?PRIVATE KEY-----([^-]*)-----END");
+            var der = Convert.FromBase64String(pem.Groups[2].Value);
+            using (var key = Mono.Security.Cryptography.PKCS8.PrivateKeyInfo.DecodeRSA(pem.Groups[1].Success ? der : new Mono.Security.Cryptography.PKCS8.PrivateKeyInfo(der).PrivateKey))
+            {
+                var signature = Convert.ToBase64String(key.SignData(System.Text.Encoding.UTF8.GetBytes(policy), System.Security.Cryptography.HashAlgorithmName.SHA1, System.Security.Cryptography.RSASignaturePadding.Pkcs1));
+                return resource + "?Expires=" + expires + "&Signature=" + signature.Replace('+', '-').Replace('=', '_').Replace('/', '~') + "&Key-Pair-Id=" + CloudFrontKeyPairId;
+            }
+        }
     }
 }

@@ -108,7 +108,10 @@ namespace Pulse.Services.Rest {
             // Determine type of request, we may expect a base64-encoded string of JSON/XML or a byte-stream (image POST, etc.).
 
             if (_requestType != null) {
-                if (contentType == "application/json") {
+                if (typeof(Stream).IsAssignableFrom(_requestType)) {
+                    request = getBinaryContent(requestMessage);
+                }
+                else if (contentType == "application/json") {
                     var jsonString = getTextContent(requestMessage);
                     if (_requestType != null) {
                         JsonSerializerSettings settings = new JsonSerializerSettings();

@@ -16,11 +16,6 @@ namespace Pulse.Services.Tests
         {
         }
 
-        string id(string cookie)
-        {
-            return (string)get("streams/my", cookie)["id"];
-        }
-
         string url(string cookie)
         {
             return "\"" + Base + "streams/" + id(cookie) + "\"";
@@ -34,12 +29,6 @@ namespace Pulse.Services.Tests
             var reply = post("streams/my/messages", json, cookie);
             Assert.Equal(201, reply.Status);
             return (string)JObject.Parse(reply.Body)["id"];
-        }
-
-        string created(Reply reply)
-        {
-            Assert.Equal(201, reply.Status);
-            return reply.Header("Location").Substring(Base.Length);
         }
 
         static IEnumerable<string> texts(JToken list)

@@ -19,6 +19,7 @@ namespace Pulse.Services.Tests
     {
         public const string AdminUser = "admin", AdminPassword = "test-password";
 
+        static readonly object creating = new object();
         readonly Host _host;
 
         /// <summary>
@@ -30,6 +31,10 @@ namespace Pulse.Services.Tests
         {
             Environment.SetEnvironmentVariable("PULSE_ADMIN_USER", AdminUser);
             Environment.SetEnvironmentVariable("PULSE_ADMIN_PASSWORD", AdminPassword);
+            string run = Path.Combine(Path.GetTempPath(), "pulse-tests");
+            Directory.CreateDirectory(Path.Combine(run, "cache"));
+            Directory.CreateDirectory(Path.Combine(run, "cdn"));
+            Environment.SetEnvironmentVariable("PULSE_RUN_DIR", run);
             string bin = Path.GetDirectoryName(new Uri(typeof(Site).Assembly.CodeBase).LocalPath), web = bin;
             while (!File.Exists(Path.Combine(web, "web", "Global.asax")))
                 web = Path.GetDirectoryName(web);
@@ -41,12 +46,22 @@ namespace Pulse.Services.Tests
             Root = web;
             foreach (var file in Directory.GetFiles(bin, "*.dll"))
                 File.Copy(file, Path.Combine(site, "bin", Path.GetFileName(file)));
-            _host = (Host)ApplicationHost.CreateApplicationHost(typeof(Host), "/services/public", site);
+            // Mono's remoting may fail when application domains are made at once.
+            lock (creating)
+                _host = (Host)ApplicationHost.CreateApplicationHost(typeof(Host), "/services/public", site);
         }
 
         public Reply Send(string method, string path, string contentType = null, string body = null, string accept = null, string cookie = null)
         {
             return _host.Send(method, path, contentType, body, accept, cookie);
+        }
+
+        /// <summary>
+        /// Sends the bytes with the content type and further headers ("Name: value").
+        /// </summary>
+        public Reply Send(string method, string path, byte[] body, string contentType, string cookie, params string[] headers)
+        {
+            return _host.Send(method, path, body, contentType, cookie, headers);
         }
 
         public Reply PostJson(string path, string json, string cookie = null)
@@ -105,6 +120,22 @@ namespace Pulse.Services.Tests
         public void LinkGroup(string groupId)
         {
             _host.LinkGroup(groupId);
+        }
+
+        /// <summary>
+        /// A token of the Pulse Worker system, which the transcoder uses.
+        /// </summary>
+        public string WorkerToken()
+        {
+            return _host.WorkerToken();
+        }
+
+        /// <summary>
+        /// The video's processing status, and whether it has a thumbnail.
+        /// </summary>
+        public string VideoState(string videoId)
+        {
+            return _host.VideoState(videoId);
         }
     }
 
@@ -165,6 +196,18 @@ namespace Pulse.Services.Tests
             return account.Settings.DefaultLanguage;
         }
 
+        public string WorkerToken()
+        {
+            return Backend.Current.Access.GetAccessToken("3f0c8a52-7d1e-4b6a-9e35-2c41d8f0b7a9", Backend.Current.Accounts.GetAccount(DatabaseConstants.AccountIds.PulseWorker), true, null).Value;
+        }
+
+        public string VideoState(string videoId)
+        {
+            var flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public;
+            var video = ((System.Collections.IDictionary)typeof(Database).GetField("Videos", flags).GetValue(Backend.Current.Database))[new Guid(videoId)];
+            return video.GetType().GetField("Status").GetValue(video) + " " + (video.GetType().GetField("ThumbImageId").GetValue(video) != null);
+        }
+
         public void LinkGroup(string groupId)
         {
             Backend.Current.Accounts.SetExternalSystemLinksForGroup(new Guid(groupId),
@@ -178,8 +221,13 @@ namespace Pulse.Services.Tests
 
         public Reply Send(string method, string path, string contentType, string body, string accept, string cookie)
         {
+            return Send(method, path, body == null ? null : Encoding.UTF8.GetBytes(body), contentType, cookie, accept == null ? new string[0] : new[] { "Accept: " + accept });
+        }
+
+        public Reply Send(string method, string path, byte[] body, string contentType, string cookie, string[] headers)
+        {
             var parts = path.Split(new[] { '?' }, 2);
-            var request = new Request(parts[0], parts.Length > 1 ? parts[1] : "", method, contentType, body == null ? null : Encoding.UTF8.GetBytes(body), accept, cookie);
+            var request = new Request(parts[0], parts.Length > 1 ? parts[1] : "", method, contentType, body, cookie, headers);
             HttpRuntime.ProcessRequest(request);
             request.Done.WaitOne();
             request.Reply.Data = request.Output.ToArray();
@@ -202,20 +250,26 @@ namespace Pulse.Services.Tests
 
     class Request : SimpleWorkerRequest
     {
-        readonly string _method, _contentType, _accept, _cookie;
+        readonly string _method, _contentType, _cookie;
+        readonly string[] _headers;
         readonly byte[] _body;
         public readonly MemoryStream Output = new MemoryStream();
         public readonly Reply Reply = new Reply();
         public readonly ManualResetEvent Done = new ManualResetEvent(false);
 
-        public Request(string page, string query, string method, string contentType, byte[] body, string accept, string cookie)
+        public Request(string page, string query, string method, string contentType, byte[] body, string cookie, string[] headers)
             : base(page, query, TextWriter.Null)
         {
             _method = method;
             _contentType = contentType;
             _body = body;
-            _accept = accept;
             _cookie = cookie;
+            _headers = headers;
+        }
+
+        string header(string name)
+        {
+            return _headers.Where(x => x.StartsWith(name + ": ", StringComparison.OrdinalIgnoreCase)).Select(x => x.Substring(name.Length + 2)).FirstOrDefault();
         }
 
         public override string GetHttpVerbName() { return _method; }
@@ -229,11 +283,13 @@ namespace Pulse.Services.Tests
                 case HeaderHost: return "127.0.0.1:8080";
                 case HeaderContentType: return _contentType;
                 case HeaderContentLength: return _body == null ? null : _body.Length.ToString();
-                case HeaderAccept: return _accept;
                 case HeaderCookie: return _cookie;
             }
-            return null;
+            return header(GetKnownRequestHeaderName(index));
         }
+
+        public override string GetUnknownRequestHeader(string name) { return header(name); }
+        public override string[][] GetUnknownRequestHeaders() { return _headers.Select(x => x.Split(new[] { ": " }, 2, StringSplitOptions.None)).Where(x => GetKnownRequestHeaderIndex(x[0]) < 0).ToArray(); }
 
         public override byte[] GetPreloadedEntityBody() { return _body; }
         public override int GetPreloadedEntityBodyLength() { return _body == null ? 0 : _body.Length; }

@@ -25,7 +25,7 @@ namespace Pulse.Services.Tests
     /// </summary>
     public abstract class StreamsSiteTests : IClassFixture<StreamsSite>
     {
-        protected const string Base = "http://127.0.0.1:8080/services/public/";
+        public const string Base = "http://127.0.0.1:8080/services/public/";
         protected readonly StreamsSite _streams;
         protected readonly Site _site;
         protected readonly string _admin, _user, _other;
@@ -48,6 +48,23 @@ namespace Pulse.Services.Tests
         {
             return JObject.Parse(_site.Send("GET", path, accept: "application/json", cookie: cookie).Body);
         }
+
+        /// <summary>
+        /// The path, under the site, of what a create answered with.
+        /// </summary>
+        protected static string created(Reply reply)
+        {
+            Assert.Equal(201, reply.Status);
+            return reply.Header("Location").Substring(Base.Length);
+        }
+
+        /// <summary>
+        /// The id of the stream of the user signed in with the cookie.
+        /// </summary>
+        protected string id(string cookie)
+        {
+            return (string)get("streams/my", cookie)["id"];
+        }
     }
 
     public class StreamTests : StreamsSiteTests
@@ -59,20 +76,6 @@ namespace Pulse.Services.Tests
         int status(string method, string path, string cookie)
         {
             return _site.Send(method, path, cookie: cookie).Status;
-        }
-
-        /// <summary>
-        /// The path, under the site, of the stream that a create answered with.
-        /// </summary>
-        static string created(Reply reply)
-        {
-            Assert.Equal(201, reply.Status);
-            return reply.Header("Location").Substring(Base.Length);
-        }
-
-        string idOf(string cookie)
-        {
-            return (string)get("streams/my", cookie)["id"];
         }
 
         [Fact]
@@ -111,7 +114,7 @@ namespace Pulse.Services.Tests
         [Fact]
         public void OnlyTheOwnerOrAnAdministratorChangesOrDeletesAStream()
         {
-            string page = created(post("streams/pages", "{\"name\":\"Projects\",\"security\":{\"accountAccess\":[{\"id\":\"" + idOf(_user) + "\",\"role\":\"Author\"}]}}", _user));
+            string page = created(post("streams/pages", "{\"name\":\"Projects\",\"security\":{\"accountAccess\":[{\"id\":\"" + id(_user) + "\",\"role\":\"Author\"}]}}", _user));
 
             Assert.Equal(403, status("GET", page, _other));
             Assert.Equal(403, post("streams/pages/" + page.Split('/').Last(), "{\"name\":\"Mine now\"}", _other).Status);
@@ -152,7 +155,7 @@ namespace Pulse.Services.Tests
         [Fact]
         public void PrivacyIsReplacedCheckedAndRequested()
         {
-            string user = idOf(_user), other = idOf(_other);
+            string user = id(_user), other = id(_other);
             string page = created(post("streams/pages", "{\"name\":\"Secret\",\"security\":{\"accountAccess\":[{\"id\":\"" + user + "\",\"role\":\"Author\"}]}}", _user));
             string check = "{\"users\":[\"" + Base + "streams/" + other + "\"],\"groups\":[\"" + Base + "streams/" + DatabaseConstants.GroupIds.Employees + "\"]}";
 
@@ -172,7 +175,7 @@ namespace Pulse.Services.Tests
         [Fact]
         public void FollowingStreamsAndPhrasesIsListedAndUndone()
         {
-            string user = idOf(_user);
+            string user = id(_user);
             string page = created(post("streams/pages", "{\"name\":\"Marketing\"}", _user));
             Func<string, string> follow = body => post("streams/my/subscriptions", body, _other).Body;
 
@@ -188,7 +191,7 @@ namespace Pulse.Services.Tests
             Assert.Equal(new[] { "Marketing" }, pages);
             Assert.Equal(new[] { (string)get("streams/my", _other)["name"] }, followers);
             Assert.Empty(get("streams/my/subscriptions?type=user", _other)["streams"]);
-            Assert.Equal("{\"error\":{\"message\":\"You may not modify your subscription to yourself.\"}}", follow("{\"url\":\"" + Base + "streams/" + idOf(_other) + "/activities\",\"isSubscribed\":false}"));
+            Assert.Equal("{\"error\":{\"message\":\"You may not modify your subscription to yourself.\"}}", follow("{\"url\":\"" + Base + "streams/" + id(_other) + "/activities\",\"isSubscribed\":false}"));
             Assert.Equal("{\"error\":{\"message\":\"The subscription URL was not found.\"}}", follow("{\"url\":\"http://elsewhere.example/x\",\"isSubscribed\":true}"));
         }
 
@@ -209,7 +212,7 @@ namespace Pulse.Services.Tests
             Assert.Equal(404, post("streams/" + cy + "/invite", "{\"resend\":false}", _admin).Status);
             Assert.Equal(403, post("streams/invites", "{\"profile\":{\"emailAddress\":\"dd@example.com\"}}", _user).Status);
 
-            string other = idOf(_other);
+            string other = id(_other);
             Assert.Equal(200, post("streams/" + other + "/status", "{\"enabled\":false}", _admin).Status);
             Assert.Equal(401, status("GET", "streams/my", _other));
             Assert.Equal(403, post("streams/" + other + "/status", "{\"enabled\":true}", _user).Status);
@@ -226,7 +229,7 @@ namespace Pulse.Services.Tests
         [Fact]
         public void NotificationAndLanguageSettingsAreTheUsersOwn()
         {
-            string other = idOf(_other);
+            string other = id(_other);
             var before = get("streams/my/settings/notification", _other)["notificationSetting"];
 
             Assert.Equal(200, post("streams/my/settings/notification", "{\"notificationSetting\":{\"commentDisabled\":true,\"directMessageDisabled\":true}}", _other).Status);
@@ -243,9 +246,9 @@ namespace Pulse.Services.Tests
         [Fact]
         public void AStreamInvitationReachesUsersGroupMembersAndNewCustomers()
         {
-            string page = created(post("streams/pages", "{\"name\":\"Launch\",\"security\":{\"accountAccess\":[{\"id\":\"" + idOf(_user) + "\",\"role\":\"Author\"}]}}", _user));
+            string page = created(post("streams/pages", "{\"name\":\"Launch\",\"security\":{\"accountAccess\":[{\"id\":\"" + id(_user) + "\",\"role\":\"Author\"}]}}", _user));
             string group = _site.PostJson("access/groups", "{\"name\":\"Launch crew\"}", _admin).Header("Location").Substring(Base.Length);
-            _site.PostJson(group, "{\"name\":\"Launch crew\",\"users\":[\"" + idOf(_other) + "\"]}", _admin);
+            _site.PostJson(group, "{\"name\":\"Launch crew\",\"users\":[\"" + id(_other) + "\"]}", _admin);
             int mails = _streams.Mail.Messages.Length;
 
             Assert.Equal(200, post(page + "/invites", "{\"groups\":[\"" + Base + "streams/" + group.Split('/').Last() + "\"],\"personalMessage\":\"Join the launch\"}", _user).Status);

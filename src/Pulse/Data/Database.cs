@@ -43,6 +43,10 @@ namespace Pulse.Data
         internal readonly Dictionary<Tuple<Guid, Guid>, int> Votes = new Dictionary<Tuple<Guid, Guid>, int>();
         internal readonly List<Notification> Notifications = new List<Notification>();
         internal readonly Dictionary<Guid, PulseFile> Files = new Dictionary<Guid, PulseFile>();
+        internal readonly Dictionary<Guid, List<Guid>> FileVersions = new Dictionary<Guid, List<Guid>>();
+        internal readonly Dictionary<Guid, BlobRow> Blobs = new Dictionary<Guid, BlobRow>();
+        internal readonly Dictionary<Guid, Guid> Avatars = new Dictionary<Guid, Guid>();
+        internal readonly Dictionary<Guid, VideoItem> Videos = new Dictionary<Guid, VideoItem>();
         internal readonly List<Tuple<Guid, Guid>> ActivityInvites = new List<Tuple<Guid, Guid>>();
         internal readonly Dictionary<Guid, ConversationRow> Conversations = new Dictionary<Guid, ConversationRow>();
         internal readonly List<DirectMessageItem> DirectMessages = new List<DirectMessageItem>();

@@ -29,7 +29,8 @@ namespace Pulse.Data
         Tgp,
         MP4V,
         Flv,
-        Mp4h
+        Mp4h,
+        Mp4
     }
 
     /// <summary>
@@ -63,9 +64,14 @@ namespace Pulse.Data
 
     public static class OutputFormatExtensions
     {
+        /// <summary>
+        /// The version a video output is stored as; a feed image is no version.
+        /// </summary>
         public static VideoType ToVideoType(this OutputFormat format)
         {
-            throw new NotImplementedException();
+            if (format != OutputFormat.Mp4)
+                throw new ArgumentOutOfRangeException("format");
+            return VideoType.Mp4;
         }
     }
 }

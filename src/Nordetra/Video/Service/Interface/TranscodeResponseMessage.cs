@@ -28,9 +28,24 @@ namespace Nordetra.Video.Service.Interface
         public string FilePath { get; set; }
         public string ErrorMessage { get; set; }
 
+        /// <summary>
+        /// The message, its file (base64 "data") written into the folder as FilePath; null for
+        /// an empty body.
+        /// </summary>
         public static TranscodeResponseMessage ReadFrom(JsonReader reader, string folder)
         {
-            throw new NotImplementedException();
+            if (!reader.Read())
+                return null;
+            var json = Newtonsoft.Json.Linq.JObject.Load(reader);
+            var message = json.ToObject<TranscodeResponseMessage>();
+            message.FilePath = null;
+            var data = (string)json["data"];
+            if (data != null)
+            {
+                message.FilePath = System.IO.Path.Combine(folder, Guid.NewGuid() + System.IO.Path.GetExtension(message.FileName));
+                System.IO.File.WriteAllBytes(message.FilePath, Convert.FromBase64String(data));
+            }
+            return message;
         }
     }
 }
