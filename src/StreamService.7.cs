@@ -499,9 +499,9 @@ namespace Pulse.Services
 			var id = Guid.Empty;
 			var tagIdsListInString = "";
 
-			// A task filter of "everything" is passed on as an empty string; any other value is
-			// passed lower-cased.
-			var taskFilter = RestContext.Parameters["task-filter"].ToString().ToLower();
+			// A task filter of "everything", also when none is given, is passed on as an empty
+			// string; any other value is passed lower-cased.
+			var taskFilter = (RestContext.Parameters["task-filter"] ?? "everything").ToLower();
 
 			// With no tagIds parameter the tag list is an empty string.
 			if (RestContext.Parameters["tagIds"] != null)

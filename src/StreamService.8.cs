@@ -223,6 +223,8 @@ namespace Pulse.Services
             {
                 taskfilterstring = RestContext.Parameters["taskfilter"];
             }
+            TaskFilter taskFilter;
+            Enum.TryParse(taskfilterstring, true, out taskFilter);
 
             if (resolveEntityId(RestContext.Parameters["stream-id"], out streamId))
             {
@@ -253,16 +255,16 @@ namespace Pulse.Services
 
                     if (string.Compare(view, "personal", ignoreCase: true) == 0)
                     {
-                        activities = this.Backend.Activities.Cache.ListMyActivitiesFromSubscriptions(activityfiltertype, QuestionsActivityView.Recent, TaskFilter.None, max);
+                        activities = this.Backend.Activities.Cache.ListMyActivitiesFromSubscriptions(activityfiltertype, QuestionsActivityView.Recent, taskFilter, max);
                     }
                     else if (string.Compare(view, "timeline", ignoreCase: true) == 0)
                     {
-                        activities = this.Backend.Activities.Cache.ListFeedActivities(PulseContext.Current.FeedContext.MyFeed, activityfiltertype, QuestionsActivityView.Recent, TaskFilter.None, max);
+                        activities = this.Backend.Activities.Cache.ListFeedActivities(PulseContext.Current.FeedContext.MyFeed, activityfiltertype, QuestionsActivityView.Recent, taskFilter, max);
                     }
                     else if (string.Compare(view, "mentions", ignoreCase: true) == 0)
                     {
                         var account = (Account)this.Backend.Feeds.GetStreamByFeed(stream);
-                        activities = this.Backend.Activities.Cache.ListActivitiesFromMentions(account, activityfiltertype, TaskFilter.None, max);
+                        activities = this.Backend.Activities.Cache.ListActivitiesFromMentions(account, activityfiltertype, taskFilter, max);
                     }
                     else if (string.Compare(view, "topnews", ignoreCase: true) == 0)
                     {
@@ -273,7 +275,7 @@ namespace Pulse.Services
                     {
                         // show read later stories.
                         var feed = this.Backend.Feeds.GetFeedFilter(stream, FeedType.GeneratedSaveForLater);
-                        activities = this.Backend.Activities.Cache.ListFeedActivities(feed, activityfiltertype, QuestionsActivityView.Recent, TaskFilter.None, max);
+                        activities = this.Backend.Activities.Cache.ListFeedActivities(feed, activityfiltertype, QuestionsActivityView.Recent, taskFilter, max);
                     }
                     else
                     {
@@ -292,7 +294,7 @@ namespace Pulse.Services
                             }
 
                             var customFeedView = this.Backend.Feeds.GetFeedView(feedViewId);
-                            activities = this.Backend.Activities.Cache.ListActivitiesFromFeedView(customFeedView, activityfiltertype, TaskFilter.None, max);
+                            activities = this.Backend.Activities.Cache.ListActivitiesFromFeedView(customFeedView, activityfiltertype, taskFilter, max);
                         }
                     }
                 }
@@ -303,13 +305,13 @@ namespace Pulse.Services
                         if (stream.EntityTypeId == Pulse.Data.DatabaseConstants.EntityTypes.Tag)
                         {
                             var list = this.Backend.Feeds.GetStreamByFeed(stream);
-                            activities = this.Backend.Activities.Cache.ListListActivities((ListSummary)list, activityfiltertype, QuestionsActivityView.Recent, TaskFilter.None, max);
+                            activities = this.Backend.Activities.Cache.ListListActivities((ListSummary)list, activityfiltertype, QuestionsActivityView.Recent, taskFilter, max);
                         }
                         else
                         {
                             // access other user's, non-group, non-tag streams.
                             var feed = this.Backend.Feeds.GetPrimaryFeedFilter(stream);
-                            activities = this.Backend.Activities.Cache.ListFeedActivities(feed, activityfiltertype, QuestionsActivityView.Recent, TaskFilter.None, max);
+                            activities = this.Backend.Activities.Cache.ListFeedActivities(feed, activityfiltertype, QuestionsActivityView.Recent, taskFilter, max);
                         }
                     }
                     catch (Nordetra.Data.ItemNotFoundException)

@@ -47,7 +47,7 @@ namespace Pulse.Services
             task.CompletionOrder = taskDescription.Ordered ? Pulse.Apps.Tasks.CompletionOrder.ordered : Pulse.Apps.Tasks.CompletionOrder.unordered;
             task.Indent = taskDescription.Indent;
             
-            if (taskDescription.After != null)
+            if (!string.IsNullOrEmpty(taskDescription.After))
             {
                 var afterTask = getTaskByUrl(taskDescription.After);
 
@@ -112,7 +112,7 @@ namespace Pulse.Services
             }
             else
             {
-                to = new Guid(assignmentDescription.To.Id);
+                to = Backend.Accounts.GetAccountByFeed(new Guid(assignmentDescription.To.Id)).Id;
             }
 
             var to_ac = this.Backend.Accounts.GetAccount(to);
@@ -171,8 +171,6 @@ namespace Pulse.Services
         [RestOperation(Method = "POST", Uri = "/tasks/{task-id}/assignments/{assignment-id}")]
         public TaskAssignmentDescription UpdateTaskAssignment(TaskAssignmentDescription assignmentDescription)
         {
-            assignmentDescription.Id = Guid.NewGuid();
-
             var task = this.Backend.Tasks.GetTask(new Guid(RestOperationContext.Current.Parameters["task-id"]));
             if (task == null)
                 Abort.NotFound();
@@ -200,12 +198,13 @@ namespace Pulse.Services
             }
             else
             {
-                to = new Guid(assignmentDescription.To.Id);
+                to = Backend.Accounts.GetAccountByFeed(new Guid(assignmentDescription.To.Id)).Id;
             }
 
             var assignment = this.Backend.Tasks.GetAssignment(task, new Guid(RestOperationContext.Current.Parameters["assignment-id"]));
             if (assignment == null)
                 Abort.NotFound();
+            assignmentDescription.Id = assignment.Id;
 
 
             this.Backend.Tasks.UpdateAssignment(new Pulse.Apps.Tasks.TaskAssignment(
@@ -295,20 +294,22 @@ namespace Pulse.Services
         }
 
         [RestOperation(Method="GET", Uri="/tasks?after={after}&pageSize={pageSize}")]
-        public TaskQueryResults QueryTasks(TaskDescription taskDescripton)
+        public TaskQueryResults QueryTasks()
         {
             var task = Backend.Tasks;
 
             var filter = Guid.Empty;
+            int pageSize = int.Parse(RestOperationContext.Current.Parameters["pageSize"] ?? "20");
 
             var tasks = task.ListTasksByProject(
                 projectId: filter,
-                after: RestOperationContext.Current.Parameters["after"] != null ? new Guid(RestOperationContext.Current.Parameters["after"].ToString()) : (Guid?)null);
+                after: RestOperationContext.Current.Parameters["after"] != null ? new Guid(RestOperationContext.Current.Parameters["after"].ToString()) : (Guid?)null,
+                pageSize: pageSize);
 
             return new TaskQueryResults()
             {
                 Tasks = (from x in tasks select toDescription(x)).ToArray(),
-                Next = tasks.Count() == 0 ? null : createUrl("/tasks?after=" + tasks.Last().Id)
+                Next = tasks.Count() == 0 ? null : createUrl("/tasks?after=" + tasks.Last().Id + "&pageSize=" + pageSize)
             };
         }
 
@@ -362,7 +363,7 @@ namespace Pulse.Services
                 Backend.Tasks.MoveTaskAfter(task, afterTask);
             }
 
-            return taskDescription;
+            return toDescription(task);
         }
 
         #endregion

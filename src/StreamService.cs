@@ -131,7 +131,7 @@ namespace Pulse.Services
 		    return null;
 		}
 
-		[RestOperationAttribute(Method = "GET", Uri = "/{stream-id}")]
+		[RestOperationAttribute(Method = "GET", Uri = "/{stream-id}", Priority = -1)]
 		public GetStreamResponse GetStream()
 		{
 			Guid guid;

@@ -278,7 +278,12 @@ namespace Pulse
 
     public enum TaskFilter
     {
-        None
+        None,
+        AssignedToMe,
+        AssignedByMe,
+        Completed,
+        Incomplete,
+        Overdue
     }
 
     public enum AccountRelatedActivityType

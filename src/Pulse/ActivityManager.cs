@@ -80,6 +80,9 @@ namespace Pulse
                 answer.TotalVotes = votes.Sum(x => x.Value);
                 answer.CurrentAccountVote = votes.Where(x => x.Key.Item2 == caller.Id).Select(x => x.Value).FirstOrDefault();
             }
+            var task = copy as TaskActivity;
+            if (task != null)
+                task.ActivityAssignments = task.ActivityAssignments.Select(x => Database.Copy(x)).ToList();
             var share = copy as ShareActivity;
             if (share != null && share.ParentId != null)
                 share.Parent = (TopLevelActivity)copyOf(_database.Activities[share.ParentId.Value], false);
@@ -206,7 +209,7 @@ namespace Pulse
 
         public Guid ShareTask(string title, string text, Importance importance, DateTime? dueUtc, Guid feedFilterId, Guid? activityStreamId, string sourceId)
         {
-            throw new NotImplementedException();
+            return post(new TaskActivity { Title = title, Text = text, Importance = importance, DueUtc = dueUtc, ActivityAssignments = new List<ActivityAssignmentItem>() }, feedFilterId, "task");
         }
 
         /// <summary>
@@ -489,34 +492,124 @@ namespace Pulse
             }
         }
 
+        /// <summary>
+        /// The stored task the caller may read.
+        /// </summary>
+        TaskActivity readableTask(Guid activityId)
+        {
+            var task = readable(activityId) as TaskActivity;
+            if (task == null)
+                throw new NotFoundPulseException("The activity is not a task.");
+            return task;
+        }
+
+        /// <summary>
+        /// Assigns the task to those of the accounts it is not assigned to yet, and tells them.
+        /// </summary>
         public void CreateActivityAssignments(TaskActivity task, Account assignedBy, DateTime assignedUtc, List<Account> assignedTo)
         {
-            throw new NotImplementedException();
+            lock (_database.SyncRoot)
+            {
+                var stored = readableTask(task.Id);
+                foreach (var account in assignedTo.Where(x => !stored.ActivityAssignments.Any(y => y.AssignedToAccountId == x.Id)).ToList())
+                {
+                    stored.ActivityAssignments.Add(new ActivityAssignmentItem { Id = Guid.NewGuid(), AssignedToAccountId = account.Id, AssignedToAccount = Database.Copy(account), AssignedByAccount = Database.Copy(assignedBy) });
+                    if (account.Id != caller.Id)
+                        notify(account.Id, NotificationFilter.Task, assignedBy.DisplayName + " assigned you " + (stored.Title ?? stored.Text), stored);
+                }
+            }
         }
 
         public IEnumerable<ActivityAssignmentItem> ListActivityAssignments(Guid activityId)
         {
-            throw new NotImplementedException();
+            lock (_database.SyncRoot)
+            {
+                return ((TaskActivity)copyOf(readableTask(activityId), false)).ActivityAssignments;
+            }
         }
 
+        /// <summary>
+        /// The account accepts or declines its assignment to the task.
+        /// </summary>
         public void UpdateActivityAssignment(Guid activityId, Guid accountId, bool accepted)
         {
-            throw new NotImplementedException();
+            lock (_database.SyncRoot)
+            {
+                var assignment = readableTask(activityId).ActivityAssignments.FirstOrDefault(x => x.AssignedToAccountId == accountId);
+                if (assignment == null)
+                    throw new NotFoundPulseException("You are not assigned to this task.");
+                assignment.Accepted = accepted;
+            }
         }
 
         public void DeleteActivityAssignment(Guid assignmentId, Guid activityId, Account assignedTo)
         {
-            throw new NotImplementedException();
+            lock (_database.SyncRoot)
+            {
+                readableTask(activityId).ActivityAssignments.RemoveAll(x => x.Id == assignmentId);
+            }
         }
 
+        /// <summary>
+        /// Marks the task done by the account (unless it is done already), or not done.
+        /// </summary>
         public void UpdateActivityTask(Guid activityId, Guid accountId, bool completed)
         {
-            throw new NotImplementedException();
+            lock (_database.SyncRoot)
+            {
+                var task = readableTask(activityId);
+                if (!completed)
+                {
+                    task.CompletedUtc = null;
+                    task.CompletedBy = null;
+                }
+                else if (task.CompletedUtc == null)
+                {
+                    task.CompletedUtc = DateTime.UtcNow;
+                    task.CompletedBy = new AccountManager(_database).GetAccount(accountId);
+                }
+            }
         }
 
+        /// <summary>
+        /// Whether the task is in the filter's state for the account.
+        /// </summary>
+        internal static bool matches(TaskActivity task, TaskFilter filter, Guid accountId)
+        {
+            switch (filter)
+            {
+                case TaskFilter.AssignedToMe: return task.ActivityAssignments.Any(x => x.AssignedToAccountId == accountId);
+                case TaskFilter.AssignedByMe: return task.PostedBy.Id == accountId;
+                case TaskFilter.Completed: return task.CompletedUtc != null;
+                case TaskFilter.Incomplete: return task.CompletedUtc == null;
+                case TaskFilter.Overdue: return task.CompletedUtc == null && task.DueUtc < DateTime.UtcNow;
+                default: return true;
+            }
+        }
+
+        /// <summary>
+        /// The share of done tasks, in percent, among the tasks the caller may read on the user's
+        /// stream (posted there or assigned to the user), under the tag or in the feed filter;
+        /// narrowed by the filter ("" for all) and to those with one of the tags (ids of the tags or
+        /// their streams, comma separated; "" for any).
+        /// </summary>
         public int GetTaskCompletionPercentage(Guid callerId, Guid? accountId, Guid? listId, Guid? feedFilterId, string taskFilter, string tagIds)
         {
-            throw new NotImplementedException();
+            var filter = taskFilter == "" ? TaskFilter.None : (TaskFilter)Enum.Parse(typeof(TaskFilter), taskFilter, true);
+            var ids = tagIds.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(x => new Guid(x)).ToList();
+            lock (_database.SyncRoot)
+            {
+                var tags = _database.Lists.Values.Where(x => ids.Contains(x.Id) || ids.Contains(x.FeedId)).Select(x => x.Activities).ToList();
+                var tasks = _database.Activities.Values.OfType<TaskActivity>().Where(x => canRead(x) && matches(x, filter, callerId) && (tags.Count == 0 || tags.Any(y => y.Contains(x.Id))));
+                if (accountId != null)
+                    tasks = tasks.Where(x => x.To.FeedId == _database.Accounts[accountId.Value].FeedId || x.ActivityAssignments.Any(y => y.AssignedToAccountId == accountId));
+                else if (listId != null)
+                    tasks = tasks.Where(x => _database.Lists[listId.Value].Activities.Contains(x.Id));
+                else
+                    tasks = Cache.inFilter(_database.FeedFilters[feedFilterId.Value]).OfType<TaskActivity>().Intersect(tasks);
+                var scope = tasks.ToList();
+                return scope.Count == 0 ? 0 : scope.Count(x => x.CompletedUtc != null) * 100 / scope.Count;
+            }
         }
 
         /// <summary>
@@ -745,6 +838,15 @@ namespace Pulse
         }
 
         /// <summary>
+        /// The tasks among the activities that are in the filter's state for the caller; all the
+        /// activities without a filter.
+        /// </summary>
+        static IEnumerable<Activity> tasksIn(IEnumerable<Activity> activities, TaskFilter filter)
+        {
+            return filter == TaskFilter.None ? activities : activities.OfType<TaskActivity>().Where(x => ActivityManager.matches(x, filter, PulseContext.Current.SecurityContext.Account.Id));
+        }
+
+        /// <summary>
         /// One page, newest first.
         /// </summary>
         ActivitySet page(IEnumerable<Activity> activities, int index)
@@ -760,7 +862,7 @@ namespace Pulse
         {
             lock (_database.SyncRoot)
             {
-                return page(fromSubscriptions(PulseContext.Current.SecurityContext.Account), max);
+                return page(tasksIn(fromSubscriptions(PulseContext.Current.SecurityContext.Account), taskFilter), max);
             }
         }
 
@@ -768,7 +870,7 @@ namespace Pulse
         {
             lock (_database.SyncRoot)
             {
-                return page(inFilter(feedFilter), max);
+                return page(tasksIn(inFilter(feedFilter), taskFilter), max);
             }
         }
 
@@ -781,7 +883,7 @@ namespace Pulse
             {
                 var parser = new TextMentionsParser();
                 var accounts = new AccountManager(_database);
-                return page(topLevel.Where(x => parser.GetMentions(x.Text, y => TextMentionsParser.GetUserAccount(y, accounts)).Any(y => y.Id == account.Id)), max);
+                return page(tasksIn(topLevel.Where(x => parser.GetMentions(x.Text, y => TextMentionsParser.GetUserAccount(y, accounts)).Any(y => y.Id == account.Id)), taskFilter), max);
             }
         }
 
@@ -802,7 +904,7 @@ namespace Pulse
         {
             lock (_database.SyncRoot)
             {
-                return page(inView(feedView), max);
+                return page(tasksIn(inView(feedView), taskFilter), max);
             }
         }
 
@@ -814,8 +916,8 @@ namespace Pulse
             lock (_database.SyncRoot)
             {
                 var stored = _database.Lists[list.Id];
-                return page(topLevel.Where(x => stored.Activities.Contains(x.Id) || stored.Feeds.Any(y => y.FeedFilterId == x.To.FeedFilterId) ||
-                                                stored.Searches.Any(y => x.Text != null && x.Text.IndexOf(y, StringComparison.CurrentCultureIgnoreCase) >= 0)), max);
+                return page(tasksIn(topLevel.Where(x => stored.Activities.Contains(x.Id) || stored.Feeds.Any(y => y.FeedFilterId == x.To.FeedFilterId) ||
+                                                        stored.Searches.Any(y => x.Text != null && x.Text.IndexOf(y, StringComparison.CurrentCultureIgnoreCase) >= 0)), taskFilter), max);
             }
         }
 

@@ -47,6 +47,9 @@ namespace Pulse.Data
         internal readonly Dictionary<Guid, BlobRow> Blobs = new Dictionary<Guid, BlobRow>();
         internal readonly Dictionary<Guid, Guid> Avatars = new Dictionary<Guid, Guid>();
         internal readonly Dictionary<Guid, VideoItem> Videos = new Dictionary<Guid, VideoItem>();
+        internal readonly List<Pulse.Apps.Tasks.Task> Tasks = new List<Pulse.Apps.Tasks.Task>();
+        internal readonly List<Pulse.Apps.Tasks.TaskAssignment> TaskAssignments = new List<Pulse.Apps.Tasks.TaskAssignment>();
+        internal readonly List<Pulse.Apps.Tasks.TaskResult> TaskResults = new List<Pulse.Apps.Tasks.TaskResult>();
         internal readonly List<Tuple<Guid, Guid>> ActivityInvites = new List<Tuple<Guid, Guid>>();
         internal readonly Dictionary<Guid, ConversationRow> Conversations = new Dictionary<Guid, ConversationRow>();
         internal readonly List<DirectMessageItem> DirectMessages = new List<DirectMessageItem>();
