@@ -24,7 +24,7 @@ namespace Nordetra.Scheduling
     public static class Worker
     {
         // The worker's client application, in App_Data/clients.json.
-        const string ClientId = "3f0c8a52-7d1e-4b6a-9e35-2c41d8f0b7a9";
+        public const string ClientId = "3f0c8a52-7d1e-4b6a-9e35-2c41d8f0b7a9";
 
         /// <summary>
         /// Runs the task in the background against the site that scheduled it.
@@ -40,7 +40,7 @@ namespace Nordetra.Scheduling
                     // Picked up a while after it is scheduled, as by the worker's polling.
                     Thread.Sleep(2000);
                     if (task.Type == (short)TaskType.PostEncode)
-                        encode(backend, site, ((ShareVideoActivity)backend.Database.Activities[task.ExtensionIds["ActivityId"]]).VideoId);
+                        encode(backend, site, videoOf(backend, task));
                     else
                         upload(backend, task);
                 }
@@ -49,6 +49,14 @@ namespace Nordetra.Scheduling
                     Diag.Utility.Trace(TraceEventType.Error, 12003, e, null, "Worker task {0} ({1}) failed.", task.Name, task.Id);
                 }
             });
+        }
+
+        /// <summary>
+        /// The video that the task's activity shares.
+        /// </summary>
+        static Guid videoOf(Backend backend, Nordetra.Scheduling.Data.Task task)
+        {
+            return ((ShareVideoActivity)backend.Database.Activities[task.ExtensionIds["ActivityId"]]).VideoId;
         }
 
         static void encode(Backend backend, string site, Guid videoId)
@@ -114,7 +122,7 @@ namespace Nordetra.Scheduling
             var database = backend.Database;
             Guid fileId;
             bool isFile = task.ExtensionIds.TryGetValue("FileId", out fileId);
-            VideoItem video = isFile ? null : database.Videos[((ShareVideoActivity)database.Activities[task.ExtensionIds["ActivityId"]]).VideoId];
+            VideoItem video = isFile ? null : database.Videos[videoOf(backend, task)];
             var cdn = backend.Settings.GetCdnConfigs().FirstOrDefault(x => !x.Disabled && (isFile ? x.ForDocument : x.ForVideo));
             if (cdn != null)
             {

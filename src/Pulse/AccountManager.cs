@@ -657,11 +657,6 @@ namespace Pulse
             }
         }
 
-        static bool contains(string text, string phrase)
-        {
-            return string.IsNullOrWhiteSpace(phrase) || (text != null && text.IndexOf(phrase.Trim(), StringComparison.CurrentCultureIgnoreCase) >= 0);
-        }
-
         /// <summary>
         /// The users whose name or e-mail address holds the phrase, by name; customers and
         /// disabled users only when asked for.
@@ -672,7 +667,7 @@ namespace Pulse
             {
                 var customers = _database.Members[DatabaseConstants.GroupIds.Customers];
                 var users = _database.Accounts.Values.OfType<UserAccount>()
-                                     .Where(x => contains(x.DisplayName, phrase) || contains(x.EmailAddress, phrase))
+                                     .Where(x => FeedManager.contains(x.DisplayName, phrase) || FeedManager.contains(x.EmailAddress, phrase))
                                      .Where(x => includeCustomers == true || !customers.Contains(x.Id))
                                      .Where(x => includeDisabled == true || !x.Disabled)
                                      .OrderBy(x => x.DisplayName).ToList();
@@ -699,7 +694,7 @@ namespace Pulse
         {
             lock (_database.SyncRoot)
             {
-                return _database.Groups.Values.Where(x => contains(x.Name, phrase))
+                return _database.Groups.Values.Where(x => FeedManager.contains(x.Name, phrase))
                                 .Where(x => includeCustomers == true || x.Id != DatabaseConstants.GroupIds.Customers)
                                 .Where(x => includeAllUsers == true || x.Id != DatabaseConstants.GroupIds.AllUsers)
                                 .OrderBy(x => x.Name).Select(x => Database.Copy(x)).ToList();
@@ -721,7 +716,7 @@ namespace Pulse
         {
             lock (_database.SyncRoot)
             {
-                var systems = _database.Accounts.Values.OfType<SystemAccount>().Where(x => x.IsBrowsable && contains(x.Name, phrase)).OrderBy(x => x.Name).Select(x => Database.Copy(x)).ToList();
+                var systems = _database.Accounts.Values.OfType<SystemAccount>().Where(x => x.IsBrowsable && FeedManager.contains(x.Name, phrase)).OrderBy(x => x.Name).Select(x => Database.Copy(x)).ToList();
                 total = systems.Count;
                 return systems;
             }

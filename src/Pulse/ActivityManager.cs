@@ -600,14 +600,13 @@ namespace Pulse
             lock (_database.SyncRoot)
             {
                 var tags = _database.Lists.Values.Where(x => ids.Contains(x.Id) || ids.Contains(x.FeedId)).Select(x => x.Activities).ToList();
-                var tasks = _database.Activities.Values.OfType<TaskActivity>().Where(x => canRead(x) && matches(x, filter, callerId) && (tags.Count == 0 || tags.Any(y => y.Contains(x.Id))));
+                var tasks = feedFilterId != null ? Cache.inFilter(_database.FeedFilters[feedFilterId.Value]).OfType<TaskActivity>()
+                                                 : _database.Activities.Values.OfType<TaskActivity>().Where(x => canRead(x));
                 if (accountId != null)
                     tasks = tasks.Where(x => x.To.FeedId == _database.Accounts[accountId.Value].FeedId || x.ActivityAssignments.Any(y => y.AssignedToAccountId == accountId));
                 else if (listId != null)
                     tasks = tasks.Where(x => _database.Lists[listId.Value].Activities.Contains(x.Id));
-                else
-                    tasks = Cache.inFilter(_database.FeedFilters[feedFilterId.Value]).OfType<TaskActivity>().Intersect(tasks);
-                var scope = tasks.ToList();
+                var scope = tasks.Where(x => matches(x, filter, callerId) && (tags.Count == 0 || tags.Any(y => y.Contains(x.Id)))).ToList();
                 return scope.Count == 0 ? 0 : scope.Count(x => x.CompletedUtc != null) * 100 / scope.Count;
             }
         }

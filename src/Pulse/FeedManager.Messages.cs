@@ -30,7 +30,7 @@ namespace Pulse
         Conversation conversationOf(ConversationRow row)
         {
             var mark = row.Members[caller.Id];
-            var messages = _database.DirectMessages.Where(x => x.ConversationId == row.Id && x.Sequence > mark.HiddenUpTo).ToList();
+            var messages = visible(row).ToList();
             var last = messages.LastOrDefault();
             var accounts = new AccountManager(_database);
             return new Conversation

@@ -10,7 +10,10 @@ namespace Pulse
     /// </summary>
     public partial class FeedManager
     {
-        static bool contains(string text, string phrase)
+        /// <summary>
+        /// True for a blank phrase or a text that holds it, whatever the case.
+        /// </summary>
+        internal static bool contains(string text, string phrase)
         {
             return string.IsNullOrWhiteSpace(phrase) || (text != null && text.IndexOf(phrase.Trim(), StringComparison.CurrentCultureIgnoreCase) >= 0);
         }

@@ -24,7 +24,7 @@ namespace Pulse
         {
             lock (_database.SyncRoot)
             {
-                var list = _database.Lists.Values.FirstOrDefault(x => string.Equals(x.Name, tag, StringComparison.OrdinalIgnoreCase));
+                var list = new FeedManager(_database).GetListByName(tag);
                 if (list == null)
                     return new Expert[0];
                 var accounts = new AccountManager(_database);

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json.Linq;
-using Pulse.Data;
 using Xunit;
 
 namespace Pulse.Services.Tests
@@ -163,10 +162,7 @@ namespace Pulse.Services.Tests
         [Fact]
         public void ARestrictedUserFindsOnlyPagesGrantedToItAndNoPeopleOrSystems()
         {
-            string customer = _streams.Register("customer@example.com", "customer-password").Cookie, customerId = id(customer);
-            var employees = get("access/groups/" + DatabaseConstants.GroupIds.Employees + "/members", _admin)["users"].Select(x => "\"" + x["id"] + "\"").Where(x => x != "\"" + customerId + "\"");
-            post("access/groups/" + DatabaseConstants.GroupIds.Employees, "{\"name\":\"Employees\",\"users\":[" + string.Join(",", employees) + "]}", _admin);
-            post("access/groups/" + DatabaseConstants.GroupIds.Customers, "{\"name\":\"Customers\",\"users\":[\"" + customerId + "\"]}", _admin);
+            string customer = this.customer("customer@example.com", "customer-password"), customerId = id(customer);
             created(post("streams/pages", "{\"name\":\"Client Corner\",\"security\":{\"accountAccess\":[{\"id\":\"" + id(_user) + "\",\"role\":\"Author\"},{\"id\":\"" + customerId + "\",\"role\":\"Reader\"}]}}", _user));
             created(post("streams/pages", "{\"name\":\"Client Lounge\"}", _user));
 

@@ -198,7 +198,7 @@ namespace Pulse.Services.Tests
 
         public string WorkerToken()
         {
-            return Backend.Current.Access.GetAccessToken("3f0c8a52-7d1e-4b6a-9e35-2c41d8f0b7a9", Backend.Current.Accounts.GetAccount(DatabaseConstants.AccountIds.PulseWorker), true, null).Value;
+            return Backend.Current.Access.GetAccessToken(Nordetra.Scheduling.Worker.ClientId, Backend.Current.Accounts.GetAccount(DatabaseConstants.AccountIds.PulseWorker), true, null).Value;
         }
 
         public string VideoState(string videoId)

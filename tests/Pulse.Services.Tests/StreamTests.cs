@@ -65,6 +65,19 @@ namespace Pulse.Services.Tests
         {
             return (string)get("streams/my", cookie)["id"];
         }
+
+        /// <summary>
+        /// Registers a user who is only a customer, and so may not see public content; answers
+        /// its cookie.
+        /// </summary>
+        protected string customer(string address, string password)
+        {
+            string cookie = _streams.Register(address, password).Cookie, account = "\"" + id(cookie) + "\"";
+            var employees = get("access/groups/" + DatabaseConstants.GroupIds.Employees + "/members", _admin)["users"].Select(x => "\"" + x["id"] + "\"").Where(x => x != account);
+            post("access/groups/" + DatabaseConstants.GroupIds.Employees, "{\"name\":\"Employees\",\"users\":[" + string.Join(",", employees) + "]}", _admin);
+            post("access/groups/" + DatabaseConstants.GroupIds.Customers, "{\"name\":\"Customers\",\"users\":[" + account + "]}", _admin);
+            return cookie;
+        }
     }
 
     public class StreamTests : StreamsSiteTests

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json.Linq;
-using Pulse.Data;
 using Xunit;
 
 namespace Pulse.Services.Tests
@@ -147,7 +146,7 @@ namespace Pulse.Services.Tests
         [Fact]
         public void TaskFiltersNarrowTheActivitiesAndTheCompletionPercentage()
         {
-            string planner = _streams.Register("planner@example.com", "planner-password").Cookie, client = _streams.Register("client@example.com", "client-password").Cookie;
+            string planner = _streams.Register("planner@example.com", "planner-password").Cookie, client = customer("client@example.com", "client-password");
             foreach (var name in new[] { "T1", "T2", "T3", "T4" })
             {
                 string task = created(post("streams/my/activities", "{\"type\":\"task\",\"title\":\"" + name + "\",\"tags\":[\"" + (name == "T1" || name == "T2" ? "sprint" : "backlog") + "\"]}", planner));
@@ -157,9 +156,6 @@ namespace Pulse.Services.Tests
             string sprint = ((string)get("streams/search/tags?p=sprint", planner)["tags"].Single()["url"]).Substring(Base.Length);
             string stream = "streams/" + id(planner) + "/GetTaskCompletionPercentage";
             Func<string, string, int> percentage = (path, cookie) => (int)get(path, cookie)["completionPercentage"];
-            post("access/groups/" + DatabaseConstants.GroupIds.Customers, "{\"name\":\"Customers\",\"users\":[\"" + id(client) + "\"]}", _admin);
-            var employees = get("access/groups/" + DatabaseConstants.GroupIds.Employees + "/members", _admin)["users"].Select(x => "\"" + x["id"] + "\"").Where(x => x != "\"" + id(client) + "\"");
-            post("access/groups/" + DatabaseConstants.GroupIds.Employees, "{\"name\":\"Employees\",\"users\":[" + string.Join(",", employees) + "]}", _admin);
 
             Assert.Equal(new[] { "T3", "T1" }, get("streams/my/activities?taskfilter=completed", planner)["activities"].Select(x => (string)x["title"]));
             Assert.Equal(new[] { "T4", "T2" }, get("streams/my/activities?taskfilter=Incomplete", planner)["activities"].Select(x => (string)x["title"]));
