@@ -13,7 +13,7 @@ if ! command -v fastcgi-mono-server4 >/dev/null || ! command -v nginx >/dev/null
   DEBIAN_FRONTEND=noninteractive apt-get install -y mono-complete mono-fastcgi-server4 nginx rabbitmq-server libgdiplus
 fi
 # The message broker that configuration/queue connects to.
-rabbitmqctl status >/dev/null 2>&1 || rabbitmq-server -detached
+./broker.sh
 
 dotnet build src/Pulse.Services.csproj
 
