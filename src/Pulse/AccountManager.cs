@@ -220,13 +220,16 @@ namespace Pulse
 
         /// <summary>
         /// Invites each address: a new account waits, disabled, for the invite to be accepted; the
-        /// invite's code is mailed with the personal message.
+        /// invite's code is mailed with the personal message. Nobody is invited when an address
+        /// is not valid.
         /// </summary>
         public void InviteUsers(string[] emailAddresses, string personalMessage)
         {
             var invites = new List<Invite>();
             lock (_database.SyncRoot)
             {
+                foreach (string address in emailAddresses)
+                    mailAddress(address);
                 foreach (string address in emailAddresses)
                 {
                     var account = _database.Accounts.Values.OfType<UserAccount>().FirstOrDefault(x => string.Equals(x.EmailAddress, address, StringComparison.OrdinalIgnoreCase))
@@ -515,6 +518,7 @@ namespace Pulse
         /// </summary>
         public void ResendInvite(UserAccount account, string customMessage)
         {
+            demandChange(account);
             Invite invite;
             lock (_database.SyncRoot)
             {

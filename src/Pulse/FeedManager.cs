@@ -30,7 +30,8 @@ namespace Pulse
         /// control; others what the access list grants them or their groups, and, on a public
         /// stream, Read, Post and Subscribe when they may see public content. Whoever may see
         /// public content may also learn that a stream exists (ReadExempted); whoever may read it
-        /// sees all of it (FullView). Anonymous callers (no account) may browse and view public
+        /// sees all of it (FullView). A grant to add (a promoted mention) includes reading, and
+        /// any grant to write includes creating activities. Anonymous callers (no account) may browse and view public
         /// streams. A child feed is governed by its parent's list.
         /// </summary>
         AccessLevel levelOf(Guid feedId, Account account, List<PrincipalAccess> access = null)
@@ -53,16 +54,20 @@ namespace Pulse
                 var entries = access ?? accessList(feed.FeedId);
                 // Anonymous callers may only look at public streams.
                 if (account == null)
-                    return isPublic(entries) ? AccessLevel.Guest : AccessLevel.None;
+                    return isPublic(feed.FeedId, entries) ? AccessLevel.Guest : AccessLevel.None;
                 var level = entries.Where(x => x.Principal.Id == account.Id || isMember(account.Id, x.Principal.Id))
                                    .Aggregate(AccessLevel.None, (all, x) => all | x.Level);
                 bool canViewPublicContent = new AccountManager(_database).CanViewPublicContent(account.Id);
                 if (canViewPublicContent)
                 {
                     level |= AccessLevel.ReadExempted;
-                    if (isPublic(entries))
+                    if (isPublic(feed.FeedId, entries))
                         level |= AccessLevel.ReadPostLikeAndSubscribe;
                 }
+                if ((level & AccessLevel.Add) != 0)
+                    level |= AccessLevel.Read;
+                if ((level & AccessLevel.Write) != 0)
+                    level |= AccessLevel.Create;
                 if ((level & AccessLevel.Read) != 0)
                     level |= AccessLevel.FullView;
                 return level;
@@ -82,11 +87,12 @@ namespace Pulse
         }
 
         /// <summary>
-        /// A stream without an access list, or whose list names Employees or All Users, is public.
+        /// A stream that has never had an access list, or whose list names Employees or All Users,
+        /// is public; one whose list was emptied is not.
         /// </summary>
-        static bool isPublic(List<PrincipalAccess> access)
+        bool isPublic(Guid feedId, List<PrincipalAccess> access)
         {
-            return access.Count == 0 || access.Any(x => x.Principal.Id == DatabaseConstants.GroupIds.Employees || x.Principal.Id == DatabaseConstants.GroupIds.AllUsers);
+            return (access.Count == 0 && !_database.Access.ContainsKey(feedId)) || access.Any(x => x.Principal.Id == DatabaseConstants.GroupIds.Employees || x.Principal.Id == DatabaseConstants.GroupIds.AllUsers);
         }
 
         static Guid feedIdOf(object target)
@@ -134,7 +140,7 @@ namespace Pulse
         {
             lock (_database.SyncRoot)
             {
-                return isPublic(accessList(feedIdOf(target)));
+                return isPublic(feedIdOf(target), accessList(feedIdOf(target)));
             }
         }
 
@@ -179,7 +185,7 @@ namespace Pulse
                 foreach (var group in (groups ?? new Group[0]).Where(x => x != null))
                 {
                     bool canRead = entries.Any(x => x.Principal.Id == group.Id && (x.Level & AccessLevel.Read) != 0) ||
-                                   (isPublic(entries) && _database.Groups[group.Id].CanViewPublicContent);
+                                   (isPublic(filter.FeedId, entries) && _database.Groups[group.Id].CanViewPublicContent);
                     if (!canRead)
                         denied.Add(group);
                 }
@@ -856,8 +862,20 @@ namespace Pulse
         {
             lock (_database.SyncRoot)
             {
-                return _database.Subscriptions.Where(x => x.AccountId == account.Id).Select(x => (IFeedFilter)Database.Copy(_database.FeedFilters[x.FeedFilterId])).ToList();
+                return _database.Subscriptions.Where(x => x.AccountId == account.Id).Select(x => (IFeedFilter)filterCopy(_database.FeedFilters[x.FeedFilterId])).ToList();
             }
+        }
+
+        /// <summary>
+        /// A tag's primary filter carries the tag's name, as the tag's own entry does.
+        /// </summary>
+        FeedFilter filterCopy(FeedFilter filter)
+        {
+            var copy = Database.Copy(filter);
+            var list = streamOf(filter.FeedId) as ListSummary;
+            if (list != null && copy.Name == null)
+                copy.Name = list.Name;
+            return copy;
         }
 
         /// <summary>

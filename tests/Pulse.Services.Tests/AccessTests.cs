@@ -27,8 +27,20 @@ namespace Pulse.Services.Tests
         /// </summary>
         public Reply Register(string address, string password)
         {
+            return Register(Invite(address), address, password);
+        }
+
+        /// <summary>
+        /// Invites the address and answers the code the invitation mail carries.
+        /// </summary>
+        public string Invite(string address)
+        {
             Site.PostJson("access/invites", "{\"emailAddresses\":[\"" + address + "\"]}", Cookie);
-            string code = Regex.Match(Mail.Messages.Last(x => x.Contains("To: " + address)), "invite code ([0-9a-f]+)").Groups[1].Value;
+            return Regex.Match(Mail.Messages.Last(x => x.Contains("To: " + address)), "invite code ([0-9a-f]+)").Groups[1].Value;
+        }
+
+        public Reply Register(string code, string address, string password)
+        {
             return Site.PostJson("access/registrations", "{\"inviteCode\":\"" + code + "\",\"emailAddress\":\"" + address +
                 "\",\"firstName\":\"Fay\",\"lastName\":\"Fox\",\"loginType\":\"password\",\"loginValue\":\"" + password + "\"}");
         }
@@ -112,6 +124,8 @@ namespace Pulse.Services.Tests
             Assert.Contains("gil@example.com", open.Body);
             Assert.DoesNotContain("gil@example.com", accepted.Body);
             Assert.Equal(403, _site.PostJson("access/invites", "{\"emailAddresses\":[\"ivy@example.com\"]}", _mailing.UserCookie).Status);
+            Assert.Equal(500, _site.PostJson("access/invites", "{\"emailAddresses\":[\"max@example.com\",\"not an address\"]}", _mailing.Cookie).Status);
+            Assert.DoesNotContain("max@example.com", _site.Send("GET", "access/invites", cookie: _mailing.Cookie).Body);
         }
 
         [Fact]
@@ -122,6 +136,8 @@ namespace Pulse.Services.Tests
             var accepted = JObject.Parse(_site.Send("GET", "access/invites?filter=accepted", accept: "application/json", cookie: _mailing.Cookie).Body)["invites"]
                 .Single(x => (string)x["user"]["emailAddress"] == "jo@example.com");
             var unknown = _site.PostJson("access/registrations", "{\"inviteCode\":\"0000\",\"loginType\":\"password\",\"loginValue\":\"x\"}");
+            string code = _mailing.Invite("lu@example.com");
+            var taken = _mailing.Register(code, "jo@example.com", "lu-password");
 
             Assert.Equal(200, registered.Status);
             Assert.True(signedIn(registered.Cookie));
@@ -129,6 +145,8 @@ namespace Pulse.Services.Tests
             Assert.Equal("Fay Fox True", string.Join(" ", accepted["user"]["name"], accepted["user"]["enabled"]));
             Assert.Equal("http://127.0.0.1:8080/services/public/streams/" + accepted["user"]["id"], (string)accepted["user"]["url"]);
             Assert.Equal(404, unknown.Status);
+            Assert.Contains("The user name is already taken.", taken.Body);
+            Assert.Equal(200, _mailing.Register(code, "lu@example.com", "lu-password").Status);
         }
 
         [Fact]

@@ -78,6 +78,19 @@ namespace Pulse.Services.Tests
         }
 
         [Fact]
+        public void AMentionGrantInACommentLetsTheMentionedReadThePostAndTellsThem()
+        {
+            string page = created(post("streams/pages", "{\"name\":\"Board\",\"security\":{\"accountAccess\":[{\"id\":\"" + get("streams/my", _user)["id"] + "\",\"role\":\"Author\"}]}}", _user));
+            string post1 = make(page + "/activities", "{\"text\":\"Budget\"}", _user);
+            Assert.Equal(403, _site.Send("GET", post1, cookie: _other).Status);
+
+            string comment = make(post1 + "/comments", "{\"text\":\"See [" + Base + stream(_other) + "]\",\"grantMentionAccess\":true}", _user);
+
+            Assert.Equal("Budget", (string)activity(post1, _other)["text"]);
+            Assert.Equal(comment, newest("mention", _other).Item2);
+        }
+
+        [Fact]
         public void AnAnswerTakesOneVoteFromEachUser()
         {
             string question = make(stream(_user) + "/activities", "{\"text\":\"Best editor?\",\"type\":\"question\"}", _user);

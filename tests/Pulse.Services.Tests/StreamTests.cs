@@ -114,12 +114,15 @@ namespace Pulse.Services.Tests
             var nested = post("streams/tags/" + tag.Split('/').Last(), "{\"name\":\"crm\",\"description\":\"CRM\",\"parentTag\":\"software\",\"childTags\":[\"dynamics\"]}", _user);
             string system = created(post("streams/systems", "{\"name\":\"Build server\",\"description\":\"CI\"}", _admin));
             var updated = post(system, "{\"name\":\"Build farm\",\"description\":\"CI, all of it\"}", _admin);
+            var refused = post(system, "{\"name\":\"Mine now\"}", _user);
 
             Assert.Equal(200, renamed.Status);
-            Assert.Equal("page Sales EMEA EMEA True", string.Join(" ", new[] { "type", "name", "description" }.Select(x => get(page, _other)[x])) + " " + get(page, _other)["feeds"][0]["isPublic"]);
+            Assert.Equal("page Sales EMEA EMEA True True", string.Join(" ", new[] { "type", "name", "description" }.Select(x => get(page, _other)[x])) + " " + get(page, _other)["feeds"][0]["isPublic"] +
+                " " + get(page, _other)["feeds"][0]["actions"]["post"]["allowed"]);
             Assert.Equal(200, nested.Status);
             Assert.Equal("tag CRM", string.Join(" ", get(tag, _other)["type"], get(tag, _other)["description"]));
             Assert.Equal(200, updated.Status);
+            Assert.Equal(403, refused.Status);
             Assert.Equal("system Build farm CI, all of it", string.Join(" ", get(system, _user)["type"], get(system, _user)["name"], get(system, _user)["description"]));
             Assert.Equal(401, post("streams/pages", "{\"name\":\"Acme\",\"url\":\"https://crm.example/acme\"}", _user).Status);
         }
@@ -183,6 +186,8 @@ namespace Pulse.Services.Tests
             Assert.Equal("False False", string.Join(" ", before["users"][0]["allowed"], before["groups"][0]["allowed"]));
             Assert.Equal("True False", string.Join(" ", after["users"][0]["allowed"], after["groups"][0]["allowed"]));
             Assert.Equal(200, status("GET", page, _other));
+            Assert.Equal(200, post(page + "/privacy", "{\"security\":{\"accountAccess\":[],\"groupAccess\":[]}}", _user).Status);
+            Assert.Equal(403, status("GET", page, _other));
         }
 
         [Fact]
@@ -194,13 +199,14 @@ namespace Pulse.Services.Tests
 
             follow("{\"url\":\"" + Base + "streams/" + user + "/activities\",\"isSubscribed\":true}");
             follow("{\"url\":\"" + Base + page + "/activities\",\"isSubscribed\":true,\"notifications\":false,\"isFavorite\":true}");
+            follow("{\"url\":\"" + Base + created(post("streams/tags", "{\"name\":\"roadmap\"}", _user)) + "/activities\",\"isSubscribed\":true}");
             follow("{\"phrase\":\"quarterly numbers\",\"isSubscribed\":true}");
-            var following = get("streams/my/subscriptions", _other)["streams"].Select(x => x["name"] + " " + x["type"] + " " + x["enableNotification"]).ToList();
+            var following = get("streams/my/subscriptions", _other)["streams"].Select(x => x["name"] + " " + x["type"] + " " + x["enableNotification"] + " " + x["feeds"].Count()).ToList();
             var pages = get("streams/my/subscriptions?type=page", _other)["streams"].Select(x => (string)x["name"]).ToList();
             var followers = get("streams/" + user + "/subscribers", _user)["streams"].Select(x => (string)x["name"]).ToList();
             follow("{\"url\":\"" + Base + "streams/" + user + "/activities\",\"isSubscribed\":false}");
 
-            Assert.Equal(new[] { "Fay Fox user True", "Marketing group False", "quarterly numbers phrase False" }, following);
+            Assert.Equal(new[] { "Fay Fox user True 1", "Marketing group False 1", "quarterly numbers phrase False 1", "roadmap tag True 1" }, following);
             Assert.Equal(new[] { "Marketing" }, pages);
             Assert.Equal(new[] { (string)get("streams/my", _other)["name"] }, followers);
             Assert.Empty(get("streams/my/subscriptions?type=user", _other)["streams"]);
@@ -216,6 +222,7 @@ namespace Pulse.Services.Tests
             string cy = (string)get("access/groups/" + DatabaseConstants.GroupIds.Customers + "/members", _admin)["users"].Single(x => (string)x["emailAddress"] == "cy@example.com")["id"];
             var pending = get("streams/" + cy + "/status", _admin);
             Assert.Equal(200, post("streams/" + cy + "/invite", "{\"resend\":true,\"customMessage\":\"Once more\"}", _admin).Status);
+            Assert.Equal(403, post("streams/" + cy + "/invite", "{\"resend\":true}", _user).Status);
             var sent = _streams.Mail.Messages.Skip(mails).ToArray();
 
             Assert.Equal("True True", pending["disabled"] + " " + pending["pendingInvite"]);
