@@ -199,7 +199,7 @@ namespace Pulse.Services
 
                 // local request handling
                 string f = PulseConfiguration.Current.ImageCacheFolder;
-                string n = System.IO.Path.Combine(f, videoId + "-" + fileType + ".mp4");
+                string n = System.IO.Path.Combine(f, videoId + "-" + v.Id + ".mp4");
                 if (!System.IO.File.Exists(n))
                 {
                     lock (_videoLock)
@@ -493,7 +493,7 @@ namespace Pulse.Services
                 try
                 {
                     System.Drawing.Image.FromStream(imageData, false, true).Dispose();
-                    Guid id = Backend.Feeds.CreateImage(((MemoryStream) imageData).ToArray());
+                    Guid id = Backend.Feeds.CreateImage(((MemoryStream) imageData).ToArray(), null, streamId);
                     Response.Headers.Add("Location", createUrl("/" + streamId + "/images/" + id));
                     Response.StatusCode = HttpStatusCode.Created;
                 }
@@ -582,7 +582,7 @@ namespace Pulse.Services
             Guid streamId;
             if (resolveEntityId(RestContext.Parameters["stream-id"], out streamId))
             {
-                Guid id = Backend.Feeds.CreateFile(fileData, Request.Headers["File-Name"], Request.Headers["Content-Type"]);
+                Guid id = Backend.Feeds.CreateFile(fileData, Request.Headers["File-Name"], Request.Headers["Content-Type"], streamId);
 
                 Response.Headers.Add("Location", createUrl("/" + streamId + "/files/" + id));
                 Response.StatusCode = HttpStatusCode.Created;

@@ -173,9 +173,12 @@ namespace Pulse
         {
             using (var key = new RSACryptoServiceProvider(2048))
             {
+                // X.509 serial numbers are positive: the first byte is the most significant.
+                var serialNumber = Guid.NewGuid().ToByteArray();
+                serialNumber[0] &= 0x7f;
                 var builder = new Mono.Security.X509.X509CertificateBuilder(3)
                 {
-                    SerialNumber = Guid.NewGuid().ToByteArray(),
+                    SerialNumber = serialNumber,
                     IssuerName = subject,
                     SubjectName = subject,
                     NotBefore = DateTime.UtcNow.Date,

@@ -175,7 +175,10 @@ namespace Pulse
                 return post(new ShareFileActivity { Text = text, FileId = fileId.Value, FileName = file == null ? null : file.Title }, feedFilterId, "file");
             }
             if (videoId != null)
-                return post(new ShareVideoActivity { Text = text, VideoId = videoId.Value }, feedFilterId, "video");
+            {
+                var video = new FeedManager(_database).GetVideo(videoId.Value, 0, 0, VideoType.Original.ToString());
+                return post(new ShareVideoActivity { Text = text, VideoId = videoId.Value, FileName = video == null ? null : video.FileName }, feedFilterId, "video");
+            }
             return post(new StatusUpdateActivity { Text = text }, feedFilterId, "status");
         }
 
@@ -515,7 +518,7 @@ namespace Pulse
                 {
                     stored.ActivityAssignments.Add(new ActivityAssignmentItem { Id = Guid.NewGuid(), AssignedToAccountId = account.Id, AssignedToAccount = Database.Copy(account), AssignedByAccount = Database.Copy(assignedBy) });
                     if (account.Id != caller.Id)
-                        notify(account.Id, NotificationFilter.Task, assignedBy.DisplayName + " assigned you " + (stored.Title ?? stored.Text), stored);
+                        notify(account.Id, NotificationFilter.Task, assignedBy.DisplayName + " assigned you " + (task.Title ?? task.Text), stored);
                 }
             }
         }

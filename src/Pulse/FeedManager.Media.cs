@@ -128,24 +128,54 @@ namespace Pulse
         }
 
         /// <summary>
-        /// Stores the image as it came, for the caller or the account given.
+        /// Stores the image as it came, for the caller or the account given, in the stream named
+        /// by its feed's or its own id.
         /// </summary>
-        public Guid CreateImage(byte[] data, Guid? createdBy = null)
+        public Guid CreateImage(byte[] data, Guid? createdBy = null, Guid? streamId = null)
         {
             string contentType;
             using (var image = Image.FromStream(new MemoryStream(data)))
             {
                 contentType = ImageCodecInfo.GetImageDecoders().First(x => x.FormatID == image.RawFormat.Guid).MimeType;
             }
-            return addBlob(null, contentType, data, createdBy ?? caller.Id).Id;
+            var blob = addBlob(null, contentType, data, createdBy ?? caller.Id);
+            lock (_database.SyncRoot)
+            {
+                blob.FeedId = feedOfPath(streamId);
+            }
+            return blob.Id;
         }
 
         /// <summary>
-        /// The image's type and bytes, or null.
+        /// The feed that a path's stream id names: the feed itself, or that of the account, page
+        /// or tag.
+        /// </summary>
+        Guid? feedOfPath(Guid? streamId)
+        {
+            Account account;
+            Page page;
+            ListDetail list;
+            if (streamId != null && _database.Accounts.TryGetValue(streamId.Value, out account))
+                return account.FeedId;
+            if (streamId != null && _database.Pages.TryGetValue(streamId.Value, out page))
+                return page.FeedId;
+            return streamId != null && _database.Lists.TryGetValue(streamId.Value, out list) ? list.FeedId : streamId;
+        }
+
+        /// <summary>
+        /// The image's type and bytes, or null when it was neither stored in the stream nor
+        /// shared there.
         /// </summary>
         public Tuple<string, byte[]> GetImageData(object stream, Guid imageId)
         {
-            return getBlob(imageId);
+            Guid feedId = feedIdOf(stream);
+            lock (_database.SyncRoot)
+            {
+                BlobRow blob;
+                bool there = _database.Blobs.TryGetValue(imageId, out blob) && (blob.FeedId == feedId ||
+                             _database.Activities.Values.OfType<ShareImageActivity>().Any(x => x.ImageId == imageId && x.To.FeedId == feedId));
+                return there ? getBlob(imageId) : null;
+            }
         }
 
         #endregion
@@ -153,17 +183,19 @@ namespace Pulse
         #region Files
 
         /// <summary>
-        /// Stores the file as version 1, or as the next version of the caller's file of that name.
+        /// Stores the file as version 1, or as the next version of the caller's file of that name
+        /// in the stream (named by its feed's or its own id).
         /// </summary>
-        public Guid CreateFile(Stream data, string fileName, string contentType)
+        public Guid CreateFile(Stream data, string fileName, string contentType, Guid? streamId = null)
         {
             var blob = addBlob(fileName, contentType, readAll(data), caller.Id);
             lock (_database.SyncRoot)
             {
-                var file = _database.Files.Values.FirstOrDefault(x => !(x is LinkedFile) && x.CreatedBy.Id == caller.Id && x.Title == fileName);
+                var feedId = feedOfPath(streamId);
+                var file = _database.Files.Values.FirstOrDefault(x => !(x is LinkedFile) && x.CreatedBy.Id == caller.Id && x.Title == fileName && x.FeedId == feedId);
                 if (file == null)
                 {
-                    file = new PulseFile { Id = Guid.NewGuid(), Title = fileName, ContentType = contentType, CreatedUtc = blob.CreatedUtc, CreatedBy = Database.Copy(caller) };
+                    file = new PulseFile { Id = Guid.NewGuid(), Title = fileName, ContentType = contentType, CreatedUtc = blob.CreatedUtc, CreatedBy = Database.Copy(caller), FeedId = feedId };
                     _database.Files[file.Id] = file;
                     _database.FileVersions[file.Id] = new List<Guid>();
                 }
@@ -230,6 +262,18 @@ namespace Pulse
         }
 
         /// <summary>
+        /// True when the caller may read the files of the stream the file was stored in or of one
+        /// it was shared to, or may see a message it is attached to.
+        /// </summary>
+        internal bool canReadFile(PulseFile file)
+        {
+            var feeds = _database.Activities.Values.OfType<ShareFileActivity>().Where(x => x.FileId == file.Id).Select(x => x.To.FeedId).ToList();
+            if (file.FeedId != null)
+                feeds.Add(file.FeedId.Value);
+            return feeds.Any(x => _database.Feeds.ContainsKey(x) && (levelOf(x, caller) & AccessLevel.GetFeedFiles) != 0) || CanViewMessageFileAttachment(file.Id, caller);
+        }
+
+        /// <summary>
         /// True when the file is attached to a message of one of the account's conversations.
         /// </summary>
         public bool CanViewMessageFileAttachment(Guid fileId, Account account)
@@ -272,15 +316,26 @@ namespace Pulse
         {
             Uri uri;
             var picture = Uri.TryCreate(url, UriKind.Absolute, out uri) ? download(uri) : null;
-            return picture == null ? (Guid?)null : addBlob(Path.GetFileName(uri.LocalPath), picture.Item1, picture.Item2, caller.Id).Id;
+            if (picture == null)
+                return null;
+            var blob = addBlob(Path.GetFileName(uri.LocalPath), picture.Item1, picture.Item2, caller.Id);
+            lock (_database.SyncRoot)
+            {
+                blob.Thumbnail = true;
+            }
+            return blob.Id;
         }
 
+        /// <summary>
+        /// A thumbnail that a link preview stored, or null.
+        /// </summary>
         public byte[] GetThumbnailFile(Guid thumbnailId, out string name, out string mimeType)
         {
             lock (_database.SyncRoot)
             {
                 BlobRow blob;
-                _database.Blobs.TryGetValue(thumbnailId, out blob);
+                if (_database.Blobs.TryGetValue(thumbnailId, out blob) && !blob.Thumbnail)
+                    blob = null;
                 name = blob == null ? null : blob.Name;
                 mimeType = blob == null ? null : blob.ContentType;
                 return blob == null ? null : blob.Data;
@@ -405,6 +460,14 @@ namespace Pulse
         public DateTime CreatedUtc;
         public Guid? CdnId;
         public string CdnContentKey;
+        /// <summary>
+        /// The feed of the stream an image was stored in.
+        /// </summary>
+        public Guid? FeedId;
+        /// <summary>
+        /// True for a link preview's thumbnail.
+        /// </summary>
+        public bool Thumbnail;
     }
 
     /// <summary>

@@ -24,7 +24,7 @@ namespace Pulse
         }
 
         /// <summary>
-        /// The file's record, or null.
+        /// The file's record, or null; Forbidden unless the caller may read it (FeedManager.canReadFile).
         /// </summary>
         public PulseFile Get(Guid fileId, bool withData)
         {
@@ -32,6 +32,8 @@ namespace Pulse
             {
                 PulseFile file;
                 _database.Files.TryGetValue(fileId, out file);
+                if (file != null && !new FeedManager(_database).canReadFile(file))
+                    throw new ForbiddenPulseException();
                 return Database.Copy(file);
             }
         }

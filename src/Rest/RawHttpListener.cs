@@ -120,8 +120,9 @@ namespace Pulse.Services.Rest {
 
                 var to = message.Headers.To;
                 var uri = new Uri(to.Scheme + "://" + to.Host + System.Web.VirtualPathUtility.ToAbsolute("~/") + _path);
-                // Of the templates of one priority that fit, the one that binds the most values wins.
-                foreach (var op in _maps.OrderByDescending(x => x.Priority).ThenByDescending(x => boundValues(x.UriTemplate.Match(uri, to)))) {
+                // Of the templates of one priority that fit, the one with the most literal segments
+                // wins, then the one that binds the most values.
+                foreach (var op in _maps.OrderByDescending(x => x.Priority).ThenBy(x => x.UriTemplate.PathSegmentVariableNames.Count).ThenByDescending(x => boundValues(x.UriTemplate.Match(uri, to)))) {
                     if (String.Compare(method, op.Method, StringComparison.InvariantCultureIgnoreCase) == 0) {
                         var match = op.UriTemplate.Match(uri, message.Headers.To);
                         if (match != null) {

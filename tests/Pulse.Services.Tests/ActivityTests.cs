@@ -156,6 +156,7 @@ namespace Pulse.Services.Tests
             Assert.Equal(2, (int)get(stream + "/activities/pending?after=" + after, _user)["count"]);
             Assert.Equal(2, (int)get("streams/my/activities/pending?after=" + after + "&feedViewId=" + view, _user)["count"]);
             Assert.Equal(2, (int)get("streams/my/activities/pending?after=" + after, _other)["count"]);
+            Assert.Equal(0, (int)get("streams/my/activities/pending", _other)["count"]);
         }
 
         [Fact]

@@ -84,6 +84,9 @@ namespace Pulse.Services.Tests
 
             Assert.Equal(200, post("configuration/certificate", "{}").Status);
             Assert.NotEqual(certificate.Thumbprint, new X509Certificate2(get("configuration/certificate").Data, "password").Thumbprint);
+            // X.509 serial numbers are positive: the first hex digit is below 8.
+            var serials = Enumerable.Range(0, 8).Select(x => post("configuration/certificate", "{}").Status + " " + new X509Certificate2(get("configuration/certificate").Data, "password").SerialNumber).ToList();
+            Assert.All(serials, x => Assert.Matches("^200 [0-7]", x));
         }
 
         [Fact]
@@ -150,6 +153,12 @@ namespace Pulse.Services.Tests
             Assert.Equal(200, reply.Status);
             Assert.Equal("Sfs /srv/mail 00:05:00 mail.example.com 25 Pulse.DynamicDomainNotificationEmailConfig 00:01:00 30",
                 string.Join(" ", new[] { "IncomingMailType", "IncomingMailHost", "IncomingMailTaskFrequency", "SmtpHost", "SmtpPort", "NotificationEmailConfig", "MessageArchiveTaskMaxAge", "LogRetentionDays" }.Select(_site.Setting)));
+            Func<bool, int> encoding = on => post("configuration/general", "{\"sfsSettings\":{},\"logRetentionDays\":30,\"enableVideoEncoding\":" + on.ToString().ToLower() +
+                ",\"enableGpuEncoding\":false,\"videoEncodingEngine\":\"FFmpeg\",\"encodingOptions\":[\"h264\"]}").Status;
+            Assert.Equal(200, encoding(true));
+            Assert.Equal("True FFmpeg h264", string.Join(" ", new[] { "EnableVideoEncoding", "TranscodingEngine", "EncodingOptions" }.Select(_site.Setting)));
+            Assert.Equal(200, encoding(false));
+            Assert.Equal("False", _site.Setting("EnableVideoEncoding"));
         }
 
         [Fact]

@@ -80,6 +80,7 @@ namespace Pulse.Services.Tests
             Assert.Equal("attachment; filename=image.png 400x300", download.Header("content-disposition") + " " + size(download));
             Assert.Equal(415, _site.Send("POST", "streams/my/images", Encoding.UTF8.GetBytes("not an image"), "image/jpeg", _user).Status);
             Assert.Equal(new[] { 200, 403, 200 }, new[] { _site.Send("GET", path).Status, _site.Send("GET", hidden).Status, _site.Send("GET", hidden, cookie: _user).Status });
+            Assert.Equal(_site.Send("GET", "streams/my/images/" + Guid.NewGuid(), cookie: _other).Data, _site.Send("GET", "streams/my/images/" + hidden.Split('/').Last(), cookie: _other).Data);
         }
 
         [Fact]
@@ -93,6 +94,7 @@ namespace Pulse.Services.Tests
 
             Assert.Equal("302 " + Base + path + "?version=1", first.Status + " " + first.Header("Location"));
             Assert.Equal(path, again);
+            Assert.NotEqual(path.Split('/').Last(), created(upload(_site, privatePage("Reports"), "report.txt", "text/plain", "Private", _user)).Split('/').Last());
             Assert.Equal(Base + path + "?version=2", _site.Send("GET", path, cookie: _other).Header("Location"));
             Assert.Equal("First attachment; filename=\"report.txt\"", read.Body + " " + read.Header("Content-Disposition"));
             Assert.Equal("Second", _site.Send("GET", path + "?version=2", cookie: _other).Body);
@@ -112,7 +114,7 @@ namespace Pulse.Services.Tests
             string attachment = ((string)get("streams/my/messages/" + sent["id"], _other)["messages"].Last()["attachments"][0]["url"]).Substring(Base.Length);
             Func<string, string, int> status = (path, cookie) => _site.Send("GET", path + "?version=1", cookie: cookie).Status;
 
-            Assert.Equal(new[] { 200, 403 }, new[] { status(plan, _user), status(plan, _other) });
+            Assert.Equal(new[] { 200, 403, 403 }, new[] { status(plan, _user), status(plan, _other), status("streams/" + id(_other) + "/files/" + plan.Split('/').Last(), _other) });
             Assert.Equal(new[] { 200, 403 }, new[] { status(attachment, _other), status(attachment, null) });
         }
 
@@ -122,7 +124,8 @@ namespace Pulse.Services.Tests
             var clip = Enumerable.Range(0, 1000).Select(x => (byte)x).ToArray();
             var encoded = clip.Reverse().ToArray();
             string path = created(_site.Send("POST", "streams/my/videos", clip, "video/mp4", _user, "File-Name: clip.mp4")), video = path.Split('/').Last();
-            string activity = created(post("streams/my/activities", "{\"text\":\"Clip\",\"link\":\"" + Base + path + "\"}", _user)).Split('/').Last();
+            string shared = created(post("streams/my/activities", "{\"text\":\"Clip\",\"link\":\"" + Base + path + "\"}", _user)), activity = shared.Split('/').Last();
+            var beforeEncoding = _site.Send("GET", path, cookie: _other);
             Assert.Equal(200, post(path + "/ScheduleFileProcessing", "{\"activityId\":\"" + activity + "\",\"processingStatus\":0}", _user).Status);
             string processing = _site.VideoState(video), token = "?access_token=" + _site.WorkerToken();
             var original = _site.Send("GET", "streams/videotranscode/" + video + token);
@@ -133,6 +136,8 @@ namespace Pulse.Services.Tests
             var range = _site.Send("GET", path, (byte[])null, null, _other, "Range: bytes=0-99");
 
             Assert.Equal("Processing False", processing);
+            Assert.Equal("clip.mp4", (string)get(shared, _other)["activity"]["caption"]);
+            Assert.Equal(clip, beforeEncoding.Data);
             Assert.Equal(clip, original.Data);
             Assert.Equal("Ready True", _site.VideoState(video));
             Assert.Equal("206 bytes 0-99/1000 video/mp4", range.Status + " " + range.Header("Content-Range") + " " + range.Header("Content-Type"));
@@ -166,6 +171,7 @@ namespace Pulse.Services.Tests
                 Assert.Equal("Just a page|Nothing special|" + pages.Url + "logo.png", preview("{\"url\":\"" + pages.Url + "plain.html\"}"));
                 Assert.Equal("||", preview("{\"url\":\"" + pages.Url + "missing.html\"}"));
                 Assert.Equal(logo, thumbnail.Data);
+                Assert.Equal(404, _site.Send("GET", "streams/" + id(_user) + "/thumbnails/" + created(_site.Send("POST", "streams/my/images", logo, "image/png", _user)).Split('/').Last()).Status);
             }
         }
     }

@@ -141,6 +141,8 @@ namespace Pulse.Services.Tests
             Assert.Equal("Write the report by Monday complete reports " + id(_other) + "=false," + id(_user) + "=null", done);
             Assert.EndsWith("incomplete reports " + id(_other) + "=false," + id(_user) + "=null", state());
             Assert.Equal("{\"error\":{\"message\":\"You are not assigned to this task.\"}}", post(task + "/assignment", "{\"accepted\":true}", _admin).Body);
+            post(task, "{\"title\":\"Write the final report\",\"assignedTo\":[" + url(_other) + "," + url(_admin) + "]}", _user);
+            Assert.Equal(get("streams/my", _user)["name"] + " assigned you Write the final report", (string)get("streams/my/notifications?type=task", _admin)["notifications"].First()["text"]);
         }
 
         [Fact]

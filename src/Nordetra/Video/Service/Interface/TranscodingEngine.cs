@@ -5,5 +5,9 @@ namespace Nordetra.Video.Service.Interface
     /// </summary>
     public enum TranscodingEngine
     {
+        /// <summary>
+        /// FFmpeg, which the worker runs (stubs/Worker.cs).
+        /// </summary>
+        FFmpeg
     }
 }
