@@ -155,11 +155,13 @@ namespace Pulse
             Account account;
             Page page;
             ListDetail list;
-            if (streamId != null && _database.Accounts.TryGetValue(streamId.Value, out account))
+            if (streamId == null)
+                return null;
+            if (_database.Accounts.TryGetValue(streamId.Value, out account))
                 return account.FeedId;
-            if (streamId != null && _database.Pages.TryGetValue(streamId.Value, out page))
+            if (_database.Pages.TryGetValue(streamId.Value, out page))
                 return page.FeedId;
-            return streamId != null && _database.Lists.TryGetValue(streamId.Value, out list) ? list.FeedId : streamId;
+            return _database.Lists.TryGetValue(streamId.Value, out list) ? list.FeedId : streamId;
         }
 
         /// <summary>

@@ -31,8 +31,8 @@ namespace Pulse
         /// stream, Read, Post and Subscribe when they may see public content. Whoever may see
         /// public content may also learn that a stream exists (ReadExempted); whoever may read it
         /// sees all of it (FullView). A grant to add (a promoted mention) includes reading, and
-        /// any grant to write includes creating activities. Anonymous callers (no account) may browse and view public
-        /// streams. A child feed is governed by its parent's list.
+        /// any grant to write includes creating activities. Anonymous callers (no account) may
+        /// browse and view public streams. A child feed is governed by its parent's list.
         /// </summary>
         AccessLevel levelOf(Guid feedId, Account account, List<PrincipalAccess> access = null)
         {
