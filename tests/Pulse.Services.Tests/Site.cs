@@ -35,6 +35,8 @@ namespace Pulse.Services.Tests
             Directory.CreateDirectory(Path.Combine(run, "cache"));
             Directory.CreateDirectory(Path.Combine(run, "cdn"));
             Environment.SetEnvironmentVariable("PULSE_RUN_DIR", run);
+            // Mono's FileSystemWatcher keeps an inotify instance per watcher, and no site's domain is unloaded.
+            Environment.SetEnvironmentVariable("MONO_MANAGED_WATCHER", "disabled");
             string bin = Path.GetDirectoryName(new Uri(typeof(Site).Assembly.CodeBase).LocalPath), web = bin;
             while (!File.Exists(Path.Combine(web, "web", "Global.asax")))
                 web = Path.GetDirectoryName(web);
