@@ -171,7 +171,11 @@ namespace Pulse
         /// </summary>
         static byte[] selfSigned(string subject, bool certificateAuthority)
         {
-            using (var key = new RSACryptoServiceProvider(2048))
+            // Mono's X509Certificate2 loses a PKCS#12 key whose private numbers start with a zero byte.
+            var key = new RSACryptoServiceProvider(2048);
+            while (new[] { key.ExportParameters(true) }.Any(x => new[] { x.D, x.P, x.Q, x.DP, x.DQ, x.InverseQ }.Any(y => y[0] == 0)))
+                key = new RSACryptoServiceProvider(2048);
+            using (key)
             {
                 // X.509 serial numbers are positive: the first byte is the most significant.
                 var serialNumber = Guid.NewGuid().ToByteArray();
