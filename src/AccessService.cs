@@ -288,8 +288,10 @@ namespace Pulse.Services {
       var userNamePasswordValidator = Backend.Settings.GetSettings().GetUserNamePasswordValidator(Backend.Database);
       if (userNamePasswordValidator.IsValid(request.Fields["userName"], request.Fields["password"], out userId)) {
         var account = Backend.Accounts.GetLinkedAccount(DatabaseConstants.ExternalSystems.AccountProviderId, userId, DatabaseConstants.AuthenticationProviders.Any);
-        FormsAuthentication.SetAuthCookie(account.Id.ToString(), false);
-        response.Success = true;
+        if (account != null) {
+          FormsAuthentication.SetAuthCookie(account.Id.ToString(), false);
+          response.Success = true;
+        }
       }
       else {
         response.Success = false;
@@ -323,10 +325,12 @@ namespace Pulse.Services {
       string userId;
       if (userNamePasswordValidator.IsValid(request.UserName, request.Password, out userId)) {
         if (request.For == null) {
-          return new AccessTokenResponse
-          {
-            Value = FormsAuthentication.GetAuthCookie(Backend.Accounts.GetLinkedAccount(DatabaseConstants.ExternalSystems.AccountProviderId, userId, DatabaseConstants.AuthenticationProviders.Any).Id.ToString(), false).Value
-          };
+          var account = Backend.Accounts.GetLinkedAccount(DatabaseConstants.ExternalSystems.AccountProviderId, userId, DatabaseConstants.AuthenticationProviders.Any);
+          if (account != null)
+            return new AccessTokenResponse
+            {
+              Value = FormsAuthentication.GetAuthCookie(account.Id.ToString(), false).Value
+            };
         } else {
           var account = Backend.Accounts.GetLinkedAccount(DatabaseConstants.ExternalSystems.AccountProviderId, userId, DatabaseConstants.AuthenticationProviders.Any);
           if (account != null) {

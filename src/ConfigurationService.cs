@@ -275,10 +275,12 @@ namespace Pulse.Services
         /// <summary>
         /// Gets the certificate configured for the account store.
         /// </summary>
-        [RestOperation("GET", "/certificate")]
+        [RestOperation("GET", "/certificate?password={password}")]
         public Stream GetRootCertificate()
         {
             if (!canEditConfiguration()) { Abort.Forbidden(); return null; }
+            string password = RestContext.Parameters["password"];
+            if (string.IsNullOrEmpty(password)) { Abort.BadRequest(); return null; }
 
             var cert = Backend.Current.Accounts.GetRootCertificate();
             if (cert == null)
@@ -289,9 +291,8 @@ namespace Pulse.Services
 
             Response.SetContentType("application/octet-stream");
             Response.Headers.Add("content-disposition", "attachment; filename=certificate.pfx");
-            // The PFX export is protected by a fixed password, so the downloaded file opens with
-            // that value.
-            return new MemoryStream(cert.Export(X509ContentType.Pfx, "password"));
+            // The PFX export is protected by the password the administrator gives.
+            return new MemoryStream(cert.Export(X509ContentType.Pfx, password));
         }
 
         /// <summary>
@@ -663,7 +664,7 @@ namespace Pulse.Services
                     {
                         try
                         {
-                            var identity = new WindowsIdentity(token);
+                            using (var identity = new WindowsIdentity(token))
                             // The connection string is written while impersonating, so whatever
                             // storage SetQueueConnectionString touches is accessed with the
                             // supplied account's rights.
@@ -763,6 +764,8 @@ namespace Pulse.Services
                                 {
                                     if (context != null)
                                         context.Dispose();
+                                    if (identity != null)
+                                        identity.Dispose();
                                 }
                             }
                             catch (Exception ex)
@@ -789,6 +792,12 @@ namespace Pulse.Services
                             throw new ValidationPulseException("The username or password specified is invalid.");
                         }
                     }
+                }
+                else
+                {
+                    // An existing database: it must open before its connection string is stored.
+                    Database.Open(cs);
+                    PulseConfiguration.Current.SetConnectionString(cs);
                 }
             }
 

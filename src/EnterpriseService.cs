@@ -74,8 +74,7 @@ namespace Pulse.Services
 		}
 
 		/// <summary>
-		/// Only the first provider that supports account sync is queried; every branch returns or
-		/// throws on that first pass.
+		/// The providers that support account sync are queried in turn until one has the group.
 		/// </summary>
 		[RestOperation("GET", "/groups/{group-name}?idType={id-type}")]
 		public GetExternGroupResponse GetExternGroup()
@@ -99,9 +98,7 @@ namespace Pulse.Services
 							Id = group.Id,
 							Name = group.Name,
 						};
-					// Not found in the first provider gives an empty response, and later providers
-					// are not tried.
-					return new GetExternGroupResponse();
+					continue;
 				}
 
 				// Look for groups by id
@@ -114,7 +111,7 @@ namespace Pulse.Services
 							Id = group.Id,
 							Name = group.Name,
 						};
-					return new GetExternGroupResponse();
+					continue;
 				}
 
 				// Any id-type other than null, name or id is rejected.

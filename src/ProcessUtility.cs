@@ -100,6 +100,7 @@ namespace Pulse.Services
             public int dwX;
             public int dwY;
             public int dwXSize;
+            public int dwYSize;
             public int dwXCountChars;
             public int dwYCountChars;
             public int dwFillAttribute;

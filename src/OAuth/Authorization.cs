@@ -74,6 +74,7 @@ namespace Pulse.Services.OAuth {
     public int? expires_in;
     public string refresh_token;
     public string scope;
+    public string state;
 
     protected override System.Collections.Specialized.NameValueCollection GetParameters() {
       var result = new System.Collections.Specialized.NameValueCollection(); ;
@@ -84,6 +85,7 @@ namespace Pulse.Services.OAuth {
       }
       result.Add( "refresh_token", this.refresh_token );
       result.Add( "scope", this.scope );
+      result.Add( "state", this.state );
       return result;
     }
   }
@@ -153,11 +155,12 @@ namespace Pulse.Services.OAuth {
   #region Implementation
   public class OAuthHandler {
     private bool clientIsEnabled( String clientId ) {
-      return true;
+      return Backend.Current.Access.GetClient( clientId ) != null;
     }
 
     private bool clientCanAccessScope( String clientId, String[] scope ) {
-      return true;
+      var client = Backend.Current.Access.GetClient( clientId );
+      return scope == null || ( client.Scopes != null && scope.All( client.Scopes.Contains ) );
     }
 
     private bool isAuthorizationTokenValid( String code ) {
@@ -166,8 +169,11 @@ namespace Pulse.Services.OAuth {
 
     private bool isRedirectUrlValid( String clientId, Uri redirectUrl ) {
       var client = Backend.Current.Access.GetClient( clientId );
+      if( client == null ) {
+        return false;
+      }
       Uri uri = new Uri( client.Url );
-      return uri.Host == redirectUrl.Host;
+      return uri.IsBaseOf( redirectUrl );
     }
 
     private bool hasValidRedirectUri( AuthorizationRequest request ) {
@@ -240,6 +246,7 @@ namespace Pulse.Services.OAuth {
         if( !hasValidRedirectUri( request ) ) {
           throw;
         }
+        ex.Response.state = request.state;
         DenyAccessToken( request, ex.Response );
       }
     }
@@ -265,6 +272,7 @@ namespace Pulse.Services.OAuth {
       response.access_token = token.Value;
       response.token_type = "token";
       response.expires_in = token.Expiration;
+      response.state = request.state;
 
       this.sendResponse( request, response );
     }

@@ -89,6 +89,11 @@ namespace Pulse
         public Guid Id { get; set; }
         public string Name { get; set; }
         public string Url { get; set; }
+
+        /// <summary>
+        /// The OAuth scopes (such as offline_access) the client may ask for.
+        /// </summary>
+        public string[] Scopes { get; set; }
     }
 
     public class AccessToken

@@ -182,7 +182,7 @@ namespace Pulse.Services.Tests
         [Fact]
         public void TheOAuthImplicitGrantAsksOnceThenRedirectsWithAToken()
         {
-            string path = "oauth/authorize?response_type=token&client_id=" + LocalClient + "&redirect_uri=http%3A%2F%2Flocalhost%2Fdone";
+            string path = "oauth/authorize?response_type=token&client_id=" + LocalClient + "&redirect_uri=http%3A%2F%2Flocalhost%2Fdone&state=s1";
             var cookie = _mailing.Register("kim@example.com", "kim-password").Cookie;
 
             var anonymous = _site.Send("GET", path);
@@ -192,17 +192,24 @@ namespace Pulse.Services.Tests
             var again = _site.Send("GET", path, cookie: cookie);
             var code = _site.Send("GET", path.Replace("=token", "=code"), cookie: cookie);
             var otherHost = _site.Send("GET", path.Replace("localhost", "elsewhere.example"), cookie: cookie);
+            var otherPort = _site.Send("GET", path.Replace("localhost", "localhost%3A9999"), cookie: cookie);
+            var unknownClient = _site.Send("GET", path.Replace(LocalClient, Guid.NewGuid().ToString()), cookie: cookie);
+            var offline = _site.Send("GET", path + "&scope=offline_access", cookie: cookie);
 
             Assert.Equal(401, anonymous.Status);
             Assert.Contains("Allow Local client to use your account?", page.Body);
-            Assert.Equal("http://localhost/done#error=access_denied", denied.Header("Location"));
+            Assert.Equal("http://localhost/done#error=access_denied&state=s1", denied.Header("Location"));
             Assert.Equal(302, allowed.Status);
-            string token = Regex.Match(allowed.Header("Location"), "^http://localhost/done#access_token=([0-9a-f]+)&token_type=token&expires_in=3600$").Groups[1].Value;
+            string token = Regex.Match(allowed.Header("Location"), "^http://localhost/done#access_token=([0-9a-f]+)&token_type=token&expires_in=3600&state=s1$").Groups[1].Value;
             Assert.Contains("<isAuthenticated>true</isAuthenticated>", _site.Send("GET", "access/check?access_token=" + token).Body);
             Assert.StartsWith("http://localhost/done#access_token=", again.Header("Location"));
-            Assert.Equal("http://localhost/done#error=unsupported_response_type", code.Header("Location"));
+            Assert.Equal("http://localhost/done#error=unsupported_response_type&state=s1", code.Header("Location"));
             Assert.Equal(400, otherHost.Status);
             Assert.Null(otherHost.Header("Location"));
+            Assert.Equal(400, otherPort.Status);
+            Assert.Equal(400, unknownClient.Status);
+            Assert.Equal("unauthorized_client", unknownClient.Body);
+            Assert.Equal("http://localhost/done#error=access_denied&state=s1", offline.Header("Location"));
         }
     }
 }

@@ -76,16 +76,17 @@ namespace Pulse.Services.Tests
         [Fact]
         public void TheRootCertificateIsAPfxWithItsKeyAndCanBeRenewed()
         {
-            var first = get("configuration/certificate");
-            var certificate = new X509Certificate2(first.Data, "password");
+            var first = get("configuration/certificate?password=chosen");
+            var certificate = new X509Certificate2(first.Data, "chosen");
             Assert.Equal("attachment; filename=certificate.pfx", first.Header("content-disposition"));
             Assert.Equal("CN=Pulse Root", certificate.Subject);
             Assert.True(certificate.HasPrivateKey);
 
             Assert.Equal(200, post("configuration/certificate", "{}").Status);
-            Assert.NotEqual(certificate.Thumbprint, new X509Certificate2(get("configuration/certificate").Data, "password").Thumbprint);
+            Assert.Equal(400, get("configuration/certificate").Status);
+            Assert.NotEqual(certificate.Thumbprint, new X509Certificate2(get("configuration/certificate?password=chosen").Data, "chosen").Thumbprint);
             // X.509 serial numbers are positive: the first hex digit is below 8.
-            var serials = Enumerable.Range(0, 8).Select(x => post("configuration/certificate", "{}").Status + " " + new X509Certificate2(get("configuration/certificate").Data, "password").SerialNumber).ToList();
+            var serials = Enumerable.Range(0, 8).Select(x => post("configuration/certificate", "{}").Status + " " + new X509Certificate2(get("configuration/certificate?password=chosen").Data, "chosen").SerialNumber).ToList();
             Assert.All(serials, x => Assert.Matches("^200 [0-7]", x));
         }
 
@@ -282,6 +283,12 @@ namespace Pulse.Services.Tests
             Assert.Equal("{\"id\":\"" + Support + "\",\"name\":\"Support\"}", JObject.Parse(get("enterprise/groups/" + Support + "?idType=id").Body).ToString(Newtonsoft.Json.Formatting.None));
             Assert.Equal(error("Invalid idType parameter"), get("enterprise/groups/support?idType=sid").Body);
             Assert.Equal(401, _site.Send("GET", "enterprise/groups/support?idType=name").Status);
+
+            // A group of a later provider, and one without a name.
+            post("configuration/authentication-providers", domainWindows(Guid.NewGuid(), "example.org", "sync-password"));
+            Assert.Equal("Marketing", (string)JObject.Parse(get("enterprise/groups/marketing?idType=name").Body)["name"]);
+            Assert.Equal("Marketing", (string)JObject.Parse(get("enterprise/groups/5d0e6a1c-3b8f-4e27-9c14-7a2f8b9d0e31?idType=id").Body)["name"]);
+            Assert.Contains(JObject.Parse(get("enterprise/groups/all").Body)["groups"], x => (string)x["id"] == "e2b7c4f0-9a16-4d53-8f0b-1c6d3e5a7b92");
         }
     }
 }

@@ -99,6 +99,24 @@ namespace Pulse.Services.Tests
         }
 
         [Fact]
+        public void AnExistingDatabaseIsUsedOnlyWhenItOpens()
+        {
+            var site = new Site();
+            site.PostJson("configuration/database", "{\"databaseType\":\"sql\",\"serverName\":\"(local)\",\"databaseName\":\"pulse\",\"create\":true}");
+            string cookie = site.Send("POST", "access/login", "application/x-www-form-urlencoded", "userName=" + Site.AdminUser + "&password=" + Site.AdminPassword).Cookie;
+            string page = site.PostJson("streams/pages", "{\"name\":\"Sales\"}", cookie).Header("Location").Substring("http://127.0.0.1:8080/services/public/".Length);
+            site.PostJson("configuration/database", "{\"databaseType\":\"sql\",\"serverName\":\"(local)\",\"databaseName\":\"other\",\"create\":true}", cookie);
+
+            var missing = site.PostJson("configuration/database", "{\"databaseType\":\"sql\",\"serverName\":\"(local)\",\"databaseName\":\"missing\"}", cookie);
+            var existing = site.PostJson("configuration/database", "{\"databaseType\":\"sql\",\"serverName\":\"(local)\",\"databaseName\":\"pulse\"}", cookie);
+
+            Assert.Equal(500, missing.Status);
+            Assert.Contains("Cannot open database", missing.Body);
+            Assert.Equal(200, existing.Status);
+            Assert.Equal(200, site.Send("GET", page, cookie: cookie).Status);
+        }
+
+        [Fact]
         public void AQueueNeedsADatabaseFirst()
         {
             var reply = new Site().PostJson("configuration/queue", "{\"type\":\"rabbitmq\",\"server\":\"localhost\"}");

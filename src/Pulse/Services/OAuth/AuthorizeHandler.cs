@@ -41,7 +41,7 @@ namespace Pulse.Services.OAuth
                 if (context.Request.Form["allow"] == "true")
                     handler.GrantAccessToken(request, user);
                 else
-                    handler.DenyAccessToken(request, new AuthorizationErrorResponse { error = AuthorizationErrorResponse.Errors.AccessDenied });
+                    handler.DenyAccessToken(request, new AuthorizationErrorResponse { error = AuthorizationErrorResponse.Errors.AccessDenied, state = request.state });
             }
             else if (handler.IsAccessGranted(request))
                 handler.GrantAccessToken(request, user);
