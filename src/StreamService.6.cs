@@ -186,6 +186,11 @@ namespace Pulse.Services
                 Guid.TryParse(RestContext.Parameters["video-id"], out videoId))
             {
                 VideoRow v = Backend.Feeds.GetVideo(videoId, 0, 0, fileType);
+                if (v == null)
+                {
+                    Abort.NotFound();
+                    return null;
+                }
 
                 // video is stored on a cdn
                 if ((v.CdnId != null) && (Backend.Settings.GetCdnConfigs().FirstOrDefault(x => x.Id == v.CdnId.Value.ToString()) != null))

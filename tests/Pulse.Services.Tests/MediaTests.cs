@@ -144,6 +144,7 @@ namespace Pulse.Services.Tests
             Assert.Equal(encoded.Take(100), range.Data);
             Assert.Equal(encoded.Skip(500), _site.Send("GET", path, (byte[])null, null, _other, "Range: bytes=-500").Data);
             Assert.Equal(encoded.Skip(990), _site.Send("GET", path, (byte[])null, null, _other, "Range: bytes=990-5000").Data);
+            Assert.Equal(404, _site.Send("GET", "streams/my/videos/" + Guid.NewGuid(), cookie: _other).Status);
             Assert.Equal(415, _site.Send("POST", "streams/my/videos", clip, "video/quicktime", _user, "File-Name: clip.mov").Status);
             Assert.Equal(new[] { 401, 401 }, new[] { _site.Send("GET", "streams/videotranscode/" + video, cookie: _user).Status, report("Success", "Mp4", clip, _user) });
         }
