@@ -227,6 +227,7 @@ namespace Pulse.Services
         /// </summary>
         private static object _imageLock = new object();
         private static object _videoLock = new object();
+        private static object _fileLock = new object();
 
         #endregion
         

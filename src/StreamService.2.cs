@@ -432,8 +432,8 @@ namespace Pulse.Services
 
             if (messages.Count > 0)
             {
-                response.Previous = createUrl("/messages/" + RestContext.Parameters["conversation-id"] + "/search?p=" + RestContext.Parameters["phrase"] + "&before=" + messages.First().Sequence);
-                response.Next = createUrl("/messages/" + RestContext.Parameters["conversation-id"] + "/search?p=" + RestContext.Parameters["phrase"] + "&after=" + messages.Last().Sequence);
+                response.Previous = createUrl("/messages/" + RestContext.Parameters["conversation-id"] + "/search?p=" + Uri.EscapeDataString(RestContext.Parameters["phrase"] ?? "") + "&before=" + messages.First().Sequence);
+                response.Next = createUrl("/messages/" + RestContext.Parameters["conversation-id"] + "/search?p=" + Uri.EscapeDataString(RestContext.Parameters["phrase"] ?? "") + "&after=" + messages.Last().Sequence);
             }
 
             return response;
@@ -479,8 +479,8 @@ namespace Pulse.Services
 
             if (messages.Count > 0)
             {
-                response.Previous = createUrl("/messages/search?p=" + RestContext.Parameters["phrase"] + "&before=" + messages.First().Sequence);
-                response.Next = createUrl("/messages/search?p=" + RestContext.Parameters["phrase"] + "&after=" + messages.Last().Sequence);
+                response.Previous = createUrl("/messages/search?p=" + Uri.EscapeDataString(RestContext.Parameters["phrase"] ?? "") + "&before=" + messages.First().Sequence);
+                response.Next = createUrl("/messages/search?p=" + Uri.EscapeDataString(RestContext.Parameters["phrase"] ?? "") + "&after=" + messages.Last().Sequence);
             }
 
             return response;

@@ -198,7 +198,7 @@ namespace Pulse.Services {
                     retVal.Users = users.Select(x => new PrivacyStatus(createUrl("/" + Backend.Feeds.GetFeedByStream(x, AccessLevel.ReadExempted).FeedId), !deniedPrincipals.Any(y => y.Id == x.Id))).ToArray();
                 }
                 if (groups != null && groups.FirstOrDefault(x => x != null) != null) {
-                    retVal.Groups = groups.Select(x => new PrivacyStatus(createUrl("/" + x.Id), !deniedPrincipals.Any(y => y.Id == x.Id))).ToArray();
+                    retVal.Groups = groups.Where(x => x != null).Select(x => new PrivacyStatus(createUrl("/" + x.Id), !deniedPrincipals.Any(y => y.Id == x.Id))).ToArray();
                 }
 
                 return retVal;

@@ -288,9 +288,9 @@ namespace Pulse.Services
                 
                 if (request.assignedTo != null)
                 {
-                    // Distinct drops only exact duplicate strings. Links that differ only in case
-                    // still yield the same feed id twice.
-                    foreach (string item in request.assignedTo.Distinct())
+                    // Distinct ignores case, so links that differ only in case yield the feed id
+                    // once.
+                    foreach (string item in request.assignedTo.Distinct(StringComparer.OrdinalIgnoreCase))
                     {
                         // The URL is lowercased first, so "/Streams/" and "/streams/" are both
                         // found.

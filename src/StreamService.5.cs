@@ -324,6 +324,10 @@ namespace Pulse.Services
             else if (request.Url != null)
             {
                 IFeedFilter feed = getFeedByUrl(request.Url);
+                if (feed == null)
+                {
+                    throw new ValidationPulseException("Invalid feed url: " + request.Url);
+                }
                 if (request.IsMember)
                 {
                     if (!updateView.Feeds.Any(x => x.FeedFilterId == feed.FeedFilterId))

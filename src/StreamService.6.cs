@@ -273,7 +273,7 @@ namespace Pulse.Services
             {
                 var re = new Regex(@"\b(([\w-]+://?|www[.])[^\s()<>]+(?:\([\w\d]+\)|([^\p{P}\s<][/]*))?([#]|[\-])*[^\p{P}\s<])");
                 var m = re.Match(request.Text);
-                if (m != null && m.Value != null)
+                if (m != null && m.Success)
                 {
                     if (!m.Value.StartsWith("http", StringComparison.InvariantCultureIgnoreCase))
                     {
@@ -386,20 +386,23 @@ namespace Pulse.Services
                 string f = PulseConfiguration.Current.ImageCacheFolder;
                 string n = System.IO.Path.Combine(f, contentNeutralId + "-" + System.IO.Path.GetFileName(filename));
 
-                if (!System.IO.File.Exists(n))
+                lock (_fileLock)
                 {
-                    int bufferSize = 1048576; // buffer size of 1mb
-                    string tempPath = n + ".tmp";
-                    using (var outputStream = System.IO.File.Create(n + ".tmp", bufferSize))
+                    if (!System.IO.File.Exists(n))
                     {
-                        for (long i = 0; i < size; i += bufferSize)
-                        {                    
-                            var data = Backend.Feeds.GetFilePart(contentNeutralId, i, Math.Min(size, i + bufferSize));
+                        int bufferSize = 1048576; // buffer size of 1mb
+                        string tempPath = n + ".tmp";
+                        using (var outputStream = System.IO.File.Create(n + ".tmp", bufferSize))
+                        {
+                            for (long i = 0; i < size; i += bufferSize)
+                            {                    
+                                var data = Backend.Feeds.GetFilePart(contentNeutralId, i, Math.Min(size, i + bufferSize));
 
-                            outputStream.Write(data.Data, 0, data.Data.Length);
+                                outputStream.Write(data.Data, 0, data.Data.Length);
+                            }
                         }
+                        System.IO.File.Move(tempPath, n);                    
                     }
-                    System.IO.File.Move(tempPath, n);                    
                 }
 
                 Response.SetContentType(mimeType);
