@@ -106,7 +106,7 @@ namespace Pulse.Services.Rest {
         {
             if (PulseContext.Current.SecurityContext.App == null)
                 throw new ForbiddenRestException();
-            if ((Backend.Current.Access.GetMyPermission(PulseContext.Current.SecurityContext.App) & AppPermission.Api) == 0)
+            if ((Backend.Current.Access.GetMyPermission(PulseContext.Current.SecurityContext.App) & (AppPermission.Api | permission)) != (AppPermission.Api | permission))
                 throw new ForbiddenRestException();
         }
 
