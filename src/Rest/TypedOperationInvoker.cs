@@ -117,6 +117,7 @@ namespace Pulse.Services.Rest {
                         JsonSerializerSettings settings = new JsonSerializerSettings();
                         settings.TypeNameHandling = _typed ? TypeNameHandling.Objects : TypeNameHandling.None;
                         settings.TypeNameAssemblyFormat = FormatterAssemblyStyle.Simple;
+                        settings.SerializationBinder = new ContractBinder();
                         settings.Converters.Add(new IsoDateTimeConverter() { DateTimeFormat = "yyyy-MM-dd'T'HH:mm:ss.fff'Z'" });
                         request = JsonConvert.DeserializeObject(jsonString, _requestType, settings);
                     }
@@ -265,6 +266,18 @@ namespace Pulse.Services.Rest {
             }
 
             return result;
+        }
+    }
+
+    /// <summary>
+    /// Binds the type names of a request body to the types of this assembly only.
+    /// </summary>
+    class ContractBinder : Newtonsoft.Json.Serialization.DefaultSerializationBinder {
+        public override Type BindToType(string assemblyName, string typeName) {
+            var type = base.BindToType(assemblyName, typeName);
+            if (type.Assembly != typeof(ContractBinder).Assembly || type.IsGenericType)
+                throw new JsonSerializationException("Type " + typeName + " is not a type of the service.");
+            return type;
         }
     }
 
