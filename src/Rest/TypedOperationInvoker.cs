@@ -122,7 +122,7 @@ namespace Pulse.Services.Rest {
                         request = JsonConvert.DeserializeObject(jsonString, _requestType, settings);
                     }
                 }
-                else if (contentType == "text/xml") {
+                else if (contentType == "text/xml" || contentType == "application/xml") {
                     var xmlString = getTextContent(requestMessage);
                     if (_requestType != null) {
                         request = _requestSerializer.Deserialize(XmlReader.Create(new StringReader(xmlString)));

@@ -58,6 +58,8 @@ namespace Pulse.Services.Tests
             var messages = get("streams/my/messages/" + conversation, _other)["messages"];
             Assert.Equal(new[] { "Hello both", "Again", "From other", "In XML", null }, texts(messages));
             Assert.Equal("The doc " + file, messages.Last()["attachments"][0]["fileName"] + " " + messages.Last()["attachments"][0]["url"]);
+            Assert.All(new[] { "application/xml", null }, type => Assert.Equal("<result><id>" + conversation + "</id></result>", _site.Send("POST", "streams/my/messages", type,
+                "<message><text>In XML</text><conversationId>" + conversation + "</conversationId></message>", cookie: _admin).Body));
         }
 
         [Fact]
