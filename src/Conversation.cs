@@ -29,13 +29,20 @@ namespace Pulse.Services
         [XmlElement("lastMessagePosted")]
         [JsonIgnore]
         public DateTime _LastMessagePosted;
-        /// <summary>
-        /// XmlSerializer treats the name+"Specified" pattern as the presence flag, but this field
-        /// is named with the IsSpecified suffix.
-        /// </summary>
         [JsonIgnore]
         [XmlIgnore]
         public bool _LastMessagePostedIsSpecified;
+        /// <summary>
+        /// XmlSerializer treats the name+"Specified" pattern as the presence flag; this one reads
+        /// and sets _LastMessagePostedIsSpecified.
+        /// </summary>
+        [JsonIgnore]
+        [XmlIgnore]
+        public bool _LastMessagePostedSpecified
+        {
+            get { return _LastMessagePostedIsSpecified; }
+            set { _LastMessagePostedIsSpecified = value; }
+        }
         [XmlIgnore]
         [JsonProperty("lastMessagePosted")]
         public DateTime? LastMessagePosted

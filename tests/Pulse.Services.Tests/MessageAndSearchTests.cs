@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Xml.Serialization;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -89,6 +91,8 @@ namespace Pulse.Services.Tests
             long second = (long)newest["messages"][0]["sequence"], third = (long)newest["messages"][1]["sequence"];
 
             Assert.Equal(3, (int)listed("")["unreadMessages"]);
+            var xml = (ListConversationsResponse)new XmlSerializer(typeof(ListConversationsResponse)).Deserialize(new StringReader(_site.Send("GET", "streams/my/messages", cookie: _admin).Body));
+            Assert.NotNull(xml.Conversations.Single(x => x.Id == conversation).LastMessagePosted);
             Assert.NotNull(listed("?status=unread"));
             Assert.Equal(new[] { "Two", "Three" }, texts(newest["messages"]));
             Assert.Equal(new[] { "One" }, texts(older["messages"]));
