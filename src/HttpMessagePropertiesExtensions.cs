@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using System.ServiceModel.Channels;
 
@@ -142,9 +143,9 @@ namespace Pulse.Services
 		//helper for parsing web dates
 		private static DateTime getWebDate(string s)
 		{
-			// DateTime.Parse uses the current culture and throws FormatException on an unparseable
-			// header value.
-			return DateTime.Parse(s);
+			// HTTP dates are English and GMT, whatever the culture; the result is UTC. An unparseable
+			// header value throws FormatException.
+			return DateTime.Parse(s, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal);
 		}
 
 		//helper for formatting dates for the web
