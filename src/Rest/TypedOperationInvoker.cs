@@ -89,6 +89,8 @@ namespace Pulse.Services.Rest {
                 var ct = new System.Net.Mime.ContentType(contentType);
                 contentType = ct.MediaType;
             }
+            // The body is read in its own media type; X-Accept and Accept choose only the reply's.
+            string bodyType = contentType;
             var accept = ((HttpRequestMessageProperty)requestMessage.Properties[HttpRequestMessageProperty.Name]).Headers["X-Accept"];
             if (accept == "application/json") {
                 contentType = "application/json";
@@ -111,7 +113,7 @@ namespace Pulse.Services.Rest {
                 if (typeof(Stream).IsAssignableFrom(_requestType)) {
                     request = getBinaryContent(requestMessage);
                 }
-                else if (contentType == "application/json") {
+                else if (bodyType == "application/json") {
                     var jsonString = getTextContent(requestMessage);
                     if (_requestType != null) {
                         JsonSerializerSettings settings = new JsonSerializerSettings();
@@ -122,13 +124,13 @@ namespace Pulse.Services.Rest {
                         request = JsonConvert.DeserializeObject(jsonString, _requestType, settings);
                     }
                 }
-                else if (contentType == "text/xml" || contentType == "application/xml") {
+                else if (bodyType == "text/xml" || bodyType == "application/xml") {
                     var xmlString = getTextContent(requestMessage);
                     if (_requestType != null) {
                         request = _requestSerializer.Deserialize(XmlReader.Create(new StringReader(xmlString)));
                     }
                 }
-                else if (contentType == "application/x-www-form-urlencoded") {
+                else if (bodyType == "application/x-www-form-urlencoded") {
                     var contentStream = getBinaryContent(requestMessage);
                     var reader = new StreamReader(contentStream);
                     var body = reader.ReadToEnd();
