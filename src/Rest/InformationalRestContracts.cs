@@ -88,6 +88,9 @@ namespace Pulse.Services.Rest {
                 responseData = Newtonsoft.Json.JsonConvert.SerializeObject(errorResponse);
             }
             else {
+                // The error is XML, whatever the media type of the request body.
+                if ( !contentType.EndsWith("xml") )
+                    contentType = "application/xml";
                 var sb = new StringWriter();
                 using ( var writer = XmlWriter.Create(sb, new XmlWriterSettings { OmitXmlDeclaration = true }) ) {
                     var ns = new XmlSerializerNamespaces();
