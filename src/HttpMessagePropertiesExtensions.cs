@@ -8,8 +8,8 @@ namespace Pulse.Services
 	public static class HttpMessagePropertiesExtensions
 	{
 		/// <summary>
-		/// Returns null when the header is absent, otherwise the semicolon-separated tags with
-		/// quotes removed, for example "a";"b" gives a and b.
+		/// Returns null when the header is absent, otherwise the comma-separated tags with
+		/// quotes removed, for example "a", "b" gives a and b.
 		/// </summary>
 		public static string[] GetIfNoneMatch(this HttpRequestMessageProperty property)
 		{
@@ -18,8 +18,8 @@ namespace Pulse.Services
 
 			var value = property.Headers["If-None-Match"] ?? "";
 
-			var fields = value.Split(';');
-			return fields.Select(x => x.Trim(new[] { '"' })).ToArray();
+			var fields = value.Split(',');
+			return fields.Select(x => x.Trim().Trim(new[] { '"' })).ToArray();
 		}
 
 		/// <summary>
@@ -135,9 +135,8 @@ namespace Pulse.Services
 		/// <param name="filename"></param>
 		public static void SetFilename(this HttpResponseMessageProperty property, string filename)
 		{
-			// The filename is placed between quotes unescaped, so a quote inside it ends the value
-			// early.
-			property.Headers["content-disposition"] = string.Format("attachment; filename=\"{0}\"", filename);
+			// The filename is placed between quotes, with its quotes and backslashes escaped.
+			property.Headers["content-disposition"] = string.Format("attachment; filename=\"{0}\"", filename.Replace("\\", "\\\\").Replace("\"", "\\\""));
 		}
 
 		//helper for parsing web dates
