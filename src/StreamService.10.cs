@@ -501,7 +501,7 @@ namespace Pulse.Services
 			return null;
 		}
 
-		[RestOperation( "GET", "/{stream-id}/certificate" )]
+		[RestOperation( "GET", "/{stream-id}/certificate?password={password}" )]
 		public System.IO.Stream GetCertificate()
 		{
 			Guid system;
@@ -514,11 +514,16 @@ namespace Pulse.Services
 
 					if( result is SystemAccount )
 					{
+						// The PFX export is protected by the password the administrator gives.
+						string password = RestContext.Parameters[ "password" ];
+						if( string.IsNullOrEmpty( password ) )
+							Abort.BadRequest();
+
 						Response.SetContentType( "application/octet-stream" );
 						Response.Headers.Add( "content-disposition", "attachment; filename=certificate.pfx" );
 
 						var s = ( SystemAccount )result;
-						return new System.IO.MemoryStream( Backend.Accounts.GetSystemCertificate( s ).Export( System.Security.Cryptography.X509Certificates.X509ContentType.Pfx, "password" ) );
+						return new System.IO.MemoryStream( Backend.Accounts.GetSystemCertificate( s ).Export( System.Security.Cryptography.X509Certificates.X509ContentType.Pfx, password ) );
 					}
 
 					Abort.NotFound();

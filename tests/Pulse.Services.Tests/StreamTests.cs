@@ -161,9 +161,10 @@ namespace Pulse.Services.Tests
             string system = created(post("streams/systems", "{\"name\":\"Mail gateway\"}", _admin));
 
             Assert.Equal(200, post(system + "/certificate", "{\"selfSigned\":true}", _admin).Status);
-            var certificate = new X509Certificate2(_site.Send("GET", system + "/certificate", cookie: _admin).Data, "password");
+            var certificate = new X509Certificate2(_site.Send("GET", system + "/certificate?password=s3cret", cookie: _admin).Data, "s3cret");
             Assert.Equal("CN=Mail gateway", certificate.Subject);
             Assert.True(certificate.HasPrivateKey);
+            Assert.Equal(400, _site.Send("GET", system + "/certificate", cookie: _admin).Status);
             Assert.Equal(403, post(system + "/certificate", "{\"selfSigned\":false}", _admin).Status);
             Assert.Equal(401, post(system + "/certificate", "{\"selfSigned\":true}", _user).Status);
         }
