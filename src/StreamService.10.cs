@@ -162,6 +162,8 @@ namespace Pulse.Services
 				Abort.NotFound();
 
 			IFeed entity = getEntity( RestContext.Parameters[ "entity-id" ], AccessLevel.ReadPostLikeAndSubscribe );
+			if( ( ( Feed )entity ).ParentFeedId != parent.FeedId )
+				Abort.NotFound();
 			if( !Backend.Feeds.CanAccess( AccessLevel.Subscribe, entity ) )
 				throw new ForbiddenPulseException();
 
@@ -183,6 +185,8 @@ namespace Pulse.Services
 				throw new ForbiddenPulseException();
 
 			IFeed child = getEntity( RestContext.Parameters[ "entity-id" ], AccessLevel.ReadPostLikeAndSubscribe );
+			if( ( ( Feed )child ).ParentFeedId != parent.FeedId )
+				Abort.NotFound();
 			Backend.Feeds.DeleteEntity( child );
 
 			return new DeleteEntityResponse();

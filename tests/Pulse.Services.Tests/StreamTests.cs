@@ -151,6 +151,10 @@ namespace Pulse.Services.Tests
             Assert.Equal("opportunity Big deal https://crm.example/1 opp-1", string.Join(" ", new[] { "type", "name", "externalUrl", "externalKey" }.Select(x => get(path, _other)[x])));
             Assert.Equal("Line item li-1 opportunity", string.Join(" ", new[] { "name", "externalKey", "type" }.Select(x => get(child, _user)[x])));
             Assert.Equal("{\"error\":{\"message\":\"Unknown entity type code\"}}", post("streams/entities", "{\"name\":\"x\",\"type\":\"nosuch\"}", _user).Body);
+            string other = post("streams/entities", "{\"name\":\"Other deal\",\"type\":\"opportunity\"}", _user).Header("Location").Substring(Base.Length), otherAsChild = path + "/entities/" + other.Split('/').Last();
+            Assert.Equal(404, status("GET", otherAsChild, _user));
+            Assert.Equal(404, status("DELETE", otherAsChild, _user));
+            Assert.Equal(200, status("GET", other, _user));
             Assert.Equal(200, status("DELETE", child, _user));
             Assert.Equal(404, status("GET", child, _user));
         }
