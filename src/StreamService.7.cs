@@ -786,9 +786,9 @@ namespace Pulse.Services
 					for (var i=0; i<subscribers.Count; i++)
 					{
 						var sub = subscribers[i];
-						// Each follower's feed is looked up with FullControl, so one follower the
-						// caller cannot reach fails the whole call.
-						var userFeed = Backend.Feeds.GetFeedByStream(sub, AccessLevel.FullControl);
+						// Each follower's feed is looked up for its URL only, so a follower the
+						// caller cannot reach is listed too.
+						var userFeed = Backend.Feeds.GetFeedByStream(sub);
 			            var subFeedUrl = createUrl("/" + userFeed.FeedId);
 						result.Streams[i] = new StreamItem(subFeedUrl, 
 						                               subFeedUrl + "/avatar", 

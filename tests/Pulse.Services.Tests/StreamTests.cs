@@ -217,6 +217,9 @@ namespace Pulse.Services.Tests
             Assert.Empty(get("streams/my/subscriptions?type=user", _other)["streams"]);
             Assert.Equal("{\"error\":{\"message\":\"You may not modify your subscription to yourself.\"}}", follow("{\"url\":\"" + Base + "streams/" + id(_other) + "/activities\",\"isSubscribed\":false}"));
             Assert.Equal("{\"error\":{\"message\":\"The subscription URL was not found.\"}}", follow("{\"url\":\"http://elsewhere.example/x\",\"isSubscribed\":true}"));
+            string client = customer("followed@example.com", "followed-password");
+            follow("{\"url\":\"" + Base + "streams/" + id(client) + "/activities\",\"isSubscribed\":true}");
+            Assert.Equal(new[] { (string)get("streams/my", _other)["name"] }, get("streams/my/subscribers", client)["streams"].Select(x => (string)x["name"]));
         }
 
         [Fact]
