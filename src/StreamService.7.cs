@@ -671,7 +671,7 @@ namespace Pulse.Services
                     filterType = "group";
                 }
 
-		        if (subscription != null)
+		        if (subscription != null && !(subscription is IFeed))
 		        {
 		            //	This is a feed filter
                     feed = Backend.Feeds.GetFeed(subscription.FeedId);
