@@ -421,7 +421,7 @@ namespace Pulse.Services
                     (
                         new ActivityAssignment
                         {
-                            AcceptedIsSpecified = assignment.Accepted == null,
+                            AcceptedIsSpecified = assignment.Accepted != null,
                             Accepted = assignment.Accepted == null ? "null" : assignment.Accepted.ToString().ToLower(),
                             To = new Author(((Account)assignment.AssignedToAccount).FeedId.ToString(), "user", createUrl("/" + ((Account)assignment.AssignedToAccount).FeedId), ((Account)assignment.AssignedToAccount).DisplayName, createUrl("/" + ((Account)assignment.AssignedToAccount).FeedId + "/avatar")),
                             By = new Author(((Account)assignment.AssignedByAccount).FeedId.ToString(),"user",createUrl("/" + ((Account)assignment.AssignedByAccount).FeedId), ((Account)assignment.AssignedByAccount).DisplayName, createUrl("/" + ((Account)assignment.AssignedByAccount).FeedId + "/avatar"))
