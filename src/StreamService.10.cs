@@ -138,6 +138,8 @@ namespace Pulse.Services
 		public CreateEntityResponse CreateChildEntity( CreateEntityRequest request )
 		{
 			EntityType entityType = Backend.Feeds.GetEntityTypeByCode( request.Type );
+			if( entityType == null )
+				throw CreateException( "Unknown entity type code", HttpStatusCode.BadRequest, null );
 
 			IFeed parent = getEntity( RestOperationContext.Current.Parameters[ "stream-id" ], AccessLevel.ReadPostLikeAndSubscribe );
 

@@ -269,6 +269,8 @@ namespace Pulse.Services
 							throw CreateException("Tag must be less than 100 characters");
 						if (request.IsSubscribed)
 							Pulse.Backend.Current.Activities.SetActivityLists(activity, new string[] { request.ListName });
+						else if (activity is TopLevelActivity)
+							Pulse.Backend.Current.Activities.SetActivityLists(activity, ((TopLevelActivity)activity).Lists.Where(x => x.Name != request.ListName).Select(x => x.Name));
 					}
 					else
 					{
@@ -383,7 +385,7 @@ namespace Pulse.Services
 
 			var textBuilder = new System.Text.StringBuilder();
 
-			foreach (var phrasePart in phrase.Split(' '))
+			foreach (var phrasePart in (phrase ?? "").Split(' '))
 			{
 				if (string.IsNullOrWhiteSpace(phrasePart))
 					continue;
@@ -587,9 +589,10 @@ namespace Pulse.Services
 
 			if (entityId.StartsWith("feed.", StringComparison.InvariantCultureIgnoreCase))
 			{
-				var feed = Backend.Feeds.GetFeed(new Guid(entityId.Replace("feed.", "")));
-				streamGuid = feed.FeedId;
-				return true;
+				Guid feedGuid;
+				var feed = Guid.TryParse(entityId.Substring(5), out feedGuid) && Backend.Feeds.GetFeed(feedGuid, false) != null ? Backend.Feeds.GetFeed(feedGuid) : null;
+				streamGuid = feed == null ? default(Guid) : feed.FeedId;
+				return feed != null;
 			}
 
 			if (Guid.TryParse(entityId, out streamGuid))

@@ -553,8 +553,8 @@ namespace Pulse.Services
 				//	Make sure we have access to this stream
 				var feed = getEntity(id, AccessLevel.FullControl);
                 var stream = Backend.Feeds.GetStreamByFeed(feed);
-                // When Resend is false nothing is sent and the call answers 404.
-                if (request.Resend)
+                // When Resend is false, or the stream is no user, nothing is sent and the call answers 404.
+                if (request.Resend && stream is UserAccount)
                 {
                     Backend.Accounts.ResendInvite((UserAccount)stream, request.CustomMessage);
                     return new ResendInviteResponse { };

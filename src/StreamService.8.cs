@@ -388,9 +388,9 @@ namespace Pulse.Services
                     // serialize and return response
                     var resp = new GetNotificationsResponse();
                     resp.Notifications = notifications;
-                    if(notifications.Count == 0)
+                    if(notifications.Count == 0 && before == null && after == null && RestContext.Parameters["filter"] == null)
                     {
-                        // Set this as 0 and not waste the query
+                        // No unread notification at all: set this as 0 and not waste the query
                         resp.TotalUnread = 0;
                     }
                     else

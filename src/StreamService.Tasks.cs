@@ -16,7 +16,11 @@ namespace Pulse.Services
         {
             UriTemplate match = new UriTemplate("/tasks/{task-id}");
 
-            UriTemplateMatch templateMatch = match.Match(RestOperationContext.Current.BaseUrl, new Uri(url));
+            Uri uri;
+            if (!Uri.TryCreate(url, UriKind.Absolute, out uri))
+                return null;
+
+            UriTemplateMatch templateMatch = match.Match(RestOperationContext.Current.BaseUrl, uri);
             if (templateMatch != null)
             {
                 Guid taskId;
@@ -246,12 +250,14 @@ namespace Pulse.Services
                 Abort.NotFound();
 
             if (resultDescription.Result == null) Abort.BadRequest();
+            Pulse.Apps.Tasks.TaskResultCode resultCode;
+            if (!Enum.TryParse(resultDescription.Result, true, out resultCode) || !Enum.IsDefined(typeof(Pulse.Apps.Tasks.TaskResultCode), resultCode)) Abort.BadRequest();
 
             var result = new Pulse.Apps.Tasks.TaskResult(
                 id: Guid.NewGuid(),
                 byAccount: PulseContext.Current.SecurityContext.Account.Id,
                 percentComplete: resultDescription.PercentComplete,
-                result: (Pulse.Apps.Tasks.TaskResultCode) Enum.Parse(typeof(Pulse.Apps.Tasks.TaskResultCode), resultDescription.Result, true),
+                result: resultCode,
                 createdUtc: DateTime.UtcNow,
                 taskId: task.Id);
 

@@ -111,7 +111,7 @@ namespace Pulse.Services.Tests
 
             Assert.Equal((string)JObject.Parse(first.Body)["url"], first.Header("Location"));
             Assert.Equal(new[] { id(_other) + "  passed 100" }, assignments(task));
-            Assert.Equal(500, post(task + "/results", "{\"result\":\"great\"}", _other).Status);
+            Assert.Equal(400, post(task + "/results", "{\"result\":\"great\"}", _other).Status);
         }
 
         [Fact]
