@@ -30,7 +30,7 @@ namespace Pulse.Services {
     [RestOperation("GET", "/check")]
     [AuthenticationRequirement(AuthenticationRequirement.None)]
     public CheckResponse Check() {
-      return new CheckResponse { IsAuthenticated = PulseContext.Current.SecurityContext.Account != null };
+      return new CheckResponse { IsAuthenticated = PulseContext.Current != null && PulseContext.Current.SecurityContext.Account != null };
     }
 
     [RestOperation("GET", "/invites?filter={filter}")]
@@ -288,7 +288,7 @@ namespace Pulse.Services {
       var userNamePasswordValidator = Backend.Settings.GetSettings().GetUserNamePasswordValidator(Backend.Database);
       if (userNamePasswordValidator.IsValid(request.Fields["userName"], request.Fields["password"], out userId)) {
         var account = Backend.Accounts.GetLinkedAccount(DatabaseConstants.ExternalSystems.AccountProviderId, userId, DatabaseConstants.AuthenticationProviders.Any);
-        if (account != null) {
+        if (account != null && !account.Disabled) {
           FormsAuthentication.SetAuthCookie(account.Id.ToString(), false);
           response.Success = true;
         }
@@ -326,7 +326,7 @@ namespace Pulse.Services {
       if (userNamePasswordValidator.IsValid(request.UserName, request.Password, out userId)) {
         if (request.For == null) {
           var account = Backend.Accounts.GetLinkedAccount(DatabaseConstants.ExternalSystems.AccountProviderId, userId, DatabaseConstants.AuthenticationProviders.Any);
-          if (account != null)
+          if (account != null && !account.Disabled)
             return new AccessTokenResponse
             {
               Value = FormsAuthentication.GetAuthCookie(account.Id.ToString(), false).Value

@@ -44,7 +44,9 @@ namespace Pulse.Services
             // A malformed id makes new Guid throw FormatException, not return not found. The same
             // applies to every {id} route in this service.
             Guid id = new Guid(RestContext.Parameters["id"]);
-            return Backend.Current.Logs.GetLogEntry(id);
+            var entry = Backend.Current.Logs.GetLogEntry(id);
+            if (entry == null) { Abort.NotFound(); return null; }
+            return entry;
         }
 
         /// <summary>

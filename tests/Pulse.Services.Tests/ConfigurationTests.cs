@@ -259,6 +259,7 @@ namespace Pulse.Services.Tests
             Assert.Equal("Server Error", malformed.Body);
             Assert.Equal(12001, (int)entry["EventId"]);
             Assert.Contains("FormatException", (string)entry["Message"]);
+            Assert.Equal(404, get("configuration/log-entry/" + Guid.NewGuid()).Status);
         }
 
         [Fact]

@@ -52,6 +52,7 @@ namespace Pulse.Services.Tests
         {
             Assert.Contains("<isAuthenticated>false</isAuthenticated>", _signedIn.Site.Send("GET", "access/check").Body);
             Assert.Contains("<isAuthenticated>true</isAuthenticated>", _signedIn.Site.Send("GET", "access/check", cookie: _signedIn.Cookie).Body);
+            Assert.Contains("<isAuthenticated>false</isAuthenticated>", new Site().Send("GET", "access/check").Body);
         }
 
         [Fact]

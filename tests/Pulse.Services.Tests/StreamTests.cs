@@ -243,6 +243,7 @@ namespace Pulse.Services.Tests
             string other = id(_other);
             Assert.Equal(200, post("streams/" + other + "/status", "{\"enabled\":false}", _admin).Status);
             Assert.Equal(401, status("GET", "streams/my", _other));
+            Assert.Contains("<Success>false</Success>", _site.Send("POST", "access/login", "application/x-www-form-urlencoded", "userName=other@example.com&password=other-password").Body);
             Assert.Equal(403, post("streams/" + other + "/status", "{\"enabled\":true}", _user).Status);
             Assert.Equal(200, post("streams/" + other + "/status", "{\"enabled\":true}", _admin).Status);
 
