@@ -102,7 +102,7 @@ namespace Pulse.Services
                     }
                     else // error
                     {
-                        Diag.Utility.Trace(System.Diagnostics.TraceEventType.Error, 12002, null, null, "Error from video encoding server: {0}", responseMsg.ErrorMessage);
+                        Diag.Utility.Trace(System.Diagnostics.TraceEventType.Error, (int)Diag.TraceIds.VideoTranscodeResponseErrorMessage, null, null, "Error from video encoding server: {0}", responseMsg.ErrorMessage);
                         if (video != null)
                         {
                             Backend.Current.Feeds.UpdateFileProcessingStatus(responseMsg.JobId, null, FileProcessingStatusType.Error, "Error from video encoding server.");
@@ -111,12 +111,12 @@ namespace Pulse.Services
                 }
                 else
                 {
-                    Diag.Utility.Trace(System.Diagnostics.TraceEventType.Error, 12002, null, null, "Null message from video encoding server.");
+                    Diag.Utility.Trace(System.Diagnostics.TraceEventType.Error, (int)Diag.TraceIds.VideoTranscodeResponseErrorMessage, null, null, "Null message from video encoding server.");
                 }
             }
             catch( Exception ex)
             {
-                Diag.Utility.Trace(System.Diagnostics.TraceEventType.Error, 12002, ex, null, "Exception processing response from video encoding server.");
+                Diag.Utility.Trace(System.Diagnostics.TraceEventType.Error, (int)Diag.TraceIds.VideoTranscodeResponseErrorMessage, ex, null, "Exception processing response from video encoding server.");
                 if (video != null)
                 {
                     Backend.Current.Feeds.UpdateFileProcessingStatus(responseMsg.JobId, null, FileProcessingStatusType.Error, "Exception processing response from video encoding server.");

@@ -160,7 +160,7 @@ namespace Pulse.Services.Rest {
             catch (Exception ex) {
                 var req = RestOperationContext.Current.Request;
 
-                Diag.Utility.Trace(System.Diagnostics.TraceEventType.Error, 12001, null, null, 
+                Diag.Utility.Trace(System.Diagnostics.TraceEventType.Error, (int)Diag.TraceIds.ServiceUnhandledException, null, null, 
                     Resources.ServiceUnhandledException, req.Method, RestOperationContext.Current.Request.QueryString, ex.ToString());
                 var msg = Message.CreateMessage(MessageVersion.None, "",
                                                   new StringBodyWriter("Server Error"));
