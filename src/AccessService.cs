@@ -37,10 +37,10 @@ namespace Pulse.Services {
     public GetInvitesResponse GetInvites() {
       if (PulseContext.Current.SecurityContext.IsAdministrator) {
         bool? accepted = null;
-        if (RestOperationContext.Current.Parameters["filter"] == "accepted") {
+        if (RestContext.Parameters["filter"] == "accepted") {
           accepted = true;
         }
-        else if (RestOperationContext.Current.Parameters["filter"] == "not accepted") {
+        else if (RestContext.Parameters["filter"] == "not accepted") {
           accepted = false;
         }
         List<Invite> invites = Backend.Accounts.ListInvites(accepted);
@@ -50,7 +50,7 @@ namespace Pulse.Services {
             Accepted = x.AcceptedUtc == null ? null : (object) x.AcceptedUtc.Value,
             User = x.Account == null
                     ? null
-                    : new UserInfo(((Account) x.Account).FeedId.ToString(), ((UserAccount) x.Account).FirstName, ((UserAccount) x.Account).LastName, ((UserAccount) x.Account).Title, ((UserAccount) x.Account).Location, ((UserAccount) x.Account).Department, new Uri(RestContext.BaseUrl + "../../streams/" + ((Account) x.Account).FeedId + "/avatar").ToString(), ((UserAccount) x.Account).EmailAddress, ((UserAccount) x.Account).Phone, ((UserAccount) x.Account).Cell, new Uri(RestContext.BaseUrl + "../../streams/" + ((Account) x.Account).FeedId).ToString(), !((Account) (UserAccount) x.Account).Disabled)
+                    : new UserInfo(x.Account.FeedId.ToString(), ((UserAccount) x.Account).FirstName, ((UserAccount) x.Account).LastName, ((UserAccount) x.Account).Title, ((UserAccount) x.Account).Location, ((UserAccount) x.Account).Department, new Uri(RestContext.BaseUrl + "../../streams/" + x.Account.FeedId + "/avatar").ToString(), ((UserAccount) x.Account).EmailAddress, ((UserAccount) x.Account).Phone, ((UserAccount) x.Account).Cell, new Uri(RestContext.BaseUrl + "../../streams/" + x.Account.FeedId).ToString(), !x.Account.Disabled)
           }).ToArray()
         };
       }
@@ -169,12 +169,12 @@ namespace Pulse.Services {
           foreach (var ap in providers) {
             if (links.Where(x => x.ExternalSystem == DatabaseConstants.ExternalSystems.AccountProviderId).First().AuthenticationProviderId == ap.Id && ap.SupportsAccountSync)
             {
-              var Provider = ap.CreateAccountProvider();
-              response.ExternalGroups = links.Where(x => x.ExternalSystem == DatabaseConstants.ExternalSystems.AccountProviderId).Select(y => Provider.GetGroupById(y.Key)).Select(z => new ExternGroup
+              var accountProvider = ap.CreateAccountProvider();
+              response.ExternalGroups = links.Where(x => x.ExternalSystem == DatabaseConstants.ExternalSystems.AccountProviderId).Select(y => accountProvider.GetGroupById(y.Key)).Select(z => new ExternGroup
               {
                 Id = z.Id.ToString(),
                 Name = z.Name.ToString(),
-                AuthenticationProviderId = Provider.Id.ToString()
+                AuthenticationProviderId = accountProvider.Id.ToString()
               }).ToArray();
             }
           }
@@ -183,18 +183,18 @@ namespace Pulse.Services {
         {
           List<Account> accounts = Backend.Accounts.ListMembers(group);
           response.Users = accounts.OfType<UserAccount>().Select(x => new UserInfo(
-              ((Account) x).FeedId.ToString(),
+              x.FeedId.ToString(),
               x.FirstName,
               x.LastName,
               x.Title,
               x.Location,
               x.Department,
-              new Uri(RestContext.BaseUrl + "../../streams/" + ((Account) x).FeedId + "/avatar").ToString(),
+              new Uri(RestContext.BaseUrl + "../../streams/" + x.FeedId + "/avatar").ToString(),
               x.EmailAddress,
               x.Phone,
               x.Cell,
-              new Uri(RestContext.BaseUrl + "../../streams/" + ((Account) x).FeedId).ToString(),
-              !((Account) x).Disabled)).OrderBy(x => x.FirstName).ToArray();
+              new Uri(RestContext.BaseUrl + "../../streams/" + x.FeedId).ToString(),
+              !x.Disabled)).OrderBy(x => x.FirstName).ToArray();
         }
         return response;
       }

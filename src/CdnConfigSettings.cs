@@ -62,7 +62,7 @@ namespace Pulse.Services
                 // NullReferenceException, and a value with no space throws
                 // IndexOutOfRangeException at parts[1].
                 var parts = CloudFrontLinkExpiration.Split(' ');
-                AmazonCdn cdnConfig = new AmazonCdn
+                return new AmazonCdn
                 {
                     Id = Id,
                     Name = Name,
@@ -78,7 +78,6 @@ namespace Pulse.Services
                     CloudFrontLinkExpirationAmount = parts[0],
                     CloudFrontLinkExpirationUnit = parts[1]
                 };
-                return cdnConfig;                
             }
             throw new CdnConfigException(string.Format("Type '{0}' is unknown.  Expected '{1}'.", Type, amazonCdn));
         }
@@ -92,8 +91,8 @@ namespace Pulse.Services
             if (cdnConfig is AmazonCdn)
             {
                 var amazonCdn = (AmazonCdn) cdnConfig;
-                var cfle = amazonCdn.CloudFrontLinkExpirationAmount + " " + amazonCdn.CloudFrontLinkExpirationUnit;
-                var res = new CdnConfigSettings
+                var cloudFrontLinkExpiration = amazonCdn.CloudFrontLinkExpirationAmount + " " + amazonCdn.CloudFrontLinkExpirationUnit;
+                return new CdnConfigSettings
                 {
                     Id = amazonCdn.Id,
                     Name = amazonCdn.Name,
@@ -106,10 +105,9 @@ namespace Pulse.Services
                     S3BucketName = amazonCdn.S3BucketName,
                     CloudFrontKeyPairId = amazonCdn.CloudFrontKeyPairId,
                     CloudFrontPrivateKey = amazonCdn.CloudFrontPrivateKey,
-                    CloudFrontLinkExpiration = cfle,
+                    CloudFrontLinkExpiration = cloudFrontLinkExpiration,
                     Type = "aws"
                 };
-                return res;
             }
             else
             {

@@ -26,7 +26,7 @@ using ContextOptions = System.DirectoryServices.AccountManagement.ContextOptions
 
 namespace Pulse.Services
 {
-    [AdminOnlyAttribute]
+    [AdminOnly]
     public class ConfigurationService : RestService
     {
         /// <summary>
@@ -112,11 +112,11 @@ namespace Pulse.Services
             if (!canEditConfiguration()) { Abort.Forbidden(); return null; }
 
             // create the entity type
-            Guid fileSourceId = Backend.Current.Feeds.CreateEntityType(request.Name, request.PluralName, request.Code);
+            Guid entityTypeId = Backend.Current.Feeds.CreateEntityType(request.Name, request.PluralName, request.Code);
 
             // Update our response information.
             Response.StatusCode = HttpStatusCode.Created;
-            Response.Headers["Location"] = RestContext.BaseUrl + "/entity-types/" + fileSourceId;
+            Response.Headers["Location"] = RestContext.BaseUrl + "/entity-types/" + entityTypeId;
             return new CreateEntityTypeResponse();
         }
 
@@ -594,7 +594,7 @@ namespace Pulse.Services
         /// </summary>
         [TypedJsonFormat]
         [RestOperation("GET", "/domain-security-providers")]
-        public GetDomainSecurityProvidersResponse ConfigureDomainSecurityProviders()
+        public GetDomainSecurityProvidersResponse GetDomainSecurityProviders()
         {
             if (!canEditConfiguration()) { Abort.Forbidden(); return null; }
 
@@ -618,7 +618,7 @@ namespace Pulse.Services
         /// </summary>
         /// <param name="request">The configure queue request object.</param>
         /// <returns>The configure queue response object</returns>
-        [AuthenticationRequirementAttribute(AuthenticationRequirement.None)]
+        [AuthenticationRequirement(AuthenticationRequirement.None)]
         [RestOperation("POST", "/queue")]
         public ConfigureQueueResponse ConfigureQueue(ConfigureQueueRequest request)
         {
@@ -707,7 +707,7 @@ namespace Pulse.Services
         /// <param name="request">The configure database request object.</param>
         /// <returns>The configure database response object.</returns>
         [RestOperation("POST", "/database")]
-        [AuthenticationRequirementAttribute(AuthenticationRequirement.None)]
+        [AuthenticationRequirement(AuthenticationRequirement.None)]
         public ConfigureDatabaseResponse ConfigureDatabase(ConfigureDatabaseRequest request)
         {
             if (!canEditConfiguration()) { Abort.Forbidden(); return null; }
@@ -1214,7 +1214,6 @@ namespace Pulse.Services
         [RestOperation("POST", "/cdn")]
         public UpdateCdnResponse UpdateCdn(UpdateCdnRequest request)
         {
-            UpdateCdnResponse response = new UpdateCdnResponse();
             CdnConfig cdnSettings = request.CdnConfig.Convert();
             // Only an exactly empty name is rejected. A null or whitespace name is accepted.
             if (cdnSettings.Name == "")
@@ -1230,7 +1229,7 @@ namespace Pulse.Services
             {
                 Backend.Current.Settings.UpdateCdn(cdnSettings);
             }
-            return response;
+            return new UpdateCdnResponse();
         }
 
         [RestOperation("POST", "/cdn-setfiletype")]
@@ -1276,8 +1275,7 @@ namespace Pulse.Services
                 }
             }
 
-            SetCdnFileTypeResponse response = new SetCdnFileTypeResponse();
-            return response;
+            return new SetCdnFileTypeResponse();
         }
 
         [RestOperation("GET", "/cdn")]
@@ -1296,8 +1294,7 @@ namespace Pulse.Services
         {
             var id = new Guid(RestContext.Parameters["id"]);
             Backend.Current.Settings.DeleteCdn(id);
-            DeleteCdnResponse response = new DeleteCdnResponse();
-            return response;
+            return new DeleteCdnResponse();
         }
 
         #endregion

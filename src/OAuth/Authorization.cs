@@ -77,7 +77,7 @@ namespace Pulse.Services.OAuth {
     public string state;
 
     protected override System.Collections.Specialized.NameValueCollection GetParameters() {
-      var result = new System.Collections.Specialized.NameValueCollection(); ;
+      var result = new System.Collections.Specialized.NameValueCollection();
       result.Add( "access_token", this.access_token );
       result.Add( "token_type", this.token_type );
       if( this.expires_in.HasValue ) {
