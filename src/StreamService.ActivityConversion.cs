@@ -209,8 +209,7 @@ namespace Pulse.Services
 
                 foreach (var like in top_level.Likes)
                 {
-                    var liker = like.PostedBy;
-                    like_authors.Add(getAuthor(liker));
+                    like_authors.Add(getAuthor(like.PostedBy));
                 }
                 foreach (var comment in top_level.Comments)
                 {
@@ -236,7 +235,7 @@ namespace Pulse.Services
             }
 
             string activityText = null, html = null, relatedObjectTitle = null, itemUrl = null;
-            var replacements2 = new List<Replacement>();
+            var activityReplacements = new List<Replacement>();
             if (activity is StatusUpdateActivity || activity is ShareImageActivity || activity is ShareFileActivity || activity is ShareLinkActivity)
             {
                 activityText = activity.Text;
@@ -324,15 +323,15 @@ namespace Pulse.Services
                 activityText = activity.Text;
                 
                 if(activityText.IndexOf("[PostedBy-DisplayName]",StringComparison.InvariantCultureIgnoreCase)>=0)
-                    replacements2.Add(new Replacement("[PostedBy-DisplayName]", custom.PostedBy.DisplayName,
+                    activityReplacements.Add(new Replacement("[PostedBy-DisplayName]", custom.PostedBy.DisplayName,
                                                       createUrl("/" + custom.PostedBy.FeedId), "user"));
 
                 if (activityText.IndexOf("[ReferencedAccount-DisplayName]", StringComparison.InvariantCultureIgnoreCase) >= 0)
-                    replacements2.Add(new Replacement("[ReferencedAccount-DisplayName]", custom.ReferencedAccount.DisplayName,
+                    activityReplacements.Add(new Replacement("[ReferencedAccount-DisplayName]", custom.ReferencedAccount.DisplayName,
                                                       createUrl("/" + custom.ReferencedAccount.FeedId), "user"));
 
                 if (activityText.IndexOf("[To-DisplayName]", StringComparison.InvariantCultureIgnoreCase) >= 0)
-                    replacements2.Add(new Replacement("[To-DisplayName]", author.Name, author.Url, "user"));
+                    activityReplacements.Add(new Replacement("[To-DisplayName]", author.Name, author.Url, "user"));
             }
             else if (activity is PageRelatedActivity)
             {
@@ -378,8 +377,7 @@ namespace Pulse.Services
 					var answer_votes = answer.TotalVotes;
 					foreach (var like in answer.Likes)
                     {
-                        var liker = like.PostedBy;
-                        answer_like_authors.Add(getAuthor(liker));
+                        answer_like_authors.Add(getAuthor(like.PostedBy));
                     }
                     foreach (var comment in answer.Comments)
                     {
@@ -393,15 +391,15 @@ namespace Pulse.Services
                                          mentions.ToArray(), replacements.ToArray(), null, null, null, null, null, null, null, null)
                             );
                     }
-					var text2 = answer.Text;
-					var mentions2 = new List<Mention>();
-					var replacements3 = new List<Replacement>();
+					var answerText = answer.Text;
+					var answerMentions = new List<Mention>();
+					var answerReplacements = new List<Replacement>();
 					// Answer text goes through the same mention and replacement pass as comments,
-					// so the rewritten text2 is what is returned.
-					addReplacements(replacements3, mentions2, ref text2);
+					// so the rewritten answerText is what is returned.
+					addReplacements(answerReplacements, answerMentions, ref answerText);
                     answer_list.Add(
-                        new Activity(null, answer_url, "answer", text2, null, null, null, null, answer_likes, answer_like_authors.ToArray(), answer_comments,
-                                     answer_comments_list.ToArray(), null, getAuthor(answer.PostedBy), answer.PostedUtc, null, mentions2.ToArray(), replacements3.ToArray(), null,
+                        new Activity(null, answer_url, "answer", answerText, null, null, null, null, answer_likes, answer_like_authors.ToArray(), answer_comments,
+                                     answer_comments_list.ToArray(), null, getAuthor(answer.PostedBy), answer.PostedUtc, null, answerMentions.ToArray(), answerReplacements.ToArray(), null,
                                      null, null, answer_votes, voteToString(answer.CurrentAccountVote), null, null, null)
                         );
                 }
@@ -423,8 +421,8 @@ namespace Pulse.Services
                         {
                             AcceptedIsSpecified = assignment.Accepted != null,
                             Accepted = assignment.Accepted == null ? "null" : assignment.Accepted.ToString().ToLower(),
-                            To = new Author(((Account)assignment.AssignedToAccount).FeedId.ToString(), "user", createUrl("/" + ((Account)assignment.AssignedToAccount).FeedId), ((Account)assignment.AssignedToAccount).DisplayName, createUrl("/" + ((Account)assignment.AssignedToAccount).FeedId + "/avatar")),
-                            By = new Author(((Account)assignment.AssignedByAccount).FeedId.ToString(),"user",createUrl("/" + ((Account)assignment.AssignedByAccount).FeedId), ((Account)assignment.AssignedByAccount).DisplayName, createUrl("/" + ((Account)assignment.AssignedByAccount).FeedId + "/avatar"))
+                            To = new Author(assignment.AssignedToAccount.FeedId.ToString(), "user", createUrl("/" + assignment.AssignedToAccount.FeedId), assignment.AssignedToAccount.DisplayName, createUrl("/" + assignment.AssignedToAccount.FeedId + "/avatar")),
+                            By = new Author(assignment.AssignedByAccount.FeedId.ToString(),"user",createUrl("/" + assignment.AssignedByAccount.FeedId), assignment.AssignedByAccount.DisplayName, createUrl("/" + assignment.AssignedByAccount.FeedId + "/avatar"))
                         }
                     );
                 }
@@ -445,18 +443,18 @@ namespace Pulse.Services
                 parent = getActivity(share.Parent);
             }
 
-			var mentions3 = new List<Mention>();
+			var activityMentions = new List<Mention>();
 			// This runs for every activity type, so mentions and any placeholder replacements
 			// queued above are applied to activityText last. It may receive a null activityText,
 			// for example for tasks and badges.
-			addReplacements(replacements2, mentions3, ref activityText);
+			addReplacements(activityReplacements, activityMentions, ref activityText);
 			// The feed info is attached after all branches, so the [To-DisplayName] replacement
 			// above used the author without it.
 			author.Feed = new FeedInfo(author.Name, feedResourceUrl);
 			
 			return new Pulse.Services.Activity(author, url, type, activityText, html, relatedObjectTitle, avatarUrl, mediaUrl, name,
 				description, likes, like_authors.ToArray(), comments, comments_list.ToArray(), answer_list.ToArray(),
-				getAuthor(activity.PostedBy), activity.PostedUtc, itemUrl, mentions3.ToArray(), replacements2.ToArray(), listItems.ToArray(), assignments.ToArray(), answers, votes, vote, status, parent, shares);
+				getAuthor(activity.PostedBy), activity.PostedUtc, itemUrl, activityMentions.ToArray(), activityReplacements.ToArray(), listItems.ToArray(), assignments.ToArray(), answers, votes, vote, status, parent, shares);
         }
 
         private Mention[] getMentions(string text)

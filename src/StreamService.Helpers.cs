@@ -221,7 +221,7 @@ namespace Pulse.Services
         }
         #endregion
 
-        #region Presence Methods
+        #region Locks
         /// <summary>
         /// These are process-wide lock objects shared by all service instances.
         /// </summary>

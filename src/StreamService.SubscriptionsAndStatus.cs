@@ -506,7 +506,7 @@ namespace Pulse.Services
 			// With no tagIds parameter the tag list is an empty string.
 			if (RestContext.Parameters["tagIds"] != null)
 			{
-				tagIdsListInString = RestContext.Parameters["tagIds"].ToString();
+				tagIdsListInString = RestContext.Parameters["tagIds"];
 			}
 			var percentageResponse = new GetTaskCompletionPercentageResponse();
 

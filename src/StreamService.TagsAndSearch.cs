@@ -365,15 +365,15 @@ namespace Pulse.Services
 			{
 				var feed = getEntity(streamGuid, AccessLevel.Update);
 
-				string texy; string entityTypeCode; this.parsePhrase(RestContext.Parameters["phrase"], out texy, out entityTypeCode);
+				string searchText; string entityTypeCode; this.parsePhrase(RestContext.Parameters["phrase"], out searchText, out entityTypeCode);
 				EntityType entityType = null;
 				if (entityTypeCode != null) { entityType = this.Backend.Feeds.GetEntityTypeByCode(entityTypeCode); }
-                var allks = Backend.Feeds.FindChildPagesForFeed(feed, texy, PulseContext.Current.SecurityContext.Account, out total, int.Parse(RestContext.Parameters["pagingSize"] ?? "10"), int.Parse(RestContext.Parameters["currentPage"] ?? "0"), entityType);
+                var foundPages = Backend.Feeds.FindChildPagesForFeed(feed, searchText, PulseContext.Current.SecurityContext.Account, out total, int.Parse(RestContext.Parameters["pagingSize"] ?? "10"), int.Parse(RestContext.Parameters["currentPage"] ?? "0"), entityType);
 
-				foreach (var itm in allks)
+				foreach (var itm in foundPages)
 				{
-					var xxx = Backend.Feeds.GetPageFollowerStats(itm.Id);
-					pageInfosX.Add(new PageInfo(createUrl("/" + itm.FeedId), itm.Name, itm.Description, createUrl("/" + itm.FeedId + "/avatar")) { Followers = xxx.TotalFollowers, Updates = xxx.Updates });
+					var followerStats = Backend.Feeds.GetPageFollowerStats(itm.Id);
+					pageInfosX.Add(new PageInfo(createUrl("/" + itm.FeedId), itm.Name, itm.Description, createUrl("/" + itm.FeedId + "/avatar")) { Followers = followerStats.TotalFollowers, Updates = followerStats.Updates });
 				}
 			}
 			return new FindPagesResponse(pageInfosX.ToArray());
@@ -450,9 +450,9 @@ namespace Pulse.Services
 				}
 				else
 				{
-                    var allks = Backend.Feeds.FindPages(RestContext.Parameters["phrase"], PulseContext.Current.SecurityContext.Account, out total, int.Parse(RestContext.Parameters["pagingSize"] ?? "10"), int.Parse(RestContext.Parameters["currentPage"] ?? "0"), EntityListViewType.None, entityType);
+                    var foundPages = Backend.Feeds.FindPages(RestContext.Parameters["phrase"], PulseContext.Current.SecurityContext.Account, out total, int.Parse(RestContext.Parameters["pagingSize"] ?? "10"), int.Parse(RestContext.Parameters["currentPage"] ?? "0"), EntityListViewType.None, entityType);
 
-                    foreach (var itm in allks)
+                    foreach (var itm in foundPages)
 					{
 						if (Backend.Feeds.CanAccess(AccessLevel.Read, itm, null, false))
 						{
@@ -463,9 +463,9 @@ namespace Pulse.Services
 			}
 			else
 			{
-                var allks = Backend.Feeds.FindSystemPages(RestContext.Parameters["phrase"], PulseContext.Current.SecurityContext.Account, out total, int.Parse(RestContext.Parameters["pagingSize"] ?? "10"), int.Parse(RestContext.Parameters["currentPage"] ?? "0"), EntityListViewType.None, entityType);
+                var foundPages = Backend.Feeds.FindSystemPages(RestContext.Parameters["phrase"], PulseContext.Current.SecurityContext.Account, out total, int.Parse(RestContext.Parameters["pagingSize"] ?? "10"), int.Parse(RestContext.Parameters["currentPage"] ?? "0"), EntityListViewType.None, entityType);
 
-                foreach (var itm in allks)
+                foreach (var itm in foundPages)
 				{
 					pageInfosX.Add(new PageInfo(createUrl("/" + itm.FeedId), itm.Name, itm.Description, createUrl("/" + itm.FeedId + "/avatar")));
 				}
@@ -478,11 +478,11 @@ namespace Pulse.Services
 		public FindListsResponse ListsSearch()
 		{
 			int total = 0;
-			var pageInfos = new List<ListInfo>();
+			var listInfos = new List<ListInfo>();
             foreach (ListSummary list in Backend.Feeds.FindLists(HttpUtility.UrlDecode(RestContext.Parameters["phrase"]), out total))
-				pageInfos.Add(new ListInfo(createUrl("/" + list.FeedId), list.Name, list.Description, createUrl("/" + list.FeedId + "/avatar")));
+				listInfos.Add(new ListInfo(createUrl("/" + list.FeedId), list.Name, list.Description, createUrl("/" + list.FeedId + "/avatar")));
 			
-			return new FindListsResponse(pageInfos.ToArray());
+			return new FindListsResponse(listInfos.ToArray());
 		}
 
 		[RestOperation("GET", "/search/systems?p={phrase}", AppPermission.Public)]
@@ -495,11 +495,11 @@ namespace Pulse.Services
 			}
 
 			int total = 0;
-			var pageInfos = new List<SystemInfo>();
+			var systemInfos = new List<SystemInfo>();
 			foreach (SystemAccount system in Backend.Accounts.FindSystems(RestContext.Parameters["phrase"], out total))
-				pageInfos.Add(new SystemInfo(createUrl("/" + system.FeedId), system.Name, system.Description, createUrl("/" + system.FeedId + "/avatar")));
+				systemInfos.Add(new SystemInfo(createUrl("/" + system.FeedId), system.Name, system.Description, createUrl("/" + system.FeedId + "/avatar")));
 			
-			return new FindSystemsResponse(pageInfos.ToArray());
+			return new FindSystemsResponse(systemInfos.ToArray());
 		}
 
 		[RestOperation("GET", "/search/phrases?p={phrase}", AppPermission.Public)]

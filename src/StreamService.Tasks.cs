@@ -14,22 +14,20 @@ namespace Pulse.Services
     {
         private Pulse.Apps.Tasks.Task getTaskByUrl(string url)
         {
-            UriTemplate match = new UriTemplate("/tasks/{task-id}");
+            UriTemplate template = new UriTemplate("/tasks/{task-id}");
 
             Uri uri;
             if (!Uri.TryCreate(url, UriKind.Absolute, out uri))
                 return null;
 
-            UriTemplateMatch templateMatch = match.Match(RestOperationContext.Current.BaseUrl, uri);
+            UriTemplateMatch templateMatch = template.Match(RestOperationContext.Current.BaseUrl, uri);
             if (templateMatch != null)
             {
                 Guid taskId;
 
                 if (Guid.TryParse(templateMatch.BoundVariables["task-id"], out taskId))
                 {
-                    var task = this.Backend.Tasks.GetTask(taskId);
-
-                    return task;
+                    return this.Backend.Tasks.GetTask(taskId);
                 }
             }
 
@@ -73,11 +71,11 @@ namespace Pulse.Services
         [RestOperation(Method="DELETE", Uri="/tasks/{task-id}")]
         public DeleteActivityResponse DeleteTask()
         {
-            var activity = Backend.Tasks.GetTask(new Guid(RestOperationContext.Current.Parameters["task-id"]));
-            if (activity == null)
+            var task = Backend.Tasks.GetTask(new Guid(RestOperationContext.Current.Parameters["task-id"]));
+            if (task == null)
                 Abort.NotFound();
 
-            Backend.Tasks.Delete(activity);
+            Backend.Tasks.Delete(task);
 
             return new DeleteActivityResponse();
         }
@@ -286,7 +284,7 @@ namespace Pulse.Services
             if (result == null)
                 return null;
 
-            var res = new TaskResultDescription()
+            return new TaskResultDescription()
             {
                 Id = result.Id,
                 Url = createUrl("/tasks/" + result.TaskId + "/results/" + result.Id),
@@ -295,21 +293,18 @@ namespace Pulse.Services
                 Result = result.Result.ToString().ToLowerInvariant(),
                 By = getAuthor(this.Backend.Accounts.GetAccount(result.AccountId))
             };
-
-            return res;
         }
 
         [RestOperation(Method="GET", Uri="/tasks?after={after}&pageSize={pageSize}")]
         public TaskQueryResults QueryTasks()
         {
-            var task = Backend.Tasks;
+            var taskManager = Backend.Tasks;
 
-            var filter = Guid.Empty;
             int pageSize = int.Parse(RestOperationContext.Current.Parameters["pageSize"] ?? "20");
 
-            var tasks = task.ListTasksByProject(
-                projectId: filter,
-                after: RestOperationContext.Current.Parameters["after"] != null ? new Guid(RestOperationContext.Current.Parameters["after"].ToString()) : (Guid?)null,
+            var tasks = taskManager.ListTasksByProject(
+                projectId: Guid.Empty,
+                after: RestOperationContext.Current.Parameters["after"] != null ? new Guid(RestOperationContext.Current.Parameters["after"]) : (Guid?)null,
                 pageSize: pageSize);
 
             return new TaskQueryResults()

@@ -123,10 +123,10 @@ namespace Pulse.Services
 
             if (type == null || string.Compare(type, "phrase", StringComparison.InvariantCultureIgnoreCase) == 0)
             {
-                var searchs = (entityObj is Account)
+                var searches = (entityObj is Account)
                     ? this.Backend.Feeds.ListSearchSubscriptions(((Account)entityObj).Id)
                     : tag.Searches.Select(s => new SearchSubscription(Guid.Empty, s)).ToList();
-                foreach (var search in searchs)
+                foreach (var search in searches)
                 {
                     var streamUrl = HttpUtility.UrlEncode(createUrl("/search/phrases?p=" + search.Phrase));
                     var streamUrlEncoded = HttpUtility.UrlEncode(url);
@@ -376,13 +376,13 @@ namespace Pulse.Services
                 var before = RestContext.Parameters["before"];
                 var after = RestContext.Parameters["after"];
 
-                var react = before == null ?
-                    this.Backend.Activities.ListRecentUnreadNotifications((NotificationFilter)Enum.Parse(typeof(NotificationFilter), RestContext.Parameters["filter"]?? "All", true), after, 20) :
-                    this.Backend.Activities.ListPreviousUnreadNotifications((NotificationFilter)Enum.Parse(typeof(NotificationFilter), RestContext.Parameters["filter"] ?? "All", true), before, 20);
+                var unreadNotifications = before == null ?
+                    this.Backend.Activities.ListRecentUnreadNotifications((NotificationFilter)Enum.Parse(typeof(NotificationFilter), RestContext.Parameters["filter"]?? "All", true), after, ActivityManager.PageSize) :
+                    this.Backend.Activities.ListPreviousUnreadNotifications((NotificationFilter)Enum.Parse(typeof(NotificationFilter), RestContext.Parameters["filter"] ?? "All", true), before, ActivityManager.PageSize);
 
-                if (react != null)
+                if (unreadNotifications != null)
                 {
-                    var notifications = this.getNotifications(react.Notifications);
+                    var notifications = this.getNotifications(unreadNotifications.Notifications);
                     var streamUrl = createUrl("/" + streamId);
 
                     // serialize and return response
@@ -399,14 +399,14 @@ namespace Pulse.Services
                     }
                     resp.Paging = new TimelinePaging();
                     resp.Stream = new StreamSummary(streamUrl);
-                    if(react.PreviousResultKey != null)
+                    if(unreadNotifications.PreviousResultKey != null)
                     {
-                        resp.Paging.Older = react.IsFullPage ? (streamUrl + "/notifications?before=" + react.PreviousResultKey + (RestContext.Parameters["filter"] != null ? "&type=" + RestContext.Parameters["filter"] : "")) : null;
+                        resp.Paging.Older = unreadNotifications.IsFullPage ? (streamUrl + "/notifications?before=" + unreadNotifications.PreviousResultKey + (RestContext.Parameters["filter"] != null ? "&type=" + RestContext.Parameters["filter"] : "")) : null;
                     }
 
-                    if(react.NextResultKey != null)
+                    if(unreadNotifications.NextResultKey != null)
                     {
-                        resp.Paging.Newer = streamUrl + "/notifications?after=" + react.NextResultKey + (RestContext.Parameters["filter"] != null ? "&type=" + RestContext.Parameters["filter"] : "");
+                        resp.Paging.Newer = streamUrl + "/notifications?after=" + unreadNotifications.NextResultKey + (RestContext.Parameters["filter"] != null ? "&type=" + RestContext.Parameters["filter"] : "");
                     }
                     return resp;
                 }
@@ -651,10 +651,8 @@ namespace Pulse.Services
                                     }
                                 }
 
-                                Pulse.TaskActivity task = (Pulse.TaskActivity)activity;                                
-
                                 //Update all assignments
-                                this.Backend.Activities.CreateActivityAssignments(task,
+                                this.Backend.Activities.CreateActivityAssignments(taskActivity,
                                     PulseContext.Current.SecurityContext.Account, DateTime.UtcNow, assignedToAccounts);
 
                                 if (request.TagNames != null)
@@ -671,8 +669,7 @@ namespace Pulse.Services
                             return null;
                         }
 
-                        var response = new UpdateActivityResponse();
-                        return response;
+                        return new UpdateActivityResponse();
                     }
                     catch (ForbiddenPulseException)
                     {
@@ -698,8 +695,7 @@ namespace Pulse.Services
             if (Guid.TryParse(RestContext.Parameters["activity-id"], out activityId))
             {
                 this.Backend.Activities.UpdateActivityTask(activityId, PulseContext.Current.SecurityContext.Account.Id, request.completed);
-                var resp = new UpdateTaskActivityResponse();
-                return resp;
+                return new UpdateTaskActivityResponse();
             }
 
             Abort.NotFound();

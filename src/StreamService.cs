@@ -283,11 +283,11 @@ namespace Pulse.Services
 
         FeedActions getFeedActionsFor(UserAccount account)
 	    {
-	        var f = Pulse.Backend.Current.Accounts.CanViewPublicContent(account);
+	        var canViewPublicContent = Pulse.Backend.Current.Accounts.CanViewPublicContent(account);
 	        return new FeedActions { Edit = { Allowed = account.FeedId == PulseContext.Current.SecurityContext.Account.FeedId },
-	                                 Follow = { Allowed = f && Pulse.Backend.Current.Accounts.CanViewPublicContent() },
-                                     Post = { Allowed = f },
-                                     View = { Allowed = f }
+	                                 Follow = { Allowed = canViewPublicContent && Pulse.Backend.Current.Accounts.CanViewPublicContent() },
+                                     Post = { Allowed = canViewPublicContent },
+                                     View = { Allowed = canViewPublicContent }
 	                                };
 	    }
 	}
