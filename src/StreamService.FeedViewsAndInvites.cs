@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Drawing.Drawing2D;
 using System.Linq;
 using System.ServiceModel.Web;
-using System.Collections.Specialized;
 using System.Net;
 using System.ServiceModel;
 using MongoDB.Bson;
@@ -280,7 +279,7 @@ namespace Pulse.Services
             }
 
             Response.StatusCode = System.Net.HttpStatusCode.Created;
-            ((NameValueCollection)Response.Headers)["Location"] = createUrl(String.Format("/{0}/views/{1}", PulseContext.Current.SecurityContext.Account.FeedId, view.Id));
+            Response.Headers["Location"] = createUrl(String.Format("/{0}/views/{1}", PulseContext.Current.SecurityContext.Account.FeedId, view.Id));
 
             return new CreateFeedViewResponse();
         }
@@ -562,12 +561,11 @@ namespace Pulse.Services
                         foreach (Group group in groups.Where(x => x != null))
                         {
                             List<Account> members = Backend.Accounts.ListMembers(group);
-                            foreach (Account a in members)
+                            foreach (Account member in members)
                             {
-                                Account m = a;
-                                if (!accounts.Any(x => x.Id == m.Id))
+                                if (!accounts.Any(x => x.Id == member.Id))
                                 {
-                                    accounts.Add((UserAccount)m);
+                                    accounts.Add((UserAccount)member);
                                 }
                             }
                         }
@@ -668,9 +666,9 @@ namespace Pulse.Services
         [RestOperation(HttpMethod = "GET", Uri = "/videotranscode/{video-id}")]
 		public System.IO.Stream VideoTranscode()
 		{
-			Guid streamId = Guid.Empty;
+			Guid videoId = Guid.Empty;
 			if (RestContext.Parameters["video-id"] == null ||
-				!Guid.TryParse(RestContext.Parameters["video-id"], out streamId))
+				!Guid.TryParse(RestContext.Parameters["video-id"], out videoId))
 			{
 				Abort.NotFound();
 				return null;
@@ -688,7 +686,7 @@ namespace Pulse.Services
 			byte[] bytes = new byte[iChunkSize];
 			long windowStart = 0;
 
-			Pulse.Data.VideoRow video = Pulse.Backend.Current.Feeds.GetVideo(streamId, windowStart, windowStart + bytes.Length, VideoType.Original.ToString());
+			Pulse.Data.VideoRow video = Pulse.Backend.Current.Feeds.GetVideo(videoId, windowStart, windowStart + bytes.Length, VideoType.Original.ToString());
 			string fileId = Guid.NewGuid().ToString();
 			string fileName = String.Format("{0}{1}", fileId, System.IO.Path.GetExtension(video.FileName));
 			string tempPath = PulseConfiguration.Current.ImageCacheFolder;
@@ -701,7 +699,7 @@ namespace Pulse.Services
 					// Write the next chunk of data to file
 					stream.Write(video.Data, 0, iLength);
 					windowStart = windowStart + iLength;
-					video = Pulse.Backend.Current.Feeds.GetVideo(streamId, windowStart, windowStart + bytes.Length, VideoType.Original.ToString());
+					video = Pulse.Backend.Current.Feeds.GetVideo(videoId, windowStart, windowStart + bytes.Length, VideoType.Original.ToString());
 					iLength = video.Data.Length;
 				}
 			}

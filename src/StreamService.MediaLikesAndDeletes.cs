@@ -159,12 +159,12 @@ namespace Pulse.Services
                 }
             }
 
-            string h = Request.Headers["Range"];
+            string rangeHeader = Request.Headers["Range"];
             long? start = null;
             long? end = null;
-            if (h != null)
+            if (rangeHeader != null)
             {
-                var ranges = h.Split(new char[] { '-', '='});
+                var ranges = rangeHeader.Split(new char[] { '-', '='});
                 if (ranges.Length == 3 && ranges[0] == "bytes")
                 {
                     long x;
@@ -203,28 +203,28 @@ namespace Pulse.Services
                 }
 
                 // local request handling
-                string f = PulseConfiguration.Current.ImageCacheFolder;
-                string n = System.IO.Path.Combine(f, videoId + "-" + v.Id + ".mp4");
-                if (!System.IO.File.Exists(n))
+                string cacheFolder = PulseConfiguration.Current.ImageCacheFolder;
+                string cachePath = System.IO.Path.Combine(cacheFolder, videoId + "-" + v.Id + ".mp4");
+                if (!System.IO.File.Exists(cachePath))
                 {
                     lock (_videoLock)
                     {
-                        if (!System.IO.File.Exists(n))
+                        if (!System.IO.File.Exists(cachePath))
                         {
                             var bufferSize = 1048576; // buffer size of 1mb
                             const string tempExtension = ".tmp";
-                            string tempPath = n + tempExtension;
-                            using (var outputStream = System.IO.File.Create(n + tempExtension, bufferSize))
+                            string tempPath = cachePath + tempExtension;
+                            using (var outputStream = System.IO.File.Create(tempPath, bufferSize))
                             {
                                 for (long i = 0; i < v.ContentLength; i += bufferSize)
                                 {
-                                    v = Backend.Feeds.GetVideo(videoId, i, Math.Min((long)v.ContentLength, i + bufferSize), fileType);
+                                    v = Backend.Feeds.GetVideo(videoId, i, Math.Min(v.ContentLength, i + bufferSize), fileType);
 
                                     outputStream.Write(v.Data, 0, v.Data.Length);
                                 }
                             }
 
-                            System.IO.File.Move(tempPath, n);
+                            System.IO.File.Move(tempPath, cachePath);
                         }
                     }
                 }
@@ -238,7 +238,7 @@ namespace Pulse.Services
                     Response.StatusCode = HttpStatusCode.PartialContent;
                     Response.StatusDescription = "Partial Content";
 
-                    var file = System.IO.File.OpenRead(n);
+                    var file = System.IO.File.OpenRead(cachePath);
 
                     // Both ends are inclusive; "bytes=-N" asks for the last N bytes.
                     long last = start == null ? file.Length - 1 : Math.Min(end ?? file.Length - 1, file.Length - 1);
@@ -254,7 +254,7 @@ namespace Pulse.Services
                     Response.Headers.Add("Content-Length", v.ContentLength.ToString());
                 }
 
-                return System.IO.File.OpenRead(n);
+                return System.IO.File.OpenRead(cachePath);
             }
 
             Abort.NotFound();
@@ -289,17 +289,17 @@ namespace Pulse.Services
 
             if (url != null)
             {
-                LinkMetadata m;
+                LinkMetadata metadata;
 
                 try
                 {
-                    m = Backend.Feeds.GetLinkMetadata(url);
+                    metadata = Backend.Feeds.GetLinkMetadata(url);
                 }
                 catch (UriFormatException)
                 {
                     return new GetLinkResponse();
                 }
-                return new GetLinkResponse() { Url = url, Title = m.Title, Description = Linkify.Html(HtmlRemoval.StripTagsCharArray(m.Description)), Thumbnails = m.Thumbnails.Select(x => x.Url.ToString()).ToArray() };
+                return new GetLinkResponse() { Url = url, Title = metadata.Title, Description = Linkify.Html(HtmlRemoval.StripTagsCharArray(metadata.Description)), Thumbnails = metadata.Thumbnails.Select(x => x.Url.ToString()).ToArray() };
             }
             return new GetLinkResponse();
         }
@@ -383,16 +383,16 @@ namespace Pulse.Services
                     Abort.Redirect(createUrl("/" + RestContext.Parameters["stream-id"] + "/files/" + RestContext.Parameters["file-id"] + "?version=" + contentVersion + (accessToken != "" ? "&access_token=" + accessToken : "")));
                 }
 
-                string f = PulseConfiguration.Current.ImageCacheFolder;
-                string n = System.IO.Path.Combine(f, contentNeutralId + "-" + System.IO.Path.GetFileName(filename));
+                string cacheFolder = PulseConfiguration.Current.ImageCacheFolder;
+                string cachePath = System.IO.Path.Combine(cacheFolder, contentNeutralId + "-" + System.IO.Path.GetFileName(filename));
 
                 lock (_fileLock)
                 {
-                    if (!System.IO.File.Exists(n))
+                    if (!System.IO.File.Exists(cachePath))
                     {
                         int bufferSize = 1048576; // buffer size of 1mb
-                        string tempPath = n + ".tmp";
-                        using (var outputStream = System.IO.File.Create(n + ".tmp", bufferSize))
+                        string tempPath = cachePath + ".tmp";
+                        using (var outputStream = System.IO.File.Create(tempPath, bufferSize))
                         {
                             for (long i = 0; i < size; i += bufferSize)
                             {                    
@@ -401,14 +401,14 @@ namespace Pulse.Services
                                 outputStream.Write(data.Data, 0, data.Data.Length);
                             }
                         }
-                        System.IO.File.Move(tempPath, n);                    
+                        System.IO.File.Move(tempPath, cachePath);                    
                     }
                 }
 
                 Response.SetContentType(mimeType);
                 Response.Headers["Content-Disposition"] = string.Format("attachment; filename=\"{0}\"", HttpUtility.UrlPathEncode(filename));
 
-                return System.IO.File.OpenRead(n);
+                return System.IO.File.OpenRead(cachePath);
             }
 
             Abort.NotFound();

@@ -294,12 +294,11 @@ namespace Pulse.Services
                     {
                         // The URL is lowercased first, so "/Streams/" and "/streams/" are both
                         // found.
-                        string item2 = item.ToLower();
+                        string lowerUrl = item.ToLower();
 
-                        int tmp = item2.IndexOf("/streams/");
-                        string tmp2 = item2.Substring(tmp + 9, item2.Length - tmp - 9);
-                        Guid tmp3 = new Guid(tmp2);
-                        colAssignFeedIds.Add(tmp3);
+                        int streamsIndex = lowerUrl.IndexOf("/streams/");
+                        string feedIdText = lowerUrl.Substring(streamsIndex + 9, lowerUrl.Length - streamsIndex - 9);
+                        colAssignFeedIds.Add(new Guid(feedIdText));
                     }
                 }
 
@@ -610,9 +609,7 @@ namespace Pulse.Services
             // GUID. Callers turn null into a 400 response.
             if (uriMatch != null && Guid.TryParse(uriMatch.BoundVariables["stream-id"], out streamId))
             {
-                IFeed feed = getEntity(streamId, minimumAccessLevel);
-
-                return feed;
+                return getEntity(streamId, minimumAccessLevel);
             }
 
             return null;

@@ -128,7 +128,7 @@ namespace Pulse.Services {
 
         [RestOperation(HttpMethod = RestOperationContext.Get, UriTemplate = "/{stream-id}/handle")]
         public GetHandleResponse GetHandle() {
-            GetHandleResponse populateResponse = new GetHandleResponse();
+            GetHandleResponse response = new GetHandleResponse();
             Guid streamId;
             if (resolveEntityId(RestContext.Parameters["stream-id"], out streamId)) {
 
@@ -139,9 +139,9 @@ namespace Pulse.Services {
                 var externalLinks = Backend.Accounts.ListExternalSystemLinksForAccount(userAccount.Id);
                 var externalSystemLink = externalLinks.Where(x => x.ExternalSystem == "AccountProvider/Name").FirstOrDefault();
                 if (externalSystemLink != null) {
-                    populateResponse.Handle = externalSystemLink.Key;
+                    response.Handle = externalSystemLink.Key;
                 }
-                return populateResponse;
+                return response;
             }
 
             Abort.NotFound();  //Does not exist
@@ -168,10 +168,8 @@ namespace Pulse.Services {
 
         private Guid getFileIdFromUrl(string url) {
             UriTemplate template = new UriTemplate("/{stream-id}/files/{file-id}");
-            var matchfileid = template.Match(RestContext.BaseUrl, new Uri(url));
-            var sfileid = matchfileid.BoundVariables["file-id"];
-            Guid badgeimageId = Guid.Parse(sfileid);
-            return badgeimageId;
+            var fileMatch = template.Match(RestContext.BaseUrl, new Uri(url));
+            return Guid.Parse(fileMatch.BoundVariables["file-id"]);
         }
 
         [RestOperation(HttpMethod = RestOperationContext.Post, UriTemplate = "/{stream-id}/privacy/check")]
@@ -223,14 +221,12 @@ namespace Pulse.Services {
 
         [RestOperation(HttpMethod = RestOperationContext.Get, UriTemplate = "/search/all?p={phrase}&pagesize={pagesize}")]
         public AllSearchResponse AllSearch() {
-            var response = new AllSearchResponse() {
+            return new AllSearchResponse() {
                 Users = UserSearch().Users,
                 Pages = PagesSearch().Pages,
                 Lists = ListsSearch().Lists,
                 Systems = SystemsSearch().Systems
             };
-
-            return response;
         }
 
 
@@ -273,12 +269,11 @@ namespace Pulse.Services {
             {
                 var users = Backend.Reports.GetExpertsByTag(RestContext.Parameters["phrase"]).Select(x => x.User);
                 foreach (var account in users.Take(pagesize ?? 10)) {
-                    Guid feedid = account.FeedId;
-                    UserInfo outputinfo = new UserInfo(feedid.ToString(), account.FirstName.SafeTrim(), account.LastName.SafeTrim(), account.Title, account.Location, account.Department, createUrl("/" + account.FeedId + "/avatar"), account.EmailAddress, account.Phone, account.Cell, createUrl("/" + account.FeedId), !account.Disabled);
+                    UserInfo userInfo = new UserInfo(account.FeedId.ToString(), account.FirstName.SafeTrim(), account.LastName.SafeTrim(), account.Title, account.Location, account.Department, createUrl("/" + account.FeedId + "/avatar"), account.EmailAddress, account.Phone, account.Cell, createUrl("/" + account.FeedId), !account.Disabled);
                     if (null != account.Settings) {
-                        outputinfo.Settings = new UserSettings(account.Settings.AllowImpersonation, account.Settings.DefaultLanguage);
+                        userInfo.Settings = new UserSettings(account.Settings.AllowImpersonation, account.Settings.DefaultLanguage);
                     }
-                    accounts.Add(outputinfo);
+                    accounts.Add(userInfo);
                 }
             }
             else // default behavior
@@ -402,12 +397,10 @@ namespace Pulse.Services {
                 groups.Add(new GroupInfo(group.Id.ToString(), group.Name, group.Description, group.SystemGroup, createUrl("/" + group.Id + "/avatar"), createUrl("/" + group.Id), Backend.Accounts.IsGroupSynchronized(group)));
             }
 
-            PrincipalSearchResponse principalSearchResponse = new PrincipalSearchResponse() {
+            return new PrincipalSearchResponse() {
                 Users = accounts.ToArray(),
                 Groups = groups.ToArray()
             };
-
-            return principalSearchResponse;
         }
 
         string rewriteRichText(string text) {
