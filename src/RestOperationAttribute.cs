@@ -5,10 +5,6 @@ namespace Pulse.Services
 	[AttributeUsage(AttributeTargets.Method)]
 	public class RestOperationAttribute : Attribute
 	{
-		/// <summary>
-		/// Priority orders matching when several templates could fit one request; higher values are
-		/// tried first by the listener factory.
-		/// </summary>
 		public RestOperationAttribute()
 		{
 		}
@@ -18,6 +14,10 @@ namespace Pulse.Services
 		{
 		}
 
+		/// <summary>
+		/// Priority orders matching when several templates could fit one request; higher values are
+		/// tried first by the listener factory.
+		/// </summary>
 		public RestOperationAttribute(string method, string uriTemplate, int priority = 0, AppPermission demand = AppPermission.None)
 		{
 			UriTemplate = uriTemplate;
@@ -30,7 +30,5 @@ namespace Pulse.Services
 		public string UriTemplate { get; set; }
 		public int Priority { get; set; }
 		public AppPermission Demand { get; set; }
-		public string HttpMethod { get { return Method; } set { Method = value; } }
-		public string Uri { get { return UriTemplate; } set { UriTemplate = value; } }
 	}
 }

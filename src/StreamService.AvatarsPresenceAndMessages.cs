@@ -16,7 +16,7 @@ namespace Pulse.Services
         /// <summary>
         /// Gets an image file for the specified user, based on the version.
         /// </summary>
-        [RestOperation(Method = "GET", Uri = "/{stream-id}/avatar?v={version}&size={size}&nocache={no-cache}")]
+        [RestOperation(Method = "GET", UriTemplate = "/{stream-id}/avatar?v={version}&size={size}&nocache={no-cache}")]
         [AuthenticationRequirement(AuthenticationRequirement.None)]
         public Stream GetAvatar()
         {
@@ -315,7 +315,7 @@ namespace Pulse.Services
             return image;
         }
 
-        [RestOperation(Method = "GET", Uri = "/{stream-id}/customapps")]
+        [RestOperation(Method = "GET", UriTemplate = "/{stream-id}/customapps")]
         public GetCustomAppsResponse GetCustomApps()
         {
             Guid streamId;
@@ -331,7 +331,7 @@ namespace Pulse.Services
             return response;
         }
 
-        [RestOperation(Method = "POST", Uri = "/{stream-id}/customapps")]
+        [RestOperation(Method = "POST", UriTemplate = "/{stream-id}/customapps")]
         public UpdateCustomAppsResponse UpdateCustomApps(UpdateCustomAppsRequest request)
         {
             Guid streamId;
@@ -348,7 +348,7 @@ namespace Pulse.Services
             return new UpdateCustomAppsResponse();
         }
 
-        [RestOperation(Method = "GET", Uri = "/{stream-id}/presence")]
+        [RestOperation(Method = "GET", UriTemplate = "/{stream-id}/presence")]
         public GetPresenceResponse GetPresence()
         {
             Guid streamId;
@@ -359,7 +359,7 @@ namespace Pulse.Services
             response.IsOnline = Backend.Accounts.IsOnline(account);
             return response;
         }
-        [RestOperation(Method = "POST", Uri = "/{stream-id}/presence")]
+        [RestOperation(Method = "POST", UriTemplate = "/{stream-id}/presence")]
         public UpdatePresenceResponse UpdatePresence()
         {
             Backend.Accounts.UpdateLastOnline();
@@ -367,7 +367,7 @@ namespace Pulse.Services
             return new UpdatePresenceResponse();
         }
 
-        [RestOperation(Method = "GET", Uri = "/{stream-id}/presence/followed")]
+        [RestOperation(Method = "GET", UriTemplate = "/{stream-id}/presence/followed")]
         public GetFollowedPresence GetFollowedPresence()
         {
             GetFollowedPresence response = new GetFollowedPresence();
@@ -375,7 +375,7 @@ namespace Pulse.Services
             return response;
         }
 
-        [RestOperation(Method = "GET", Uri = "/{stream-id}/messages?status={status}")]
+        [RestOperation(Method = "GET", UriTemplate = "/{stream-id}/messages?status={status}")]
         public ListConversationsResponse ListConversations()
         {
             return new ListConversationsResponse()
@@ -398,7 +398,7 @@ namespace Pulse.Services
             };
         }
 
-        [RestOperation(Method = "GET", Uri = "/messages/{conversation-id}/search?p={phrase}&before={before}&after={after}")]
+        [RestOperation(Method = "GET", UriTemplate = "/messages/{conversation-id}/search?p={phrase}&before={before}&after={after}")]
         public ListMessagesResponse FindMessagesByConversation()
         {
             // find messages in the logged in user's conversation - filters by conversation id and phrase.
@@ -439,7 +439,7 @@ namespace Pulse.Services
             return response;
         }
 
-        [RestOperation(Method = "GET", Uri = "/messages/search?p={phrase}&before={before}&after={after}&pageSize={pageSize}")]
+        [RestOperation(Method = "GET", UriTemplate = "/messages/search?p={phrase}&before={before}&after={after}&pageSize={pageSize}")]
         public ListMessagesResponse FindMessages()
         {
             // find messages in the logged in user's conversations - filters by phrase.
@@ -486,7 +486,7 @@ namespace Pulse.Services
             return response;
         }
 
-        [RestOperation(Method = "GET", Uri = "/{stream-id}/messages/{conversation-id}?before={before}&after={after}&pageSize={pageSize}")]
+        [RestOperation(Method = "GET", UriTemplate = "/{stream-id}/messages/{conversation-id}?before={before}&after={after}&pageSize={pageSize}")]
         public ListMessagesResponse ListMessages()
         {
             long? before = null;
@@ -546,7 +546,7 @@ namespace Pulse.Services
             return response;
         }
 
-        [RestOperation(Method = "POST", Uri = "/{stream-id}/messages/{conversation-id}")]
+        [RestOperation(Method = "POST", UriTemplate = "/{stream-id}/messages/{conversation-id}")]
         public UpdateConversationResponse UpdateConversation(UpdateConversationRequest request)
         {
             Pulse.Conversation conversation = Backend.Feeds.GetConversation(new Guid(RestContext.Parameters["conversation-id"]));
@@ -562,7 +562,7 @@ namespace Pulse.Services
             return new UpdateConversationResponse();
         }
 
-        [RestOperation(Method = "POST", Uri = "/{stream-id}/messages")]
+        [RestOperation(Method = "POST", UriTemplate = "/{stream-id}/messages")]
         public CreateMessageResponse CreateMessage(CreateMessageRequest request)
         {
             List<Account> to = new List<Account>();

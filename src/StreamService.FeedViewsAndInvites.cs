@@ -46,7 +46,7 @@ namespace Pulse.Services
 
         // GET stream-id/views
 
-        [RestOperation(HttpMethod = "GET", Uri = "/{stream-id}/views")]
+        [RestOperation(Method = "GET", UriTemplate = "/{stream-id}/views")]
         public GetFeedViewsResponse GetFeedViews()
         {
             Guid streamId;
@@ -105,7 +105,7 @@ namespace Pulse.Services
         }
 
         // POST feeds/suggestedfeed/{id}
-        [RestOperation(HttpMethod = "POST", Uri = "/feeds/suggestedfeed/{id}")]
+        [RestOperation(Method = "POST", UriTemplate = "/feeds/suggestedfeed/{id}")]
         public UpdateSuggestedFeedResponse UpdateSuggestedFeed(CreateSuggestedFeedRequest request)
         {
             if (!PulseContext.Current.SecurityContext.IsAdministrator)
@@ -152,7 +152,7 @@ namespace Pulse.Services
         }
 
         // DELETE feeds/suggestedfeed/{id}
-        [RestOperation(HttpMethod = "DELETE", Uri = "/feeds/suggestedfeed/{id}")]
+        [RestOperation(Method = "DELETE", UriTemplate = "/feeds/suggestedfeed/{id}")]
         public DeleteSuggestedFeedResponse DeleteSuggestedFeed()
         {
             if (!PulseContext.Current.SecurityContext.IsAdministrator)
@@ -174,7 +174,7 @@ namespace Pulse.Services
         }
 
         // POST feeds/suggestedfeed
-        [RestOperation(HttpMethod = "POST", Uri = "/feeds/suggestedfeed")]
+        [RestOperation(Method = "POST", UriTemplate = "/feeds/suggestedfeed")]
 
         public CreateSuggestedFeedResponse CreateSuggestedFeed(CreateSuggestedFeedRequest request)
         {
@@ -251,7 +251,7 @@ namespace Pulse.Services
         }
 
         // POST stream-id/views
-        [RestOperation(HttpMethod = "POST", Uri = "/{stream-id}/views")]
+        [RestOperation(Method = "POST", UriTemplate = "/{stream-id}/views")]
         public CreateFeedViewResponse CreateFeedView(CreateFeedViewRequest request)
         {
             if (String.IsNullOrWhiteSpace(request.Name))
@@ -285,7 +285,7 @@ namespace Pulse.Services
         }
 
         // POST stream-id/views/{viewId}
-        [RestOperation(HttpMethod = "POST", Uri = "/{stream-id}/views/{view-id}")]
+        [RestOperation(Method = "POST", UriTemplate = "/{stream-id}/views/{view-id}")]
         public CreateFeedViewResponse UpdateFeedView(CreateFeedViewRequest request)
         {
             Guid feedViewId;
@@ -355,7 +355,7 @@ namespace Pulse.Services
         }
 
         // GET stream-id/views/{feedViewId}
-        [RestOperation(HttpMethod = "GET", Uri = "/{stream-id}/views/{feed-view-id}")]
+        [RestOperation(Method = "GET", UriTemplate = "/{stream-id}/views/{feed-view-id}")]
         public GetFeedViewResponse GetFeedView()
         {
             Guid feedViewId;
@@ -426,7 +426,7 @@ namespace Pulse.Services
         }
 
         // DELETE stream-id/views/{feedViewId}
-        [RestOperation(HttpMethod = "DELETE", Uri = "/{stream-id}/views/{feed-view-id}")]
+        [RestOperation(Method = "DELETE", UriTemplate = "/{stream-id}/views/{feed-view-id}")]
         public DeleteFeedViewResponse DeleteFeedView()
         {
             Guid feedViewId;
@@ -448,7 +448,7 @@ namespace Pulse.Services
         }
 
         // POST stream-id/profile
-        [RestOperation(HttpMethod = "POST", Uri = "/{stream-id}/profile")]
+        [RestOperation(Method = "POST", UriTemplate = "/{stream-id}/profile")]
         public UpdateProfileResponse UpdateProfile(UpdateProfileRequest request)
         {
             Guid feedId;
@@ -501,7 +501,7 @@ namespace Pulse.Services
         }
 
         // POST stream-id/activities/{activity-id}/invites
-        [RestOperation(HttpMethod = "POST", Uri = "/{stream-id}/activities/{activity-id}/invites")]
+        [RestOperation(Method = "POST", UriTemplate = "/{stream-id}/activities/{activity-id}/invites")]
         public ActivityInviteResponse Invite(ActivityInviteRequest request)
         {
             Guid feedId;
@@ -537,7 +537,7 @@ namespace Pulse.Services
         }
 
         // POST stream-id/invites
-        [RestOperation(HttpMethod = "POST", Uri = "/{stream-id}/invites")]
+        [RestOperation(Method = "POST", UriTemplate = "/{stream-id}/invites")]
         public StreamInviteResponse Invite(StreamInviteRequest request)
         {
             Guid feedId;
@@ -605,7 +605,7 @@ namespace Pulse.Services
         }
 
         // GET stream-id/images/{image-id}?size={max,min,normal}
-        [RestOperation(HttpMethod = "GET", Uri = "/{stream-id}/images/{image-id}?size={size}&maxWidth={maxWidth}&maxHeight={maxHeight}&download={download}&quality={quality}")]
+        [RestOperation(Method = "GET", UriTemplate = "/{stream-id}/images/{image-id}?size={size}&maxWidth={maxWidth}&maxHeight={maxHeight}&download={download}&quality={quality}")]
         [AuthenticationRequirement(AuthenticationRequirement.None)]
         public System.IO.Stream GetImage()
         {
@@ -632,7 +632,7 @@ namespace Pulse.Services
         }
 
         // Update the server with status of image/video file processing (encoding).
-        [RestOperation(HttpMethod = "POST", Uri = "/{stream-id}/videos/{video-id}/ScheduleFileProcessing")]
+        [RestOperation(Method = "POST", UriTemplate = "/{stream-id}/videos/{video-id}/ScheduleFileProcessing")]
         public EncodeVideoResponse EncodeVideo(EncodeVideoRequest request)
         {
             Guid id;
@@ -663,7 +663,7 @@ namespace Pulse.Services
 
         // Download the chunks of the file
         // GET /videotranscode/{video-id}
-        [RestOperation(HttpMethod = "GET", Uri = "/videotranscode/{video-id}")]
+        [RestOperation(Method = "GET", UriTemplate = "/videotranscode/{video-id}")]
 		public System.IO.Stream VideoTranscode()
 		{
 			Guid videoId = Guid.Empty;

@@ -17,7 +17,7 @@ namespace Pulse.Services
 {
     public partial class StreamService : RestService
     {
-        [RestOperation(Method = "POST", Uri = "/VideoTranscodeResult/{video-id}")]
+        [RestOperation(Method = "POST", UriTemplate = "/VideoTranscodeResult/{video-id}")]
         public VideoTranscodeResponse VideoTranscodeResult(Stream uploadStream)
         {
             Guid id = Guid.Empty;
@@ -126,7 +126,7 @@ namespace Pulse.Services
             return new VideoTranscodeResponse();
         }
 
-        [RestOperation(Method = "GET", Uri = "/{stream-id}/videos/{video-id}?fileType={fileType}")]
+        [RestOperation(Method = "GET", UriTemplate = "/{stream-id}/videos/{video-id}?fileType={fileType}")]
         public Stream GetVideo() {
 
             string fileType = null;
@@ -261,7 +261,7 @@ namespace Pulse.Services
             return null;
         }
 
-        [RestOperation(Method = "POST", Uri = "/links/metadata")]
+        [RestOperation(Method = "POST", UriTemplate = "/links/metadata")]
         public GetLinkResponse GetLink(GetLinkRequest request)
         {
             string url = null;
@@ -304,7 +304,7 @@ namespace Pulse.Services
             return new GetLinkResponse();
         }
 
-        [RestOperation(Method = "GET", Uri = "/{stream-id}/thumbnails/{thumbnail-id}")]
+        [RestOperation(Method = "GET", UriTemplate = "/{stream-id}/thumbnails/{thumbnail-id}")]
         [AuthenticationRequirement(AuthenticationRequirement.None)]
         public Stream GetThumbnail()
         {
@@ -331,7 +331,7 @@ namespace Pulse.Services
         }
 
         [AuthenticationRequirement(AuthenticationRequirement.None)]
-        [RestOperation(Method = "GET", Uri = "/{stream-id}/files/{file-id}?version={version}")]
+        [RestOperation(Method = "GET", UriTemplate = "/{stream-id}/files/{file-id}?version={version}")]
         public Stream GetFile()
         {
             Guid streamId;
@@ -415,7 +415,7 @@ namespace Pulse.Services
             return null;
         }
 
-        [RestOperation(Method = "DELETE", Uri = "/{stream-id}/activities/{activity-id}")]
+        [RestOperation(Method = "DELETE", UriTemplate = "/{stream-id}/activities/{activity-id}")]
         public DeleteActivityResponse DeleteActivity()
         {
             return deleteActivity();
@@ -452,7 +452,7 @@ namespace Pulse.Services
             return null;
         }
 
-        [RestOperation(Method = "DELETE", Uri = "/{stream-id}/feeds/{feed-id}/activities/{activity-id}")]
+        [RestOperation(Method = "DELETE", UriTemplate = "/{stream-id}/feeds/{feed-id}/activities/{activity-id}")]
         public DeleteActivityResponse DeleteActivityForFeed()
         {
             return deleteActivityForFeedResponse();
@@ -492,7 +492,7 @@ namespace Pulse.Services
             return null;
         }
 
-        [RestOperation(Method = "POST", Uri = "/{stream-id}/images")]
+        [RestOperation(Method = "POST", UriTemplate = "/{stream-id}/images")]
         public CreateImageResponse CreateImage(Stream imageData)
         {
             Guid streamId;
@@ -525,7 +525,7 @@ namespace Pulse.Services
             return null;
         }
 
-        [RestOperation(Method = "POST", Uri = "/{stream-id}/videos")]
+        [RestOperation(Method = "POST", UriTemplate = "/{stream-id}/videos")]
         public CreateVideoResponse CreateVideo(Stream videoData)
         {
             if (String.IsNullOrEmpty(Request.Headers["Content-Type"]))
@@ -575,7 +575,7 @@ namespace Pulse.Services
             return null;
         }
 
-        [RestOperation(Method = "POST", Uri = "/{stream-id}/files")]
+        [RestOperation(Method = "POST", UriTemplate = "/{stream-id}/files")]
         public CreateFileResponse CreateFile(Stream fileData)
         {
             if (String.IsNullOrEmpty(Request.Headers["File-Name"]))
@@ -602,7 +602,7 @@ namespace Pulse.Services
             return null;
         }
 
-        [RestOperation(Method = "POST", Uri = "/{stream-id}/feeds/{feed-id}/activities/{activity-id}/likes")]
+        [RestOperation(Method = "POST", UriTemplate = "/{stream-id}/feeds/{feed-id}/activities/{activity-id}/likes")]
         public LikeResponse PostLikeForFeed(LikeRequest request)
         {
             Guid feedId;
@@ -614,7 +614,7 @@ namespace Pulse.Services
             return null;
         }
 
-        [RestOperation(Method = "POST", Uri = "/{stream-id}/activities/{activity-id}/likes")]
+        [RestOperation(Method = "POST", UriTemplate = "/{stream-id}/activities/{activity-id}/likes")]
         public LikeResponse PostLike(LikeRequest request)
         {
             Guid streamId;
@@ -662,14 +662,14 @@ namespace Pulse.Services
             return null;
         }
 
-        [RestOperation(Method = "POST", Uri = "/{stream-id}/activities/{question-id}/answers/{answer-id}/likes")]
+        [RestOperation(Method = "POST", UriTemplate = "/{stream-id}/activities/{question-id}/answers/{answer-id}/likes")]
         public LikeResponse PostAnswerLike(LikeRequest request)
         {
             RestContext.Parameters["activity-id"] = RestContext.Parameters["answer-id"];
             return PostLike(request);
         }
 
-        [RestOperation(Method = "POST", Uri = "/{stream-id}/activities/{question-id}/answers/{answer-id}/comments")]
+        [RestOperation(Method = "POST", UriTemplate = "/{stream-id}/activities/{question-id}/answers/{answer-id}/comments")]
         public CommentResponse PostAnswerComment(CommentRequest request)
         {
             RestContext.Parameters["activity-id"] = RestContext.Parameters["answer-id"];
@@ -677,7 +677,7 @@ namespace Pulse.Services
         }
 
 
-        [RestOperation(Method = "POST", Uri = "/{stream-id}/feeds/{feed-id}/activities/{activity-id}/comments")]
+        [RestOperation(Method = "POST", UriTemplate = "/{stream-id}/feeds/{feed-id}/activities/{activity-id}/comments")]
         public CommentResponse PostCommentForFeed(CommentRequest request)
         {
             Guid feedId;
@@ -690,38 +690,38 @@ namespace Pulse.Services
             return null;
         }
 
-        [RestOperation(Method = "DELETE", Uri = "/{stream-id}/activities/{activity-id}/comments/{comment-id}")]
+        [RestOperation(Method = "DELETE", UriTemplate = "/{stream-id}/activities/{activity-id}/comments/{comment-id}")]
         public DeleteActivityResponse DeleteCommentActivity()
         {
             return deleteActivity("comment-id");
         }
 
-        [RestOperation(Method = "DELETE", Uri = "/{stream-id}/activities/{question-id}/answers/{answer-id}")]
+        [RestOperation(Method = "DELETE", UriTemplate = "/{stream-id}/activities/{question-id}/answers/{answer-id}")]
         public DeleteActivityResponse DeleteAnswerActivity()
         {
             return deleteActivity("answer-id");
         }
 
-        [RestOperation(Method = "DELETE", Uri = "/{stream-id}/activities/{question-id}/answers/{answer-id}/comments/{comment-id}")]
+        [RestOperation(Method = "DELETE", UriTemplate = "/{stream-id}/activities/{question-id}/answers/{answer-id}/comments/{comment-id}")]
         public DeleteActivityResponse DeleteAnswerCommentActivity()
         {
             return deleteActivity("comment-id");
         }
 
-        [RestOperation(Method = "DELETE", Uri = "/{stream-id}/feeds/{feed-id}/activities/{activity-id}/comments/{comment-id}")]
+        [RestOperation(Method = "DELETE", UriTemplate = "/{stream-id}/feeds/{feed-id}/activities/{activity-id}/comments/{comment-id}")]
         public DeleteActivityResponse DeleteCommentActivityForFeed()
         {
             return deleteActivityForFeedResponse("comment-id");
 
         }
 
-        [RestOperation(Method = "DELETE", Uri = "/{stream-id}/feeds/{feed-id}/activities/{question-id}/answers/{answer-id}")]
+        [RestOperation(Method = "DELETE", UriTemplate = "/{stream-id}/feeds/{feed-id}/activities/{question-id}/answers/{answer-id}")]
         public DeleteActivityResponse DeleteAnswerActivityForFeed()
         {
             return deleteActivityForFeedResponse("answer-id");
         }
 
-        [RestOperation(Method = "DELETE", Uri = "/{stream-id}/feeds/{feed-id}/activities/{question-id}/answers/{answer-id}/comments/{comment-id}")]
+        [RestOperation(Method = "DELETE", UriTemplate = "/{stream-id}/feeds/{feed-id}/activities/{question-id}/answers/{answer-id}/comments/{comment-id}")]
         public DeleteActivityResponse DeleteAnswerCommentActivityForFeed()
         {
             return deleteActivityForFeedResponse("comment-id");

@@ -24,7 +24,7 @@ namespace Pulse.Services {
 
     public partial class StreamService : RestService {
 
-        [RestOperation(HttpMethod = RestOperationContext.Post, UriTemplate = "/{stream-id}/avatar")]
+        [RestOperation(Method = RestOperationContext.Post, UriTemplate = "/{stream-id}/avatar")]
         public SetAvatarResponse SetAvatar(Stream data) {
             Guid streamId;
             if (resolveEntityId(RestContext.Parameters["stream-id"], out streamId)) {
@@ -68,7 +68,7 @@ namespace Pulse.Services {
             }
         }
 
-        [RestOperation(HttpMethod = RestOperationContext.Get, UriTemplate = "/feedsource/crmfields?username={username}" +
+        [RestOperation(Method = RestOperationContext.Get, UriTemplate = "/feedsource/crmfields?username={username}" +
                                                                         "&password={password}" +
                                                                         "&domain={domain}" +
                                                                         "&organizationname={organizationname}" +
@@ -101,7 +101,7 @@ namespace Pulse.Services {
             };
         }
 
-        [RestOperation(HttpMethod = RestOperationContext.Get, UriTemplate = "/feeds/suggestedfeeds")]
+        [RestOperation(Method = RestOperationContext.Get, UriTemplate = "/feeds/suggestedfeeds")]
         public GetSuggestedFeedsResponse ConfigureSuggestedFeeds() {
             if (!PulseContext.Current.SecurityContext.IsAdministrator) {
                 Abort.Forbidden();
@@ -118,7 +118,7 @@ namespace Pulse.Services {
           return response;
         }
 
-        [RestOperation(HttpMethod = RestOperationContext.Post, UriTemplate = "/feeds/suggestedfeeds")]
+        [RestOperation(Method = RestOperationContext.Post, UriTemplate = "/feeds/suggestedfeeds")]
 
         public MarkSuggestedFeedsAsReadResponse MarkSuggestedFeedsAsRead(MarkSuggestedFeedAsReadRequest request) {
             var response = new MarkSuggestedFeedsAsReadResponse();
@@ -126,7 +126,7 @@ namespace Pulse.Services {
             return response;
         }
 
-        [RestOperation(HttpMethod = RestOperationContext.Get, UriTemplate = "/{stream-id}/handle")]
+        [RestOperation(Method = RestOperationContext.Get, UriTemplate = "/{stream-id}/handle")]
         public GetHandleResponse GetHandle() {
             GetHandleResponse response = new GetHandleResponse();
             Guid streamId;
@@ -148,7 +148,7 @@ namespace Pulse.Services {
             return null;
         }
 
-        [RestOperation(HttpMethod = RestOperationContext.Post, UriTemplate = "/{stream-id}/privacy")]
+        [RestOperation(Method = RestOperationContext.Post, UriTemplate = "/{stream-id}/privacy")]
         public UpdatePrivacyResponse UpdateStreamPrivacy(UpdatePrivacyRequest request) {
             Guid streamId;
             if (resolveEntityId(RestContext.Parameters["stream-id"], out streamId)) {
@@ -172,7 +172,7 @@ namespace Pulse.Services {
             return Guid.Parse(fileMatch.BoundVariables["file-id"]);
         }
 
-        [RestOperation(HttpMethod = RestOperationContext.Post, UriTemplate = "/{stream-id}/privacy/check")]
+        [RestOperation(Method = RestOperationContext.Post, UriTemplate = "/{stream-id}/privacy/check")]
         public PrivacyCheckResponse StreamPrivacyCheck(PrivacyCheckRequest request) {
             Guid streamId;
             if (resolveEntityId(RestContext.Parameters["stream-id"], out streamId)) {
@@ -206,7 +206,7 @@ namespace Pulse.Services {
             return null;
         }
 
-        [RestOperation(HttpMethod = RestOperationContext.Post, UriTemplate = "/{stream-id}/privacy/access")]
+        [RestOperation(Method = RestOperationContext.Post, UriTemplate = "/{stream-id}/privacy/access")]
         public RequestStreamAccessResponse RequestStreamAccess() {
             Guid streamId;
             if (resolveEntityId(RestContext.Parameters["stream-id"], out streamId)) {
@@ -219,7 +219,7 @@ namespace Pulse.Services {
             return null;
         }
 
-        [RestOperation(HttpMethod = RestOperationContext.Get, UriTemplate = "/search/all?p={phrase}&pagesize={pagesize}")]
+        [RestOperation(Method = RestOperationContext.Get, UriTemplate = "/search/all?p={phrase}&pagesize={pagesize}")]
         public AllSearchResponse AllSearch() {
             return new AllSearchResponse() {
                 Users = UserSearch().Users,
@@ -230,7 +230,7 @@ namespace Pulse.Services {
         }
 
 
-        [RestOperation(HttpMethod = RestOperationContext.Get, UriTemplate = "/search/users?p={phrase}" +
+        [RestOperation(Method = RestOperationContext.Get, UriTemplate = "/search/users?p={phrase}" +
                                                                             "&c={includeCustomers}" +
                                                                             "&d={includeDisabledUser}" +
                                                                             "&pagesize={pagesize}" +
@@ -294,7 +294,7 @@ namespace Pulse.Services {
             };
         }
 
-        [RestOperation(HttpMethod = RestOperationContext.Get, UriTemplate = "/search/groups?p={phrase}" +
+        [RestOperation(Method = RestOperationContext.Get, UriTemplate = "/search/groups?p={phrase}" +
                                                                             "&c={includeCustomers}" +
                                                                             "&a={includeAllUsers}" +
                                                                             "&n={includeAnonymous}" +
@@ -356,7 +356,7 @@ namespace Pulse.Services {
             };
         }
 
-        [RestOperation(HttpMethod = RestOperationContext.Get, UriTemplate = "/search/principals?p={phrase}" +
+        [RestOperation(Method = RestOperationContext.Get, UriTemplate = "/search/principals?p={phrase}" +
                                                                             "&c={includeCustomers}" +
                                                                             "&n={includeAnonymous}")]
         public PrincipalSearchResponse PrincipalSearch() {

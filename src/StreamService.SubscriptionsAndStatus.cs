@@ -32,7 +32,7 @@ namespace Pulse.Services
 {
 	public partial class StreamService : RestService
 	{
-		[RestOperation(Method = "POST", Uri = "/{stream-id}/activities/{activity-id}/comments")]
+		[RestOperation(Method = "POST", UriTemplate = "/{stream-id}/activities/{activity-id}/comments")]
 		public CommentResponse PostComment(CommentRequest request)
 		{
 			var entityId = Guid.Empty;
@@ -169,7 +169,7 @@ namespace Pulse.Services
 			return null;
 		}
 
-		[RestOperation(Method = "POST", Uri = "/{stream-id}/subscriptions")]
+		[RestOperation(Method = "POST", UriTemplate = "/{stream-id}/subscriptions")]
 		public SubscribeResponse Subscribe(SubscribeRequest request)
 		{
 			var id = Guid.Empty;
@@ -444,7 +444,7 @@ namespace Pulse.Services
 			return systemFeedSource;
 		}
 
-		[RestOperation(Method = "POST", Uri = "/{stream-id}/feeds")]
+		[RestOperation(Method = "POST", UriTemplate = "/{stream-id}/feeds")]
 		public CreateSystemFeedResponse CreateSystemFeed(CreateSystemFeedRequest request)
 		{
 			var id = Guid.Empty;
@@ -472,7 +472,7 @@ namespace Pulse.Services
 			return null;
 		}
 
-		[RestOperation(Method = "GET", Uri = "/{stream-id}/status")]
+		[RestOperation(Method = "GET", UriTemplate = "/{stream-id}/status")]
 		public GetStreamStatusResponse GetStreamStatus()
 		{
 			var id = Guid.Empty;
@@ -493,7 +493,7 @@ namespace Pulse.Services
 			return null;
 		}
 
-		[RestOperation(Method = "GET", Uri = "/{stream-id}/GetTaskCompletionPercentage?taskFilter={task-filter}&tagIds={tagIds}")]
+		[RestOperation(Method = "GET", UriTemplate = "/{stream-id}/GetTaskCompletionPercentage?taskFilter={task-filter}&tagIds={tagIds}")]
 		public GetTaskCompletionPercentageResponse GetTaskCompletionPercentage()
 		{
 			var id = Guid.Empty;
@@ -543,7 +543,7 @@ namespace Pulse.Services
 		}
 
 
-        [RestOperation(Method = "POST", Uri = "/{stream-id}/invite")]
+        [RestOperation(Method = "POST", UriTemplate = "/{stream-id}/invite")]
         public ResendInviteResponse ResendInvite(ResendInviteRequest request)
 		{
             var id = Guid.Empty;
@@ -565,7 +565,7 @@ namespace Pulse.Services
             return null;
         }
 
-        [RestOperation(Method = "POST", Uri = "/{stream-id}/status")]
+        [RestOperation(Method = "POST", UriTemplate = "/{stream-id}/status")]
         public DisableStreamResponse DisableStream(DisableStreamRequest request)
         {
             var id = Guid.Empty;
@@ -595,7 +595,7 @@ namespace Pulse.Services
             return null;
         }
 
-	    [RestOperation(Method = "DELETE", Uri = "/{stream-id}")]
+	    [RestOperation(Method = "DELETE", UriTemplate = "/{stream-id}")]
         public DeleteStreamResponse DeleteStream()
 	    {
 		    var id = Guid.Empty;
@@ -766,7 +766,7 @@ namespace Pulse.Services
 			return streams;
 		}
 
-		[RestOperation(Method = "GET", Uri = "/{stream-id}/subscribers?type={filter-type}")]
+		[RestOperation(Method = "GET", UriTemplate = "/{stream-id}/subscribers?type={filter-type}")]
 		public GetStreamListResponse GetSubscribers()
 		{
 			var streamId = Guid.Empty;

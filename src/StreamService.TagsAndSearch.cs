@@ -191,7 +191,7 @@ namespace Pulse.Services
 			});
 		}
 
-		[RestOperationAttribute("POST", "/{stream-id}/tags", AppPermission.Public)]
+		[RestOperation("POST", "/{stream-id}/tags", AppPermission.Public)]
 		public SubscribeListResponse SubscribeList(SubscribeListRequest request)
 		{
 			Guid streamGuid;
@@ -226,7 +226,7 @@ namespace Pulse.Services
 			return null;
 		}
 
-		[RestOperationAttribute("POST", "/{stream-id}/feeds/{feed-id}/tags", AppPermission.Public)]
+		[RestOperation("POST", "/{stream-id}/feeds/{feed-id}/tags", AppPermission.Public)]
 		public SubscribeListResponse SubscribeListToFeed(SubscribeListRequest request)
 		{
 			Guid streamGuid;
@@ -246,7 +246,7 @@ namespace Pulse.Services
 			return null;
 		}
 
-		[RestOperationAttribute("POST", "/{stream-id}/activities/{activity-id}/tags", AppPermission.Public)]
+		[RestOperation("POST", "/{stream-id}/activities/{activity-id}/tags", AppPermission.Public)]
 		public SubscribeListResponse SubscribeListToActivity(SubscribeListRequest request)
 		{
 			Guid streamGuid;
@@ -285,13 +285,13 @@ namespace Pulse.Services
 			return null;
 		}
 
-		[RestOperationAttribute("POST", "/{stream-id}/feeds/{feed-id}/activities/{activity-id}/tags", AppPermission.Public)]
+		[RestOperation("POST", "/{stream-id}/feeds/{feed-id}/activities/{activity-id}/tags", AppPermission.Public)]
 		public SubscribeListResponse SubscribeListToFeedActivity(SubscribeListRequest request)
 		{
 			return SubscribeListToActivity(request);
 		}
 
-		[RestOperationAttribute("POST", "/{stream-id}/activities/{activity-id}/read-later", AppPermission.Public)]
+		[RestOperation("POST", "/{stream-id}/activities/{activity-id}/read-later", AppPermission.Public)]
 		public ReadLaterResponse ReadActivityLater(ReadLaterRequest request)
 		{
 			Guid streamGuid;
@@ -317,13 +317,13 @@ namespace Pulse.Services
 			return null;
 		}
 
-		[RestOperationAttribute("POST", "/{stream-id}/feeds/{feed-id}/activities/{activity-id}/read-later", AppPermission.Public)]
+		[RestOperation("POST", "/{stream-id}/feeds/{feed-id}/activities/{activity-id}/read-later", AppPermission.Public)]
 		public ReadLaterResponse ReadFeedActivityLater(ReadLaterRequest request)
 		{
 			return ReadActivityLater(request);
 		}
 
-		[RestOperationAttribute("POST", "/search/phrases/{phrase}/tags", AppPermission.Public)]
+		[RestOperation("POST", "/search/phrases/{phrase}/tags", AppPermission.Public)]
 		public SubscribeListResponse SubscribeListToPhrase(SubscribeListRequest request)
 		{
 			string phrase = RestContext.Parameters["phrase"];

@@ -36,7 +36,7 @@ namespace Pulse.Services
 
         #region Tasks
 
-        [RestOperation(Method = "POST", Uri = "/tasks")]
+        [RestOperation(Method = "POST", UriTemplate = "/tasks")]
         public TaskDescription CreateTask(TaskDescription taskDescription)
         {
             taskDescription.Id = Guid.NewGuid();
@@ -68,7 +68,7 @@ namespace Pulse.Services
 
 
 
-        [RestOperation(Method="DELETE", Uri="/tasks/{task-id}")]
+        [RestOperation(Method="DELETE", UriTemplate="/tasks/{task-id}")]
         public DeleteActivityResponse DeleteTask()
         {
             var task = Backend.Tasks.GetTask(new Guid(RestOperationContext.Current.Parameters["task-id"]));
@@ -82,7 +82,7 @@ namespace Pulse.Services
 
         // Task Assignments
 
-        [RestOperation(Method = "POST", Uri = "/tasks/{task-id}/assignments")]
+        [RestOperation(Method = "POST", UriTemplate = "/tasks/{task-id}/assignments")]
         public TaskAssignmentDescription CreateTaskAssignment(TaskAssignmentDescription assignmentDescription)
         {
             assignmentDescription.Id = Guid.NewGuid();
@@ -141,7 +141,7 @@ namespace Pulse.Services
         }
 
 
-        [RestOperation(Method = "GET", Uri = "/tasks/{task-id}/assignments")]
+        [RestOperation(Method = "GET", UriTemplate = "/tasks/{task-id}/assignments")]
         public TaskAssignmentQueryResults ListTaskAssignment()
         {
             var task = Backend.Tasks.GetTask(new Guid(RestOperationContext.Current.Parameters["task-id"]));
@@ -170,7 +170,7 @@ namespace Pulse.Services
             return (from y in a where y.To != null select y).ToArray();
         }
 
-        [RestOperation(Method = "POST", Uri = "/tasks/{task-id}/assignments/{assignment-id}")]
+        [RestOperation(Method = "POST", UriTemplate = "/tasks/{task-id}/assignments/{assignment-id}")]
         public TaskAssignmentDescription UpdateTaskAssignment(TaskAssignmentDescription assignmentDescription)
         {
             var task = this.Backend.Tasks.GetTask(new Guid(RestOperationContext.Current.Parameters["task-id"]));
@@ -223,7 +223,7 @@ namespace Pulse.Services
         }
 
 
-        [RestOperation(Method="DELETE", Uri="/tasks/{task-id}/assignments/{assignment-id}")]
+        [RestOperation(Method="DELETE", UriTemplate="/tasks/{task-id}/assignments/{assignment-id}")]
         public DeleteActivityResponse DeleteTaskAssignment()
         {
             var task = Backend.Tasks.GetTask(new Guid(RestOperationContext.Current.Parameters["task-id"]));
@@ -240,7 +240,7 @@ namespace Pulse.Services
         }
 
         // Task Results
-        [RestOperation(Method = "POST", Uri = "/tasks/{task-id}/results")]
+        [RestOperation(Method = "POST", UriTemplate = "/tasks/{task-id}/results")]
         public TaskResultDescription CreateTaskResult(TaskResultDescription resultDescription)
         {
             var task = this.Backend.Tasks.GetTask(new Guid(RestOperationContext.Current.Parameters["task-id"]));
@@ -295,7 +295,7 @@ namespace Pulse.Services
             };
         }
 
-        [RestOperation(Method="GET", Uri="/tasks?after={after}&pageSize={pageSize}")]
+        [RestOperation(Method="GET", UriTemplate="/tasks?after={after}&pageSize={pageSize}")]
         public TaskQueryResults QueryTasks()
         {
             var taskManager = Backend.Tasks;
@@ -328,7 +328,7 @@ namespace Pulse.Services
             };
         }
 
-        [RestOperation(Method = "POST", Uri = "/tasks/{task-id}")]
+        [RestOperation(Method = "POST", UriTemplate = "/tasks/{task-id}")]
         public TaskDescription UpdateTask(TaskDescription taskDescription)
         {
             var task = Backend.Tasks.GetTask(new Guid(RestOperationContext.Current.Parameters["task-id"]));

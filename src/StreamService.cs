@@ -39,7 +39,7 @@ namespace Pulse.Services
 
 	    private TextMentionsParser _textMentionsParser = new TextMentionsParser();
 
-		[RestOperationAttribute(Method = "GET", Uri = "/")]
+		[RestOperation(Method = "GET", UriTemplate = "/")]
 		public GetRootResponse GetRoot()
 		{
 		    var response = new GetRootResponse();
@@ -72,7 +72,7 @@ namespace Pulse.Services
 	        return response;
 		}
 
-		[RestOperationAttribute(Method = "POST", Uri = "/{stream-id}/notifications")]
+		[RestOperation(Method = "POST", UriTemplate = "/{stream-id}/notifications")]
 		public ClearNotificationsResponse ClearNotifications(ClearNotificationsRequest request)
 		{
 		    Guid streamId;
@@ -98,7 +98,7 @@ namespace Pulse.Services
             return new ClearNotificationsResponse();
 		}
 
-		[RestOperationAttribute(Method = "POST", Uri = "/{stream-id}/notifications/{notification-id}")]
+		[RestOperation(Method = "POST", UriTemplate = "/{stream-id}/notifications/{notification-id}")]
 		public ClearNotificationsResponse ClearNotification(ClearNotificationsRequest request)
 		{
 		    Guid streamId;
@@ -131,7 +131,7 @@ namespace Pulse.Services
 		    return null;
 		}
 
-		[RestOperationAttribute(Method = "GET", Uri = "/{stream-id}", Priority = -1)]
+		[RestOperation(Method = "GET", UriTemplate = "/{stream-id}", Priority = -1)]
 		public GetStreamResponse GetStream()
 		{
 			Guid guid;
