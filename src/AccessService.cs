@@ -8,14 +8,11 @@ using System.Transactions;
 using System.Web.Security;
 using System.Xml;
 using System.Xml.Serialization;
-using Nordetra;
 using Nordetra.Data;
 using Nordetra.Identity.Synchronization;
 using Nordetra.Licensing;
 using Newtonsoft.Json;
-using Pulse.Apps;
 using Pulse.Data;
-using Pulse.Media;
 using Pulse.Services.Rest;
 
 namespace Pulse.Services {

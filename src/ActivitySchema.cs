@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using Pulse.Services;
 using Pulse;
 using Newtonsoft.Json;
-using Nordetra;
 
 namespace Pulse.Services {
   public class Activity {

@@ -1,6 +1,5 @@
 using System;
 using System.Xml.Serialization;
-using Nordetra.ServiceModel;
 using Newtonsoft.Json;
 
 namespace Pulse.Services

@@ -1,4 +1,3 @@
-using Nordetra.Identity;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -15,7 +14,6 @@ using System.Web;
 using Nordetra.Data;
 using Nordetra.Video.Service.Interface;
 using Pulse.Apps.Tasks;
-using Pulse.Web.Rest;
 using Pulse.Data;
 using Pulse.IO;
 using Pulse.Import;

@@ -1,8 +1,6 @@
 using System.Xml.Serialization;
 using Newtonsoft.Json;
 using Pulse;
-using Pulse.ObjectModel.DatabaseObjects;
-using Pulse.Security;
 using Pulse.IO;
 using Pulse.Services.Rest;
 

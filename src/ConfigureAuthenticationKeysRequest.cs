@@ -3,8 +3,6 @@ using System.ServiceModel;
 
 using System.Data.SqlClient;
 
-using Pulse.ObjectModel.DatabaseObjects;
-using Pulse.Security;
 using Pulse.IO;
 using Pulse.Services.Rest;
 

@@ -4,8 +4,6 @@ using System.Xml.Serialization;
 
 namespace Pulse.Services
 {
-    using RestAttribute = Pulse.Extensions.Services.RestAttribute;
-
     /// <summary>
     /// The XML serializer cannot emit a nullable DateTime element, so the value is kept in
     /// _LastMessagePosted with the _LastMessagePostedIsSpecified flag. JSON uses the nullable

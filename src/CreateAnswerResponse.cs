@@ -1,7 +1,6 @@
 using System;
 using System.Xml.Serialization;
 using Newtonsoft.Json;
-using Nordetra.ServiceModel;
 
 namespace Pulse.Services
 {

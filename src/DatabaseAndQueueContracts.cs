@@ -3,8 +3,6 @@ using System.Data.SqlClient;
 
 using System.Xml.Serialization;
 
-using Pulse.ObjectModel.DatabaseObjects;
-using Pulse.Security;
 using Pulse.IO;
 
 using Newtonsoft.Json;

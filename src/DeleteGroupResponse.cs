@@ -1,6 +1,4 @@
 using System.Xml.Serialization;
-using Pulse.Services.Model;
-using Nordetra.ServiceModel;
 using Pulse.Services.Rest;
 using Newtonsoft.Json;
 namespace Pulse.Services

@@ -1,7 +1,5 @@
 using System;
 using System.Xml.Serialization;
-using Pulse.Extensions.WindowsAzure.ServiceBus;
-using RestAttribute = Pulse.Extensions.Services.RestAttribute;
 using Newtonsoft.Json;
 using System.Linq;
 

@@ -1,5 +1,4 @@
 using System.Xml.Serialization;
-using RestAttribute = Pulse.Extensions.Services.RestAttribute;
 using Newtonsoft.Json;
 
 namespace Pulse.Services

@@ -1,10 +1,5 @@
 using System.Xml.Serialization;
-using Pulse.Extensions.Security;
-using Pulse.Extensions.Storage;
 using Newtonsoft.Json;
-using Pulse.Extensions.Services;
-using RestAttribute = Pulse.Extensions.Services.RestAttribute;
-using Pulse.Extensions.Scripting.Scripting;
 
 namespace Pulse.Services
 {

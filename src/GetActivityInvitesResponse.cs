@@ -1,5 +1,4 @@
 using System.Xml.Serialization;
-using Nordetra.ServiceModel;
 using Newtonsoft.Json;
 
 namespace Pulse.Services

@@ -1,5 +1,4 @@
 using System.Xml.Serialization;
-using Pulse.ObjectModel.DatabaseObjects;
 
 using Newtonsoft.Json;
 

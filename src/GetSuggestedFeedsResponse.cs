@@ -1,7 +1,5 @@
 using System.Xml.Serialization;
 using Pulse;
-using Pulse.ObjectModel.DatabaseObjects;
-using Pulse.Security;
 using Pulse.IO;
 
 using Newtonsoft.Json;

@@ -8,12 +8,6 @@ using System.ServiceModel.Web;
 using System.ServiceModel.Description;
 using System.ServiceModel.Channels;
 
-using Pulse.Web;
-
-using Nordetra.ServiceModel;
-using Nordetra.ServiceModel.Web;
-using Nordetra.ServiceModel.Description;
-
 #endregion
 
 namespace Pulse.Services

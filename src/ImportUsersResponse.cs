@@ -1,4 +1,3 @@
-using Pulse.Extensions.Security;
 using System.Xml.Serialization;
 using Newtonsoft.Json;
 

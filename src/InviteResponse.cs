@@ -1,6 +1,5 @@
 using System.Xml.Serialization;
 using Newtonsoft.Json;
-using Nordetra.ServiceModel;
 
 namespace Pulse.Services
 {

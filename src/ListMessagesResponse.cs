@@ -1,6 +1,4 @@
 using System.Xml.Serialization;
-using Pulse.Extensions.Services;
-using RestAttribute = Pulse.Extensions.Services.RestAttribute;
 using Newtonsoft.Json;
 
 namespace Pulse.Services

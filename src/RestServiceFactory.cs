@@ -6,7 +6,6 @@ using System.IdentityModel.Tokens;
 using System.Reflection;
 using System.Security.Cryptography.X509Certificates;
 using Pulse.Services.Rest;
-using Nordetra;
 
 namespace Pulse.Services
 {

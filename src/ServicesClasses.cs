@@ -11,20 +11,11 @@ namespace Pulse.Services
     using System.ServiceModel.Activation;
     using System.Collections.ObjectModel;
     using Newtonsoft.Json;
-    using Nordetra.Cloud.Storage;
     using Pulse;
     using Pulse.Data;
-    using Pulse.Net;
     using Pulse.IO;
-    using Pulse.Security;
-    using Pulse.Authorization;
     using Pulse.Web.Modules;
     using Pulse.Services.Rest;
-    using Pulse.Services.Rest.Authentication;
-    using Pulse.Web.Http;
-    using Pulse.Security.Principal;
-    using Pulse.Web;
-    using Pulse.Data.Social;
 
     //----------------------------------------------------------------------------------------------------------------------//
 

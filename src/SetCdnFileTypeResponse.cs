@@ -1,5 +1,4 @@
 using System.Xml.Serialization;
-using Pulse.Extensions.Security;
 
 namespace Pulse.Services
 {

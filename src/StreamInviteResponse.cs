@@ -1,7 +1,6 @@
 using System;
 using System.Xml.Serialization;
 using System.Xml;
-using Pulse.Services.Model;
 using Newtonsoft.Json;
 
 namespace Pulse.Services

@@ -2,7 +2,6 @@ using System;
 using System.Xml.Serialization;
 using Pulse.Services.Rest;
 using Newtonsoft.Json;
-using Nordetra.ServiceModel;
 using Newtonsoft.Json.Converters;
 using System.Xml;
 

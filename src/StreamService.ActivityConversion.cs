@@ -9,15 +9,6 @@ using System.Text.RegularExpressions;
 using Pulse;
 using Pulse.Data;
 using Pulse.Licensing;
-using Pulse.Messaging;
-using Pulse.Services.Messages;
-using Pulse.Syndication;
-using Pulse.Video;
-using Pulse.Web;
-
-using Nordetra;
-using Nordetra.Extensions;
-using Nordetra.ServiceModel;
 
 namespace Pulse.Services
 {

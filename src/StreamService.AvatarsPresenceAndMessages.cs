@@ -7,8 +7,6 @@ namespace Pulse.Services
     using System.Linq;
     using System.Net;
     using System.Web;
-    using Nordetra;
-    using Pulse.Application;
     using Pulse.Data;
 
     public partial class StreamService : RestService

@@ -4,9 +4,7 @@ using System.Net;
 using System.ServiceModel;
 using System.Linq;
 using System.Data;
-using Nordetra.Http;
 using Pulse.Data;
-using Nordetra;
 
 
 namespace Pulse.Services

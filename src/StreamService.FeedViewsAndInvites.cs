@@ -5,17 +5,10 @@ using System.Linq;
 using System.ServiceModel.Web;
 using System.Net;
 using System.ServiceModel;
-using MongoDB.Bson;
 using Newtonsoft.Json;
-using Nordetra;
-using Nordetra.Web;
-using Nordetra.Web.Rest;
-using Nordetra.RestService;
 using Pulse;
 using Pulse.Data;
 using Pulse.IO;
-using Nordetra.IdentityModel;
-using Nordetra.ServiceModel.OpenSocial.Rest;
 
 namespace Pulse.Services
 {

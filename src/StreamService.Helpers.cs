@@ -2,19 +2,10 @@ using System;
 using System.IdentityModel.Selectors;
 using System.ServiceModel;
 using Newtonsoft.Json;
-using Pulse.Extensions.Security;
 using System.Linq;
-using Pulse.Extensions;
-using Pulse.Extensions.Storage;
 using System.Xml.Serialization;
-using Pulse.Extensions.UserProfiles;
-using Pulse.Extensions.WindowsAzure;
 using System.Web;
-using Pulse.Extensions.WindowsAzure.ServiceBus;
-using RestAttribute = Pulse.Extensions.Services.RestAttribute;
-using Pulse.Extensions.Scripting;
 using Microsoft.Win32;
-using Pulse.Extensions.Services;
 
 namespace Pulse.Services
 {

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Net;
 using System.Text.RegularExpressions;
 using System.Web;
-using Nordetra;
 using Nordetra.Scheduling;
 using Nordetra.Scheduling.Data;
 using Newtonsoft.Json;

@@ -14,10 +14,6 @@ using System.Web.Configuration;
 using System.Xml.Serialization;
 
 using Pulse.Data;
-using Pulse.Identity;
-using Pulse.Payload;
-using Pulse.SecurityToken;
-using Pulse.Web.Utilities;
 
 namespace Pulse.Services {
     //Stream service

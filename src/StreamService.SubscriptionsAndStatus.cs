@@ -5,28 +5,15 @@ using System.Net;
 using System.Security.Cryptography;
 using System.Web;
 using System.Xml.Serialization;
-using Nordetra.ServiceModel.Web;
-using Pulse.Apps.Ecosystem;
 using Pulse.Data;
-using Pulse.Mail;
 using Pulse.IO;
-using Pulse.Scheduling;
-using Pulse.Serialization;
-using Pulse.Web;
-using Pulse.Logging;
-using Pulse.QueryProvider;
 using System.ServiceModel.Web;
 using System.Web.Security;
 using System.Linq;
-using MongoDB.Bson;
-using Nordetra;
 using Nordetra.Data;
 using Nordetra.Video.Service.Interface;
 using Newtonsoft.Json;
-using Pulse.Apps.Media;
 using MongoDB.Driver;
-using Pulse.Triggers;
-using Nordetra.Extensions;
 
 namespace Pulse.Services
 {

@@ -4,14 +4,10 @@ using System.Linq;
 using System.Text;
 using System.Web;
 
-using Nordetra;
 using Nordetra.Data;
-using Nordetra.Data.MongoDB;
-using Nordetra.Web;
 
 using Pulse;
 using Pulse.Data;
-using Pulse.Data.MongoDB;
 
 namespace Pulse.Services
 {

@@ -3,18 +3,11 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Web;
 using System.Net.Mail;
-using Pulse.Digest;
-using Nordetra.Digest;
-using Nordetra.Threading;
 using Pulse.Data;
 using Nordetra.Data;
 using System.Transactions;
-using Nordetra;
-using Nordetra.ServiceModel.Web;
 using Nordetra.Identity.Synchronization;
 using Pulse.Web.Modules;
-using Pulse.Web;
-using Nordetra.ServiceModel;
 
 namespace Pulse.Services
 {

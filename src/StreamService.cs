@@ -10,18 +10,8 @@ using System.ServiceModel.Activation;
 using System.ServiceModel.Web;
 using System.Text.RegularExpressions;
 using System.Web;
-using Nordetra.ServiceModel;
 using Newtonsoft.Json;
 using Pulse.Apps.Tasks;
-using Pulse.Backends.Ef;
-using Pulse.Messages;
-using Pulse.Services.Activities;
-using Pulse.Services.Aggregations;
-using Pulse.Services.Feeds;
-using Pulse.Services.Replies;
-using Pulse.Services.Results;
-using Pulse.Video.Service.Interface;
-using Media = Pulse.Services.Media;
 
 namespace Pulse.Services
 {

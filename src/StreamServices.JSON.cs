@@ -1,7 +1,6 @@
 using System;
 
 using System.Xml.Serialization;
-using Pulse.ObjectModel.DatabaseObjects;
 using Pulse.Services.Rest;
 
 using Newtonsoft.Json;

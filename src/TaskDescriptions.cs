@@ -1,9 +1,5 @@
 using System;
 using Newtonsoft.Json;
-using Pulse.Extensions;
-using Pulse.Extensions.OpenGraph;
-using RestAttribute = Pulse.Extensions.Services.RestAttribute;
-using Pulse.Extensions.Security;
 
 namespace Pulse.Services
 {

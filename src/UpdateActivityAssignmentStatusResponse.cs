@@ -1,6 +1,3 @@
-using Pulse.Extensions.Services;
-using RestAttribute = Pulse.Extensions.Services.RestAttribute;
-using Pulse.Extensions.Security;
 using Newtonsoft.Json;
 using System.Xml.Serialization;
 

@@ -1,7 +1,4 @@
-using RestAttribute = Pulse.Extensions.Services.RestAttribute;
-using Pulse.Extensions.Security;
 using Newtonsoft.Json;
-using Pulse.Extensions.Services;
 using System.Xml.Serialization;
 
 namespace Pulse.Services

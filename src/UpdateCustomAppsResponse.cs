@@ -1,7 +1,5 @@
 using System.Xml.Serialization;
-using Pulse.Extensions.Security;
 using Newtonsoft.Json;
-using Pulse.Extensions.Scripting;
 
 namespace Pulse.Services
 {

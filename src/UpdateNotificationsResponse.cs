@@ -1,8 +1,6 @@
 using System;
 using System.Xml.Serialization;
 using System.Xml;
-using Pulse.Services.Model;
-using Nordetra.ServiceModel;
 using Pulse.Services.Rest;
 using Newtonsoft.Json;
 

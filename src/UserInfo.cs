@@ -13,10 +13,6 @@ using System.Xml.Serialization;
 
 using Newtonsoft.Json;
 
-using Pulse.Web;
-
-using Nordetra.ServiceModel.Description;
-
 #endregion
 
 namespace Pulse.Services

@@ -11,10 +11,6 @@ using System.ServiceModel.Channels;
 
 using System.Xml.Serialization;
 
-using Pulse.Web;
-
-using Nordetra.ServiceModel.Description;
-
 #endregion
 
 namespace Pulse.Services

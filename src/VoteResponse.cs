@@ -1,7 +1,5 @@
-using Pulse.Services.Model;
 using System.Xml.Serialization;
 using System.Xml;
-using Nordetra.ServiceModel;
 using Newtonsoft.Json;
 
 namespace Pulse.Services

@@ -1,8 +1,6 @@
 using System.Web;
 using System.Web.Security;
 using System.Web.Routing;
-using Pulse.Web;
-using Neudesic;
 using System.Security.Cryptography;
 
 namespace Pulse.Services.Rest {

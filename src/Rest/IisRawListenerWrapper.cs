@@ -9,11 +9,8 @@ using System.ServiceModel.Channels;
 using System.Web.Compilation;
 using System.Web.Configuration;
 using System.Web.UI;
-using Neudesic.Messaging;
-using Neudesic;
 using System.Net.Mail;
 using System.Xml.Serialization;
-using Neudesic.Identity.Synchronization;
 
 namespace Pulse.Services.Rest {
   public class IisRawListenerWrapper : IHttpHandler {

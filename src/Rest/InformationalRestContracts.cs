@@ -8,7 +8,6 @@ using System.ServiceModel.Web;
 using System.Text;
 using System.Xml;
 using System.Xml.Serialization;
-using Nordetra;
 using Pulse.Data;
 using Pulse.IO;
 using Pulse.Services.Rest;
