@@ -16,4 +16,13 @@ namespace Pulse.Services
         [JsonProperty("hide")]
         public long Hide { get; set; }
     }
+
+    /// <summary>
+    /// The root is "Result" with a capital R, unlike the lowercase "result" used elsewhere; XML
+    /// element names are case-sensitive.
+    /// </summary>
+    [XmlRoot(ElementName = "Result")]
+    public class UpdateConversationResponse
+    {
+    }
 }

@@ -20,9 +20,6 @@ namespace Pulse.Services
         [XmlArray("tags"), XmlArrayItem("tag", typeof(string))]
         public string[] ListNames;
 
-        /// <summary>
-        /// Only JSON maps this value; XML uses the field name "IsSubscribed".
-        /// </summary>
         [Newtonsoft.Json.JsonPropertyAttribute("isSubscribed")]
         [XmlElement("isSubscribed")]
         public bool IsSubscribed;

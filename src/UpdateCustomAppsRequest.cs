@@ -13,13 +13,4 @@ namespace Pulse.Services
         [JsonProperty("customApps")]
         public string CustomApps { get; set; }
     }
-    
-    /// <summary>
-    /// The root is "Result" with a capital R, unlike the lowercase "result" used elsewhere; XML
-    /// element names are case-sensitive.
-    /// </summary>
-    [XmlRoot(ElementName = "Result")]
-    public class UpdateConversationResponse
-    {
-    }
 }
