@@ -31,7 +31,7 @@ namespace Pulse.Services {
     public CheckResponse() { }
     [XmlElement( "isAuthenticated" )]
     [JsonProperty( "isAuthenticated" )]
-    new public bool IsAuthenticated { get; set; }
+    public bool IsAuthenticated { get; set; }
   }
 
   [XmlRoot( ElementName = "result" )]
@@ -121,7 +121,7 @@ namespace Pulse.Services {
     }
     [XmlElement( "id" )]
     [JsonProperty( "id" )]
-    new public string Id;
+    public string Id;
     [XmlElement( "name" )]
     [JsonProperty( "name" )]
     public string Name;
@@ -186,7 +186,7 @@ namespace Pulse.Services {
     public string ExternalKey;
     [XmlElement( "id" )]
     [JsonProperty( "id" )]
-    new public string Id;
+    public string Id;
     [XmlElement( "type" )]
     [JsonProperty( "type" )]
     public string Type;

@@ -18,7 +18,6 @@ namespace Pulse.Services {
       totalComments, comments, answers, author, created, on, mentions, replacements, lists, assignments, totalAnswers, totalVotes, currentVote, status, sharedActivity, totalShares ) {
       this.Html = html;
       this.Title = title;
-      this.Assignments = assignments;
     }
 
     public Activity( Author to, string url, string type, string text, string picture, string link, string caption, string description, int? totalLikes, Author[] likes,
@@ -69,19 +68,19 @@ namespace Pulse.Services {
     }
     [JsonProperty( "to" )]
     [XmlElement( "to" )]
-    new public Author To;
+    public Author To;
     [JsonProperty( "commentsUrl" )]
     [XmlElement( "commentsUrl" )]
     public string CommentsUrl;
     [JsonProperty( "type" )]
     [XmlElement( "type" )]
-    new public string Type;
+    public string Type;
     [JsonProperty( "url" )]
     [XmlElement( "url" )]
-    new public string Url;
+    public string Url;
     [JsonProperty( "text" )]
     [XmlElement( "text" )]
-    public new string Text;
+    public string Text;
     [JsonProperty( "html" )]
     [XmlElement( "html" )]
     public string Html;
@@ -90,16 +89,16 @@ namespace Pulse.Services {
     public string Title;
     [JsonProperty( "picture" )]
     [XmlElement( "picture" )]
-    new public string Picture;
+    public string Picture;
     [JsonProperty( "link" )]
     [XmlElement( "link" )]
-    new public string Link;
+    public string Link;
     [JsonProperty( "caption" )]
     [XmlElement( "caption" )]
-    new public string Caption;
+    public string Caption;
     [JsonProperty( "description" )]
     [XmlElement( "description" )]
-    new public string Description;
+    public string Description;
     [JsonProperty( "totalLikes" )]
     [XmlElement( "totalLikes" )]
     public int TotalLikes;
@@ -126,7 +125,7 @@ namespace Pulse.Services {
     public Author[] Likes;
     [JsonProperty( "comments" )]
     [XmlElement( "comments" )]
-    new public Activity[] Comments;
+    public Activity[] Comments;
     [JsonProperty( "answers" )]
     [XmlElement( "answers" )]
     public Activity[] Answers;
@@ -135,11 +134,11 @@ namespace Pulse.Services {
     public Activity SharedActivity;
     [JsonProperty( "assignments" )]
     [XmlArray( "assignments" ), XmlArrayItem( "assignment", typeof( ActivityAssignment ) )]
-    new public ActivityAssignment[] Assignments;
+    public ActivityAssignment[] Assignments;
 
     [JsonProperty( "author" )]
     [XmlElement( "author" )]
-    new public Author Author;
+    public Author Author;
     [JsonProperty( "replacements" )]
     [XmlArray( "replacements" ), XmlArrayItem( "replacement", typeof( Replacement ) )]
     public Replacement[] Replacements;
@@ -147,17 +146,17 @@ namespace Pulse.Services {
 
     [JsonProperty( "created" )]
     [XmlElement( "created" )]
-    new public DateTime Created;
+    public DateTime Created;
     [JsonProperty( "on" )]
     [XmlElement( "on" )]
-    new public string On;
+    public string On;
     [JsonProperty( "currentVote" )]
     [XmlElement( "currentVote" )]
     public string CurrentVote;
 
     [JsonProperty( "tags" )]
     [XmlArray( "tags" ), XmlArrayItem( "tag", typeof( List ) )]
-    public new Pulse.Services.List[] Lists;
+    public Pulse.Services.List[] Lists;
 
      [JsonProperty( "mentions" )]
     [XmlArray( "mentions" ), XmlArrayItem( "mention", typeof( Mention ) )]
@@ -165,20 +164,20 @@ namespace Pulse.Services {
 
     [XmlIgnore]
     [JsonIgnore]
-    new bool AnswersIsSpecified;
+    bool AnswersIsSpecified;
 
     [JsonProperty( "status" )]
     [XmlElement( "status" )]
-    public new string Status;
+    public string Status;
   }
 
   public class Mention {
     [JsonProperty( "text" )]
     [XmlElement( "text" )]
-    new public string Text { get; set; }
+    public string Text { get; set; }
     [JsonProperty( "url" )]
     [XmlElement( "url" )]
-    new public string Url { get; set; }
+    public string Url { get; set; }
     [JsonProperty( "name" )]
     [XmlElement( "name" )]
     public string Name { get; set; }
@@ -222,16 +221,16 @@ namespace Pulse.Services {
 
     [JsonProperty( "to" )]
     [XmlElement( "to" )]
-    new public Author To;
+    public Author To;
     [JsonProperty( "type" )]
     [XmlElement( "type" )]
-    new public string Type;
+    public string Type;
     [JsonProperty( "url" )]
     [XmlElement( "url" )]
-    new public string Url;
+    public string Url;
     [JsonProperty( "text" )]
     [XmlElement( "text" )]
-    new public string Text;
+    public string Text;
     [JsonProperty( "totalLikes" )]
     [XmlElement( "totalLikes" )]
     public int TotalLikes;
@@ -247,17 +246,17 @@ namespace Pulse.Services {
 
     [JsonProperty( "author" )]
     [XmlElement( "author" )]
-    new public Author Author;
+    public Author Author;
     [JsonProperty( "created" )]
     [XmlElement( "created" )]
-    new public DateTime Created;
+    public DateTime Created;
     [JsonProperty( "on" )]
     [XmlElement( "on" )]
-    new public string On;
+    public string On;
 
     [JsonProperty( "tags" )]
     [XmlArray( "tags" ), XmlArrayItem( "tag", typeof( List ) )]
-    public new Pulse.Services.List[] Lists;
+    public Pulse.Services.List[] Lists;
   }
 
   public class FeedInfo {
@@ -298,13 +297,13 @@ namespace Pulse.Services {
     public string Name;
     [JsonProperty( "text" )]
     [XmlElement( "text" )]
-    new public string Text;
+    public string Text;
     [JsonProperty( "url" )]
     [XmlElement( "url" )]
-    new public string Url;
+    public string Url;
     [JsonProperty( "type" )]
     [XmlElement( "type" )]
-    new public string Type;
+    public string Type;
   }
 
 }

@@ -17,8 +17,7 @@ namespace Pulse.Services {
     }
 
     public RestException CreateException(string message, Exception innerException) {
-      Exception actualException = innerException;
-      return ResponseRestException.Create(new ErrorDetails(message), HttpStatusCode.InternalServerError, actualException);
+      return ResponseRestException.Create(new ErrorDetails(message), HttpStatusCode.InternalServerError, innerException);
     }
 
     public RestException CreateException(string message, HttpStatusCode statusCode) {

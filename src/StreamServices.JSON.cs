@@ -54,14 +54,14 @@ namespace Pulse.Services
         {
         }
 
-        public StreamItem(string url, string image, string name, string description, string type, bool enableNoticiation, FeedInfo[] feeds)
+        public StreamItem(string url, string image, string name, string description, string type, bool enableNotification, FeedInfo[] feeds)
         {
             Url = url;
             Image = image;
             Name = name;
             Description = description;
             Type = type;
-            EnableNotification = enableNoticiation;
+            EnableNotification = enableNotification;
             Feeds = feeds;
         }
     }

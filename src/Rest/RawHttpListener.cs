@@ -145,8 +145,7 @@ namespace Pulse.Services.Rest {
                                 ensureAppPermission(op.Demand);
                             
                             // Invoke operation
-                            var retMsg = op.Invoker.Invoke(message);
-                            return retMsg;
+                            return op.Invoker.Invoke(message);
                         }
                     }
                 }

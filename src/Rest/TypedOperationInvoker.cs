@@ -212,7 +212,7 @@ namespace Pulse.Services.Rest {
                 isoDate.DateTimeFormat = "yyyy-MM-dd'T'HH:mm:ss.fff'Z'";
                 settings.Converters.Add(isoDate);
                 var str = JsonConvert.SerializeObject(response, Newtonsoft.Json.Formatting.Indented, settings);
-                var msg = Message.CreateMessage(MessageVersion.None, "", new StringBodyWriter(str as string));
+                var msg = Message.CreateMessage(MessageVersion.None, "", new StringBodyWriter(str));
                 msg.Properties.Add("WebBodyFormatMessageProperty", new WebBodyFormatMessageProperty(WebContentFormat.Raw));
                 RestOperationContext.Current.Response.SetContentType(responseMimeType);
                 return msg;
@@ -232,9 +232,9 @@ namespace Pulse.Services.Rest {
                     str = sb.ToString();
                 }
                 RestOperationContext.Current.Response.SetContentType(responseMimeType);
-                var msg2 = Message.CreateMessage(MessageVersion.None, "", new StringBodyWriter(str as string));
-                msg2.Properties.Add("WebBodyFormatMessageProperty", new WebBodyFormatMessageProperty(WebContentFormat.Raw));
-                return msg2;
+                var msg = Message.CreateMessage(MessageVersion.None, "", new StringBodyWriter(str));
+                msg.Properties.Add("WebBodyFormatMessageProperty", new WebBodyFormatMessageProperty(WebContentFormat.Raw));
+                return msg;
             }
 
         }
@@ -244,8 +244,7 @@ namespace Pulse.Services.Rest {
                 using (XmlDictionaryReader reader = requestMessage.GetReaderAtBodyContents()) {
                     if (reader.Read()) {
                         byte[] data = reader.ReadContentAsBase64();
-                        MemoryStream stream = new MemoryStream(data, false /*writable*/);
-                        return stream;
+                        return new MemoryStream(data, false /*writable*/);
                     }
                 }
             }
