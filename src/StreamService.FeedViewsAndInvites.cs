@@ -451,7 +451,7 @@ namespace Pulse.Services
                 {
                     if (feedId.Equals(PulseContext.Current.SecurityContext.Account.FeedId))
                     {
-                        if(Backend.Accounts.AccountIsSyncronized(PulseContext.Current.SecurityContext.Account))
+                        if(Backend.Accounts.AccountIsSynchronized(PulseContext.Current.SecurityContext.Account))
                         {
                             throw new NotSupportedException();
                         }
@@ -537,11 +537,11 @@ namespace Pulse.Services
             if (resolveEntityId(RestContext.Parameters["stream-id"], out feedId))
             {
                 List<UserAccount> accounts = new List<UserAccount>();
-                IFeed f = getEntity(feedId, AccessLevel.Post);
-                IHasFeed obj = Backend.Feeds.GetStreamByFeed(f);
-                PageSummary targetPageSummary = obj as PageSummary;
-                ListSummary targetListSummary = obj as ListSummary;
-                Account targetAccountSummary = obj as Account;
+                IFeed feed = getEntity(feedId, AccessLevel.Post);
+                IHasFeed targetStream = Backend.Feeds.GetStreamByFeed(feed);
+                PageSummary targetPageSummary = targetStream as PageSummary;
+                ListSummary targetListSummary = targetStream as ListSummary;
+                Account targetAccountSummary = targetStream as Account;
 
                 UriTemplate template = new UriTemplate("/{stream-id}");
                 if (request.Users != null)

@@ -600,7 +600,7 @@ namespace Pulse
         /// <summary>
         /// True for an account that a directory keeps (linked by a source other than an invite).
         /// </summary>
-        public bool AccountIsSyncronized(Account account)
+        public bool AccountIsSynchronized(Account account)
         {
             return ListExternalSystemLinksForAccount(account.Id).Any(x => x.ExternalSystem == DatabaseConstants.ExternalSystems.AccountProviderSource && x.Key != "Invite");
         }
